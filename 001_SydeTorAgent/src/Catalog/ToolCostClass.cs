@@ -1,0 +1,16 @@
+#pragma warning restore SA1200
+
+namespace SydeTor.Agent.Catalog;
+
+/// <summary>
+/// Ordered from cheapest to most expensive tool call.
+/// </summary>
+public enum ToolCostClass
+{
+    Trivial = 0,
+    Cheap = 1,
+    Moderate = 2,
+    External = 3,
+    LlmCall = 4,
+    Expensive = 5,
+}

@@ -1,0 +1,15 @@
+#pragma warning restore SA1200
+
+namespace SydeTor.Agent.Catalog;
+
+/// <summary>
+/// Ordered roughly by how far a tool's effects reach.
+/// </summary>
+public enum ToolSideEffect
+{
+    ReadOnly = 0,
+    WritesLocal = 1,
+    ExternalSend = 2,
+    Destructive = 3,
+    Exec = 4,
+}

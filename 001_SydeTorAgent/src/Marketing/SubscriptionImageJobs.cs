@@ -1,0 +1,24 @@
+/*
+ * Stores image jobs per scope behind a lease. AcquireAsync yields a disposable handle that reads
+ * job records and writes a record with the revision the caller expects. The same handle stores and
+ * reads the original generated image for an operation.
+ */
+using SydeTor.Abstractions.LlmRouting;
+
+namespace SydeTor.Agent.Marketing;
+
+public interface ISubscriptionImageJobStore
+{
+    Task<ISubscriptionImageJobLease> AcquireAsync(Guid scopeId, CancellationToken ct);
+}
+
+public interface ISubscriptionImageJobLease : IAsyncDisposable
+{
+    Task<IReadOnlyList<SubscriptionImageJobRecord>> ReadAsync(CancellationToken ct);
+
+    Task WriteAsync(SubscriptionImageJobRecord record, long expectedRevision, CancellationToken ct);
+
+    Task WriteOriginalAsync(Guid operationId, LlmGeneratedImage image, CancellationToken ct);
+
+    Task<LlmGeneratedImage> ReadOriginalAsync(SubscriptionImageJobRecord record, CancellationToken ct);
+}

@@ -1,0 +1,3 @@
+namespace SydeTor.Agent.Prospecting;
+
+public sealed record ProspectCriterionAssessment(string Criterion, string Status, int? Score, string? SourceReference = null, string? Quote = null);

@@ -1,0 +1,241 @@
+/*
+ * Decides whether each requested tool call may run, checking in a fixed order and storing the
+ * first refusal reason in rejectedDispatches under the call id. StreamAttemptScope checks request
+ * size against the profile byte limit and an optional context budget. On a provider failure it
+ * folds queued usage into the adaptive state, then records a failure observation. NativeToolScope
+ * authorizes a call, performs a dispatch handshake, runs the call and packs the outcome as a
+ * ScheduledToolResult. TranscriptToolResultRepair finds tool requests that have no result and
+ * appends error results for them.
+ */
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
+using System.Text.Json.Nodes;
+using SydeTor.Abstractions;
+using SydeTor.Abstractions.Budgets;
+using SydeTor.Abstractions.Computer;
+using SydeTor.Abstractions.Goals;
+using SydeTor.Abstractions.LlmRouting;
+using SydeTor.Abstractions.Ontology;
+using SydeTor.Agent.AgentDefinitions;
+using SydeTor.Agent.Catalog;
+using SydeTor.Agent.Communication;
+using SydeTor.Agent.Execution;
+using SydeTor.Agent.Glm;
+using SydeTor.Agent.Procedures;
+using SydeTor.Agent.Runtime;
+using SydeTor.Agent.Runtime.CodingAgent;
+using SydeTor.LlmRouting.Models;
+using SydeTor.Skills.Models;
+
+namespace SydeTor.Agent.ToolUseEngine;
+
+public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
+{
+    private sealed partial class ka
+    {
+    /// <summary>
+    /// Decides whether a tool call may be dispatched. A refusal records its reason under the
+    /// call's id and returns false.
+    /// </summary>
+    internal async System.Threading.Tasks.Task<bool> AuthorizeDispatchAsync(SydeTor.Abstractions.LlmRouting.ToolUsePart call)
+    {
+      // A null procedure yields null here, which is not false, so only an explicit false from
+      // MayDispatch refuses the call.
+      if (this.jcg.jcf.procedure?.MayDispatch(call.Name, call.Input) == false)
+      {
+        this.rejectedDispatches[call.Id] = "This state-changing step already completed. Continue from its confirmed result instead of repeating it.";
+        return false;
+      }
+
+      // While a mission budget scope is active, the call needs a scheduler factory, a profile id
+      // and a turn id; missing any one of them refuses it.
+      if (MissionBudgetExecutionScope.Current != null && (this.jcg.jcf.jag.jac._schedulerFactory == null || !(this.jcg.jcf.jag.session.TurnContext?.ProfileId).HasValue || this.jcg.jcf.jag.session.TurnId == null))
+      {
+        this.rejectedDispatches[call.Id] = "Configured mission budget requires durable tool scheduling with a profile and turn identity.";
+        return false;
+      }
+
+      // A reason already stored under this id refuses the call without asking the mission
+      // authority again.
+      if (this.rejectedDispatches.ContainsKey(call.Id))
+        return false;
+
+      // The authority returns null to allow a call and a reason string to refuse it; when there is
+      // no authority, the call is allowed.
+      System.Func<string, string, System.Threading.CancellationToken, System.Threading.Tasks.Task<string>> missionToolAuthority = this.jcg.jcf.jag.session.TurnContext?.ValidateMissionToolDispatchAsync;
+      string str;
+      if (missionToolAuthority != null && (str = await missionToolAuthority(call.Name, call.Input.ToJsonString(), this.jcg.jcf.jag.ct).ConfigureAwait(false)) != null)
+      {
+        this.rejectedDispatches[call.Id] = str;
+        return false;
+      }
+
+      return true;
+    }
+
+    internal bool IsFirstCallOrNonToolPart(SydeTor.Abstractions.LlmRouting.ChatContentPart part)
+    {
+      // True for every non-tool part, and for a tool part only when it is the very instance at
+      // ToolCalls[0]; an equal copy does not count.
+      return !(part is SydeTor.Abstractions.LlmRouting.ToolUsePart toolUsePart) || ReferenceEquals(toolUsePart, this.response.ToolCalls[0]);
+    }
+
+    internal bool MatchesRequiredEvidence(SydeTor.Abstractions.LlmRouting.ToolUsePart call)
+    {
+      // Compares only the tool name, ignoring case; the call's input plays no part.
+      return call.Name.Equals(this.requiredEvidenceCall.Name, System.StringComparison.OrdinalIgnoreCase);
+    }
+
+    internal bool IsUnresolved(SydeTor.Abstractions.LlmRouting.ToolUsePart item) => !this.resolvedCallIds.Contains(item.Id);
+    }
+
+    private sealed class StreamAttemptScope { public AgentVisionRecovery recovery; public ContextWindowBudget? contextBudget; public IAsyncEnumerator<ToolUseStreamEvent> enumerator; public Exception streamFailure; public ToolUseAgentEngine.ka dispatch; public Func<System.Threading.Tasks.Task<bool>> advance;
+      internal bool IsRequiredRecoveryTool(ToolDescriptor t) => t.ToolId == recovery.RequiredToolId;
+
+      internal System.Threading.Tasks.Task<string> RecoverVisionAsync() => recovery.RecoverAsync(dispatch.jcg.jcf.pinnedProvider, dispatch.jcg.jcf.pinnedModel, dispatch.jcg.jcf.jag.ct);
+
+      internal bool FitsRequestBudget(int size)
+      {
+        // A MaxRequestBytes of zero or less means no byte limit; with a limit of 1000, a size of
+        // 1200 fails.
+        if ((dispatch.jcg.jcf.jag.session.Profile.MaxRequestBytes > 0) && (size > dispatch.jcg.jcf.jag.session.Profile.MaxRequestBytes))
+          return false;
+
+        // With no context budget, only the byte limit applies.
+        ContextWindowBudget? budget = contextBudget;
+        return !budget.HasValue || !budget.GetValueOrDefault().UnderPressure(size);
+      }
+
+      internal System.Threading.Tasks.Task<bool> MoveNextAsync() => enumerator.MoveNextAsync().AsTask();
+
+      internal async System.Threading.Tasks.Task RecordProviderFailureAsync()
+      {
+        await dispatch.jcg.jcf.jbb().ConfigureAwait(false);
+
+        // Usage records are drained in queue order, each result becoming the state passed to the
+        // next call, so the order must hold.
+        while (dispatch.jcg.jcf.physicalUsage.TryDequeue(out AdaptiveUsageReference usage))
+        {
+          AdaptiveAgentContext adaptive = dispatch.jcg.jcf.adaptive;
+          adaptive.State = await dispatch.jcg.jcf.jag.jac._adaptiveCoordinator.RecordUsageAsync(dispatch.jcg.jcf.adaptive.State, usage, dispatch.jcg.jcf.jag.ct).ConfigureAwait(false);
+        }
+
+        // Sequence is always zero, and the GUID in "N" form gives each failure a distinct evidence
+        // id.
+        AdaptiveReasoningObservation observation = new AdaptiveReasoningObservation
+        {
+          WorkId = dispatch.jcg.jcf.adaptive.State.Identity.WorkId,
+          Sequence = 0L,
+          EvidenceId = "provider-failure:" + Guid.NewGuid().ToString("N"),
+          Failure = AdaptiveProviderFailure.Classify(streamFailure),
+          Evidence = AdaptiveContextEvidence.Classify(dispatch.jcg.jcf.adaptive.RequiresPersonalEvidence, dispatch.jcg.jcf.jag.session.WorkingContext.SourcePacks, dispatch.jcg.jcf.jag.session.WorkingContext.SourceProofComplete && dispatch.jcg.jcf.jag.session.WorkingContext.UnprovenSourceCallIds.Count == 0)
+        };
+        AdaptiveAgentContext observed = dispatch.jcg.jcf.adaptive;
+        observed.State = await dispatch.jcg.jcf.jag.jac._adaptiveCoordinator.ObserveAsync(dispatch.jcg.jcf.adaptive.State, observation, dispatch.jcg.jcf.adaptiveRoute, dispatch.jcg.jcf.jaz(), dispatch.jcg.jcf.authoritativeUserRequest, dispatch.jcg.jcf.adaptive.BudgetReference, dispatch.jcg.jcf.jag.ct).ConfigureAwait(false);
+      }
+    }
+
+    private sealed class NativeToolScope { public NativeAsyncToolReadyEvent ready; public TaskCompletionSource nativeDispatch; public TaskCompletionSource nativeAcknowledged; public ToolUseAgentEngine.StreamAttemptScope stream;
+      internal async Task<ScheduledToolResult> ExecuteNativeAsync(CancellationToken token)
+      {
+        // Only the dispatch handshake depends on authorization; the execution below runs in both
+        // cases.
+        if (await stream.dispatch.AuthorizeDispatchAsync(ready.Call).ConfigureAwait(false))
+        {
+          nativeDispatch.TrySetResult();
+          // Cancelling the token ends this wait with an exception, so the execution below is not
+          // reached.
+          await nativeAcknowledged.Task.WaitAsync(token);
+        }
+        ToolUseAgentEngine.ExecutedToolCall executedToolCall = await stream.dispatch.jcm(ready.Call, token);
+        // The outcome is stored by call id, replacing any earlier entry for the same id.
+        stream.dispatch.localExecutions[ready.Call.Id] = executedToolCall;
+        IToolExecutionEvidence evidence = executedToolCall.RawResult as SydeTor.Agent.Catalog.IToolExecutionEvidence;
+        // A timeout message replaces the result and counts as an error. With no evidence or no
+        // progress tracker, the local-completion and user-cancelled flags fall back to false.
+        return new ScheduledToolResult(executedToolCall.Timeout ?? executedToolCall.Result, executedToolCall.IsError || executedToolCall.Timeout is not null, executedToolCall.WasDispatched, evidence?.LocalProcessCompleted ?? false, stream.dispatch.jcg.jcf.jag.jac._toolProgress?.WasCancelledByUser(ready.Call.Id) ?? false, executedToolCall.Timeout is not null);
+      }
+    }
+
+    private sealed class FirstCallMatch { public ToolUsePart firstCall; public ToolDescriptor resolvedTool;
+      internal bool MatchesToolId(ToolDescriptor tool) => tool.ToolId.Equals(firstCall.Name, StringComparison.OrdinalIgnoreCase);
+
+      /// <summary>
+      /// For example, a tool id "web.search" becomes "web_search" and matches a call with that
+      /// name, ignoring case.
+      /// </summary>
+      internal bool MatchesSanitizedToolId(ToolDescriptor tool) => tool.ToolId.Replace('.', '_').Equals(firstCall.Name, StringComparison.OrdinalIgnoreCase);
+
+      internal bool MatchesResolvedTool(ToolDescriptor tool) => tool.ToolId.Equals(resolvedTool.ToolId, StringComparison.OrdinalIgnoreCase);
+    }
+}
+
+public static class TranscriptToolResultRepair
+{
+    /// <summary>
+    /// A negative fromIndex is treated as zero. A result counts wherever it appears in the scanned
+    /// range, even before its request.
+    /// </summary>
+    public static IReadOnlyList<ToolUsePart> FindUnresolvedToolUses(
+        IReadOnlyList<ChatMessage> transcript,
+        int fromIndex = 0)
+    {
+        var resolved = new HashSet<string>(StringComparer.Ordinal);
+        var uses = new List<ToolUsePart>();
+        for (var index = Math.Max(0, fromIndex); index < transcript.Count; index++)
+        {
+            foreach (var part in transcript[index].Parts)
+            {
+                switch (part)
+                {
+                    case ToolUsePart use:
+                        uses.Add(use);
+                        break;
+                    case ToolResultPart result:
+                        // A null id becomes the empty string, so a null-id result resolves any
+                        // null-id request.
+                        resolved.Add(result.ToolUseId ?? string.Empty);
+                        break;
+                }
+            }
+        }
+
+        // Unresolved requests keep their transcript order, and a request that appears twice is
+        // listed twice.
+        return uses.Where(use => !resolved.Contains(use.Id ?? string.Empty)).ToList();
+    }
+
+    public static IReadOnlyList<ChatMessage> AppendMissingToolResults(
+        IList<ChatMessage> transcript,
+        int fromIndex,
+        string placeholder)
+    {
+        // The scan runs on a copied list, so the messages added below do not affect it.
+        var unresolved = FindUnresolvedToolUses(transcript.ToList(), fromIndex);
+        // With nothing unresolved, the transcript is left unchanged.
+        if (unresolved.Count == 0)
+            return Array.Empty<ChatMessage>();
+
+        var repaired = new List<ChatMessage>(unresolved.Count);
+        foreach (var use in unresolved)
+        {
+            // Each unresolved request gets its own tool message holding one error result with the
+            // placeholder text.
+            var message = new ChatMessage(
+                ChatRole.Tool,
+                new[]
+                {
+                    new ToolResultPart(
+                        use.Id ?? string.Empty,
+                        placeholder,
+                        IsError: true)
+                });
+            // The message is added to the caller's transcript and also returned, so the caller
+            // receives only the new messages.
+            transcript.Add(message);
+            repaired.Add(message);
+        }
+
+        return repaired;
+    }
+}

@@ -1,0 +1,3 @@
+namespace SydeTor.LlmRouting.Services;
+
+public sealed record InferenceAdmissionIdentity(string Provider, string Model, string ProofSha256);

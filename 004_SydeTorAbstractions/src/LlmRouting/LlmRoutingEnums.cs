@@ -1,0 +1,422 @@
+/*
+ * Holds the enums shared by the routing contracts; the using serves the three ModelScout prior
+ * enums, which carry JsonStringEnumConverter and so serialize by member name, while the rest have
+ * no attribute and, under default serializer options, serialize as numbers, so their member order
+ * matters.
+ */
+using System.Text.Json.Serialization;
+
+namespace SydeTor.Abstractions.LlmRouting;
+
+/// <summary>
+/// None, at 0, is the default, so an unset field reads as no failure.
+/// </summary>
+public enum LaneRouteFailureKind
+{
+    None,
+    Transient,
+    ProviderDisabled,
+    AuthRequired,
+    Incompatible,
+    FrontierGateBlocked,
+    NoReachableRoute
+}
+
+/// <summary>
+/// Route is the default scope in ILlmRouteCooldownTracker.MarkRouteExhaustedAsync, while None, at
+/// 0, is the value of an unset field.
+/// </summary>
+public enum LlmCooldownScope
+{
+    None,
+    Route,
+    Provider
+}
+
+public enum LlmDemandClass
+{
+    Bulk,
+    InteractiveRoutine,
+    InteractiveComplex,
+    InteractiveHighStakes
+}
+
+public enum LlmExecutionParameterDisposition
+{
+    Applied,
+    Omitted,
+    Rejected
+}
+
+/// <summary>
+/// ILlmRouteLoadTracker.Begin takes this value, and UserWaiting is the class whose work its
+/// WaitForUserWaitingQuietAsync waits on to clear.
+/// </summary>
+public enum LlmInteractivity
+{
+    Unspecified,
+    Background,
+    UserWaiting
+}
+
+/// <summary>
+/// Same members in the same order as ModelScoutTier, so a numeric cast maps one onto the other only
+/// while both orders stay matched.
+/// </summary>
+public enum LlmModelTier
+{
+    Economy,
+    Balanced,
+    Frontier
+}
+
+public enum LlmModelValidationStatus
+{
+    Valid,
+    Invalid,
+    Unavailable,
+    Deferred
+}
+
+public enum LlmOperationalAlertSeverity
+{
+    Warning,
+    Error,
+    Urgent
+}
+
+/// <summary>
+/// Unspecified is 0, so a record that never sets provenance reads as Unspecified rather than as
+/// User.
+/// </summary>
+public enum LlmOverrideProvenance
+{
+    Unspecified,
+    User,
+    Profile,
+    Policy,
+    Calibration,
+    Benchmark,
+    Fallback,
+    SelfHeal,
+    ValidatedAdmission,
+    EmbeddingRebuild
+}
+
+public enum LlmPrivacyClass
+{
+    Unspecified,
+    CloudOk,
+    LocalOnly
+}
+
+public enum LlmProviderCooldownChangeKind
+{
+    Recorded,
+    Extended,
+    Cleared,
+    Expired
+}
+
+/// <summary>
+/// ProviderDefault is 0, so an unset value is ProviderDefault, not Disabled.
+/// </summary>
+public enum LlmReasoningMode
+{
+    ProviderDefault,
+    Disabled,
+    Low,
+    Medium,
+    High,
+    XHigh,
+    Max
+}
+
+public enum LlmRequiredCapability
+{
+    ToolCalling,
+    Vision,
+    StructuredOutput,
+    ReasoningEffort,
+    NativeAsyncTools,
+    NativeSteering,
+    NativeCompaction,
+    NativeComputerUse
+}
+
+public enum LlmRouteAdmissionMode
+{
+    ExactRoute,
+    PolicySelectedRoute
+}
+
+public enum LlmRouteAdmissionPolicyLane
+{
+    Routine,
+    Priority
+}
+
+/// <summary>
+/// Explicit values spaced by ten leave room to insert kinds without renumbering existing ones; they
+/// are not the LlmRoutePolicyPriorities ranks: Urgency is 50 here but 150 there.
+/// </summary>
+public enum LlmRoutePolicyKind
+{
+    General = 0,
+    FunctionQuality = 10,
+    Budget = 20,
+    RuntimeHealth = 30,
+    Fallback = 40,
+    Urgency = 50,
+    TimeOfDay = 60,
+    SubscriptionQuota = 70
+}
+
+public enum LlmRouteSurvivalSetWriteStatus
+{
+    Applied,
+    Conflict,
+    StorageFailure,
+    Rejected,
+    Unsupported
+}
+
+public enum LlmStructuredOutputMode
+{
+    None,
+    JsonObject,
+    JsonSchema
+}
+
+public enum LlmTaskComplexity
+{
+    Unspecified,
+    Routine,
+    Complex,
+    HighStakes
+}
+
+public enum LlmTaskPurpose
+{
+    Unspecified,
+    Summarization,
+    Assembly,
+    Reasoning
+}
+
+public enum LlmUrgency
+{
+    Unspecified,
+    Batch,
+    Normal,
+    Urgent
+}
+
+/// <summary>
+/// Background, not a none value, is 0 and therefore the default, so an unset lane reads as
+/// Background.
+/// </summary>
+public enum LlmWorkLane
+{
+    Background,
+    Chat,
+    Deep,
+    Embedding
+}
+
+public enum LlmWorkSurface
+{
+    Unspecified,
+    General,
+    EvidenceWorkspace
+}
+
+public enum LlmWorkloadKind
+{
+    Unspecified,
+    InteractiveResponse,
+    FirstValueBootstrap,
+    FreshnessCritical,
+    DeferredEnrichment,
+    Maintenance
+}
+
+public enum LocalLlmRuntimeActivityKind
+{
+    ModelInstall,
+    ModelRepair,
+    Calibration
+}
+
+public enum LocalLlmRuntimeQueuePhase
+{
+    WaitingInApp,
+    WaitingForDevice,
+    UsingModel
+}
+
+public enum LocalLlmSchedulingClass
+{
+    Standard,
+    RoutingDecision
+}
+
+public enum LocalLlmWorkloadKind
+{
+    Text,
+    Embedding,
+    Vision
+}
+
+public enum ModelScoutCapabilityEvidenceKind
+{
+    Unknown,
+    StaticHeuristic,
+    CatalogPrior,
+    MeasuredGeneralBenchmark,
+    MeasuredFunctionBenchmark,
+    OperatorClearance
+}
+
+public enum ModelScoutConnectionPreference
+{
+    SubscriptionFirst,
+    ApiFirst,
+    Balanced
+}
+
+public enum ModelScoutHostControlOutcome
+{
+    NotApplied,
+    Completed,
+    Accepted,
+    Queued
+}
+
+public enum ModelScoutProgress
+{
+    CheckingModelAvailability,
+    ReadingModelEvidence,
+    CheckingModelQualifications,
+    RankingModels,
+    RetryingModelCheck,
+    Finished
+}
+
+public enum ModelScoutRecommendationFailure
+{
+    None,
+    CandidateEvidenceStalled,
+    CandidateEvidenceStalledCanRetry
+}
+
+/// <summary>
+/// This and the next two prior enums serialize by name through the generic converter, so renaming a
+/// member changes the JSON text, and the old text no longer parses.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<ModelScoutRelativeCapacityEfficiencyPrior>))]
+public enum ModelScoutRelativeCapacityEfficiencyPrior
+{
+    Unknown,
+    Low,
+    Standard,
+    High
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<ModelScoutRelativeQualityPrior>))]
+public enum ModelScoutRelativeQualityPrior
+{
+    Unknown,
+    Economy,
+    Standard,
+    High
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<ModelScoutRelativeSpeedPrior>))]
+public enum ModelScoutRelativeSpeedPrior
+{
+    Unknown,
+    Deliberate,
+    Standard,
+    Fast
+}
+
+public enum ModelScoutTier
+{
+    Economy,
+    Balanced,
+    Frontier
+}
+
+public enum OllamaMissingModelAction
+{
+    PullRequestedModel,
+    SkipAutoPullAndDeferToRouter
+}
+
+public enum PowerSource
+{
+    Unknown,
+    Battery,
+    Plugged
+}
+
+public enum ProviderDefaultConditionalWriteStatus
+{
+    Applied,
+    Conflict,
+    Rejected,
+    Unsupported
+}
+
+/// <summary>
+/// Adds NoChange, Rejected and Unsupported beyond the Applied and Conflict of
+/// RoutingPolicyConditionalWriteStatus.
+/// </summary>
+public enum ProviderReadinessConditionalWriteStatus
+{
+    Applied,
+    NoChange,
+    Conflict,
+    Rejected,
+    Unsupported
+}
+
+public enum ProviderReadinessIntent
+{
+    LocalRuntime,
+    SubscriptionCli,
+    CredentialedApi
+}
+
+/// <summary>
+/// Unknown is 0, so a record with no observation reads as Unknown rather than Ready.
+/// </summary>
+public enum ProviderReadinessState
+{
+    Unknown,
+    Ready,
+    NotInstalled,
+    NotAuthenticated,
+    Unavailable,
+    TemporarilyBlocked
+}
+
+public enum ProviderSaveSource
+{
+    UserEdit,
+    Autonomous,
+    AutonomousProviderOnly
+}
+
+public enum RoutingPolicyConditionalWriteStatus
+{
+    Applied,
+    Conflict
+}
+
+public enum ToolExecutionProtocol
+{
+    Conventional,
+    ResponsesNativeAsyncSingleAgent
+}

@@ -1,0 +1,10 @@
+using System.Text.Json.Serialization;
+
+namespace SydeTor.Vibes.Models;
+
+[JsonSerializable(typeof(VibeAppDefinition))]
+[JsonSourceGenerationOptions(
+    GenerationMode = JsonSourceGenerationMode.Metadata)]
+public partial class VibeDefinitionJsonContext : JsonSerializerContext
+{
+}
