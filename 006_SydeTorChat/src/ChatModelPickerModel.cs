@@ -112,7 +112,7 @@ public static class ChatModelPickerModel
             // Without a selector the key is "Provider|Model", which is the format that pinned keys
             // must use to match these rows.
             var key = keySelector?.Invoke(candidate) ?? $"{candidate.Provider}|{candidate.Model}";
-            // Every row starts as Ready with no error and no quality score, and ProviderKey is
+            // Every row starts as Available with no detail and no quality score, and ProviderKey is
             // copied from Provider, so grouping falls back to the provider name.
             items.Add(new ChatModelPickerItem(
                 Key: key,
@@ -120,9 +120,9 @@ public static class ChatModelPickerModel
                 Provider: candidate.Provider,
                 Model: candidate.Model,
                 Vision: candidate.SupportsVision,
-                Availability: ChatModelAvailability.Ready,
+                Availability: ChatModelAvailability.Available,
                 StatusLabel: "Ready",
-                ErrorSummary: null,
+                StatusDetail: "",
                 IsSubscription: IsSubscriptionProvider(candidate.Provider),
                 IsLocal: IsLocalProvider(candidate.Provider),
                 IsFrontier: IsFrontierModel(candidate.Provider, candidate.Model),
@@ -150,7 +150,7 @@ public static class ChatModelPickerModel
         ArgumentNullException.ThrowIfNull(pinnedKeys);
 
         // Each ThenBy decides only ties left by the keys before it, in this order: availability
-        // (Ready 0, Busy 1, anything else 2), verified, frontier, quality score, subscription,
+        // (Available 0, Unverified 1, anything else 2), verified, frontier, quality score, subscription,
         // then provider and label A–Z. A null score counts as -1, so it sorts below any score of
         // zero or more.
         return items
@@ -616,12 +616,12 @@ public static class ChatModelPickerModel
     }
 
     /// <summary>
-    /// Lower ranks sort first in Rank. Every state other than Ready and Busy shares the last place.
+    /// Lower ranks sort first in Rank. Every state other than Available and Unverified shares the last place.
     /// </summary>
     private static int AvailabilityRank(ChatModelAvailability availability) => availability switch
     {
-        ChatModelAvailability.Ready => 0,
-        ChatModelAvailability.Busy => 1,
+        ChatModelAvailability.Available => 0,
+        ChatModelAvailability.Unverified => 1,
         _ => 2
     };
 

@@ -58,7 +58,7 @@ public sealed class InMemoryAgentToolProgressBroker : IAgentToolProgressBroker
             ToolName: entry.ToolName,
             Status: status.Trim(),
             Fraction: fraction is null ? null : Math.Clamp(fraction.Value, 0.0, 1.0),
-            ReportedAt: DateTimeOffset.UtcNow);
+            At: DateTimeOffset.UtcNow);
         entry.Latest = update;
         // Reports are evidence that the tool is still doing useful work.
         // The silence watchdog is therefore restarted on every report,
@@ -125,7 +125,7 @@ public sealed class InMemoryAgentToolProgressBroker : IAgentToolProgressBroker
             ToolName: entry.ToolName,
             Status: "Stopping — cancelled by you…",
             Fraction: entry.Latest?.Fraction,
-            ReportedAt: DateTimeOffset.UtcNow);
+            At: DateTimeOffset.UtcNow);
         entry.Latest = update;
         RaiseUpdated(update);
 

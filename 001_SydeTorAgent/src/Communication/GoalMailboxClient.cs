@@ -140,48 +140,4 @@ public sealed class GoalMailboxRemoteClient : IGoalMailboxClient, IDisposable
 }
 
 
-public static class GoalMailboxStatus
-{
-    public static string? Detail(ContinualObjectiveStatus status, DateTimeOffset? nextAttemptAtUtc) =>
-        status switch
-        {
-            ContinualObjectiveStatus.Paused => "Work is paused. Sending a message saves it without resuming work.",
-            ContinualObjectiveStatus.WaitingForInput => "Work is waiting for input before it can continue.",
-            ContinualObjectiveStatus.Uncertain => "An earlier action needs outcome inspection before work can continue. It must not be repeated just to obtain proof.",
-            ContinualObjectiveStatus.DeliveryBlocked => "Delivery is blocked. The existing result and your message are retained.",
-            ContinualObjectiveStatus.AttentionRequired when nextAttemptAtUtc is null => "Work needs attention before it can continue.",
-            _ => null
-        };
-
-    public static string Acknowledgment(string detail, string? blocker) =>
-        "Message saved. At this update, the agent had not read it. Recorded status: " + detail +
-        (string.IsNullOrWhiteSpace(blocker) ? "" : " Recorded blocker: " + blocker) +
-        " This is a host status receipt, not an agent reply.";
-
-    public static bool IsAgentReply(GoalReply reply) => reply.Origin == GoalReplyOrigin.Agent;
-}
-public sealed record GoalMessageControlsResult(string? Handle, GoalMessageKind? Kind, string Text);
-public static class GoalMessageControls
-{
-    public static GoalMessageControlsResult Parse(string text, bool replySubject = false)
-    {
-        var working = replySubject
-            ? Regex.Replace(text, @"^(?:(?:re|fw|fwd):\s*)+", "", RegexOptions.IgnoreCase)
-            : text;
-        var leading = working.TrimStart();
-        var handle = Regex.Match(leading, @"^@[a-zA-Z0-9][a-zA-Z0-9_-]*(?=\s|[,:—–]|$)").Value is { Length: > 0 } parsed ? parsed : null;
-        if (handle is not null) working = leading[handle.Length..].TrimStart([' ', '\t', '\r', '\n', ',', ':', '—', '–']);
-        var prefix = Regex.Match(working.TrimStart(), @"^\[(question|idea|correction|answer)\](?=\s|$)", RegexOptions.IgnoreCase);
-        GoalMessageKind? kind = prefix.Success ? prefix.Groups[1].Value.ToLowerInvariant() switch
-        {
-            "question" => GoalMessageKind.Question,
-            "idea" => GoalMessageKind.Idea,
-            "correction" => GoalMessageKind.Correction,
-            "answer" => GoalMessageKind.Answer,
-            _ => null
-        } : null;
-        if (kind is not null) working = working.TrimStart()[prefix.Length..].TrimStart();
-        return new(handle, kind, working);
-    }
-}
 public sealed record GoalMailboxIdentity([property: System.Diagnostics.CodeAnalysis.SuppressMessage("MicrosoftCodeAnalysisCorrectness", "RS0030:Do not use banned APIs", Justification = "Goal mailbox identity has a distinct Code discovery contract independent of Lens SuperPackage APIs.")] string InstanceId, string DisplayName);

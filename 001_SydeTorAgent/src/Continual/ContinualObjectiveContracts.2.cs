@@ -20,11 +20,6 @@ public enum CriterionOutcome { Pass, Fail, Inconclusive }
 
 public enum CriterionValidationMethod { Receipt, JsonPostcondition, Semantic }
 
-public interface IContinualObjectiveActivitySink
-{
-    Task PublishAsync(ContinualObjectiveActivity activity, CancellationToken ct = default);
-}
-
 public interface IContinualObjectiveContinuationPromptBuilder
 {
     string Build(ContinualObjectiveSnapshot objective);
@@ -67,11 +62,6 @@ public interface IContinualObjectiveExecutor
     Task<ContinualObjectiveExecutionResult> ExecuteAsync(
         ContinualObjectiveExecutionRequest request, IContinualObjectiveExecutionReporter reporter,
         CancellationToken ct = default);
-}
-
-public interface IContinualObjectiveExecutorRegistry
-{
-    IContinualObjectiveExecutor Get(string executorKey);
 }
 
 public interface IContinualObjectiveProcessor

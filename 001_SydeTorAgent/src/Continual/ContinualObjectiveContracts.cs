@@ -87,6 +87,13 @@ public enum ContinualObjectiveActivityKind
     ToolFailed,         // a skill handler threw or returned an error result
     Progress,           // a long-running operation self-reported a fraction (determinate progress)
     Checkpoint,         // a durable receipt/lineage step was persisted
+    Started,
+    Stopped,
+    StatusChanged,
+    Error,
+    LeaseHeartbeat,
+    ToolStarted,
+    ToolProgress,
 }
 
 /// <summary>

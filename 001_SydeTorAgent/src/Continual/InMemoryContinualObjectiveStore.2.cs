@@ -422,7 +422,7 @@ public sealed class InMemoryContinualObjectiveStore : IContinualObjectiveStore
         row.Status switch
         {
             // Finite retry owners are admitted only after their next-attempt time.
-            ContinualObjectiveStatus.Retryable or
+            ContinualObjectiveStatus.RetryScheduled or
             ContinualObjectiveStatus.VerificationPending or
             ContinualObjectiveStatus.Uncertain or
             ContinualObjectiveStatus.AttentionRequired

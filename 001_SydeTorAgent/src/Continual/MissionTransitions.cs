@@ -29,8 +29,8 @@ public static class MissionTransitions
     /// still dispatching or errored, so whether the side effect happened is unknown.
     /// </summary>
     public static bool NeedsInspection(ContinualToolReceipt receipt)
-        => receipt.WasDispatched && receipt.SideEffect != ToolSideEffectClass.ReadOnly && !receipt.LocalProcessCompleted
-            && (receipt.State == ContinualToolReceiptState.Dispatching || receipt.IsError);
+        => receipt.WasDispatched && receipt.SideEffect != ContinualSideEffectClass.ReadOnly && !receipt.LocalProcessCompleted
+            && (receipt.State == ContinualToolReceiptState.Started || receipt.IsError);
 
     /// <summary>
     /// Returns null when there is no mission or all evidence holds, otherwise the first failing
@@ -47,7 +47,7 @@ public static class MissionTransitions
         // the ordering test. With mutations at sequences 3 and 7, evidence must have sequence 7 or
         // later.
         var lastMutation = objective.Receipts
-            .Where(r => r.WasDispatched && r.SideEffect != ToolSideEffectClass.ReadOnly
+            .Where(r => r.WasDispatched && r.SideEffect != ContinualSideEffectClass.ReadOnly
                 && r.ToolName != "missions.checkpoint")
             .Select(r => r.Sequence).DefaultIfEmpty(-1).Max();
         foreach (var required in mission.EvidenceRequirements)
@@ -62,7 +62,7 @@ public static class MissionTransitions
                 && r.WasDispatched
                 && (r.Sequence >= lastMutation
                     || (required.BindToFileArtifacts && SameArtifactsAfterLaterActions(r, objective.Receipts)))
-                && (!required.MustBeReadOnly || r.SideEffect == ToolSideEffectClass.ReadOnly)
+                && (!required.MustBeReadOnly || r.SideEffect == ContinualSideEffectClass.ReadOnly)
                 && (required.ResultContains is null || r.Result.Contains(required.ResultContains, StringComparison.Ordinal))
                 && (required.InputJson is null || EquivalentInput(required.InputJson, r.InputJson)));
             if (!candidates.Any())
@@ -82,7 +82,7 @@ public static class MissionTransitions
         var hashes = evidence.ArtifactHashes;
         return hashes is { Count: > 0 } && receipts
             .Where(r => r.Sequence > evidence.Sequence && r.WasDispatched
-                && r.SideEffect != ToolSideEffectClass.ReadOnly && r.ToolName != "missions.checkpoint")
+                && r.SideEffect != ContinualSideEffectClass.ReadOnly && r.ToolName != "missions.checkpoint")
             .All(r => r.ArtifactEvidenceError is null
                 && r.ArtifactHashes is { } after
                 && after.Count == hashes.Count

@@ -14,17 +14,4 @@ namespace SydeTor.Agent.GovernedMutations
     /// </summary>
     public sealed record GovernedMutationFieldChange(string Field, string? PreviousValue, string NewValue);
 
-    /// <summary>
-    /// Preview result for a governed mutation.
-    /// </summary>
-    public sealed record GovernedMutationPreview(
-        bool IsValid,
-        string? Error,
-        string? EntityType,
-        GovernedMutationOperation Operation,
-        long? RecordId,
-        bool WillCreate,
-        IReadOnlyList<GovernedMutationFieldChange> Changes,
-        string? PlanToken = null,
-        string? RecordLink = null);
 }

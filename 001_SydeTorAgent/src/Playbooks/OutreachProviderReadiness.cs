@@ -18,17 +18,6 @@ public sealed record OutreachActionLink(
     string? ApiKeyUrl = null);
 
 /// <summary>
-/// Status is free text rather than an enum, so any string is accepted.
-/// </summary>
-public sealed record OutreachGuidedStep(
-    int StepNumber,
-    string Title,
-    string Status,
-    string PlainInstructions,
-    IReadOnlyList<OutreachActionLink> Links,
-    bool RequiresUserClick = false);
-
-/// <summary>
 /// PortalAccountId and PortalDisplayName are nullable separately; nothing here forces them to be
 /// set together.
 /// </summary>

@@ -2,7 +2,6 @@
  * Classifies how one lane attempt on a model route ended: a delivered answer, a refusal, partial
  * work, an unavailable route, exhausted limits, a stall or a plain failure.
  */
-using SydeTor.Agent.Profile;
 using SydeTor.Agent.Runtime;
 
 namespace SydeTor.Agent.Routing;

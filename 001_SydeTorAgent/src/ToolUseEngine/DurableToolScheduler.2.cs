@@ -269,7 +269,7 @@ public sealed class DurableToolScheduler {
             // Budget refusals are reported by message only before dispatch; after dispatch every
             // exception becomes Uncertain.
             var budget = !dispatched
-                ? ex as Abstractions.Budgets.MissionBudgetExceededException
+                ? ex as SydeTor.Abstractions.Budgets.MissionBudgetExceededException
                 : null;
             return await SaveAsync(record,
                 dispatched ? ScheduledToolState.Uncertain

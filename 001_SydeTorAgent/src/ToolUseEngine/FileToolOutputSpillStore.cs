@@ -353,9 +353,9 @@ public sealed class FileToolOutputSpillStore : IToolOutputSpillStore
             }
 
             // Hands leftover temporary files from WriteAtomicText to ManagedScratch.PruneFiles
-            // with maxCount 0 and a one-hour minimum age, so a write still in progress is not
+            // with keepNewest 0 and a one-hour minimum age, so a write still in progress is not
             // disturbed.
-            ManagedScratch.PruneFiles(convDir, "*.tmp", maxCount: 0, minAge: TimeSpan.FromHours(1), createdUtc: nowUtc);
+            ManagedScratch.PruneFiles(convDir, "*.tmp", keepNewest: 0, maxAge: TimeSpan.FromHours(1), nowUtc: nowUtc);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -388,9 +388,9 @@ public sealed class FileToolOutputSpillStore : IToolOutputSpillStore
             ManagedScratch.PruneDirectories(
                 _rootDirectory,
                 "conv-*",
-                maxCount: maxDirs,
-                minAge: minAge,
-                createdUtc: nowUtc);
+                keepNewest: maxDirs,
+                maxAge: minAge,
+                nowUtc: nowUtc);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

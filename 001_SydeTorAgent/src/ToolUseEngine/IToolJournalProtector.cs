@@ -1,5 +1,3 @@
-using SydeTor.Agent.Sensitive;
-using SydeTor.Agent.Confidentiality;
 
 namespace SydeTor.Agent.ToolUseEngine;
 
@@ -16,4 +14,22 @@ public interface IToolJournalProtector
     /// </summary>
     string Protect(string value);
     string Unprotect(string value);
+
+    /// <summary>
+    /// Unprotect that reports a failed envelope check as false instead of throwing, so a tampered
+    /// record reads like a corrupt one.
+    /// </summary>
+    bool TryUnprotect(string value, out string? clear)
+    {
+        try
+        {
+            clear = Unprotect(value);
+            return true;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            clear = null;
+            return false;
+        }
+    }
 }

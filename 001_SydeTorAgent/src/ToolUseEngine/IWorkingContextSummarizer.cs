@@ -1,7 +1,5 @@
 using System.Text.Json;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.Agent.LlmRouting;
-using SydeTor.Agent.ProvenContinuity;
 using SydeTor.Agent.Routing;
 
 namespace SydeTor.Agent.ToolUseEngine;

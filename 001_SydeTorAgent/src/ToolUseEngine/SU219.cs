@@ -2,10 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using SydeTor.Abstractions.Context;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.Agent.Definition;
-using TextChatMessage = SydeTor.Abstractions.LlmRouting.ChatMessage;
-using TextChatMessageMetadata = SydeTor.Abstractions.LlmRouting.ChatMessageMetadata;
-using TextChatRole = SydeTor.Abstractions.LlmRouting.ChatRole;
 
 namespace SydeTor.Agent.ToolUseEngine;
 

@@ -7,8 +7,6 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SydeTor.Abstractions.LLM;
-using SydeTor.Abstractions.Skills;
 using SydeTor.Agent.Abstractions;
 using Microsoft.Extensions.Logging;
 
@@ -19,7 +17,7 @@ using Microsoft.Extensions.Logging;
 public sealed record ScheduledToolResult(
     string Content,
     bool IsError,
-    bool WasDispatched,
+    bool WasDispatched = false,
     bool LocalProcessCompleted = false,
     bool WasCancelled = false,
     bool TimedOut = false)

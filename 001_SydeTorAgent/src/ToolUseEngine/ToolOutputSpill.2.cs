@@ -290,7 +290,7 @@ public sealed class InMemoryToolOutputSpillStore : IToolOutputSpillStore
     /// Reuses the scrubbed text from StoreCore, so the preview and the stored copy come from one
     /// scrub.
     /// </summary>
-    public (ToolOutputSpillRecord Record, string ScrubbedContent) StoreWithPreview(
+    public (ToolOutputSpillRecord Record, string Preview) StoreWithPreview(
         string conversationId,
         string toolId,
         string rawOutput)

@@ -9,12 +9,8 @@
  * MaskSecretLookingText. The methods hold no state of their own; the transcript list passed in is
  * rewritten in place.
  */
-using SydeTor.Abstractions.HarnessLearning;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Agent.Catalog;
-using SydeTor.Agent.Llm;
-using SydeTor.Agent.ToolUseCatalog;
-using SydeTor.Core;
 using SydeTor.Skills;
 using System.Linq;
 using System.Text.Json;
@@ -22,7 +18,6 @@ using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
-using SydeTor.LlmRouting.Providers.Subscription;
 
 namespace SydeTor.Agent.ToolUseEngine;
 

@@ -15,14 +15,8 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Agent.Catalog;
-using SydeTor.Agent.Context;
-using SydeTor.Agent.Memory;
-using SydeTor.Agent.Models;
-using SydeTor.Agent.Prompts;
 using SydeTor.Agent.Runtime;
-using SydeTor.Agent.Sessions;
 using SydeTor.LlmRouting;
-using SydeTor.LlmRouting.Models;
 using SydeTor.LlmRouting.Services;
 using SydeTor.Skills.Models;
 

@@ -1,7 +1,4 @@
-using SydeTor.Abstractions.Chat;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.Agent.AgentScopes;
-using SydeTor.Agent.ToolUseEngine.StreamingToolUse;
 
 namespace SydeTor.Agent.ToolUseEngine;
 

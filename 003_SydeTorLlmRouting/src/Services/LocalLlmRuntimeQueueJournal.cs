@@ -17,7 +17,7 @@ using System.Text.Json.Serialization;
 namespace SydeTor.LlmRouting.Services;
 
 // User-scoped, owner-only operational state only; never a prompt, response, credential or model arena.
-internal sealed class LocalLlmRuntimeQueueJournal
+internal sealed partial class LocalLlmRuntimeQueueJournal
 {
     /// <summary>
     /// Upper bound on the fair-scheduler owner key, enforced when an entry is created, when disk

@@ -52,8 +52,3 @@ public static class WebsiteBillingIntervals
     public static string Normalize(string? value) => string.IsNullOrWhiteSpace(value)
         ? OneTime : All.FirstOrDefault(k => string.Equals(k, value.Trim(), StringComparison.OrdinalIgnoreCase)) ?? OneTime;
 }
-
-/// <summary>
-/// Quantity is a decimal that defaults to one unit per bundle line.
-/// </summary>
-public sealed record WebsiteCatalogBundleItemDto(string ProductCode, string ProductName, decimal Quantity = 1m);

@@ -384,7 +384,7 @@ public static class ManagedScratch
         {
             return ScratchOwnerState.ThisProcess;
         }
-        return OwnerMayBeAlive(owner) ? ScratchOwnerState.Alive : ScratchOwnerState.Dead;
+        return OwnerMayBeAlive(owner) ? ScratchOwnerState.OtherProcessAlive : ScratchOwnerState.OwnerGone;
     }
 
     /// <summary>

@@ -290,7 +290,8 @@ public enum ModelScoutHostControlOutcome
     NotApplied,
     Completed,
     Accepted,
-    Queued
+    Queued,
+    Unavailable
 }
 
 public enum ModelScoutProgress

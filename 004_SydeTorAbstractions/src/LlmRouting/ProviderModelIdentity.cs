@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
-using NCrontab;
 
 namespace SydeTor.Abstractions.LlmRouting;
 

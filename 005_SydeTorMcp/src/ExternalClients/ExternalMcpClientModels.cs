@@ -32,7 +32,7 @@ public enum ExternalMcpClientPlatform
 }
 
 /// <summary>Document states shared by every supported client syntax.</summary>
-public enum McpClientConfigInspection
+public enum McpClientConfigDocumentState
 {
     Absent,
     Desired,

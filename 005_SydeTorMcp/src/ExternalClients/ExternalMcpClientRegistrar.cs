@@ -72,7 +72,7 @@ public sealed class ExternalMcpClientRegistrar
 
             return new ExternalMcpClientStatus(
                 location,
-                location.IsInstalled ? ExternalMcpClientConnectionState.Available : ExternalMcpClientConnectionState.NotInstalled,
+                location.IsInstalled ? ExternalMcpClientConnectionState.NotConnected : ExternalMcpClientConnectionState.NotInstalled,
                 null,
                 null);
         }
@@ -95,7 +95,7 @@ public sealed class ExternalMcpClientRegistrar
             location,
             registration.Entry.Equals(inspection.Entry)
                 ? ExternalMcpClientConnectionState.Connected
-                : ExternalMcpClientConnectionState.Drifted,
+                : ExternalMcpClientConnectionState.NeedsUpdate,
             inspection.Entry,
             null);
     }

@@ -123,8 +123,8 @@ public sealed record McpConnectionProbeResult(
     int ToolCount,
     IReadOnlyList<string> SampleToolNames,
     int? ExitCode,
-    string DiagnosticOutput,
-    TimeSpan Elapsed);
+    string? StandardErrorTail,
+    TimeSpan Duration);
 
 /// <summary>
 /// Controls MCP stdio connection probing.

@@ -119,7 +119,7 @@ public sealed class McpStdioConnectionProbe
                         InitializationTimeout = options.Timeout,
                     },
                     cancellationToken: operation.Token).ConfigureAwait(false);
-                tools = (IList<McpClientTool>)await client.ListToolsAsync(null, operation.Token).ConfigureAwait(false);
+                tools = await client.ListToolsAsync(cancellationToken: operation.Token).ConfigureAwait(false);
             }
             catch (Exception exception) when (exception is not OutOfMemoryException)
             {
@@ -128,14 +128,14 @@ public sealed class McpStdioConnectionProbe
                 if (cancellationToken.IsCancellationRequested)
                     return Failed(McpConnectionProbeFailure.Cancelled, "The test was cancelled.", stopwatch);
                 // A dead child also cancels the operation through the exited token, so the exit is
-                // checked before the timeout test to report EndedEarly instead of TimedOut.
+                // checked before the timeout test to report ExitedEarly instead of TimedOut.
                 if (await WaitForExitAsync(child, TimeSpan.FromSeconds(1)).ConfigureAwait(false))
                 {
                     // Waits up to a second for the error stream to close, so the final lines are
                     // in the tail.
                     await Task.WhenAny(standardErrorClosed.Task, Task.Delay(TimeSpan.FromSeconds(1))).ConfigureAwait(false);
                     var exit = TryGetExitCode(child);
-                    return new McpConnectionProbeResult(false, McpConnectionProbeFailure.EndedEarly,
+                    return new McpConnectionProbeResult(false, McpConnectionProbeFailure.ExitedEarly,
                         exit is { } value
                             ? $"The program stopped before it finished connecting (exit code {value.ToString(CultureInfo.InvariantCulture)})."
                             : "The program stopped before it finished connecting.",

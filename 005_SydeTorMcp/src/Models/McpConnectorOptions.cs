@@ -33,4 +33,7 @@ public class McpConnectorOptions
 
     /// <summary>For HTTP: optional extra HTTP headers.</summary>
     public Dictionary<string, string>? Headers { get; init; }
+
+    /// <summary>Limit on one tools/list or tools/call request; zero or less means no limit.</summary>
+    public TimeSpan CallTimeout { get; init; } = TimeSpan.FromSeconds(60);
 }

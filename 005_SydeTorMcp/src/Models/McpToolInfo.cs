@@ -6,7 +6,8 @@ namespace SydeTor.Mcp.Models;
 public record McpToolInfo(
     string Name,
     string Description,
-    string InputSchemaJson);
+    string InputSchemaJson,
+    McpToolAnnotationsInfo? Annotations = null);
 
 /// <summary>
 /// Result of invoking a tool on an MCP server.

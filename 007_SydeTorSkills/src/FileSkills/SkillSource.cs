@@ -11,5 +11,6 @@ public enum SkillSource
     Unknown = 0,
     BuiltIn = 1,
     Suggested = 2,
-    Imported = 3
+    Imported = 3,
+    Authored = 4
 }

@@ -3,10 +3,20 @@ namespace SydeTor.Skills.Models;
 public enum PermissionLevel
 {
     /// <summary>
-    /// Standard is first, so a default-initialized level is Standard rather than a higher one.
+    /// Below Standard: granted implicitly when the skill is invoked.
+    /// </summary>
+    Safe = -1,
+    /// <summary>
+    /// Standard is zero, so a default-initialized level is Standard rather than a higher one.
     /// </summary>
     Standard,
+    Sensitive,
+    Write,
     Elevated,
+    ExternallyVisibleWrite,
+    ExternalSend,
     Restricted,
-    Admin
+    Destructive,
+    Admin,
+    System
 }

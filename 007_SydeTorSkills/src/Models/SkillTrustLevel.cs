@@ -9,5 +9,10 @@ public enum SkillTrustLevel
     Community,
     Verified,
     Trusted,
+    /// <summary>
+    /// Verified against the publisher's signature; output at this level or above is not wrapped as
+    /// untrusted.
+    /// </summary>
+    Signed,
     System
 }

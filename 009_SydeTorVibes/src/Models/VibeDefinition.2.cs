@@ -21,13 +21,4 @@ namespace SydeTor.Vibes.Models
         /// <summary>List of valid target states from this state.</summary>
         public List<string> Next { get; set; } = new();
     }
-
-    /// <summary>
-    /// Source generation context for VibeDefinition models to ensure Native AOT compatibility.
-    /// </summary>
-    [JsonSourceGenerationOptions(GenerationMode = JsonSourceGenerationMode.Metadata)]
-    [JsonSerializable(typeof(VibeAppDefinition))]
-    public partial class VibeDefinitionJsonContext : JsonSerializerContext
-    {
-    }
 }

@@ -26,11 +26,15 @@ public enum VibeAgentLoopType
     Autonomous = 1,
     Scheduled = 2,
     Event = 3,
+    Manual = Interactive,
+    Auto = Autonomous,
+    EventTriggered = Event,
 }
 
 public enum VibeAggregate
 {
     Sum = 0,
+    Total = Sum,
     Count = 1,
     Average = 2,
     Min = 3,
@@ -44,6 +48,11 @@ public enum VibeAppKind
     AppLauncher = 2,
     CalendarWeather = 3,
     SystemTroubleshooter = 4,
+    RecordWorkflow = Records,
+    Game = ArcadeGame,
+    Launcher = AppLauncher,
+    WeatherTool = CalendarWeather,
+    TroubleshootingTool = SystemTroubleshooter,
 }
 
 public enum VibeAppType
@@ -53,6 +62,10 @@ public enum VibeAppType
     Connector = 2,
     Game = 3,
     Utility = 4,
+    GraphPanel = Application,
+    Launcher = 5,
+    CalendarWeather = 6,
+    SystemTroubleshooter = 7,
 }
 
 public enum VibeAutomationActionKind
@@ -65,6 +78,9 @@ public enum VibeAutomationTrigger
 {
     RecordChange = 0,
     Schedule = 1,
+    OnChange = RecordChange,
+    Scheduled = Schedule,
+    Daily = Schedule,
 }
 
 public enum VibeComputeKind
@@ -103,6 +119,7 @@ public enum VibeFieldType
     Attachment = 15,
     Computed = 16,
     AutoNumber = 17,
+    Percent = 18,
 }
 
 public enum VibeFieldWidth
@@ -129,6 +146,12 @@ public enum VibeFilterOp
     EqualsCaseInsensitive = 9,
     GreaterOrEqual = 10,
     LessOrEqual = 11,
+    Before = LessThan,
+    After = GreaterThan,
+    OnOrBefore = LessOrEqual,
+    OnOrAfter = GreaterOrEqual,
+    GreaterThanOrEqual = GreaterOrEqual,
+    LessThanOrEqual = LessOrEqual,
 }
 
 /// <summary>
@@ -173,6 +196,7 @@ public enum VibeHumanRequestStatus
     Pending = 0,
     Resolved = 1,
     Cancelled = 2,
+    Answered = Resolved,
 }
 
 /// <summary>
@@ -223,6 +247,7 @@ public enum VibeRecordRuleKind
 {
     Compare = 0,
     RequireWhen = 1,
+    Comparison = Compare,
 }
 
 public enum VibeToolParamType

@@ -6,6 +6,8 @@ namespace SydeTor.Vibes.Models;
 
 public sealed record VibeView
 {
+    public string Id { get; set; } = Guid.NewGuid().ToString("n");
+    public VibeViewKind Kind { get; set; } = VibeViewKind.Table;
     public string Name { get; set; } = default!;
     public string? Icon { get; set; }
     /// <summary>One of: list, board, document, interactive, calendar, feed.</summary>
@@ -13,6 +15,18 @@ public sealed record VibeView
     public int Order { get; set; }
     public bool IsDefault { get; set; }
     public VibeViewQuery? Query { get; set; }
+    /// <summary>Saved filters on the view; every one must match.</summary>
+    public List<VibeViewFilter> Filters { get; set; } = [];
+    /// <summary>Primary sort of the view; null keeps the store's default order.</summary>
+    public string? SortField { get; set; }
+    public bool SortDescending { get; set; }
+    /// <summary>Full sort chain; views saved before it existed use <see cref="SortField"/> alone.</summary>
+    public List<VibeSortKey> Sorts { get; set; } = [];
+    /// <summary>Field whose values make the columns of a board or the groups of a report.</summary>
+    public string? GroupByField { get; set; }
+
+    /// <summary>Adds this view's saved filters to <paramref name="query"/>.</summary>
+    public void ApplyFilters(VibeQuery query) => query.Filters.AddRange(Filters);
 }
 
 public sealed record VibeViewQuery

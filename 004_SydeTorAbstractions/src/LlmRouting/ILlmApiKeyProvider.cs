@@ -1,0 +1,10 @@
+namespace SydeTor.Abstractions.LlmRouting;
+
+/// <summary>Supplies the stored API key for a provider name.</summary>
+public interface ILlmApiKeyProvider
+{
+    /// <summary>The key, or null or empty when none is stored.</summary>
+    Task<string?> GetApiKeyAsync(string providerName);
+
+    Task<bool> HasApiKeyAsync(string providerName);
+}
