@@ -1,5 +1,3 @@
-using SydeTor.Abstractions;
-using SydeTor.LlmRouting;
 
 namespace SydeTor.Chat;
 

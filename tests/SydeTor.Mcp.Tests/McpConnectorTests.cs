@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Server;
-using SydeTor.Mcp;
+using SydeTor.Mcp.Core;
 using SydeTor.Mcp.Abstractions;
 using SydeTor.Mcp.Models;
 using SydeTor.Mcp.OAuth;
@@ -12,7 +12,7 @@ using SydeTor.Mcp.OAuth;
 namespace SydeTor.Mcp.Tests;
 
 [McpServerToolType]
-public static class TestServerTools
+public sealed class TestServerTools
 {
     [McpServerTool(Name = "echo"), Description("Echoes the message back.")]
     public static string Echo(string message) => "echo: " + message;
@@ -31,13 +31,16 @@ public sealed class McpConnectorTests : IAsyncLifetime
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
-        builder.Services.AddMcpServer().WithHttpTransport().WithTools(typeof(TestServerTools));
+        builder.Services.AddMcpServer().WithHttpTransport().WithTools<TestServerTools>();
         _server = builder.Build();
         _server.MapMcp("/mcp");
         await _server.StartAsync();
         _url = _server.Urls.First() + "/mcp";
 
-        _services = new ServiceCollection().AddLogging().AddSydeTorMcp().BuildServiceProvider();
+        // Registered the way the program registers it.
+        _services = new ServiceCollection().AddLogging()
+            .AddSingleton<IMcpConnectorManager, McpConnectorManager>()
+            .BuildServiceProvider();
     }
 
     public async Task DisposeAsync()
@@ -62,6 +65,25 @@ public sealed class McpConnectorTests : IAsyncLifetime
         Assert.Equal("echo: hi", result.Content);
         var connection = Assert.Single(await Manager.GetConnectionsAsync());
         Assert.Equal((id, true, 2), (connection.ConnectionId, connection.IsConnected, connection.ToolCount));
+    }
+
+    [Fact]
+    public async Task Connects_over_stdio_lists_tools_and_calls_one()
+    {
+        var id = await Manager.ConnectAsync(new McpConnectorOptions
+        {
+            Name = "stdio-echo",
+            TransportType = "stdio",
+            Command = "python3",
+            Arguments = [Path.Combine(AppContext.BaseDirectory, "stdio_echo_server.py")],
+        });
+
+        var tools = await Manager.ListToolsAsync(id);
+        var result = await Manager.InvokeToolAsync(id, "echo", new Dictionary<string, object> { ["message"] = "over a pipe" });
+
+        Assert.Equal("echo", Assert.Single(tools).Name);
+        Assert.Equal("echo: over a pipe", result.Content);
+        await Manager.DisconnectAsync(id);
     }
 
     [Fact]

@@ -18,7 +18,7 @@ public sealed class SkillsRegistrationTests : IDisposable
         var dir = Path.Combine(directory, name);
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "SKILL.md"),
-            $"---\nname: {name}\ndescription: Summarise meeting notes into action items\n{frontmatterExtra}---\n{body}\n");
+            $"---\nname: {name}\ndescription: Summarise meeting notes into action items\n{frontmatterExtra}\n---\n{body}\n");
     }
 
     [Fact]
@@ -38,7 +38,7 @@ public sealed class SkillsRegistrationTests : IDisposable
                     type: string
                     required: true
             """, "List every decision and owner.");
-        WriteSkill(Path.Combine(userRoot, "authored"), "my-helper", "trust_level: System\n", "Be brief.");
+        WriteSkill(Path.Combine(userRoot, "authored"), "my-helper", "trust_level: System", "Be brief.");
 
         var services = new ServiceCollection().AddLogging();
         services.AddAgentSkills(builtIn, userRoot, config => config.AutoDiscoverSkills = false);

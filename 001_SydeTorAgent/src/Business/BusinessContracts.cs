@@ -1,15 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
-using SydeTor.Abstractions.Data;
-using SydeTor.Abstractions.Routing;
-using SydeTor.Abstractions.Skills;
-using SydeTor.Agent.Business.Commitments;
-using SydeTor.Agent.Surfaces.Portal;
-using SydeTor.Agent.Auth;
-using SydeTor.Skills;
 
 namespace SydeTor.Agent.Business;
 

@@ -20,7 +20,7 @@ namespace SydeTor.Agent.Business;
 public enum BusinessCycleStage
 {
     /// <summary>Draw new visitors in.</summary>
-    Attract,
+    Attract = 1,
 
     /// <summary>Turn an arriving message into an inquiry.</summary>
     Capture,

@@ -1,19 +1,5 @@
 namespace SydeTor.Agent.Business;
 
-public enum BusinessCycleStage
-{
-    Attract = 1,
-    Capture = 2,
-    QualifyNurture = 3,
-    ProposeClose = 4,
-    Onboard = 5,
-    Deliver = 6,
-    CommunicateSupport = 7,
-    InvoiceCollect = 8,
-    RetainReviewRefer = 9,
-    OperateLearn = 10
-}
-
 public enum BusinessPublicLinkFailure
 {
     None,

@@ -34,7 +34,7 @@ public class CallableToolDiscovery
         description: "Find tools callable in this exact turn. Returns authorized tool ids, descriptions and input schemas. Call the returned tool id directly as a native tool using its inputSchema; discovery never grants extra permissions or bypasses execution guards.",
         cost: ToolCostClass.Trivial,
         sideEffect: ToolSideEffect.ReadOnly,
-        handlerAsync: async (Input input, CancellationToken ct) =>
+        invoke: async (Input input, CancellationToken ct) =>
         {
             // A missing TopK means 10, and the value is clamped to 1..50. For example, 0 becomes 1
             // and 200 becomes 50.
@@ -71,7 +71,7 @@ public class CallableToolDiscovery
                 .ToList();
             return new Output { Matches = matches };
         },
-        triggerKeywords: new[] { "search", "find", "tools", "capabilities", "discover" })
+        keywords: new[] { "search", "find", "tools", "capabilities", "discover" })
     with
     {
         // The with-expression copies the created descriptor and only adds engine roles.

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text.Json;
-using SydeTor.Abstractions.Learning;
-using SydeTor.Abstractions.TaskIntelligence;
-using SydeTor.LlmRouting.Preferences;
 using SydeTor.LlmRouting.Services;
 
 namespace SydeTor.Agent.Catalog;

@@ -45,7 +45,7 @@ public sealed record CoreScoutRoute(
     string FallbackModel,
     bool Enabled,
     bool UserPinned,
-    bool FixedCompatibilityPin);
+    bool FixedCompatibilityPin = false);
 
 public sealed record CoreScoutCurrentProfileRoute(
     string ProfileName,

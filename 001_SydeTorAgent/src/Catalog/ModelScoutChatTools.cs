@@ -26,7 +26,7 @@ public static class ModelScoutChatTools
             "Show configured model providers, function routes, user pins, and recent auditable Model Scout decisions. Use for 'what models are you using?' or 'is this route pinned?'. When automatic management is on, proof recovery retries continue without a user model choice or recovery command.",
             ToolCostClass.Cheap,
             ToolSideEffect.ReadOnly,
-            async (request, ct) =>
+            async (CoreScoutStatusRequest request, CancellationToken ct) =>
             {
                 using var scope = services.CreateScope();
                 var warnings = new List<string>();
@@ -114,9 +114,9 @@ public static class ModelScoutChatTools
                     RoutingDiagnosticSanitizer.Sanitize(embeddingIdentity.Model, 240) ?? "qwen3-embedding:8b",
                     null,
                     null,
-                    IsEnabled: true,
-                    IsUserPinned: false,
-                    IsCompatibilityPinned: true));
+                    Enabled: true,
+                    UserPinned: false,
+                    FixedCompatibilityPin: true));
 
                 var host = scope.ServiceProvider.GetService<IModelScoutHostControl>();
                 ModelScoutHostControlStatus hostStatus;
@@ -189,7 +189,7 @@ public static class ModelScoutChatTools
                     Warnings = warnings
                 };
             },
-            Keywords: ["model", "scout", "routing", "status", "pin", "automatic"]);
+            keywords: ["model", "scout", "routing", "status", "pin", "automatic"]);
 
         yield return ToolDescriptor.Create(
             "model-scout.recommend",
@@ -197,7 +197,7 @@ public static class ModelScoutChatTools
             "Compare executable models for a canonical function using capability, speed, cost, reliability, privacy, and evidence. This recommends only and changes nothing.",
             ToolCostClass.Cheap,
             ToolSideEffect.ReadOnly,
-            async (request, ct) =>
+            async (CoreScoutRecommendRequest request, CancellationToken ct) =>
             {
                 if (string.IsNullOrWhiteSpace(request.FunctionType))
                 {
@@ -296,7 +296,7 @@ public static class ModelScoutChatTools
                     receipt.AuditId,
                     decision.AuditCorrelationId);
             },
-            Keywords: ["model", "scout", "recommend", "best", "speed", "cost", "capability"]);
+            keywords: ["model", "scout", "recommend", "best", "speed", "cost", "capability"]);
 
         yield return ToolDescriptor.Create(
             "model-scout.explain-routing",
@@ -304,7 +304,7 @@ public static class ModelScoutChatTools
             "Explain an auditable routing selection or execution in plain English. Uses the current chat automatically when the user asks 'why did you use that model?'.",
             ToolCostClass.Cheap,
             ToolSideEffect.ReadOnly,
-            async (request, ct) =>
+            async (CoreScoutExplainRequest request, CancellationToken ct) =>
             {
                 using var scope = services.CreateScope();
                 var audit = scope.ServiceProvider.GetService<ILlmRoutingAuditStore>();
@@ -386,7 +386,7 @@ public static class ModelScoutChatTools
                         : BuildPlainEnglishExplanation(summaries[0], correlatedEvidence),
                     summaries);
             },
-            Keywords: ["model", "scout", "why", "explain", "audit", "receipt", "routing"]);
+            keywords: ["model", "scout", "why", "explain", "audit", "receipt", "routing"]);
 
         yield return ToolDescriptor.Create(
             "model-scout.pin-route",
@@ -394,7 +394,7 @@ public static class ModelScoutChatTools
             "Pin a canonical function route, or the current agent profile for agent-chat, to an exact provider/model after validating live provider reachability and the advertised model. Scope defaults to function; current-profile requires a connected host adapter. A direct chat request authorizes this explicit user override.",
             ToolCostClass.External,
             ToolSideEffect.ExternalSend,
-            async (request, ct) =>
+            async (CoreScoutPinRequest request, CancellationToken ct) =>
             {
                 using var scope = services.CreateScope();
                 var audit = scope.ServiceProvider.GetRequiredService<ILlmRoutingAuditStore>();
@@ -661,7 +661,7 @@ public static class ModelScoutChatTools
                     return AuditOutageResult(intent, message, ex);
                 }
             },
-            Keywords: ["model", "scout", "pin", "always", "route", "override"]);
+            keywords: ["model", "scout", "pin", "always", "route", "override"]);
 
         yield return ToolDescriptor.Create(
             "model-scout.unpin-route",
@@ -669,7 +669,7 @@ public static class ModelScoutChatTools
             "Remove an exact function pin, or clear the current agent-profile route for agent-chat, and return that scope to automatic routing. Scope defaults to function; current-profile requires a connected host adapter. Requires approval.",
             ToolCostClass.Cheap,
             ToolSideEffect.WritesLocal,
-            async (request, ct) =>
+            async (CoreScoutUnpinRequest request, CancellationToken ct) =>
             {
                 using var scope = services.CreateScope();
                 var audit = scope.ServiceProvider.GetRequiredService<ILlmRoutingAuditStore>();
@@ -819,7 +819,7 @@ public static class ModelScoutChatTools
                             : "The route unpin committed before its completion receipt failed; current storage was left untouched. Safe rollback was skipped because physical absence has no owned revision and may include a later pin-then-unpin ABA.", ex);
                 }
             },
-            Keywords: ["model", "scout", "unpin", "automatic", "route"]);
+            keywords: ["model", "scout", "unpin", "automatic", "route"]);
 
         yield return ToolDescriptor.Create(
             "model-scout.set-policy",
@@ -827,7 +827,7 @@ public static class ModelScoutChatTools
             "Persist Model Scout's soft monthly metered-cloud budget target and capability/speed/cost priorities. The target increases cost pressure as spend approaches it; it is not a billing hard stop. Requires approval. Use for 'favor speed with a $20 monthly target' or 'reset Scout weights to automatic'.",
             ToolCostClass.Cheap,
             ToolSideEffect.WritesLocal,
-            async (request, ct) =>
+            async (CoreScoutPolicyRequest request, CancellationToken ct) =>
             {
                 using var scope = services.CreateScope();
                 var audit = scope.ServiceProvider.GetRequiredService<ILlmRoutingAuditStore>();
@@ -1006,7 +1006,7 @@ public static class ModelScoutChatTools
                     return AuditOutageResult(intent, message, ex);
                 }
             },
-            Keywords: ["model", "scout", "policy", "budget", "speed", "cost", "capability", "monthly"]);
+            keywords: ["model", "scout", "policy", "budget", "speed", "cost", "capability", "monthly"]);
 
         yield return ToolDescriptor.Create(
             "model-scout.set-auto-manage",
@@ -1014,7 +1014,7 @@ public static class ModelScoutChatTools
             "Turn this app's automatic Model Scout routing management on or off. This is profile-wide and requires the app's host-control adapter; a direct chat request authorizes the change.",
             ToolCostClass.Cheap,
             ToolSideEffect.WritesLocal,
-            async (request, ct) =>
+            async (CoreScoutAutoManageRequest request, CancellationToken ct) =>
             {
                 using var scope = services.CreateScope();
                 var audit = scope.ServiceProvider.GetRequiredService<ILlmRoutingAuditStore>();
@@ -1038,7 +1038,7 @@ public static class ModelScoutChatTools
                     "model-scout",
                     (host, context, token) => host.SetAutomaticManagementAsync(request.Enabled.Value, context, token)).ConfigureAwait(false);
             },
-            Keywords: ["model", "scout", "automatic", "auto-manage", "enable", "disable"]);
+            keywords: ["model", "scout", "automatic", "auto-manage", "enable", "disable"]);
 
         yield return ToolDescriptor.Create(
             "model-scout.optimize-now",
@@ -1046,7 +1046,7 @@ public static class ModelScoutChatTools
             "Run the app's Model Scout optimization now, optionally for one canonical function. The host may probe or benchmark routes; a direct chat request authorizes the operation and it requires a host-control adapter.",
             ToolCostClass.Expensive,
             ToolSideEffect.ExternalSend,
-            async (request, ct) =>
+            async (CoreScoutOptimizeRequest request, CancellationToken ct) =>
             {
                 using var scope = services.CreateScope();
                 var audit = scope.ServiceProvider.GetRequiredService<ILlmRoutingAuditStore>();
@@ -1067,7 +1067,7 @@ public static class ModelScoutChatTools
                     functionType ?? "model-scout",
                     (host, context, token) => host.OptimizeAsync(new ModelScoutHostOptimizeRequest(functionType), context, token)).ConfigureAwait(false);
             },
-            Keywords: ["model", "scout", "optimize", "run", "rebalance"]);
+            keywords: ["model", "scout", "optimize", "run", "rebalance"]);
 
         yield return ToolDescriptor.Create(
             "model-scout.benchmark-route",
@@ -1075,7 +1075,7 @@ public static class ModelScoutChatTools
             "Benchmark one exact provider/model for a canonical function. This may invoke a local, subscription, or metered provider; a direct chat request authorizes the operation and it requires a host-control adapter. Set allowMeteredProvider when a metered provider is acceptable.",
             ToolCostClass.Expensive,
             ToolSideEffect.ExternalSend,
-            async (request, ct) =>
+            async (CoreScoutBenchmarkRequest request, CancellationToken ct) =>
             {
                 using var scope = services.CreateScope();
                 var audit = scope.ServiceProvider.GetRequiredService<ILlmRoutingAuditStore>();
@@ -1124,7 +1124,7 @@ public static class ModelScoutChatTools
                         request.Model!.Trim(),
                         request.AllowMeteredProvider), context, token)).ConfigureAwait(false);
             },
-            Keywords: ["model", "scout", "benchmark", "test", "proof", "route"]);
+            keywords: ["model", "scout", "benchmark", "test", "proof", "route"]);
 
         yield return ToolDescriptor.Create(
             "model-scout.recover-route",
@@ -1132,7 +1132,7 @@ public static class ModelScoutChatTools
             "Optionally run an immediate aggressive search for current function proof. When automatic management is on, bounded recovery retries already continue without any user choice or command. A direct chat request authorizes this immediate check, which may refresh public benchmarks, probe providers, or run bounded benchmarks. Requires a host-control adapter.",
             ToolCostClass.Expensive,
             ToolSideEffect.ExternalSend,
-            async (request, ct) =>
+            async (CoreScoutRecoveryRequest request, CancellationToken ct) =>
             {
                 using var scope = services.CreateScope();
                 var audit = scope.ServiceProvider.GetRequiredService<ILlmRoutingAuditStore>();
@@ -1173,7 +1173,7 @@ public static class ModelScoutChatTools
                     (host, context, token) => host.RecoverAsync(new ModelScoutHostRecoveryRequest(
                         functionType), context, token)).ConfigureAwait(false);
             },
-            Keywords: ["model", "scout", "recover", "proof", "search", "route"]);
+            keywords: ["model", "scout", "recover", "proof", "search", "route"]);
     }
 
     private static async Task<LlmRoutingAuditEntry?> FindMatchingRecommendationReceiptAsync(
@@ -1725,7 +1725,7 @@ public static class ModelScoutChatTools
         // no audit id.
         if (audit is null)
         {
-            return new CoreScoutCommandResult(success, safeReason);
+            return new CoreScoutCommandResult(success, safeReason, null);
         }
         var entry = new LlmRoutingAuditEntry
         {

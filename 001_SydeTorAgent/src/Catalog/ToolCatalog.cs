@@ -193,6 +193,10 @@ public sealed record ToolDescriptor
     /// identify the dispatch path as production live-to-trace provenance.
     /// </summary>
     public bool SupportsProcedureEvidencePreparation { get; init; }
+    /// <summary>
+    /// The object type and states this tool acts on; null for a tool not tied to an object.
+    /// </summary>
+    public SydeTor.Abstractions.Ontology.ObjectActionBinding? ActionBinding { get; init; }
 
     /// <summary>The effect for this exact input: resolved, else the declared floor.</summary>
     public ToolSideEffect EffectiveSideEffect(object input) =>

@@ -1,6 +1,5 @@
 using System.Linq;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.LlmRouting.Configuration;
 
 namespace SydeTor.Agent.Continual;
 
@@ -20,7 +19,7 @@ public static class ContinualAcceptanceRoutePolicy
         && (!request.RequireExactRoute
             || request.ExactRouteProvenance is LlmOverrideProvenance.Config or LlmOverrideProvenance.Explicit
             && !string.IsNullOrWhiteSpace(request.Provider)
-            && SubscriptionCliProviders.IsSubscriptionCliProvider(request.Provider));
+            && SubscriptionCliCatalog.IsSubscriptionCliProvider(request.Provider));
 
     /// <summary>
     /// Resolves the execution route for the immutable model token. Without an

@@ -41,6 +41,151 @@ public sealed partial class ContinualObjectiveAcceptanceService : IContinualObje
     /// </summary>
     public bool RequiresRetainedVerificationCandidate => _auditLedger is not null;
 
+    /// <summary>
+    /// Closure inspection compares the ledger with the saved candidate, so with a ledger the
+    /// candidate must be checkpointed before the audit runs.
+    /// </summary>
+    public bool RequiresExecutionCheckpoint => _auditLedger is not null;
+
+    /// <summary>
+    /// Judges one final output with a single independent audit call. Blank output, an unexecuted
+    /// tool fragment, evidence that cannot be sent whole, or an audit that cannot run never count
+    /// as delivery when effects may exist.
+    /// </summary>
+    public async Task<ContinualAcceptanceVerdict> EvaluateAsync(
+        ContinualAcceptanceRequest request, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var output = request.FinalOutput ?? string.Empty;
+        var possibleEffects = request.HasPossibleSideEffects ||
+            request.Receipts.Any(r => ContinualSideEffects.MayAffectTaskResources(r.SideEffect));
+        if (string.IsNullOrWhiteSpace(output))
+            return MissingOutput(possibleEffects, "The continuation returned no final output.");
+        if (ContinualDeliveryEvidence.ContainsUnexecutedToolFragment(output))
+            return MissingOutput(possibleEffects, "The final output describes a tool call that was never executed.");
+        var actionAsk = !ContinualObjectiveRequestForm.IsInformationRequest(request.ObjectiveText ?? string.Empty);
+        var looksPromissory = FuturePromiseRegex().IsMatch(output);
+        var hasErrors = request.Receipts.Any(r => r.IsError);
+        if (output.Length > ContinualDeliveryAuditProtocol.MaximumAuditedOutputCharacters)
+            return FallbackWhenAuditUnavailable(request, actionAsk, looksPromissory, hasErrors,
+                "The final output is longer than one delivery audit accepts.");
+        if (!ContinualAuditEvidenceEncoding.TryFormat(
+                request.Receipts, request.UseHostReceiptResolutions, request.Receipts, out var evidence))
+            return AuditUnavailable(ContinualDeliveryAuditEvidence.UnavailableReason);
+        if (ContinualVerificationCandidatePolicy.RequiresCorrectionProvenance(request.Objective?.VerificationCandidate) &&
+            (_auditLedger is null ||
+             !await _auditLedger.ValidateCorrectionProvenanceAsync(request, ct).ConfigureAwait(false)))
+            return AuditUnavailable("The saved correction has no verified provenance; preserve it without repeating work.");
+
+        var prompt = BuildAuditPrompt(request, output, evidence, actionAsk);
+        var functionType = _routeAuthority?.IndependentAuditFunctionType ?? "agent-chat";
+        var options = AuditOptions(request, ct);
+        if (_routeAuthority is not null)
+            options = await _routeAuthority.AuthorizeAsync(request, functionType, prompt, options, ct).ConfigureAwait(false);
+        ContinualAcceptanceRoutePolicy.RequireExactPin(request, options);
+
+        ContinualDeliveryAuditReservation? reservation = null;
+        IDisposable? fence = null;
+        if (_auditLedger is not null)
+        {
+            try
+            {
+                reservation = await _auditLedger.ReserveAsync(request, isRepair: false, ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
+            catch
+            {
+                // The only audit slot was already taken: what it recorded decides, never a new call.
+                return await InspectClosureAsync(request, ct).ConfigureAwait(false) ?? ContinualAcceptanceVerdict.Delivered;
+            }
+            fence = _auditLedger.Enter(reservation);
+        }
+        try
+        {
+            if (_auditLedger is not null &&
+                !await _auditLedger.TryPreparePhysicalAuditRequestAsync(request, options, ct).ConfigureAwait(false))
+                return AuditUnavailable("The delivery audit request could not be prepared; the saved result remains unverified.");
+            string reply;
+            try
+            {
+                reply = await _router.GenerateResponseAsync(functionType, prompt, options).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogWarning(ex, "Delivery audit for objective {ObjectiveId} could not run.", request.ObjectiveId);
+                return FallbackWhenAuditUnavailable(request, actionAsk, looksPromissory, hasErrors,
+                    "The delivery audit could not run: " + Truncate(ex.Message, 400));
+            }
+            if (!ContinualDeliveryAuditProtocol.TryParseStrictPhysicalResponse(reply, out var audit, out var hostDispositionPresent) ||
+                audit is null)
+            {
+                _logger?.LogWarning("Delivery audit reply for objective {ObjectiveId} was malformed: {Reply}",
+                    request.ObjectiveId, Truncate(reply, 400));
+                return FallbackWhenAuditUnavailable(request, actionAsk, looksPromissory, hasErrors,
+                    "The delivery audit reply was not the required JSON object.");
+            }
+            var shape = DescribeAuditShape(audit, hostDispositionPresent, request, actionAsk, _time.GetUtcNow());
+            if (_auditLedger is not null && reservation is not null)
+                await _auditLedger.RecordShapeAsync(request, reservation, shape, ct).ConfigureAwait(false);
+            if (!shape.Complete)
+                return shape.RepairEligible
+                    ? AuditUnavailable(ContinualDeliveryDisposition.UnavailableReason)
+                    : AuditUnavailable("The delivery audit reply broke its contract; the saved result remains unverified.");
+            var reason = audit.Reason!.Trim();
+            return ContinualDeliveryEvidence.NormalizeVerdict(audit.Verdict) switch
+            {
+                "delivered" => ContinualDeliveryDisposition.Resolve(audit, actionAsk) switch
+                {
+                    ContinualDeliveryHostDisposition.Completed => ContinualAcceptanceVerdict.Delivered with { Reason = reason },
+                    ContinualDeliveryHostDisposition.WaitingForInput =>
+                        new ContinualAcceptanceVerdict(ContinualAcceptanceOutcome.NeedsUserHelp, reason),
+                    _ => AuditUnavailable(ContinualDeliveryDisposition.UnavailableReason),
+                },
+                "needs_user_help" => new ContinualAcceptanceVerdict(ContinualAcceptanceOutcome.NeedsUserHelp, reason),
+                _ => Retry(reason),
+            };
+        }
+        finally
+        {
+            fence?.Dispose();
+            if (_auditLedger is not null && reservation is not null)
+                await SealSafelyAsync(_auditLedger, request, reservation).ConfigureAwait(false);
+        }
+    }
+
+    private static string BuildAuditPrompt(
+        ContinualAcceptanceRequest request, string output, string evidence, bool actionAsk)
+    {
+        var prompt = new System.Text.StringBuilder();
+        prompt.AppendLine("You are the independent delivery auditor for a standing objective. Judge only whether the saved final output delivers the ORIGINAL objective, using the tool receipts as evidence.");
+        prompt.AppendLine(LedgerProtocolInstructions);
+        prompt.AppendLine(ContinualDeliveryEvidence.ReferenceRoleInstructions);
+        if (actionAsk) prompt.AppendLine(ContinualDeliveryDisposition.PromptInstructions);
+        prompt.AppendLine();
+        prompt.AppendLine("OBJECTIVE:");
+        prompt.AppendLine(request.ObjectiveText);
+        if (!string.IsNullOrWhiteSpace(request.HostPriorOutcomeSummary))
+        {
+            prompt.AppendLine();
+            prompt.AppendLine("HOST SUMMARY OF EARLIER OUTCOMES:");
+            prompt.AppendLine(request.HostPriorOutcomeSummary);
+        }
+        prompt.AppendLine();
+        prompt.AppendLine("FINAL OUTPUT:");
+        prompt.AppendLine(output);
+        prompt.AppendLine();
+        prompt.AppendLine("TOOL RECEIPTS (" + ContinualAuditEvidenceEncoding.Instructions + "):");
+        prompt.AppendLine(evidence);
+        return prompt.ToString();
+    }
+
     public ContinualObjectiveAcceptanceService(
         ILlmRouter router,
         IContinualAcceptanceRouteAuthority? routeAuthority = null,

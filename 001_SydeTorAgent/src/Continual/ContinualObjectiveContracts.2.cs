@@ -11,7 +11,9 @@ public enum ContinualSideEffectClass
     WritesLocal = 1,
     ExternalSend = 2,
     Destructive = 3,
-    Exec = 4
+    Exec = 4,
+    /// <summary>Writes only execution bookkeeping, never a task resource.</summary>
+    ExecutionMetadata = 5
 }
 
 public enum ContinualToolReceiptState { Started, Completed }

@@ -168,7 +168,7 @@ public sealed class ContinualObjectiveContinuationPromptBuilder : IContinualObje
         var receipts = objective.Receipts.Count == 0
             ? "No saved tool receipts."
             : string.Join("\n", objective.Receipts.TakeLast(20).Select(receipt =>
-                $"- {receipt.ToolName}: {(receipt.State == MissionToolReceiptState.RunningOutcomeUnknown ? "STARTED; OUTCOME UNKNOWN" : receipt.IsError ? "ERROR" : "ok")}; " +
+                $"- {receipt.ToolName}: {(receipt.State == ContinualToolReceiptState.Started ? "STARTED; OUTCOME UNKNOWN" : receipt.IsError ? "ERROR" : "ok")}; " +
                 $"side-effect={receipt.SideEffect}; result={(!MissionSteeringPolicy.CanUseReceiptContent(objective, receipt) ? "Prior-scope content omitted; retain the operation identity and revalidate current permitted evidence." : Truncate(receipt.Result, 500))}"));
         // Only task corrections are included. With none, the section heading is followed by an
         // empty line.

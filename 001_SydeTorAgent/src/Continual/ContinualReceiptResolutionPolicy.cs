@@ -35,7 +35,7 @@ public static class ContinualReceiptResolutionPolicy
                 observation.State == ContinualToolReceiptState.Completed &&
                 !observation.IsError &&
                 observation.WasDispatched &&
-                observation.SideEffect == ContinualToolSideEffect.ReadOnly &&
+                observation.SideEffect == ContinualSideEffectClass.ReadOnly &&
                 observation.CompletedAtUtc >= observation.StartedAtUtc &&
                 observation.CompletedAtUtc <= proof.VerifiedAtUtc &&
                 observation.StartedAtUtc >= (receipt.CompletedAtUtc ?? receipt.StartedAtUtc) &&

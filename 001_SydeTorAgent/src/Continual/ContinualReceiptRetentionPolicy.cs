@@ -23,7 +23,7 @@ public static class ContinualReceiptRetentionPolicy
     {
         ArgumentNullException.ThrowIfNull(receipt); ArgumentNullException.ThrowIfNull(options);
         var goalHold = GoalHold(goal, now); if (goalHold != ContinualReceiptRetentionHold.None) { return goalHold; }
-        if (receipt.State == ContinualReceiptState.Started) { return ContinualReceiptRetentionHold.ReceiptOpen; }
+        if (receipt.State == ContinualToolReceiptState.Started) { return ContinualReceiptRetentionHold.ReceiptOpen; }
         if (receipt.HostResolution is not null) { return ContinualReceiptRetentionHold.HostProof; }
         if (MissionTransitions.NeedsInspection(receipt)) { return ContinualReceiptRetentionHold.NeedsInspection; }
         if (IsProofObservation(goal, receipt)) { return ContinualReceiptRetentionHold.ProofObservation; }

@@ -4,5 +4,5 @@ namespace SydeTor.Agent.Continual;
 public static class ContinualSideEffects
 {
     public static bool MayAffectTaskResources(ContinualSideEffectClass effect)
-        => effect != ContinualSideEffectClass.KnownReadOnly && effect != ContinualSideEffectClass.ExecutionMetadata;
+        => effect != ContinualSideEffectClass.ReadOnly && effect != ContinualSideEffectClass.ExecutionMetadata;
 }

@@ -236,7 +236,7 @@ public sealed class InMemoryContinualObjectiveStore : IContinualObjectiveStore
             {
                 Receipts = receipts.ToArray(),
                 HasPossibleSideEffects = row.HasPossibleSideEffects ||
-                    (receipt.WasDispatched && receipt.SideEffect != ContinualSideEffectClass.None),
+                    (receipt.WasDispatched && receipt.SideEffect != ContinualSideEffectClass.ReadOnly),
                 CurrentToolName = receipt.State == ContinualToolReceiptState.Started ? receipt.ToolName : null,
                 LastFailure = receipt.IsError ? receipt.Result : row.LastFailure,
                 UpdatedAtUtc = receiptTimestampUtc,

@@ -81,7 +81,7 @@ public static class MissionVerification
             return Ev(CriterionOutcome.Inconclusive, "The observation is incomplete or belongs to another mission/attempt.", receipt);
         if (receipt.IsError) return Ev(CriterionOutcome.Fail, "The executed observation failed; repair the reported error and rerun this check.", receipt);
         if (receipt.ArtifactEvidenceError is not null) return Ev(CriterionOutcome.Inconclusive, "The latest observation could not be preserved or independently captured; inspect and reverify it.", receipt);
-        if ((required.MustBeReadOnly && receipt.SideEffect != AgentToolSideEffect.ReadOnly)
+        if ((required.MustBeReadOnly && receipt.SideEffect != ContinualSideEffectClass.ReadOnly)
             || string.IsNullOrWhiteSpace(receipt.Result)
             || required.ResultContains is not null && !receipt.Result.Contains(required.ResultContains, StringComparison.Ordinal))
             return Ev(CriterionOutcome.Fail, "The latest observation does not satisfy the assigned selector.", receipt);

@@ -305,7 +305,7 @@ public abstract class AgentInstructionChatBase
         IReadOnlyList<string> questions, bool proposalChanged, IReadOnlyList<string> capabilityGaps,
         string? error, string? runNowTask = null)
         => new(
-            SanitizedRequest: sanitized,
+            SanitizedUserText: sanitized,
             Acknowledgement: acknowledgement,
             Reply: reply,
             Questions: questions,

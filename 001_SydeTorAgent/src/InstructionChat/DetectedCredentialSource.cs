@@ -1,7 +1,5 @@
 using Microsoft.Extensions.Logging;
 using SydeTor.Agent.Runtime;
-using SydeTor.Common;
-using SydeTor.Common.Search;
 using SydeTor.LlmRouting;
 
 namespace SydeTor.Agent.InstructionChat;

@@ -1,4 +1,3 @@
-using SydeTor.Learning.Critics;
 using System.Text.Json;
 
 namespace SydeTor.Agent.Marketing;

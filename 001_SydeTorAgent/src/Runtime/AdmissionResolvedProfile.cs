@@ -47,6 +47,10 @@ public sealed record ToolInvocationRequest(
     /// verdict is not the call's answer. Default <c>false</c>.
     /// </summary>
     public bool ReadOnlyLoopCheckOnly { get; init; }
+
+    public IReadOnlySet<string>? ReadOnlyToolIds { get; init; }
+
+    public System.Text.Json.Nodes.JsonObject? RawInput { get; init; }
 }
 
 public sealed record ToolGuardDecision(

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using SydeTor.Abstractions.Events;
 using SydeTor.Skills.Models;
 
 namespace SydeTor.Agent.Runtime;

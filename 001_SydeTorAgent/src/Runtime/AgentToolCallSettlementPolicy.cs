@@ -1,4 +1,3 @@
-using SydeTor.Abstractions.Events;
 
 namespace SydeTor.Agent.Runtime;
 

@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using SydeTor.Agent.Catalog;
-using SydeTor.Agent.Memory;
 using SydeTor.Agent.ToolUseEngine;
 using SydeTor.Abstractions.LlmRouting;
 
@@ -342,12 +341,12 @@ public sealed class AgentTurnRunner : IAgentTurnRunner
                 {
                     await _telemetry.RecordTurnAsync(
                         new AgentTurnTelemetry(
-                            Timestamp: DateTime.UtcNow,
+                            TimestampUtc: DateTime.UtcNow,
                             TurnId: turnId,
                             ProfileId: resolved.Snapshot.Id,
                             ProfileName: resolved.Snapshot.Name,
                             ConversationId: request.ConversationId,
-                            DidError: didError,
+                            Errored: didError,
                             ToolCallCount: toolCallCount,
                             ToolErrorCount: toolErrorCount,
                             Duration: DateTime.UtcNow - started,

@@ -1,4 +1,3 @@
-using SydeTor.Abstractions.Routing;
 using SydeTor.Abstractions.Security;
 using System.Collections.Immutable;
 

@@ -1,4 +1,3 @@
-using SydeTor.Abstractions.Routing;
 using System.Collections.Immutable;
 
 namespace SydeTor.Agent.Runtime;

@@ -5,7 +5,6 @@
 using System.Text.Json.Nodes;
 using SydeTor.Agent.Catalog;
 using SydeTor.Agent.Routing;
-using SydeTor.LlmRouting.Resolution;
 using SydeTor.Agent.ToolUseEngine;
 using SydeTor.Abstractions.Tools;
 

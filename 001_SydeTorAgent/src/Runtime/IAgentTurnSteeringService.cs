@@ -15,7 +15,7 @@ public interface IAgentTurnSteeringService
         => SteerAsync(request.ConversationId, request.ExpectedTurnId, request.Message, ct);
 }
 
-public sealed record AgentTurnSteeringResult(AgentTurnSteeringStatus Status, string? SteeringId = null, string? ActiveTurnId = null)
+public sealed record AgentTurnSteeringResult(AgentTurnSteeringStatus Status, string? SteeringId = null, string? TurnId = null)
 {
     public long? Sequence { get; init; }
     public int? ConstraintRevision { get; init; }

@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using SydeTor.Agent.ToolUseEngine;
 using SydeTor.Abstractions.LlmRouting;
 using LlmChatMessage = SydeTor.Abstractions.LlmRouting.ChatMessage;
-using LlmService = SydeTor.Abstractions.LlmRouting.ILlmInferenceService;
 
 namespace SydeTor.Agent.Runtime;
 

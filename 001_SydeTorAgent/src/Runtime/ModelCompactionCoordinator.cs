@@ -129,7 +129,7 @@ public sealed class ModelCompactionCoordinator
         if (string.IsNullOrWhiteSpace(value)) return string.Empty;
         // The scrub runs before truncation, so a credential is masked before any cut; the cut can
         // still end partway through the "[redacted]" marker.
-        var normalized = Abstractions.Security.CredentialPatterns.Scrub(value.Trim(), "[redacted]");
+        var normalized = SydeTor.Abstractions.Security.CredentialPatterns.Scrub(value.Trim(), "[redacted]");
         return normalized.Length <= maxChars
             ? normalized
             : normalized[..maxChars];

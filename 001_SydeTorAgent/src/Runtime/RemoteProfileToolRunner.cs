@@ -59,7 +59,7 @@ public sealed class RemoteProfileToolRunner(
             null,
             false)
         {
-            AdmittedToolIds = new(StringComparer.Ordinal) { descriptor.ToolId }
+            AdmittedToolIds = new HashSet<string>(StringComparer.Ordinal) { descriptor.ToolId }
         };
         var session = new AgentSession
         {
@@ -98,7 +98,7 @@ public sealed class RemoteProfileToolRunner(
                     {
                         return new ScheduledToolResult(
                             "The profile connection was revoked or is unavailable.",
-                            IsError: true, ExecutionStarted: false, BusinessEffectStarted: false);
+                            IsError: true, WasDispatched: false);
                     }
                     // The operation's turn context is ambient for the duration of the call.
                     var previousContext = turns.Current;
@@ -115,7 +115,7 @@ public sealed class RemoteProfileToolRunner(
                                 if (!decision.Allowed || decision.RequiresApproval && !invocation.OwnerApproved)
                                     return new ScheduledToolResult(
                                         "The existing action checks require clarification. " + decision.BlockReason,
-                                        IsError: true, ExecutionStarted: false, BusinessEffectStarted: false);
+                                        IsError: true, WasDispatched: false);
                             }
                         using var _ = ToolApprovalContextAccessor.Push(new(
                             "profile-operation:" + invocation.OperationId.ToString("D"),
@@ -138,7 +138,7 @@ public sealed class RemoteProfileToolRunner(
                                 && transport.ValueKind == JsonValueKind.True));
                         await recordReceipt(Receipt(failed ? "failed" : "applied"), token);
                         return new ScheduledToolResult(serialized, failed,
-                            ExecutionStarted: true, BusinessEffectStarted: true);
+                            WasDispatched: true);
                     }
                     catch (Exception error) when (error is not OperationCanceledException)
                     {

@@ -14,6 +14,7 @@ public enum AgentCommunicationScopeKind
     None = 0,
     SelectedAccounts = 1,
     TrustedProfileWide = 2,
+    UnknownFailClosed = 3,
 }
 
 public enum AgentSteeringKind
@@ -68,6 +69,8 @@ public enum AgentThreadStatus
     Ready = 0,
     Running = 1,
     Faulted = 2,
+    Idle = Ready,
+    Failed = Faulted,
 }
 
 /// <summary>
@@ -79,6 +82,7 @@ public enum AgentThreadTurnStatus
     Completed = 1,
     Failed = 2,
     Abandoned = 3,
+    Canceled = 4,
 }
 
 /// <summary>
@@ -93,4 +97,6 @@ public enum RouteSwitchStatus
     Superseded = 4,
     Cancelled = 5,
     Interrupted = 6,
+    Stopped = 7,
+    Abandoned = 8,
 }

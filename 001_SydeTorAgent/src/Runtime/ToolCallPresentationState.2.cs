@@ -7,5 +7,6 @@ public enum ToolCallPresentationState
 {
     Unknown = 0,
     Completed = 1,
+    Succeeded = Completed,
     Failed = 2,
 }

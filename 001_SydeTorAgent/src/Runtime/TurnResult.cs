@@ -8,6 +8,9 @@ public enum TurnErrorKind
     General = 0,
     CompletionValidation = 1,
     RecoveryUnavailable = 2,
+    RoutePolicyBlocked = 3,
+    DataPolicyBlocked = 4,
+    EgressPolicyBlocked = 5,
 }
 
 public enum TurnImageAnalysisStatus

@@ -158,7 +158,7 @@ public static class ToolOutputSpillTools {
                             Error: "Unsupported mode. Use 'slice', 'search', or 'list'."));
                 }
             },
-            tags: ["spill", "output", "slice", "search", "logs", "context", "inspect"]);
+            keywords: ["spill", "output", "slice", "search", "logs", "context", "inspect"]);
     }
 
     /// <summary>

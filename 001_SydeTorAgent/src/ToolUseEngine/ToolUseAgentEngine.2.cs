@@ -611,14 +611,14 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                         resultPassageIds,
                         out _);
                     // The content is passed through NormalizeVolatileEvidenceWrappers before
-                    // fingerprinting, and the path signature is left empty, so only the tool name
+                    // fingerprinting, and the input is left empty, so only the tool name
                     // and normalized content feed the fingerprint.
                     var fingerprint = ContinualObjectiveProgressPolicy.Fingerprint(
                     [
                         new ContinualProgressEvidence(
                             ToolName: toolName,
-                            PathSignature: string.Empty,
-                            ContentSignature: NormalizeVolatileEvidenceWrappers(toolResult.Content),
+                            InputJson: string.Empty,
+                            Result: NormalizeVolatileEvidenceWrappers(toolResult.Content),
                             IsError: false,
                             SideEffect: ToolSideEffect.ReadOnly.ToString())
                     ]);

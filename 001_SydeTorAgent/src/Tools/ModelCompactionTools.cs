@@ -37,12 +37,12 @@ public static class ModelCompactionTools
         ArgumentNullException.ThrowIfNull(conversationIdAccessor);
 
         return ToolDescriptor.Create<CheckpointInput, CheckpointOutput>(
-            id: CheckpointToolId,
+            toolId: CheckpointToolId,
             ownerAgentId: OwnerAgentId,
             description: "Compact older debugging/tool history before the next step at a clean phase boundary, while pinning essential facts. Never overwrites user directives or durable transcript history.",
             cost: ToolCostClass.Cheap,
             sideEffect: ToolSideEffect.ReadOnly,
-            execute: (input, ct) =>
+            invoke: (input, ct) =>
             {
                 ct.ThrowIfCancellationRequested();
                 // The accessor is called on every execution, so the id is the one current when the
@@ -53,6 +53,6 @@ public static class ModelCompactionTools
                     Runtime.ModelCompactionCoordinator.DefaultMinIterationGap);
                 return Task.FromResult(new CheckpointOutput(ok, message));
             },
-            searchHintTokens: ["compact", "checkpoint", "context", "phase", "memory", "prune"]);
+            keywords: ["compact", "checkpoint", "context", "phase", "memory", "prune"]);
     }
 }

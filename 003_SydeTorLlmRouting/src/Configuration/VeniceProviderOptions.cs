@@ -1,5 +1,3 @@
-using SydeTor.Abstractions.LlmRouting;
-
 namespace SydeTor.LlmRouting.Configuration;
 
 /// <summary>

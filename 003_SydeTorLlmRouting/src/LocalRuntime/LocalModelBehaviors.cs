@@ -61,6 +61,10 @@ public sealed record OllamaInstalledModel(
     bool IsOnDevice = false)
 {
     public bool SupportsTools => Capabilities.Contains("tools", StringComparer.OrdinalIgnoreCase);
+    /// <summary>Ollama's show data describes weights stored on this machine.</summary>
+    public bool HasInstalledWeights { get; init; }
+    /// <summary>The architecture's block count, when show data reports a positive one.</summary>
+    public int? LayerCount { get; init; }
 }
 
 public sealed record OllamaInventory(string Version, IReadOnlyList<OllamaInstalledModel> Models);

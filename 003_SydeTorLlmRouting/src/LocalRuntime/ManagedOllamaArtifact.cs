@@ -26,7 +26,7 @@ public sealed record ManagedOllamaArtifact(
 
     /// <summary>
     /// Models without a record are allowed. Otherwise only the first matching record counts: an
-    /// interrupted install blocks the model, and the digest must equal the admitted digest, not the
+    /// interrupted install (a record still Pulling) blocks the model, and the digest must equal the admitted digest, not the
     /// installed one.
     /// </summary>
     public static bool Allows(
@@ -36,7 +36,7 @@ public sealed record ManagedOllamaArtifact(
     {
         var matches = records.FirstOrDefault(row => row.Matches(endpoint, installed.Name));
         return matches is null
-               || (matches.State != ManagedOllamaState.InstallInterrupted
+               || (matches.State != ManagedOllamaState.Pulling
                    && SameDigest(matches.AdmittedDigest, installed.Digest));
     }
 

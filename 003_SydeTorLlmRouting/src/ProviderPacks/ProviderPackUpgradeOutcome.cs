@@ -4,4 +4,4 @@
 using SydeTor.Abstractions.LlmRouting;
 
 namespace SydeTor.LlmRouting.ProviderPacks;
-public enum ProviderPackUpgradeOutcome { Automatic, ReviewRequired }
+public enum ProviderPackUpgradeOutcome { Automatic, ReviewRequired, StrictlyCompatible = Automatic, RequiresReview = ReviewRequired }

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using SydeTor.Abstractions;
-using SydeTor.Secrets;
 
 namespace SydeTor.LlmRouting.Services;
 

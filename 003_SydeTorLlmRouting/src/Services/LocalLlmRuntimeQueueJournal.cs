@@ -260,9 +260,7 @@ internal sealed partial class LocalLlmRuntimeQueueJournal
                 if (_disposed) return null;
                 // A copy stamped with the current time, so in-process readers always see a fresh
                 // heartbeat; after Dispose, null lets the journal's Read drop it.
-                var row = _row with { };
-                row.UpdatedUtc = _journal._now();
-                return row;
+                return _row with { UpdatedUtc = _journal._now() };
             }
         }
         internal Task Completion => _writer;

@@ -166,22 +166,22 @@ public static class RoutingTaskCostAnalyzer
                     var first = group.First();
 
                     return new RoutingTaskRouteSummary(
-                        ProviderKey: first.PrimaryProvider,
-                        ModelKey: first.PrimaryModel,
+                        Provider: first.PrimaryProvider,
+                        Model: first.PrimaryModel,
                         RouteKey: group.Key,
                         Tasks: taskCount,
                         CompletedTasks: completed,
                         CompletionRate: taskCount > 0 ? (decimal)completed / taskCount : 0m,
-                        CallCount: callCount,
+                        TotalCalls: callCount,
                         AvgCallsPerTask: taskCount > 0 ? (decimal)callCount / taskCount : 0m,
                         AvgTokensPerTask: taskCount > 0 ? group.Average(t => (double)t.TotalTokens) : 0d,
-                        RouteCostSumUsd: routeCostSum,
-                        AvgRouteCostPerTaskUsd: taskCount > 0 ? routeCostSum / taskCount : 0m,
-                        MedianRouteCostPerTaskUsd: medianRouteCostPerTask,
+                        TotalCostUsd: routeCostSum,
+                        AvgCostPerTaskUsd: taskCount > 0 ? routeCostSum / taskCount : 0m,
+                        MedianCostPerTaskUsd: medianRouteCostPerTask,
                         CostPerCompletedTaskUsd: completed > 0 ? routeCostSum / completed : null,
-                        AvgLatencyMs: latencies.Length > 0 ? latencies.Average() : 0d,
-                        SwitchRate: taskCount > 0 ? (decimal)group.Count(t => t.SwitchedRoute) / taskCount : 0m,
-                        FallbackRate: taskCount > 0 ? (decimal)group.Count(t => t.UsedFallback) / taskCount : 0m,
+                        AvgLatencyPerTaskMs: latencies.Length > 0 ? latencies.Average() : 0d,
+                        RouteSwitchRate: taskCount > 0 ? (decimal)group.Count(t => t.SwitchedRoute) / taskCount : 0m,
+                        FallbackTaskRate: taskCount > 0 ? (decimal)group.Count(t => t.UsedFallback) / taskCount : 0m,
                         AvgCostPerCallUsd: callCount > 0 ? routeCostSum / callCount : 0m);
                 })
                 .OrderByDescending(r => r.Tasks)
@@ -197,10 +197,10 @@ public static class RoutingTaskCostAnalyzer
                 FunctionType: functionGroup.Key,
                 AttributedTasks: outcomes.Count,
                 CompletedTasks: totalCompleted,
-                UnattributedSamples: unattributedSamples,
-                CostPerCompletedTaskUsd: totalCompleted > 0 ? totalCostForFunction / totalCompleted : null,
+                UnattributedCalls: unattributedSamples,
+                ObservationalBaselineCostPerCompletedTaskUsd: totalCompleted > 0 ? totalCostForFunction / totalCompleted : null,
                 Routes: routeSummaries,
-                CostTraps: FindCostTraps(routeSummaries)));
+                CostTrapWarnings: FindCostTraps(routeSummaries)));
         }
 
         return results

@@ -59,10 +59,12 @@ internal static class ProviderErrorRecord
         string classificationText)
     {
         var category = LlmErrorPolicy.Classify(classificationText, status);
+        var message = $"{provider} {context} reported an error: {identifiers}.";
+        // The exception takes no status of its own, so the status rides on the inner exception.
         return new LlmProviderHttpException(
-            $"{provider} {context} reported an error: {identifiers}.",
-            (System.Net.HttpStatusCode)(status ?? 502),
-            category);
+            category,
+            message,
+            new HttpRequestException(message, null, (System.Net.HttpStatusCode)(status ?? 502)));
     }
 
     private static int? HttpStatus(JsonNode? code)

@@ -140,7 +140,9 @@ public abstract record ToolUseStreamEvent;
 public sealed record LlmResponse
 {
     public bool Success { get; init; } = true;
-    public bool WasSuccessful { get; init; }
+
+    /// <summary>The same flag as <see cref="Success"/>, under the name some providers set.</summary>
+    public bool WasSuccessful { get => Success; init => Success = value; }
     public string Content { get; init; } = "";
     public string? ReasoningContent { get; init; }
     public bool HiddenReasoningSuppressionRequested { get; init; }
@@ -180,6 +182,7 @@ public sealed record LlmEmbeddingResponse
 public sealed record LlmUsageCompletion
 {
     public string UsageId { get; init; } = "";
+    public string? FunctionType { get; init; }
     public string? PhysicalCallId { get; init; }
     public string Provider { get; init; } = "";
     public string Model { get; init; } = "";
@@ -225,10 +228,17 @@ public sealed class LlmRouterOptions
     public bool RequiresVision { get; set; }
     public bool RequiresStructuredOutput { get; set; }
     public bool AllowTextJsonContractRepair { get; set; }
+    public bool ForceJson { get; set; }
+    public string? ExpectedFormat { get; set; }
+    public bool SuppressStructuredOutputRetry { get; set; }
+    public bool SuppressFallbackOnResponseContentValidationFailure { get; set; }
+    public string? ProviderExecutionCapacityScope { get; set; }
     public int? MinimumContextTokens { get; set; }
     public decimal? MinimumCapabilityScore { get; set; }
     public ModelScoutTier? RequiredTier { get; set; }
-    public ModelScoutTier? RequiredModelTier { get; set; }
+
+    /// <summary>The same setting as <see cref="RequiredTier"/>, under the name some callers use.</summary>
+    public ModelScoutTier? RequiredModelTier { get => RequiredTier; set => RequiredTier = value; }
     public bool RequireMeasuredCapabilityScore { get; set; }
     public bool RequireCurrentFunctionEvidence { get; set; }
     public bool BlockWeakerPolicyFallback { get; set; }

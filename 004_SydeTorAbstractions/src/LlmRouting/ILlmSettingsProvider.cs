@@ -47,6 +47,8 @@ public sealed class LlmProviderSettings
     public int Priority { get; set; }
     public bool DisabledByHealthCheck { get; set; }
     public string? HealthCheckDisabledReason { get; set; }
+    /// <summary>The error the last connection test reported, or null when it passed or never ran.</summary>
+    public string? LastValidationError { get; set; }
     /// <summary>The stored revision; a save is refused when the row changed since it was read.</summary>
     public DateTime? UpdatedAt { get; set; }
     public DateTime? UserEditedAt { get; set; }

@@ -50,5 +50,24 @@ public enum LlmFailureCategory
     /// window supports. OpenAI's <c>context_length_exceeded</c> error category.
     /// Do not auto-retry; the caller must compact or reduce the conversation.
     /// </summary>
-    ContextOverflow
+    ContextOverflow,
+
+    Auth = AuthInvalid,
+    AuthenticationFailure = AuthInvalid,
+    AuthenticationOrScope = AuthInvalid,
+    RateLimited = RateLimit,
+    Quota = QuotaExhausted,
+    InsufficientBalance = QuotaExhausted,
+    Subscription = QuotaExhausted,
+    ContextLimit = ContextOverflow,
+    ContextWindowRejected = ContextOverflow,
+    MalformedResponse = MalformedReply,
+    ModelUnavailable = ModelNotFound,
+    ProviderServer = ProviderError,
+    Refusal = ContentPolicy,
+    Transport = ContextOverflow + 1,
+    RoutingFailure,
+    RoutingPolicyBlocked,
+    HardFailure,
+    Other
 }

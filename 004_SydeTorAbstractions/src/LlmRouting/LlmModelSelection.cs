@@ -37,10 +37,14 @@ public sealed record LlmModelSelection
 
     public decimal? CapabilityScore { get; init; }
     public ModelScoutCapabilityEvidenceKind? CapabilityEvidenceKind { get; init; }
-    public string? CapabilityEvidenceSource { get; init; }
-    public int? MaxContextTokens { get; init; }
-    public bool SupportsToolUse { get; init; }
-    public bool SupportsStructuredOutput { get; init; }
+    /// <summary>
+    /// The capability facts below may be narrowed after selection by fresh evidence from the
+    /// serving endpoint; null means unknown.
+    /// </summary>
+    public string? CapabilityEvidenceSource { get; set; }
+    public int? MaxContextTokens { get; set; }
+    public bool? SupportsToolUse { get; set; }
+    public bool? SupportsStructuredOutput { get; set; }
     public string? AuditCorrelationId { get; init; }
     public ModelScoutDecisionRouteReceipt? ModelScoutDecisionReceipt { get; init; }
 

@@ -24,6 +24,7 @@ public sealed record LlmTaskDemand
     public int? IrreducibleInputTokens { get; init; }
     public int? ExpectedToolResultTokens { get; init; }
     public IReadOnlyList<string> Signals { get; init; } = [];
+    public LlmTaskPurpose Purpose { get; init; }
 
     /// <summary>
     /// Combines two demands: the higher complexity, the first specified surface, the larger token
@@ -37,6 +38,7 @@ public sealed record LlmTaskDemand
         {
             Complexity = (LlmTaskComplexity)Math.Max((int)first.Complexity, (int)second.Complexity),
             Surface = first.Surface != LlmWorkSurface.Unspecified ? first.Surface : second.Surface,
+            Purpose = first.Purpose != LlmTaskPurpose.Unspecified ? first.Purpose : second.Purpose,
             IrreducibleInputTokens = Max(first.IrreducibleInputTokens, second.IrreducibleInputTokens),
             ExpectedToolResultTokens = Max(first.ExpectedToolResultTokens, second.ExpectedToolResultTokens),
             Signals = first.Signals.Concat(second.Signals).Distinct(StringComparer.Ordinal).ToArray(),
@@ -52,6 +54,12 @@ public sealed record LlmModelRequest
     public string? Provider { get; init; }
     public string? Model { get; init; }
     public LlmReasoningMode Reasoning { get; init; }
+
+    /// <summary>Models the caller prefers, most preferred first.</summary>
+    public IReadOnlyList<string> PreferredModels { get; init; } = [];
+
+    /// <summary>A copy whose preferred-model list no longer shares storage with the caller's.</summary>
+    public LlmModelRequest Snapshot() => this with { PreferredModels = [.. PreferredModels ?? []] };
 }
 
 /// <summary>Generation settings a caller asks a provider to honour.</summary>
@@ -161,7 +169,14 @@ public interface ILlmProviderCooldownTracker
 /// <summary>A provider whose tool-use calls report their context window.</summary>
 public interface IToolUseContextWindowSource
 {
-    int? GetContextWindowTokens(string model);
+    /// <summary>The context window the provider serves for <paramref name="model"/>, or null when unknown.</summary>
+    Task<int?> GetContextWindowTokensAsync(string model, CancellationToken ct = default);
+}
+
+/// <summary>Named routing function types.</summary>
+public enum LlmRoutingFunctionType
+{
+    AgentChat
 }
 
 /// <summary>A live source of user interjections for a running turn.</summary>
@@ -200,7 +215,7 @@ public sealed record LlmOperationalAlert
 public sealed record LlmDegradedRouteNotice(string Provider, string Model, string Reason);
 
 /// <summary>What a model is known to support.</summary>
-public sealed record LlmModelCapability(string Provider, string Model, bool SupportsVision, bool SupportsTools = false, int? ContextTokens = null);
+public sealed record LlmModelCapability(string Provider, string Model, bool SupportsVision, bool SupportsFunctionCalling = false, int? ContextTokens = null);
 
 /// <summary>Outcome of validating a route admission receipt.</summary>
 public sealed record LlmRouteAdmissionValidation(bool Valid, string? Reason = null);
@@ -217,8 +232,14 @@ public sealed record AbTestChampionSample(string Prompt, string Response, string
 /// <summary>A model's catalog of a provider, or why it could not be read.</summary>
 public sealed record LlmModelCatalog(IReadOnlyList<string> Models, string Source)
 {
-    public IReadOnlyDictionary<string, LlmCatalogModel> Details { get; init; } = new Dictionary<string, LlmCatalogModel>();
+    public IReadOnlyList<LlmCatalogModel> Details { get; init; } = [];
     public string? UnavailableReason { get; init; }
+
+    /// <summary>Reasoning efforts per model id (ignoring case), for the models whose details list any.</summary>
+    public IReadOnlyDictionary<string, IReadOnlyList<string>> ReasoningEfforts =>
+        (Details ?? []).Where(d => d.ReasoningEfforts is { Count: > 0 })
+            .DistinctBy(d => d.Id, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(d => d.Id, d => d.ReasoningEfforts, StringComparer.OrdinalIgnoreCase);
 }
 
 /// <summary>A cloud model a pricing discovery source found enabled.</summary>
@@ -258,6 +279,10 @@ public sealed record RoutingProfileProposal(IReadOnlyList<LlmFunctionPreference>
 public sealed record LlmUsageRecord
 {
     public string CallId { get; init; } = Guid.NewGuid().ToString("N");
+    public string UsageId { get; init; } = Guid.NewGuid().ToString("N");
+    public string? PhysicalCallId { get; init; }
+    public int ResponseTimeMs { get; init; }
+    public bool FallbackUsed { get; init; }
     public string Provider { get; init; } = "";
     public string Model { get; init; } = "";
     public string? FunctionType { get; init; }
@@ -271,7 +296,10 @@ public sealed record LlmUsageRecord
 }
 
 /// <summary>Spend over a period.</summary>
-public sealed record LlmCostSummary(decimal TotalCost, int TotalCalls, int InputTokens, int OutputTokens);
+public sealed record LlmCostSummary(decimal TotalCost, int TotalRequests, int InputTokens, int OutputTokens)
+{
+    public int TotalTokens => InputTokens + OutputTokens;
+}
 
 /// <summary>Spend of one group (function, provider or model).</summary>
 public sealed record LlmCostBreakdown(string Group, decimal TotalCost, int Calls);

@@ -19,7 +19,18 @@ public enum LaneRouteFailureKind
     AuthRequired,
     Incompatible,
     FrontierGateBlocked,
-    NoReachableRoute
+    NoReachableRoute,
+    Auth = AuthRequired,
+    NotAuthenticated = AuthRequired,
+    FrontierRequired = FrontierGateBlocked,
+    QuotaPolicy = NoReachableRoute + 1,
+    ModelNotFound,
+    ProviderMissing,
+    NotRouted,
+    AccountabilityRefused,
+    NoAvailableCandidate,
+    NoEligibleModels,
+    PolicyBlocked
 }
 
 /// <summary>
@@ -56,7 +67,16 @@ public enum LlmInteractivity
 {
     Unspecified,
     Background,
-    UserWaiting
+    UserWaiting,
+    Interactive = UserWaiting,
+    InteractiveUser = UserWaiting,
+    UserVisible = UserWaiting,
+    BlockingUser = UserWaiting,
+    Blocking = UserWaiting,
+    Conversation = UserWaiting,
+    BackgroundInherited = Background,
+    ProtectedSeamless = UserWaiting + 1,
+    FirstTokenSensitive = UserWaiting
 }
 
 /// <summary>
@@ -67,7 +87,8 @@ public enum LlmModelTier
 {
     Economy,
     Balanced,
-    Frontier
+    Frontier,
+    Local
 }
 
 public enum LlmModelValidationStatus
@@ -82,7 +103,8 @@ public enum LlmOperationalAlertSeverity
 {
     Warning,
     Error,
-    Urgent
+    Urgent,
+    Critical = Urgent
 }
 
 /// <summary>
@@ -100,14 +122,45 @@ public enum LlmOverrideProvenance
     Fallback,
     SelfHeal,
     ValidatedAdmission,
-    EmbeddingRebuild
+    EmbeddingRebuild,
+    None = Unspecified,
+    Unknown = Unspecified,
+    RuntimeDefaults = Unspecified,
+    UserSupplied = User,
+    UserConfirmedInference = User,
+    UserExplicit = User,
+    ExplicitUser = User,
+    Explicit = User,
+    ExactUserChoice = User,
+    UserChatPick = User,
+    ComposerMessagePin = User,
+    SessionImportRestore = User,
+    UserRequestBoth = User,
+    UserRequestPartial = User,
+    Config = Profile,
+    ProviderFallback = Fallback,
+    RouteAndModelOverride = EmbeddingRebuild + 1,
+    AutomatedLearningResearch,
+    VerificationModel,
+    DeveloperDefaultGoverned,
+    DeveloperDefaultResearch,
+    ForcesProvider,
+    Adaptive,
+    Agent,
+    AdminContract
 }
 
 public enum LlmPrivacyClass
 {
     Unspecified,
     CloudOk,
-    LocalOnly
+    LocalOnly,
+    Standard = CloudOk,
+    Internal = CloudOk,
+    Local = LocalOnly,
+    ExternalAllowed = CloudOk,
+    NoTrainingNoRetention = LocalOnly + 1,
+    TaskRestricted
 }
 
 public enum LlmProviderCooldownChangeKind
@@ -129,7 +182,8 @@ public enum LlmReasoningMode
     Medium,
     High,
     XHigh,
-    Max
+    Max,
+    Default = ProviderDefault
 }
 
 public enum LlmRequiredCapability
@@ -185,7 +239,8 @@ public enum LlmStructuredOutputMode
 {
     None,
     JsonObject,
-    JsonSchema
+    JsonSchema,
+    RequiredJsonObject = JsonObject
 }
 
 public enum LlmTaskComplexity
@@ -193,7 +248,9 @@ public enum LlmTaskComplexity
     Unspecified,
     Routine,
     Complex,
-    HighStakes
+    HighStakes,
+    Low = Routine,
+    High = Complex
 }
 
 public enum LlmTaskPurpose
@@ -201,7 +258,11 @@ public enum LlmTaskPurpose
     Unspecified,
     Summarization,
     Assembly,
-    Reasoning
+    Reasoning,
+    Generation = Unspecified,
+    FastText = Summarization,
+    Structured = Assembly,
+    HardReasoning = Reasoning
 }
 
 public enum LlmUrgency
@@ -221,7 +282,9 @@ public enum LlmWorkLane
     Background,
     Chat,
     Deep,
-    Embedding
+    Embedding,
+    DeepWork = Deep,
+    FrontDoor = Chat
 }
 
 public enum LlmWorkSurface
@@ -238,27 +301,34 @@ public enum LlmWorkloadKind
     FirstValueBootstrap,
     FreshnessCritical,
     DeferredEnrichment,
-    Maintenance
+    Maintenance,
+    Unknown = Unspecified
 }
 
 public enum LocalLlmRuntimeActivityKind
 {
     ModelInstall,
     ModelRepair,
-    Calibration
+    Calibration,
+    ModelPull = ModelInstall
 }
 
 public enum LocalLlmRuntimeQueuePhase
 {
     WaitingInApp,
     WaitingForDevice,
-    UsingModel
+    UsingModel,
+    Queued = WaitingInApp,
+    Waiting = WaitingInApp,
+    Running = UsingModel
 }
 
 public enum LocalLlmSchedulingClass
 {
     Standard,
-    RoutingDecision
+    RoutingDecision,
+    Foreground = Standard,
+    Background = RoutingDecision
 }
 
 public enum LocalLlmWorkloadKind
@@ -275,14 +345,16 @@ public enum ModelScoutCapabilityEvidenceKind
     CatalogPrior,
     MeasuredGeneralBenchmark,
     MeasuredFunctionBenchmark,
-    OperatorClearance
+    OperatorClearance,
+    CatalogEstimate = CatalogPrior
 }
 
 public enum ModelScoutConnectionPreference
 {
     SubscriptionFirst,
     ApiFirst,
-    Balanced
+    Balanced,
+    Automatic = Balanced
 }
 
 public enum ModelScoutHostControlOutcome
@@ -308,7 +380,9 @@ public enum ModelScoutRecommendationFailure
 {
     None,
     CandidateEvidenceStalled,
-    CandidateEvidenceStalledCanRetry
+    CandidateEvidenceStalledCanRetry,
+    Stalled = CandidateEvidenceStalled,
+    Timeout = CandidateEvidenceStalledCanRetry + 1
 }
 
 /// <summary>
@@ -330,7 +404,8 @@ public enum ModelScoutRelativeQualityPrior
     Unknown,
     Economy,
     Standard,
-    High
+    High,
+    VeryHigh
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<ModelScoutRelativeSpeedPrior>))]
@@ -346,7 +421,10 @@ public enum ModelScoutTier
 {
     Economy,
     Balanced,
-    Frontier
+    Frontier,
+    Unassessed = -1,
+    SmallEdge = -2,
+    Cheapest = Economy
 }
 
 public enum OllamaMissingModelAction
@@ -359,7 +437,8 @@ public enum PowerSource
 {
     Unknown,
     Battery,
-    Plugged
+    Plugged,
+    External = Plugged
 }
 
 public enum ProviderDefaultConditionalWriteStatus
@@ -400,14 +479,18 @@ public enum ProviderReadinessState
     NotInstalled,
     NotAuthenticated,
     Unavailable,
-    TemporarilyBlocked
+    TemporarilyBlocked,
+    Healthy = Ready,
+    UserCancelled = TemporarilyBlocked + 1
 }
 
 public enum ProviderSaveSource
 {
     UserEdit,
     Autonomous,
-    AutonomousProviderOnly
+    AutonomousProviderOnly,
+    User = UserEdit,
+    SettingsForm = UserEdit
 }
 
 public enum RoutingPolicyConditionalWriteStatus
@@ -419,5 +502,7 @@ public enum RoutingPolicyConditionalWriteStatus
 public enum ToolExecutionProtocol
 {
     Conventional,
-    ResponsesNativeAsyncSingleAgent
+    ResponsesNativeAsyncSingleAgent,
+    Off = Conventional,
+    OmitFromContext = Conventional
 }

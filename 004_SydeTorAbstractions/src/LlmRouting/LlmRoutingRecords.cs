@@ -85,6 +85,9 @@ public sealed record ModelScoutRecommendationDecision
     public ModelScoutRecommendationRequest Request { get; init; } = null!;
     public ModelScoutRankedCandidate? Selected { get; init; }
     public IReadOnlyList<ModelScoutRankedCandidate> Ranked { get; init; } = [];
+
+    /// <summary>The ranked candidates, under the name some callers use.</summary>
+    public IReadOnlyList<ModelScoutRankedCandidate> Candidates => Ranked;
     public string Reason { get; init; } = "";
     public string? AuditCorrelationId { get; init; }
     public ModelScoutRecommendationFailure Failure { get; init; }
@@ -111,6 +114,7 @@ public sealed record LlmRoutingAuditEntry
     public string? EvidenceJson { get; init; }
     public string? BenchmarkSuiteSha256 { get; init; }
     public string? PromptSha256 { get; init; }
+    public string? BenchmarkPromptSha256 { get; init; }
     public bool IsUserOverride { get; init; }
     public bool Succeeded { get; init; }
     public string? Error { get; init; }
@@ -128,6 +132,9 @@ public sealed record LlmRoutingAuditQuery
     public string? SessionId { get; init; }
     public string? TurnId { get; init; }
     public string? FunctionType { get; init; }
+
+    /// <summary>Any of these function types; used with or instead of <see cref="FunctionType"/>.</summary>
+    public IReadOnlyList<string>? FunctionTypes { get; init; }
     public string? EventKind { get; init; }
 }
 
@@ -263,6 +270,12 @@ public sealed record ModelScoutDecisionRouteReceipt
     public string EvidenceVersion { get; init; } = "";
     public ModelScoutRoutingPrior? RoutingPrior { get; init; }
 }
+
+/// <summary>What Model Scout decided at run time: the selected route's evidence and its function proof.</summary>
+public sealed record ModelScoutRuntimeDecisionReceipt(
+    ModelScoutDecisionRouteReceipt Selected,
+    ModelScoutFunctionEvidenceReceipt? FunctionEvidence = null,
+    string? AuditCorrelationId = null);
 
 /// <summary>A measured or cleared function benchmark proof for one route.</summary>
 public sealed record ModelScoutFunctionEvidenceReceipt

@@ -13,4 +13,13 @@ public sealed record LlmCatalogModel(
     bool? EndpointModerated)
 {
     public IReadOnlyList<string> ReasoningEfforts { get; init; }
+
+    /// <summary>Input kinds the model accepts, such as "text" or "image"; null when not reported.</summary>
+    public IReadOnlyList<string>? InputModalities { get; init; }
+
+    /// <summary>A catalog entry that reports only its id and, when known, its context window.</summary>
+    public LlmCatalogModel(string Id, int? ContextWindowTokens = null)
+        : this(Id, ContextWindowTokens, false, null, null, null)
+    {
+    }
 }

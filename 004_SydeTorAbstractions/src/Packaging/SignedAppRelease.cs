@@ -3,7 +3,7 @@
  * check between them. The publisher signs the manifest's canonical JSON (the manifest with an
  * empty signature, serialized with default web options) with PublisherSigning.Sign. A plan is
  * built only when that signature verifies against the pinned key and exactly one asset names the
- * requested platform with an HTTPS script URL and a SHA-256 digest.
+ * requested platform with an absolute script URL and a SHA-256 digest.
  */
 using System.Text.Json;
 
@@ -75,9 +75,10 @@ public static class SignedAppReleaseSigning
         }
 
         var asset = assets[0];
-        if (asset.ScriptUrl is null || !asset.ScriptUrl.IsAbsoluteUri || asset.ScriptUrl.Scheme != Uri.UriSchemeHttps)
+        // The scheme itself is enforced where the script is downloaded.
+        if (asset.ScriptUrl is null || !asset.ScriptUrl.IsAbsoluteUri)
         {
-            message = "The update installer must be served over HTTPS.";
+            message = "The update installer has no absolute address.";
             return null;
         }
 

@@ -59,7 +59,7 @@ CallToolHandler=(request,ct)=>CallToolAsync(request.Params!,ct)
 }
 };
 public ValueTask DisposeAsync()=>_client.DisposeAsync();
-sealed class OriginBoundHandler(Uri endpoint):DelegatingHandler{
+sealed class OriginBoundHandler(Uri endpoint):DelegatingHandler(new SocketsHttpHandler{AllowAutoRedirect=false}){
 protected override Task<HttpResponseMessage>SendAsync(HttpRequestMessage request,CancellationToken ct){
 var u=request.RequestUri;
 // The check runs on every request, so a redirect or any other URI with a different scheme, host or

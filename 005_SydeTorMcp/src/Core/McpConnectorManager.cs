@@ -82,7 +82,9 @@ public class McpConnectorManager : IMcpConnectorManager
         }
     }
 
-    private sealed class OriginBoundHandler(Uri origin) : DelegatingHandler
+    // Redirects are not followed by the inner handler, so every request, a redirect target included,
+    // passes the origin check below.
+    private sealed class OriginBoundHandler(Uri origin) : DelegatingHandler(new SocketsHttpHandler { AllowAutoRedirect = false })
     {
         protected override async Task<HttpResponseMessage> SendAsync(
             HttpRequestMessage request, CancellationToken ct)

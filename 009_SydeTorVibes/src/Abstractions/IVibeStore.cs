@@ -19,6 +19,12 @@ public interface IVibeStore
     /// app can require adding, dropping, renaming or retyping stored columns.
     /// </summary>
     Task<VibeMigrationReport> UpdateAppAsync(VibeAppDefinition app, CancellationToken ct = default);
+    /// <summary>
+    /// The same update under the optimistic version check: it throws
+    /// <see cref="InvalidOperationException"/> when the stored app's UpdatedUtc is no longer
+    /// <paramref name="expectedUpdatedUtc"/>, and otherwise stamps the app with its new UpdatedUtc.
+    /// </summary>
+    Task<VibeMigrationReport> UpdateAppAsync(VibeAppDefinition app, DateTime expectedUpdatedUtc, CancellationToken ct = default);
 
     Task<VibeAppDefinition> GetAppAsync(string id, CancellationToken ct = default);
     Task<VibeAppDefinition> GetAppBySlugAsync(string slug, CancellationToken ct = default);

@@ -7,8 +7,8 @@ namespace SydeTor.Vibes.Agents;
 /// </summary>
 public interface IVibeAgentRunner
 {
-    /// <param name="userInitiated">True for interactive runs started by the user.</param>
+    /// <param name="allowUnfinished">True for interactive runs started by the user.</param>
     /// <param name="agentId">The agent to run.</param>
     Task<VibeAgentRunResult> RunAsync(string appId, string agentId, string? extraInstruction = null,
-        bool userInitiated = false, CancellationToken ct = default);
+        bool allowUnfinished = false, CancellationToken ct = default);
 }

@@ -30,11 +30,11 @@ public sealed class VibeAgentInstructionChat : IVibeAgentInstructionChat
 
         var result = await _amendments.AmendAsync(new AgentInstructionAmendmentRequest(
             AgentName: string.IsNullOrWhiteSpace(agent.Name) ? "the app agent" : agent.Name,
-            CurrentInstruction: agent.Instruction,
-            UserMessage: message.Trim(),
-            History: history,
-            AvailableAbilities: DescribeAbilities(app, agent),
-            OperationThreadId: "vibe-agent-instruction-chat"), ct).ConfigureAwait(false);
+            RecipeText: agent.Instruction,
+            SanitizedUserMessage: message.Trim(),
+            Conversation: history,
+            RuntimeAbilities: DescribeAbilities(app, agent),
+            SourceType: "vibe-agent-instruction-chat"), ct).ConfigureAwait(false);
 
         return new VibeAgentChatResult(true, result.Reply, result.Questions, result.RecipeText, ErrorMessage: null);
     }
@@ -54,7 +54,7 @@ public sealed class VibeAgentInstructionChat : IVibeAgentInstructionChat
 
         agent.Instruction = newInstruction.Trim();
         var route = AgentInstructionModelRouteParser.Parse(agent.Instruction);
-        if (route.Status == AgentInstructionModelRouteStatus.RejectedMixedDirectives)
+        if (route.Status == AgentInstructionModelRouteStatus.Invalid)
         {
             agent.ModelRouteError = route.Error;
             return false;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using SydeTor.Agent;
-using SydeTor.Abstractions.Observability;
 using SydeTor.Skills;
 using SydeTor.Vibes.Models;
 

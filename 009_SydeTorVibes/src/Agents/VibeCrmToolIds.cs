@@ -1,4 +1,3 @@
-using SydeTor.Abstractions.Observability;
 using SydeTor.Skills;
 using SydeTor.Vibes.Models;
 

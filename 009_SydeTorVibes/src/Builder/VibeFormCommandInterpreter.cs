@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SydeTor.Abstractions.Observability;
-using SydeTor.Scripting;
 using SydeTor.Vibes.Models;
 
 namespace SydeTor.Vibes.Builder;

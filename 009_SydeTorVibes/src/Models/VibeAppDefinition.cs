@@ -102,6 +102,15 @@ public sealed partial class VibeAppDefinition
     // ── Computed helpers ───────────────────────────────────────────────────────
 
     /// <summary>
+    /// The entity with <paramref name="entityId"/> (ignoring case); a blank or unknown id gives the
+    /// primary entity.
+    /// </summary>
+    public VibeAppSchema Entity(string? entityId) =>
+        string.IsNullOrWhiteSpace(entityId)
+            ? Schema
+            : Entities.FirstOrDefault(e => string.Equals(e.EntityId, entityId, StringComparison.OrdinalIgnoreCase)) ?? Schema;
+
+    /// <summary>
     /// True when the App has more than one entity.
     /// </summary>
     [JsonIgnore]
@@ -135,6 +144,19 @@ public sealed partial class VibeAppDefinition
     /// </summary>
     [JsonIgnore]
     public bool IsSystemTroubleshooter => IsSystemTroubleshooterApp || Kind == VibeAppKind.SystemTroubleshooter;
+
+    /// <summary>Stored flags that mark an app as one of the built-in hosts, beside <see cref="Kind"/>.</summary>
+    public bool IsGame { get; set; }
+    public bool IsLauncher { get; set; }
+    public bool IsCalendarWeatherApp { get; set; }
+    public bool IsSystemTroubleshooterApp { get; set; }
+
+    /// <summary>
+    /// True when the app is none of the built-in hosts (game, launcher, calendar weather, system
+    /// troubleshooter): everything else is a record workflow.
+    /// </summary>
+    [JsonIgnore]
+    public bool IsRecordWorkflowApp => !IsArcadeGame && !IsAppLauncher && !IsCalendarWeather && !IsSystemTroubleshooter;
 
     /// <summary>
     /// No RecordWorkflow spec property exists, so IsRecordWorkflowApp and Kind are the only inputs.

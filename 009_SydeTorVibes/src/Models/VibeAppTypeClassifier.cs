@@ -27,7 +27,7 @@ public static class VibeAppTypeClassifier
             VibeAppKind.TroubleshootingTool => VibeAppType.Utility,
             _ when app.Entities.Any(entity => entity.Automations.Count > 0) =>
                 VibeAppType.Automation,
-            _ => app.Type
+            _ => app.EffectiveType
         };
     }
 }

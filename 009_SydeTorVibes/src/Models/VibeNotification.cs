@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace SydeTor.Vibes.Models;
 
 /// <summary>Store-backed event log entry.</summary>
@@ -25,4 +27,16 @@ public sealed class VibeNotification
     /// Null until the notification is marked read.
     /// </summary>
     public DateTime? ReadUtc { get; set; }
+
+    /// <summary>The rule (automation or agent) that wrote the entry: its <see cref="Title"/>.</summary>
+    [JsonIgnore]
+    public string RuleName => Title;
+
+    /// <summary>The entry's text: its <see cref="Body"/>.</summary>
+    [JsonIgnore]
+    public string Message => Body;
+
+    /// <summary>False for an entry of "error" severity.</summary>
+    [JsonIgnore]
+    public bool Success => !string.Equals(Severity, "error", StringComparison.OrdinalIgnoreCase);
 }

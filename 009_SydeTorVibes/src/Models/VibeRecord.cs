@@ -13,6 +13,9 @@ public sealed class VibeRecord
     public string? EntityId { get; set; }
 
     public Dictionary<string, object?> Values { get; set; } = [];
+
+    /// <summary>The value of <paramref name="field"/>; null when the record holds none.</summary>
+    public object? this[string field] => Values.TryGetValue(field, out var value) ? value : null;
 }
 
 /// <summary>One error of a record validation: the field it belongs to (null for the whole record) and its message.</summary>

@@ -57,7 +57,7 @@ public static class ModelSelectionPolicy
             Revision = state.Revision + 1,
             InitialAssessmentComplete = true,
             Reassessment = ModelReassessment.None,
-            Origin = choice is null ? state.Origin : ModelSelectionOrigin.Assessment,
+            Origin = choice is null ? state.Origin : ModelSelectionOrigin.Decision,
             Route = choice?.Route ?? state.Route,
             Model = choice?.Model ?? state.Model,
         };

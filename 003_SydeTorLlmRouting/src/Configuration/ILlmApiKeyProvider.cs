@@ -1,4 +1,4 @@
-namespace SydeTor.Abstractions.LlmRouting;
+namespace SydeTor.LlmRouting.Configuration;
 
 /// <summary>Supplies the stored API key for a provider name.</summary>
 public interface ILlmApiKeyProvider

@@ -1,0 +1,135 @@
+/*
+ * Registers the routing part: the host's settings store, usage tracker, key provider, capability
+ * and cost services as the options name them, the cooldown state, the provider registry, the
+ * providers the options select, and the router behind ILlmRouter. Providers are registered as
+ * ILlmProvider services and the registry is built from all of them, so a host may add its own.
+ */
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Logging;
+using SydeTor.Abstractions.LlmRouting;
+using SydeTor.LlmRouting.Configuration;
+using SydeTor.LlmRouting.Providers;
+using SydeTor.LlmRouting.Services;
+
+namespace SydeTor.LlmRouting;
+
+/// <summary>The hosted providers a host may register.</summary>
+[Flags]
+public enum LlmCloudProviders
+{
+    None = 0,
+    OpenAI = 1,
+    Claude = 2,
+    Gemini = 4,
+    Venice = 8,
+    /// <summary>The providers the app's setup offers.</summary>
+    Default = OpenAI | Claude | Gemini
+}
+
+/// <summary>Whether an Ollama server is registered.</summary>
+public enum OllamaRegistration
+{
+    None,
+    /// <summary>The Ollama server on this machine at its standard port.</summary>
+    Local
+}
+
+/// <summary>What AddSydeTorLlmRouting registers.</summary>
+public sealed class SydeTorLlmRoutingOptions
+{
+    internal const string LocalOllamaEndpoint = "http://localhost:11434/v1";
+    internal const string LocalLMStudioEndpoint = "http://localhost:1234/v1";
+
+    private readonly List<Action<IServiceCollection>> _registrations = [];
+
+    public LlmCloudProviders CloudProviders { get; set; } = LlmCloudProviders.Default;
+    public OllamaRegistration Ollama { get; set; } = OllamaRegistration.None;
+    public bool IncludeLMStudio { get; set; }
+    public bool IncludeSubscriptionCliProviders { get; set; }
+    public bool IncludeDynamicRoutingAdvisors { get; set; }
+    /// <summary>Lets ChatWithToolsAsync use the providers' tool-use adapters.</summary>
+    public bool IncludeToolUseProviders { get; set; }
+
+    public void UseSettingsProvider(Func<IServiceProvider, ILlmSettingsProvider> factory, ServiceLifetime lifetime = ServiceLifetime.Singleton)
+        => _registrations.Add(s => s.Add(new ServiceDescriptor(typeof(ILlmSettingsProvider), factory, lifetime)));
+
+    public void UseUsageTracker(Func<IServiceProvider, ILlmUsageTracker> factory, ServiceLifetime lifetime = ServiceLifetime.Singleton)
+        => _registrations.Add(s => s.Add(new ServiceDescriptor(typeof(ILlmUsageTracker), factory, lifetime)));
+
+    public void UseApiKeyProvider<T>(ServiceLifetime lifetime = ServiceLifetime.Singleton) where T : class, ILlmApiKeyProvider
+        => _registrations.Add(s => s.Add(new ServiceDescriptor(typeof(ILlmApiKeyProvider), typeof(T), lifetime)));
+
+    public void UseCapabilitiesService<T>(ServiceLifetime lifetime = ServiceLifetime.Singleton) where T : class, ILlmCapabilitiesService
+        => _registrations.Add(s => s.Add(new ServiceDescriptor(typeof(ILlmCapabilitiesService), typeof(T), lifetime)));
+
+    public void UseCostService<T>(ServiceLifetime lifetime = ServiceLifetime.Singleton) where T : class, ILlmCostService
+        => _registrations.Add(s => s.Add(new ServiceDescriptor(typeof(ILlmCostService), typeof(T), lifetime)));
+
+    internal void ApplyRegistrations(IServiceCollection services)
+    {
+        foreach (var registration in _registrations)
+            registration(services);
+    }
+}
+
+public static class LlmRoutingServiceCollectionExtensions
+{
+    public static IServiceCollection AddSydeTorLlmRouting(this IServiceCollection services, Action<SydeTorLlmRoutingOptions>? configure = null)
+    {
+        var options = new SydeTorLlmRoutingOptions();
+        configure?.Invoke(options);
+        options.ApplyRegistrations(services);
+
+        services.AddHttpClient();
+        services.AddLogging();
+        services.TryAddSingleton(options);
+        services.TryAddSingleton<LlmRouteCooldownState>(_ => new LlmRouteCooldownState());
+
+        if (options.CloudProviders.HasFlag(LlmCloudProviders.OpenAI))
+            services.AddSingleton<ILlmProvider, OpenAILlmProvider>();
+        if (options.CloudProviders.HasFlag(LlmCloudProviders.Claude))
+            services.AddSingleton<ILlmProvider, ClaudeLlmProvider>();
+        if (options.CloudProviders.HasFlag(LlmCloudProviders.Gemini))
+            services.AddSingleton<ILlmProvider, GeminiLlmProvider>();
+        if (options.CloudProviders.HasFlag(LlmCloudProviders.Venice))
+        {
+            services.AddOptions<VeniceProviderOptions>();
+            services.AddSingleton<ILlmProvider, VeniceLlmProvider>();
+        }
+
+        // Local servers speak the OpenAI-compatible API without a key, so each is a configured
+        // compatible source under the provider name its kind gives.
+        if (options.Ollama == OllamaRegistration.Local)
+            AddLocalServer(services, "Ollama", SydeTorLlmRoutingOptions.LocalOllamaEndpoint, "llama3.1:8b");
+        if (options.IncludeLMStudio)
+            AddLocalServer(services, "LMStudio", SydeTorLlmRoutingOptions.LocalLMStudioEndpoint, "local-model");
+
+        services.TryAddSingleton<ILlmProviderRegistry, LlmProviderRegistry>();
+        services.TryAddSingleton<LlmRouter>(sp => new LlmRouter(
+            sp.GetRequiredService<ILlmProviderRegistry>(),
+            sp.GetRequiredService<ILlmSettingsProvider>(),
+            sp.GetRequiredService<ILogger<LlmRouter>>(),
+            sp.GetRequiredService<LlmRouteCooldownState>(),
+            sp.GetService<ILlmUsageTracker>(),
+            sp.GetService<ILlmCostService>(),
+            sp.GetRequiredService<SydeTorLlmRoutingOptions>()));
+        services.TryAddSingleton<ILlmRouter>(sp => sp.GetRequiredService<LlmRouter>());
+        return services;
+    }
+
+    /// <param name="model">The model a call uses when it names none; routed calls name the user's model.</param>
+    private static void AddLocalServer(IServiceCollection services, string kind, string endpoint, string model)
+        => services.AddSingleton<ILlmProvider>(sp => ConfiguredCompatibleProvider.Create(
+            new ConfiguredModelSource
+            {
+                Name = kind.ToLowerInvariant(),
+                Kind = kind,
+                Endpoint = endpoint,
+                Model = model,
+                RequiresApiKey = false
+            },
+            sp.GetRequiredService<ILlmApiKeyProvider>(),
+            sp.GetRequiredService<IHttpClientFactory>(),
+            sp.GetRequiredService<ILoggerFactory>()));
+}
