@@ -1,8 +1,9 @@
 /*
  * Registers the routing part: the host's settings store, usage tracker, key provider, capability
  * and cost services as the options name them, the cooldown state, the provider registry, the
- * providers the options select, and the router behind ILlmRouter. Providers are registered as
+ * providers the options select, the lane route selector, and the router behind ILlmRouter. Providers are registered as
  * ILlmProvider services and the registry is built from all of them, so a host may add its own.
+ * AddSydeTorModelScout adds Model Scout over the host's candidate source.
  */
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -106,6 +107,7 @@ public static class LlmRoutingServiceCollectionExtensions
             AddLocalServer(services, "LMStudio", SydeTorLlmRoutingOptions.LocalLMStudioEndpoint, "local-model");
 
         services.TryAddSingleton<ILlmProviderRegistry, LlmProviderRegistry>();
+        services.TryAddSingleton<ILaneRouteSelector, Routing.LaneRouteSelector>();
         services.TryAddSingleton<LlmRouter>(sp => new LlmRouter(
             sp.GetRequiredService<ILlmProviderRegistry>(),
             sp.GetRequiredService<ILlmSettingsProvider>(),
@@ -115,6 +117,15 @@ public static class LlmRoutingServiceCollectionExtensions
             sp.GetService<ILlmCostService>(),
             sp.GetRequiredService<SydeTorLlmRoutingOptions>()));
         services.TryAddSingleton<ILlmRouter>(sp => sp.GetRequiredService<LlmRouter>());
+        return services;
+    }
+
+    /// <summary>Registers Model Scout with the host's candidate source; further sources may be added as IModelScoutCandidateSource.</summary>
+    public static IServiceCollection AddSydeTorModelScout<TCandidateSource>(this IServiceCollection services)
+        where TCandidateSource : class, IModelScoutCandidateSource
+    {
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<IModelScoutCandidateSource, TCandidateSource>());
+        services.TryAddSingleton<IModelScout, ModelScout>();
         return services;
     }
 

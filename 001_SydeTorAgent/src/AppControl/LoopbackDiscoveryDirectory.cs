@@ -59,6 +59,8 @@ public sealed class LoopbackDiscoveryDirectory{
   return null;
  }
  public IReadOnlyList<AppControlEndpoint> List()=>System.IO.Directory.Exists(Directory)?System.IO.Directory.EnumerateFiles(Directory,"*.json").Select(f=>Find(Path.GetFileNameWithoutExtension(f))!).OfType<AppControlEndpoint>().ToList():[];
+ /// Read-only listing for discovery-only directories: live records are returned and stale files are left in place.
+ public IReadOnlyList<AppControlEndpoint> List(bool readOnly)=>!readOnly?List():System.IO.Directory.Exists(Directory)?System.IO.Directory.EnumerateFiles(Directory,"*.json").Select(Read).OfType<AppControlEndpoint>().Where(IsLive).ToList():[];
  /// <summary>
  /// Start times within 2 seconds count as the same process; a record with no start time is live
  /// while its process id exists.

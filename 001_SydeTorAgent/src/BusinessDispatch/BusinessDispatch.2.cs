@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using SydeTor.Abstractions;
-using SydeTor.Llm;
 
 namespace SydeTor.Agent.BusinessDispatch;
 

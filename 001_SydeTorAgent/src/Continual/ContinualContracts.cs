@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.HarnessLearning;
 
 namespace SydeTor.Agent.Continual;
 

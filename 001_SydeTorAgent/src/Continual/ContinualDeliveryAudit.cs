@@ -11,6 +11,7 @@ namespace SydeTor.Agent.Continual;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using SydeTor.Abstractions.Llm;
 
 public sealed class ContinualDeliveryAudit
 {

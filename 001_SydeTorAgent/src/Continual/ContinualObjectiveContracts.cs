@@ -6,9 +6,7 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using SydeTor.Abstractions.Security;
-using SydeTor.Agent.Llm.Models;
 using SydeTor.Agent.Runtime;
-using SydeTor.Agent.Runtime.Skills;
 
 namespace SydeTor.Agent.Continual;
 

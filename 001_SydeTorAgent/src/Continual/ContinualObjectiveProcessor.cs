@@ -3,7 +3,6 @@ using System.Security;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
-using SydeTor.Abstractions.Skills;
 using SydeTor.Agent.Continual;
 
 namespace SydeTor.Agent.Continual;
@@ -119,6 +118,84 @@ public sealed partial class ContinualObjectiveProcessor : IContinualObjectivePro
             results.Add(await ProcessAsync(objective.Id, ownerId, ct));
         }
         return results;
+    }
+
+    /// <summary>
+    /// Claims one due objective for this owner and runs one bounded pass: reverification when a
+    /// saved result awaits verification, otherwise one execution. A heartbeat keeps the lease and
+    /// a watcher enforces the mission deadline while the pass runs.
+    /// </summary>
+    public async Task<ContinualObjectiveProcessResult> ProcessAsync(Guid objectiveId, string ownerId, CancellationToken ct = default)
+    {
+        if (string.IsNullOrWhiteSpace(ownerId))
+        {
+            throw new ArgumentException("A processor owner id is required.", nameof(ownerId));
+        }
+        var objective = await _store.GetAsync(objectiveId, ct);
+        if (objective is null)
+        {
+            return Result(objectiveId, ContinualObjectiveProcessDisposition.Busy, null, executed: false, reverified: false,
+                "The objective does not exist.");
+        }
+        if (objective.Status == ContinualObjectiveStatus.Idle)
+        {
+            return Result(objectiveId, ContinualObjectiveProcessDisposition.Stopped, objective.Status, executed: false, reverified: false);
+        }
+        var lease = await _store.TryClaimAsync(
+            objectiveId, objective.Version, ownerId, _time.GetUtcNow(), _stateMachine.NewLeaseExpiry(), ct);
+        if (lease is null)
+        {
+            return Result(objectiveId, ContinualObjectiveProcessDisposition.Busy, objective.Status, executed: false, reverified: false);
+        }
+        // The claim bumps the attempt and version, so the run works from the claimed row.
+        var claimed = await _store.GetAsync(objectiveId, ct) ?? objective;
+        var reverify = objective.Status == ContinualObjectiveStatus.VerificationPending || objective.VerificationCandidatePending;
+        using var execution = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        if (!_executionControl.TryRegister(objectiveId, execution))
+        {
+            return Result(objectiveId, ContinualObjectiveProcessDisposition.Busy, claimed.Status, executed: false, reverified: false);
+        }
+        var heartbeat = new HeartbeatState();
+        var deadline = new DeadlineState();
+        var heartbeatTask = RunHeartbeatAsync(claimed, lease.Token, execution, heartbeat);
+        var deadlineTask = WatchDeadlineAsync(objectiveId, execution, deadline);
+        try
+        {
+            return reverify
+                ? await ReverifyAsync(claimed, lease.Token, execution.Token)
+                : await ExecuteAsync(claimed, lease.Token, execution.Token);
+        }
+        catch (ContinualObjectiveLeaseLostException)
+        {
+            return await LeaseLostOrStoppedAsync(objectiveId, executed: !reverify, reverified: reverify);
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            // The run was cut short by this process, not by shutdown: a passed deadline or a
+            // vanished budget ends it, a lost lease or a stop leaves the durable state as it is.
+            if (deadline.Expired || deadline.Fault is not null)
+            {
+                return await ApplyTerminalErrorAsync(
+                    claimed,
+                    lease.Token,
+                    deadline.Fault ?? "The mission deadline passed before the work finished.",
+                    executed: !reverify,
+                    CancellationToken.None);
+            }
+            return await LeaseLostOrStoppedAsync(objectiveId, executed: !reverify, reverified: reverify);
+        }
+        finally
+        {
+            await execution.CancelAsync();
+            try { await Task.WhenAll(heartbeatTask, deadlineTask); }
+            catch (OperationCanceledException) { }
+            _executionControl.Release(objectiveId, execution);
+            if (claimed.Mission?.BudgetReference is { Length: > 0 } budgetReference)
+            {
+                await ReleaseUndispatchedBudgetReservationsAsync(
+                    objectiveId, budgetReference, claimed.PartitionKey, CancellationToken.None);
+            }
+        }
     }
 
     public async Task<bool> StopAsync(Guid objectiveId, string reason = "Stopped by the user.", CancellationToken ct = default)

@@ -1,5 +1,3 @@
-using SydeTor.Abstractions.Authentication;
-using SydeTor.Abstractions.Capabilities;
 using SydeTor.LlmRouting;
 using SydeTor.Skills;
 using System.Threading.Channels;

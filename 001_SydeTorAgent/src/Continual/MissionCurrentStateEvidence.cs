@@ -39,7 +39,9 @@ public enum MissionControl { Pause, Resume, Cancel }
 public enum MissionEffect
 {
     None=0, Inspect=1, Modify=2, Remove=4, Execute=8, Install=16,
-    Send=32, Deploy=64, Financial=128, DestroyProductionData=256
+    Send=32, Deploy=64, Financial=128, DestroyProductionData=256,
+    // Effects that only an explicit grant confers.
+    Destructive=512, Autonomy=1024, CredentialAccess=2048, Security=4096
 }
 
 public enum MissionEvidenceKind

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using SydeTor.Agent.Runtime;
-using SydeTor.HarnessLearning;
 
 namespace SydeTor.Agent.Continual;
 

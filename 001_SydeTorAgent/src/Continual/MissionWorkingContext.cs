@@ -4,6 +4,7 @@
  * change to any of them changes it.
  */
 using System.Text.Json;
+using SydeTor.Agent.ToolUseEngine;
 
 namespace SydeTor.Agent.Continual;
 

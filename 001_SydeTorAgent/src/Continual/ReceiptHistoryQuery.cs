@@ -1,4 +1,3 @@
-using SydeTor.HarnessLearning;
 
 namespace SydeTor.Agent.Continual;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using SydeTor.Models;
 
 namespace SydeTor.Agent.Delivery;
 

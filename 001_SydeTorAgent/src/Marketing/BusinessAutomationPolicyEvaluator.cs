@@ -36,8 +36,8 @@ public static class BusinessAutomationPolicyEvaluator
         // here.
         return kind switch
         {
-            BusinessAutomationActionKind.SourceLead or BusinessAutomationActionKind.EnrichLead or BusinessAutomationActionKind.DraftOutreach => false,
-            BusinessAutomationActionKind.PublishPost or BusinessAutomationActionKind.SendOutreach or BusinessAutomationActionKind.CreateInvoice or BusinessAutomationActionKind.ChargePayment or BusinessAutomationActionKind.RefundPayment => true,
+            BusinessAutomationActionKind.Research or BusinessAutomationActionKind.SaveProspect or BusinessAutomationActionKind.QualifyProspect => false,
+            BusinessAutomationActionKind.FollowProspect or BusinessAutomationActionKind.SendMessage or BusinessAutomationActionKind.PublishContent or BusinessAutomationActionKind.ScheduleMeeting or BusinessAutomationActionKind.IssueProposal => true,
             _ => throw new ArgumentOutOfRangeException(nameof(kind))
         };
     }
@@ -119,7 +119,7 @@ public static class BusinessAutomationPolicyEvaluator
         // Review is checked after both limits, so a reviewed action can still be refused for
         // usage. Internal actions never need review.
         if (external &&
-            policy.Mode == BusinessAutomationMode.ReviewFirst &&
+            policy.Mode == BusinessAutomationMode.Review &&
             !context.ExactActionReviewed)
         {
             return new BusinessAutomationDecision(

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using SydeTor.Skills;
-using SydeTor.LlmRouting.Core;
 using SydeTor.Abstractions;
 
 namespace SydeTor.Agent.Marketing;

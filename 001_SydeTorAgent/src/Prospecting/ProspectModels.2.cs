@@ -60,6 +60,14 @@ namespace SydeTor.Agent.Prospecting
         public ProspectProviderError Category { get; }
         public TimeSpan? RetryAfter { get; }
 
+        public ProspectProviderException(string providerId, ProspectProviderError category, TimeSpan? retryAfter = null)
+            : base($"Prospecting provider '{providerId}' failed: {category}.")
+        {
+            ProviderId = providerId;
+            Category = category;
+            RetryAfter = retryAfter;
+        }
+
         /// <summary>Cost/fraud guard: true only for a pre-send safety fence.</summary>
         public bool NoExternalEffect { get; init; }
     }

@@ -29,7 +29,7 @@ public abstract class ProspectProviderHttp(HttpClient client) : IProspectingProv
         var retry = response.Headers.RetryAfter?.Delta ?? (response.Headers.RetryAfter?.Date is { } d ? d - DateTimeOffset.UtcNow : null);
         if (retry < TimeSpan.Zero) retry = TimeSpan.Zero;
         if (response.StatusCode is System.Net.HttpStatusCode.NotFound or System.Net.HttpStatusCode.NoContent) return null;
-        if (response.StatusCode == System.Net.HttpStatusCode.Accepted) throw new ProspectProviderException(Metadata.Id, ProspectProviderError.Accepted, retry ?? TimeSpan.FromMinutes(1));
+        if (response.StatusCode == System.Net.HttpStatusCode.Accepted) throw new ProspectProviderException(Metadata.Id, ProspectProviderError.Pending, retry ?? TimeSpan.FromMinutes(1));
         if (!response.IsSuccessStatusCode) throw new ProspectProviderException(Metadata.Id, response.StatusCode switch {
             System.Net.HttpStatusCode.Unauthorized => ProspectProviderError.Authentication,
             System.Net.HttpStatusCode.Forbidden => Metadata.Id == "hunter" ? ProspectProviderError.PlanRestriction : ProspectProviderError.Authorization,
@@ -50,7 +50,7 @@ public abstract class ProspectProviderHttp(HttpClient client) : IProspectingProv
             using var document = JsonDocument.Parse(buffer.ToArray(), new JsonDocumentOptions { MaxDepth = 64 });
             return document.RootElement.Clone();
         }
-        catch (JsonException) { throw new ProspectProviderException(Metadata.Id, ProspectProviderError.Schema); }
+        catch (JsonException) { throw new ProspectProviderException(Metadata.Id, ProspectProviderError.InvalidResponse); }
         catch (HttpRequestException) { throw new ProspectProviderException(Metadata.Id, ProspectProviderError.Network); }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new ProspectProviderException(Metadata.Id, ProspectProviderError.Network); }
     }

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using SydeTor.Contracts;
 namespace SydeTor.Agent.Prospecting;public sealed record ProspectFieldLookup(string Operation,int PersonIndex=-1);
 public static class ProspectSimilarityPolicy{public const string Version="prospect-similarity.v1";static bool CurrentAssertion(ProspectAssertion a,ProspectSimilarityOptions options,DateTimeOffset now)=>a.RetrievedAt<=now&&a.RetrievedAt>=now.AddDays(-options.MaximumEvidenceAgeDays)&&(a.ObservedAt is not DateTimeOffset observed||(observed<=now&&observed>=now.AddDays(-options.MaximumEvidenceAgeDays)))&&(a.ExpiresAt is not {} expires||expires>now)&&Uri.TryCreate(a.SourceReference,UriKind.Absolute,out var assertionUri)&&assertionUri.Scheme is "http" or "https";
  static bool CurrentTechnology(ProspectTechnology t,ProspectSimilarityOptions options,DateTimeOffset now)=>!string.IsNullOrWhiteSpace(t.Name)&&t.RetrievedAt<=now&&t.RetrievedAt>=now.AddDays(-options.MaximumEvidenceAgeDays)&&(t.ObservedAt is not DateTimeOffset observed||(observed<=now&&observed>=now.AddDays(-options.MaximumEvidenceAgeDays)))&&Uri.TryCreate(t.SourceReference,UriKind.Absolute,out var technologyUri)&&technologyUri.Scheme is "http" or "https";

@@ -38,6 +38,9 @@ public enum ProspectProviderError
     InvalidRequest,
     InvalidResponse,
     Pending,
+    MissingCredential,
+    Network,
+    Authorization,
 }
 
 public interface IProspectingProvider

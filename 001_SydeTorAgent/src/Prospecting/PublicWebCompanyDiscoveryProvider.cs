@@ -97,7 +97,7 @@ public sealed class PublicWebCompanyDiscoveryProvider : IObservedCompanyDiscover
             var evidence = page.BusinessStructure;
             if (evidence is null || evidence.SourceUrl != page.Url
                 || evidence.TextSha256 != TextHash(page.Text)
-                || evidence.Kind == LeadBusinessPageKind.Insufficient)
+                || evidence.Kind == LeadBusinessPageKind.Unknown)
             { failures++; attempts.Add(new(anchor.AbsoluteUri, "Could not confirm this business owns the page")); continue; }
             // Publishers and directories are research signals only; they
             // are not service prospects of the customer's ICP. Deciding

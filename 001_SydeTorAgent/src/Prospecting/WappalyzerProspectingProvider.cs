@@ -4,7 +4,7 @@ public sealed class WappalyzerProspectingProvider(HttpClient client)
     : ProspectProviderHttp(client), ITechnologyIntelligenceProvider
 {
     public override ProspectProviderMetadata Metadata { get; } = new(
-        "wappalyzer", "Wappalyzer", ProspectCapability.TechnologyIntelligence,
+        "wappalyzer", "Wappalyzer", ProspectCapability.Technologies,
         "https://www.wappalyzer.com/docs/api/v2/lookup/",
         "Business plan required. Synchronous non-recursive lookup only; empty results are not successful enrichment.",
         "Wappalyzer credit", 1m, 600, 10,

@@ -1,0 +1,8 @@
+namespace SydeTor.Agent.Business;
+
+public enum OperatorWorkOccupancyDecisionKind
+{
+    Defer,
+    AcquireNewOccupancy,
+    JoinOwnObjective,
+}

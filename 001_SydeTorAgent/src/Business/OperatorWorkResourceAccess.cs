@@ -1,0 +1,7 @@
+namespace SydeTor.Agent.Business;
+
+public enum OperatorWorkResourceAccess
+{
+    Read,
+    Write,
+}

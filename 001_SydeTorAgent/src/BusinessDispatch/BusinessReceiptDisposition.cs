@@ -1,0 +1,7 @@
+namespace SydeTor.Agent.BusinessDispatch;
+
+/// <summary>Who issued a provider receipt.</summary>
+public enum BusinessReceiptDisposition
+{
+    Provider,
+}

@@ -1,0 +1,6 @@
+namespace SydeTor.Agent.BusinessScenarios;
+
+/// <summary>Status of a simulated delivery.</summary>
+public enum SimulatedDeliveryStatus
+{
+}
