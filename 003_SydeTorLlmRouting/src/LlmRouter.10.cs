@@ -9,17 +9,11 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SydeTor.Abstractions.Config;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using SydeTor.Abstractions.Json;
 using SydeTor.Abstractions.LlmRouting;
 using System.Security.Cryptography;
 using System.Collections.Concurrent;
-using SydeTor.Abstractions.Storage;
-using SydeTor.Security.Redaction;
-using SydeTor.Abstractions.InboundRedaction;
-using SydeTor.Abstractions.Evidence;
 using SydeTor.Abstractions.Budgets;
 
 namespace SydeTor.LlmRouting;

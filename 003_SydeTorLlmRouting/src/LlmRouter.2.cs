@@ -12,7 +12,6 @@ using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using SydeTor.Abstractions.Budgets;
-using SydeTor.Abstractions.Capabilities;
 using SydeTor.Abstractions.LlmRouting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

@@ -14,7 +14,6 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using SydeTor.Abstractions.Budgets;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.LlmRouting.Extensions;
 using SydeTor.LlmRouting.Providers;
 using SydeTor.LlmRouting.Services;
 
@@ -136,7 +135,7 @@ public partial class LlmRouter : ILlmRouter
                         blockWeakerPolicyFallback = fallback.BlockWeakerPolicyFallback
                             || (options?.BlockWeakerPolicyFallback ?? false),
                         requireCurrentFunctionEvidence =
-                            fallback.RequireCurrentFunctionEvidence
+                            fallback.RequireCurrentFunctionEvidence == true
                             || (options?.RequireCurrentFunctionEvidence ?? false),
                         disableFallback = options?.DisableFallback ?? false,
                         overrideProvenance = options?.OverrideProvenance.ToString(),

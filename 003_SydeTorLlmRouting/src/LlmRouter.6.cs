@@ -12,10 +12,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using SydeTor.Abstractions.Budgets;
-using SydeTor.Abstractions.ExceptionIntelligence;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.Abstractions.WebSearch;
-using SydeTor.Infrastructure.Resilience;
 using SydeTor.LlmRouting.Configuration;
 
 namespace SydeTor.LlmRouting;
@@ -32,7 +29,7 @@ public partial class LlmRouter : ILlmRouter
         {
             // When no recorder is configured the null-coalescing yields a completed task, so the
             // record still counts as durably recorded and the monitor is not consulted.
-            await (_usageRecorder?.RecordAsync(record) ?? Task.CompletedTask).ConfigureAwait(false);
+            await (_usageRecorder?.TrackUsageAsync(record) ?? Task.CompletedTask).ConfigureAwait(false);
             wasDurablyRecorded = true;
         }
         catch (MissionBudgetExceededException)
@@ -192,7 +189,7 @@ public partial class LlmRouter : ILlmRouter
             // Scout research requests and lane-router selections skip the hard-requirement
             // fallback.
             if (!IsScoutResearchRequest(options) && !selection.SelectedByLaneRouter)
-                selection = await EnsureHardRequirementsOrFallbackAsync(functionType, prompt, selection, isVisionRequest, options)
+                selection = await CarriedForwardRouteRequirementFallbackAsync(functionType, prompt, selection, isVisionRequest, options)
                     .ConfigureAwait(false);
             if (!selection.SelectedByLaneRouter)
                 selection = await AdmitScoutSelectionAsync(

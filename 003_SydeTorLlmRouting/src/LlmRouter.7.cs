@@ -149,7 +149,7 @@ public partial class LlmRouter : ILlmRouter
             // The first local inventory member of the same provider is treated as the active
             // default; if there is none, the override is kept unchanged.
             var active = laneInventory.FirstOrDefault(member =>
-                member.IsLocalProvider
+                member.IsLocal
                 && MemberMatchesProvider(member, provider));
             if (active is not null)
             {
@@ -182,7 +182,7 @@ public partial class LlmRouter : ILlmRouter
         // An unknown power state, including having no system activity service, counts as not on
         // battery.
         var onBatteryPower = powerSnapshot is not null
-            && powerSnapshot.Power == PowerSource.Battery;
+            && powerSnapshot.PowerSource == PowerSource.Battery;
         // Up to four candidates are requested, but only the first two are used below.
         var request = new LaneRouteSelectionRequest
         {

@@ -1,19 +1,24 @@
 /*
- * The router's call path. A call for a function type goes to the caller's explicit override, else
- * to the stored preference for the function, else to the first enabled provider in settings that
- * has a default model. The stored fallback is tried when the primary route fails or is cooling
- * down, unless the caller disabled fallback. A failed attempt that looks temporary (429, 5xx,
- * network) or is an authentication failure puts the route, or for authentication the whole
- * provider, into cooldown in LlmRouteCooldownState; a success clears it. When every route fails
- * the call throws LlmFailoverException if more than one route was tried, else
- * LlmProviderHttpException with the failure's category. Usage is recorded through
- * the usage tracker when one is registered, priced by the cost service when one is registered.
+ * The router's call path. Each call is routed by SelectOptimalModelAsync (tool-use turns by
+ * SelectForToolUseAsync, then held to native tool use), then the selected route and its fallback
+ * are tried in turn. A route that is cooling down is skipped; before a fallback runs its selection
+ * receipt is committed, and a route that breaks a local-only privacy demand is refused. Every
+ * physical call is bracketed by the execution-started and execution receipts, and its usage is
+ * recorded through the usage tracker, priced by the cost service when one is registered. A failed
+ * attempt that looks temporary (429, 5xx, network) or is an authentication failure puts the route,
+ * or for authentication the whole provider, into cooldown; a success clears it. When every route
+ * fails, operators are alerted and the call throws LlmFailoverException if more than one route was
+ * tried, else LlmProviderHttpException with the failure's category. A typed reply that does not
+ * parse is asked of the fallback route and then repaired through Model Scout. Embeddings go
+ * through EmbedAsync.
  */
+using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.LlmRouting.Providers;
+using SydeTor.LlmRouting.Configuration;
+using SydeTor.LlmRouting.Routing;
 using SydeTor.LlmRouting.Services;
 
 namespace SydeTor.LlmRouting;
@@ -21,15 +26,34 @@ namespace SydeTor.LlmRouting;
 public partial class LlmRouter : ILlmRouter
 {
     private static readonly AsyncLocal<bool> BoundedPhysicalTransport = new();
-    private static readonly JsonSerializerOptions TypedJsonOptions = new(JsonSerializerDefaults.Web);
 
     private readonly ILlmProviderRegistry _providerRegistry;
     private readonly ILlmSettingsProvider _settingsProvider;
     private readonly ILogger<LlmRouter> _logger;
     private readonly LlmRouteCooldownState _cooldowns;
-    private readonly ILlmUsageTracker? _usageTracker;
+    private readonly ILlmUsageTracker? _usageRecorder;
     private readonly ILlmCostService? _costService;
     private readonly SydeTorLlmRoutingOptions _routingOptions;
+    private readonly ILlmRoutingAuditStore? _routingAuditStore;
+    private readonly IModelScout? _modelScout;
+    private readonly IRoutingPolicyStore? _routingPolicyStore;
+    private readonly IBudgetPressureSource? _budgetPressureSource;
+    private readonly ILlmRoutingGovernor? _routingGovernor;
+    private readonly IReadOnlyList<ILlmRoutePolicyAdvisor> _routeAdvisors;
+    private readonly ILlmOperationalAlertSink? _operationalAlerts;
+    private readonly ISystemActivitySignal? _systemActivity;
+    private readonly ILaneRouteSelector _laneRouteSelector;
+    private readonly LaneRouteRuntime _lane;
+    private readonly ILaneInventorySnapshotBuilder _laneInventoryBuilder;
+    private readonly bool _laneInventoryAvailable;
+    private readonly IModelCatalogProvider? _modelCatalogProvider;
+    private readonly ILlmLanePreferenceStore? _lanePreferenceStore;
+    private readonly ILaneFrontierGateQuery? _laneFrontierGate;
+    private readonly RoutingCredentialProvider _credentialProvider;
+    private readonly ProviderQuotaTracker _quota;
+    private readonly RoutedImageGenerationService _imageProvider;
+    private readonly LlmRoutingTimeouts _timeouts;
+    private readonly ConcurrentDictionary<string, ModelScoutWarmRoute> _warmRoutes = new(StringComparer.OrdinalIgnoreCase);
 
     public LlmRouter(
         ILlmProviderRegistry providerRegistry,
@@ -38,15 +62,49 @@ public partial class LlmRouter : ILlmRouter
         LlmRouteCooldownState? cooldowns = null,
         ILlmUsageTracker? usageTracker = null,
         ILlmCostService? costService = null,
-        SydeTorLlmRoutingOptions? routingOptions = null)
+        SydeTorLlmRoutingOptions? routingOptions = null,
+        ILlmRoutingAuditStore? routingAuditStore = null,
+        IModelScout? modelScout = null,
+        IRoutingPolicyStore? routingPolicyStore = null,
+        ILlmApiKeyProvider? apiKeys = null,
+        IBudgetPressureSource? budgetPressureSource = null,
+        ILlmRoutingGovernor? routingGovernor = null,
+        IEnumerable<ILlmRoutePolicyAdvisor>? routeAdvisors = null,
+        ILlmOperationalAlertSink? operationalAlerts = null,
+        ISystemActivitySignal? systemActivity = null,
+        ILaneRouteSelector? laneRouteSelector = null,
+        ILaneInventorySnapshotBuilder? laneInventoryBuilder = null,
+        IModelCatalogProvider? modelCatalogProvider = null,
+        ILlmLanePreferenceStore? lanePreferenceStore = null,
+        ILaneFrontierGateQuery? laneFrontierGate = null,
+        LlmRoutingTimeouts? timeouts = null)
     {
         _providerRegistry = providerRegistry;
         _settingsProvider = settingsProvider;
         _logger = logger;
         _cooldowns = cooldowns ?? new LlmRouteCooldownState();
-        _usageTracker = usageTracker;
+        _usageRecorder = usageTracker;
         _costService = costService;
         _routingOptions = routingOptions ?? new SydeTorLlmRoutingOptions();
+        _routingAuditStore = routingAuditStore;
+        _modelScout = modelScout;
+        _routingPolicyStore = routingPolicyStore;
+        _budgetPressureSource = budgetPressureSource;
+        _routingGovernor = routingGovernor;
+        _routeAdvisors = routeAdvisors?.ToList() ?? [];
+        _operationalAlerts = operationalAlerts;
+        _systemActivity = systemActivity;
+        _laneRouteSelector = laneRouteSelector ?? new LaneRouteSelector();
+        _lane = new LaneRouteRuntime(_laneRouteSelector, laneInventoryBuilder, modelCatalogProvider);
+        _laneInventoryBuilder = _lane;
+        _laneInventoryAvailable = laneInventoryBuilder is not null;
+        _modelCatalogProvider = modelCatalogProvider;
+        _lanePreferenceStore = lanePreferenceStore;
+        _laneFrontierGate = laneFrontierGate;
+        _credentialProvider = new RoutingCredentialProvider(apiKeys);
+        _quota = new ProviderQuotaTracker();
+        _imageProvider = new RoutedImageGenerationService(providerRegistry, ClaimPreReservedImageBudgetAsync);
+        _timeouts = timeouts ?? new LlmRoutingTimeouts();
     }
 
     /// <summary>
@@ -70,18 +128,55 @@ public partial class LlmRouter : ILlmRouter
         return response.Content;
     }
 
+    /// <summary>
+    /// Asks for JSON and reads the reply into <typeparamref name="T"/>. A reply that does not
+    /// parse is asked of the selection's fallback route, and when that fails too, Model Scout
+    /// repairs it; the call fails only when the repair fails as well.
+    /// </summary>
     public async Task<T?> GenerateResponseAsync<T>(string functionType, string prompt, LlmRouterOptions? options = null)
     {
-        var response = await GenerateRoutedAsync(functionType, prompt, options, json: true).ConfigureAwait(false);
-        return JsonSerializer.Deserialize<T>(ExtractJson(response.Content), TypedJsonOptions);
+        using var typedScope = TypedJsonScope.Enter();
+        var scope = TypedJsonScope.Value!;
+        var primaryRaw = (await GenerateRoutedAsync(functionType, prompt, options, json: true).ConfigureAwait(false)).Content;
+        if (JsonRepair.TryDeserialize<T>(primaryRaw, LlmJsonOptions, out var value, out var primaryError))
+            return value;
+
+        var primaryFailure = new JsonException(primaryError);
+        Exception fallbackFailure = primaryFailure;
+        string? fallbackRaw = null;
+        var primary = scope.InitialSelection;
+        if (primary is { FallbackProvider.Length: > 0, FallbackModel.Length: > 0 } && options?.DisableFallback != true)
+        {
+            try
+            {
+                fallbackRaw = await GenerateResponseAsync(functionType, prompt,
+                    CloneForJsonRepair(options, new LlmModelSelection { Provider = primary.FallbackProvider, Model = primary.FallbackModel })).ConfigureAwait(false);
+                if (JsonRepair.TryDeserialize<T>(fallbackRaw, LlmJsonOptions, out value, out var fallbackError))
+                    return value;
+                fallbackFailure = new JsonException(fallbackError);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException and not SydeTor.Abstractions.Budgets.MissionBudgetExceededException)
+            {
+                fallbackFailure = ex;
+            }
+        }
+
+        var recovered = await TryRecoverStrictJsonWithModelScoutAsync<T>(
+            functionType, prompt, primaryRaw, fallbackRaw, primaryFailure, fallbackFailure, primary, options).ConfigureAwait(false);
+        return recovered.Ok
+            ? recovered.Value
+            : throw new JsonException($"The reply for '{functionType}' is not the JSON asked for ({primaryError}); repair failed: {recovered.Error}");
     }
 
     public async Task<ChatToolUseResponse> ChatWithToolsAsync(string functionType, ChatToolUseRequest request, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(request);
         var options = request.Options;
-        var selection = await ResolveRouteAsync(functionType, options, requiresVision: false).ConfigureAwait(false);
-        return await ExecuteAsync(functionType, selection, options,
+        var summary = string.Join("\n", request.Messages.LastOrDefault(message => message.Role == ChatRole.User)?.Parts.OfType<TextPart>().Select(part => part.Text) ?? []);
+        var selection = await SelectForToolUseAsync(functionType, summary, request).ConfigureAwait(false);
+        if (!request.RequireInertTextTransport)
+            selection = await CapableToolUseSelectionAsync(functionType, selection, options).ConfigureAwait(false);
+        return await ExecuteAsync(functionType, summary, selection, options, settings: null, requiresToolUse: !request.RequireInertTextTransport,
             async (provider, model) =>
             {
                 if (!_routingOptions.IncludeToolUseProviders || (provider as IToolUseProviderSource)?.ToolUseProvider is not { } toolUse)
@@ -95,18 +190,20 @@ public partial class LlmRouter : ILlmRouter
 
     public async Task<LlmEmbeddingResponse> GenerateEmbeddingAsync(string functionType, string text)
     {
-        var preference = await _settingsProvider.GetFunctionPreferenceAsync(functionType).ConfigureAwait(false);
-        var provider = preference?.PreferredProvider is { Length: > 0 } preferred
-            ? _providerRegistry.GetProvider(preferred)
-            : _providerRegistry.GetEmbeddingCapableProviders().FirstOrDefault();
-        if (provider is null || !provider.SupportsEmbeddings)
-            return new LlmEmbeddingResponse { Success = false, ErrorMessage = $"No embedding provider is available for '{functionType}'." };
-        var model = preference?.PreferredModel is { Length: > 0 } preferredModel ? preferredModel : provider.DefaultEmbeddingModel;
-        return await provider.GenerateEmbeddingAsync(text, model ?? string.Empty).ConfigureAwait(false);
+        var result = await EmbedAsync(text, functionType).ConfigureAwait(false);
+        return new LlmEmbeddingResponse
+        {
+            Success = result.Success,
+            Provider = result.Provider,
+            Model = result.Model,
+            Vector = result.Vector,
+            TokenCount = result.TokenCount,
+            EstimatedCost = result.EstimatedCost,
+            ErrorMessage = result.ErrorMessage,
+            IsTransient = result.Transient,
+            ResponseTimeMs = (int)result.Duration.TotalMilliseconds
+        };
     }
-
-    public Task<LlmModelSelection> SelectOptimalModelAsync(string functionType, string prompt, LlmRouterOptions? options = null, bool requiresVision = false)
-        => ResolveRouteAsync(functionType, options, requiresVision || options?.RequiresVision == true);
 
     public async Task<LlmModelSelection?> GetFunctionPreferenceAsync(string functionType)
     {
@@ -124,9 +221,9 @@ public partial class LlmRouter : ILlmRouter
     }
 
     public async Task<LlmCostSummary> GetCostSummaryAsync()
-        => _usageTracker is null
+        => _usageRecorder is null
             ? new LlmCostSummary(0m, 0, 0, 0)
-            : await _usageTracker.GetCostSummaryAsync().ConfigureAwait(false);
+            : await _usageRecorder.GetCostSummaryAsync().ConfigureAwait(false);
 
     public async Task<int?> GetRouteContextWindowAsync(string provider, string model, CancellationToken ct = default)
         => (_providerRegistry.GetProvider(provider) as IToolUseProviderSource)?.ToolUseProvider is IToolUseContextWindowSource source
@@ -138,81 +235,14 @@ public partial class LlmRouter : ILlmRouter
 
     private async Task<LlmResponse> GenerateRoutedAsync(string functionType, string prompt, LlmRouterOptions? options, bool json)
     {
-        var selection = await ResolveRouteAsync(functionType, options, options?.RequiresVision == true).ConfigureAwait(false);
-        var settings = BuildExecutionSettings(options, json);
-        return await ExecuteAsync(functionType, selection, options,
+        var selection = await SelectOptimalModelAsync(functionType, prompt, options, options?.RequiresVision == true).ConfigureAwait(false);
+        var settings = BuildExecutionSettings(options, json, selection);
+        return await ExecuteAsync(functionType, prompt, selection, options, settings, requiresToolUse: false,
             (provider, model) => provider.GenerateResponseAsync(prompt, model, settings),
             response => (response.Success, response.ErrorMessage, response.IsTransient),
             response => (response.InputTokens, response.OutputTokens),
             options?.RequestCancellationToken ?? default).ConfigureAwait(false);
     }
-
-    /// <summary>
-    /// Override first, then the stored preference, then the first enabled provider in settings
-    /// that is registered and names a default model. Anything else blocks the call.
-    /// </summary>
-    private async Task<LlmModelSelection> ResolveRouteAsync(string functionType, LlmRouterOptions? options, bool requiresVision)
-    {
-        var preference = await _settingsProvider.GetFunctionPreferenceAsync(functionType).ConfigureAwait(false);
-        LlmModelSelection selection;
-        if (!string.IsNullOrWhiteSpace(options?.OverrideProvider))
-        {
-            var model = options.OverrideModel;
-            if (string.IsNullOrWhiteSpace(model))
-                model = (await _settingsProvider.GetProviderSettingsAsync(options.OverrideProvider).ConfigureAwait(false))?.DefaultModel;
-            if (string.IsNullOrWhiteSpace(model))
-                throw new LlmRouteSelectionBlockedException($"No model is set for the requested provider '{options.OverrideProvider}'.");
-            selection = new LlmModelSelection
-            {
-                Provider = options.OverrideProvider,
-                Model = model,
-                FunctionType = functionType,
-                Reason = $"Explicit {options.OverrideProvenance} override",
-                IsUserPinned = options.OverrideProvenance == LlmOverrideProvenance.User,
-                FallbackProvider = preference?.FallbackProvider,
-                FallbackModel = preference?.FallbackModel
-            };
-        }
-        else if (preference is { PreferredProvider.Length: > 0, PreferredModel.Length: > 0 })
-        {
-            selection = FromPreference(functionType, preference);
-        }
-        else
-        {
-            var configured = (await _settingsProvider.GetAllProviderSettingsAsync().ConfigureAwait(false))
-                .Where(p => p.IsEnabled && !p.DisabledByHealthCheck && !string.IsNullOrWhiteSpace(p.DefaultModel)
-                            && _providerRegistry.HasProvider(p.ProviderName))
-                .OrderBy(p => p.Priority)
-                .FirstOrDefault()
-                ?? throw new LlmRouteSelectionBlockedException(
-                    $"No model is set up for '{functionType}'. Choose a provider and model in Settings.");
-            selection = new LlmModelSelection
-            {
-                Provider = configured.ProviderName,
-                Model = configured.DefaultModel!,
-                FunctionType = functionType,
-                Reason = "Default model of the first enabled provider",
-                IsDefault = true
-            };
-        }
-
-        if (options?.DisableFallback == true)
-            selection = selection with { FallbackProvider = null, FallbackModel = null };
-        if (requiresVision && _providerRegistry.GetProvider(selection.Provider) is { } primary && !primary.SupportsVision(selection.Model))
-            throw new LlmRouteSelectionBlockedException($"{selection.Provider}/{selection.Model} cannot read images, which '{functionType}' needs.");
-        return selection with { Context = new LlmCallContext(options?.Interactivity ?? LlmInteractivity.UserWaiting, options?.PrivacyClass ?? LlmPrivacyClass.Unspecified) };
-    }
-
-    private static LlmModelSelection FromPreference(string functionType, LlmFunctionPreference preference) => new()
-    {
-        Provider = preference.PreferredProvider!,
-        Model = preference.PreferredModel!,
-        FunctionType = functionType,
-        Reason = "Stored preference",
-        IsUserPinned = LlmPreferenceAuthors.IsUserPinned(preference.PinnedByUserAt),
-        FallbackProvider = string.IsNullOrWhiteSpace(preference.FallbackProvider) ? null : preference.FallbackProvider,
-        FallbackModel = string.IsNullOrWhiteSpace(preference.FallbackModel) ? null : preference.FallbackModel
-    };
 
     /// <summary>
     /// Tries the primary route and then the fallback. A route that is cooling down is skipped; a
@@ -221,27 +251,32 @@ public partial class LlmRouter : ILlmRouter
     /// </summary>
     private async Task<TResult> ExecuteAsync<TResult>(
         string functionType,
+        string prompt,
         LlmModelSelection selection,
         LlmRouterOptions? options,
+        Dictionary<string, object>? settings,
+        bool requiresToolUse,
         Func<ILlmProvider, string, Task<TResult>> call,
         Func<TResult, (bool Success, string? Error, bool Transient)> outcome,
         Func<TResult, (int Input, int Output)> usage,
         CancellationToken ct)
     {
-        var routes = new List<(string Provider, string Model, bool IsFallback)> { (selection.Provider, selection.Model, false) };
+        var routes = new List<(LlmModelSelection Route, bool IsFallback)> { (selection, false) };
         if (!string.IsNullOrWhiteSpace(selection.FallbackProvider) && !string.IsNullOrWhiteSpace(selection.FallbackModel)
             && !(string.Equals(selection.FallbackProvider, selection.Provider, StringComparison.OrdinalIgnoreCase)
                  && string.Equals(selection.FallbackModel, selection.Model, StringComparison.OrdinalIgnoreCase)))
-            routes.Add((selection.FallbackProvider, selection.FallbackModel, true));
+            routes.Add((FallbackSelection(selection), true));
 
+        var requiresVision = options?.RequiresVision == true;
         var attempts = new List<LlmFailoverAttempt>();
         var previousBound = BoundedPhysicalTransport.Value;
         BoundedPhysicalTransport.Value = options?.RequestControl?.MaxPhysicalRequests is not null;
         try
         {
-            foreach (var (providerName, model, isFallback) in routes)
+            foreach (var (route, isFallback) in routes)
             {
                 ct.ThrowIfCancellationRequested();
+                var (providerName, model) = (route.Provider, route.Model);
                 var provider = _providerRegistry.GetProvider(providerName);
                 if (provider is null)
                 {
@@ -257,6 +292,17 @@ public partial class LlmRouter : ILlmRouter
                     continue;
                 }
 
+                if (isFallback)
+                    await AppendFallbackSelectionReceiptAsync(selection, route, functionType, attempts.LastOrDefault()?.Error ?? "primary unavailable",
+                        prompt, options, requiresVision, requiresToolUse).ConfigureAwait(false);
+                if (await IsLocalRouteForOptionsAsync(providerName, model, route.Context, options).ConfigureAwait(false))
+                {
+                    attempts.Add(new(providerName, model, LlmFailureCategory.InvalidRequest, "the request must stay on this device"));
+                    continue;
+                }
+
+                await RecordExecutionStartAsync(functionType, route, settings ?? [], EstimatePromptTokens(prompt), embedding: false,
+                    requiresToolUse ? (provider as IToolUseProviderSource)?.ToolUseProvider : null, options, isFallback).ConfigureAwait(false);
                 var started = DateTime.UtcNow;
                 TResult result;
                 try
@@ -267,6 +313,8 @@ public partial class LlmRouter : ILlmRouter
                                            || (ex is TaskCanceledException && !ct.IsCancellationRequested))
                 {
                     var thrown = LlmErrorPolicy.Classify(ex);
+                    await RecordExecutionAuditAsync(functionType, route, options, false, isFallback,
+                        (long)(DateTime.UtcNow - started).TotalMilliseconds, 0, 0m, ex.Message).ConfigureAwait(false);
                     RecordFailure(providerName, model, thrown, ex.Message);
                     attempts.Add(new(providerName, model, thrown, ex.Message, ex));
                     continue;
@@ -274,10 +322,27 @@ public partial class LlmRouter : ILlmRouter
 
                 var (success, error, transient) = outcome(result);
                 var (input, output) = usage(result);
-                await TrackUsageAsync(functionType, providerName, model, started, input, output, success, isFallback).ConfigureAwait(false);
+                var cost = _costService?.CalculateCost($"{providerName}/{model}", input, output) ?? 0m;
+                await RecordExecutionAuditAsync(functionType, route, options, success, isFallback,
+                    (long)(DateTime.UtcNow - started).TotalMilliseconds, input + output, cost, error).ConfigureAwait(false);
+                await RecordUsageOrAwaitRecoveryAsync(new LlmUsageRecord
+                {
+                    Provider = providerName,
+                    Model = model,
+                    FunctionType = functionType,
+                    RequestTimestamp = started,
+                    ResponseTimeMs = (int)(DateTime.UtcNow - started).TotalMilliseconds,
+                    FallbackUsed = isFallback,
+                    InputTokens = input,
+                    OutputTokens = output,
+                    EstimatedCost = cost,
+                    WasSuccessful = success,
+                    HasCompleteContextMeasurement = input > 0 || output > 0
+                }, options ?? new LlmRouterOptions()).ConfigureAwait(false);
                 if (success)
                 {
                     _cooldowns.RecordSuccess(providerName, model);
+                    RememberWarmRoute(functionType, options, providerName, model, input);
                     if (isFallback)
                         _logger.LogInformation("{Function} answered by fallback {Provider}/{Model}", functionType, providerName, model);
                     return result;
@@ -296,10 +361,32 @@ public partial class LlmRouter : ILlmRouter
         }
 
         var summary = $"No route answered '{functionType}': {string.Join("; ", attempts.Select(a => $"{a.Provider}/{a.Model}: {a.Error}"))}";
+        await ReportOperationalAlertAsync(functionType, selection, "no-route-answered", summary, requiresVision).ConfigureAwait(false);
         if (attempts.Count > 1)
             throw new LlmFailoverException(summary, attempts);
         throw new LlmProviderHttpException(attempts.Count == 1 ? attempts[0].Category : LlmFailureCategory.ProviderError, summary, attempts.FirstOrDefault()?.Exception);
     }
+
+    /// <summary>The selection's fallback as a route of its own, under the primary's route policy.</summary>
+    private static LlmModelSelection FallbackSelection(LlmModelSelection selection)
+        => CarryRoutePolicy(selection, new LlmModelSelection
+        {
+            Provider = selection.FallbackProvider!,
+            Model = selection.FallbackModel!,
+            FunctionType = selection.FunctionType,
+            Reason = $"Fallback for {selection.Provider}/{selection.Model}",
+            IsUserPinned = selection.IsUserPinned,
+            SelectedByLaneRouter = selection.SelectedByLaneRouter,
+            Context = selection.Context,
+            AuditCorrelationId = selection.FallbackAuditCorrelationId ?? selection.AuditCorrelationId,
+            ModelScoutDecisionReceipt = selection.FallbackModelScoutDecisionReceipt,
+            SupportsToolUse = selection.FallbackSupportsToolUse,
+            SupportsStructuredOutput = selection.FallbackSupportsStructuredOutput,
+            MaxContextTokens = selection.FallbackMaxContextTokens,
+            CapabilityScore = selection.FallbackCapabilityScore,
+            CapabilityEvidenceKind = selection.FallbackCapabilityEvidenceKind,
+            CapabilityEvidenceSource = selection.FallbackCapabilityEvidenceSource
+        }, isFallback: true);
 
     /// <summary>An authentication failure blocks the whole provider; anything else only the route.</summary>
     private void RecordFailure(string provider, string model, LlmFailureCategory category, string reason)
@@ -307,35 +394,12 @@ public partial class LlmRouter : ILlmRouter
             category == LlmFailureCategory.AuthInvalid ? LlmCooldownScope.Provider : LlmCooldownScope.Route,
             TimeSpan.Zero, reason, category, out _, out _);
 
-    private async Task TrackUsageAsync(string functionType, string provider, string model, DateTime started, int input, int output, bool success, bool isFallback)
-    {
-        if (_usageTracker is null) return;
-        try
-        {
-            var cost = _costService?.CalculateCost($"{provider}/{model}", input, output) ?? 0m;
-            await _usageTracker.TrackUsageAsync(new LlmUsageRecord
-            {
-                Provider = provider,
-                Model = model,
-                FunctionType = functionType,
-                RequestTimestamp = started,
-                InputTokens = input,
-                OutputTokens = output,
-                EstimatedCost = cost,
-                WasSuccessful = success,
-                HasCompleteContextMeasurement = input > 0 || output > 0
-            }).ConfigureAwait(false);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            // Usage is bookkeeping; a broken tracker must not fail the call that already ran.
-            _logger.LogWarning(ex, "Recording usage for {Provider}/{Model} failed", provider, model);
-        }
-    }
-
-    private static Dictionary<string, object>? BuildExecutionSettings(LlmRouterOptions? options, bool json)
+    private static Dictionary<string, object>? BuildExecutionSettings(LlmRouterOptions? options, bool json, LlmModelSelection selection)
     {
         var settings = new Dictionary<string, object>();
+        if (selection.ExecutionSettings is { } routeSettings)
+            foreach (var (key, value) in routeSettings)
+                settings[key] = value;
         if (options?.ExecutionSettings is { } supplied)
             foreach (var (key, value) in supplied)
                 if (value is not null) settings[key] = value;
@@ -348,13 +412,4 @@ public partial class LlmRouter : ILlmRouter
 
     private static bool IsTransientError(string? error)
         => error is not null && Regex.IsMatch(error, @"HTTP (429|408|5\d\d)");
-
-    /// <summary>The JSON object or array inside a reply, without a surrounding code fence or prose.</summary>
-    private static string ExtractJson(string content)
-    {
-        var text = content.Trim();
-        var start = text.IndexOfAny(['{', '[']);
-        var end = text.LastIndexOfAny(['}', ']']);
-        return start >= 0 && end > start ? text[start..(end + 1)] : text;
-    }
 }

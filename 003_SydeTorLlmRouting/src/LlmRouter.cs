@@ -13,17 +13,14 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using SydeTor.Abstractions.Budgets;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.Abstractions.Telemetry;
 using System.Collections.Concurrent;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
 using SydeTor.LlmRouting.Configuration;
 using SydeTor.LlmRouting.Catalog;
-using SydeTor.Abstractions.Cards;
 using SydeTor.LlmRouting.Execution;
 using SydeTor.LlmRouting.Services;
-using SydeTor.LlmRouting.Survival;
 using SydeTor.LlmRouting.ToolUse;
 
 namespace SydeTor.LlmRouting
@@ -191,7 +188,7 @@ namespace SydeTor.LlmRouting
                         // The ranker receives only this one probed candidate, and Hugging Face
                         // limits are then applied against the catalog. Only eligible entries in
                         // the resulting decision are considered below.
-                        ModelScoutDecision decision = RouteEvidence.ApplyHuggingFaceLimitsWithPolicy(ModelScoutRanker.Rank(
+                        ModelScoutRecommendationDecision decision = RouteEvidence.ApplyHuggingFaceLimitsWithPolicy(ModelScoutRanker.Rank(
                                 [judgment.Candidate], functionType, failedSelection.WorkloadClass,
                                 requiresVision, true, failedSelection.MinimumCapabilityScore), catalog);
                         // The ranked entry must meet the failed selection's capability envelope.
@@ -385,7 +382,7 @@ namespace SydeTor.LlmRouting
             var minimumCapabilityScore = EffectiveMinimumCapabilityScore(options);
             // The caller's options object is mutated in place for selection, so its four
             // constraint values are saved here and restored right after selection.
-            double? previousMinimum = options?.MinimumCapabilityScore;
+            decimal? previousMinimum = options?.MinimumCapabilityScore;
             ModelScoutTier? previousTier = options?.RequiredModelTier;
             bool previousMeasured = options?.RequireMeasuredCapabilityScore == true;
             bool? previousCurrentEvidence = options?.RequireCurrentFunctionEvidence;
@@ -630,7 +627,7 @@ namespace SydeTor.LlmRouting
                     // expiry are used only when the governor reports no scope or no expiry.
                     return result with
                     {
-                        ResilienceScope = scope.scope == ModelCircuitScope.None ? recorded.Scope : scope.scope,
+                        ResilienceScope = scope.scope == RequestResilienceScope.None ? recorded.Scope : scope.scope,
                         ResilienceUntilUtc = scope.until ?? recorded.Until
                     };
                 }
@@ -647,7 +644,7 @@ namespace SydeTor.LlmRouting
                 DateTime? recordedUntil = resilience.until;
                 // Unlike the failed-result path, the configuration runtime records the failure
                 // only when the governor returned no circuit scope.
-                if (recordedScope == ModelCircuitScope.None)
+                if (recordedScope == RequestResilienceScope.None)
                 {
                     var recorded = ResilientProviderConfigurationRuntime.Current.RecordFailure(
                         selectedModel.Provider, options?.RouteProvenance, LlmCallContext.Interactive,

@@ -1,7 +1,10 @@
 /*
  * Registers the routing part: the host's settings store, usage tracker, key provider, capability
  * and cost services as the options name them, the cooldown state, the provider registry, the
- * providers the options select, the lane route selector, and the router behind ILlmRouter. Providers are registered as
+ * providers the options select, the lane route selector, an in-memory routing audit store unless
+ * the host registered its own, and the router behind ILlmRouter. The router also takes whatever
+ * Model Scout, routing policy store, governor, route advisors, alert sink, activity signal, lane
+ * inventory, model catalog, lane preferences and frontier gate the host registers. Providers are registered as
  * ILlmProvider services and the registry is built from all of them, so a host may add its own.
  * AddSydeTorModelScout adds Model Scout over the host's candidate source.
  */
@@ -108,6 +111,7 @@ public static class LlmRoutingServiceCollectionExtensions
 
         services.TryAddSingleton<ILlmProviderRegistry, LlmProviderRegistry>();
         services.TryAddSingleton<ILaneRouteSelector, Routing.LaneRouteSelector>();
+        services.TryAddSingleton<ILlmRoutingAuditStore, InMemoryLlmRoutingAuditStore>();
         services.TryAddSingleton<LlmRouter>(sp => new LlmRouter(
             sp.GetRequiredService<ILlmProviderRegistry>(),
             sp.GetRequiredService<ILlmSettingsProvider>(),
@@ -115,7 +119,22 @@ public static class LlmRoutingServiceCollectionExtensions
             sp.GetRequiredService<LlmRouteCooldownState>(),
             sp.GetService<ILlmUsageTracker>(),
             sp.GetService<ILlmCostService>(),
-            sp.GetRequiredService<SydeTorLlmRoutingOptions>()));
+            sp.GetRequiredService<SydeTorLlmRoutingOptions>(),
+            sp.GetRequiredService<ILlmRoutingAuditStore>(),
+            sp.GetService<IModelScout>(),
+            sp.GetService<IRoutingPolicyStore>(),
+            sp.GetService<ILlmApiKeyProvider>(),
+            sp.GetService<IBudgetPressureSource>()
+                ?? (sp.GetService<ILlmUsageTracker>() is { } usage ? new UsageBudgetPressureSource(usage, sp.GetService<IRoutingPolicyStore>()) : null),
+            sp.GetService<ILlmRoutingGovernor>(),
+            sp.GetServices<ILlmRoutePolicyAdvisor>(),
+            sp.GetService<ILlmOperationalAlertSink>(),
+            sp.GetService<ISystemActivitySignal>(),
+            sp.GetRequiredService<ILaneRouteSelector>(),
+            sp.GetService<ILaneInventorySnapshotBuilder>(),
+            sp.GetService<IModelCatalogProvider>(),
+            sp.GetService<ILlmLanePreferenceStore>(),
+            sp.GetService<ILaneFrontierGateQuery>()));
         services.TryAddSingleton<ILlmRouter>(sp => sp.GetRequiredService<LlmRouter>());
         return services;
     }

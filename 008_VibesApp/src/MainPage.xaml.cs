@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.Web.WebView2.Core;
 using Vibes.App.Components;
-using Vibes.App.Platforms.Windows.WebView;
 
 namespace Vibes.App;
 

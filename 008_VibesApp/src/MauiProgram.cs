@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using Vibes.App.Platforms.Windows.Services;
 using Vibes.App.Services;
 using SydeTor.Vibes.Abstractions;
-using SydeTor.Vibes.Os;
 
 namespace Vibes.App;
 

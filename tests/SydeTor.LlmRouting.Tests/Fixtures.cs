@@ -114,10 +114,11 @@ internal sealed class RoutingHost : IDisposable
 {
     private readonly string _directory = Path.Combine(Path.GetTempPath(), "sydetor-routing-" + Guid.NewGuid().ToString("N"));
 
-    public RoutingHost()
+    public RoutingHost(Action<IServiceCollection>? register = null)
     {
         Directory.CreateDirectory(_directory);
         var services = new ServiceCollection();
+        register?.Invoke(services);
         services.AddSydeTorLlmRouting(o =>
         {
             o.UseSettingsProvider(_ => new JsonFileLlmSettingsProvider(Path.Combine(_directory, "llm-settings.json")), ServiceLifetime.Singleton);
@@ -152,6 +153,7 @@ internal sealed class RoutingHost : IDisposable
         return provider.ProviderName;
     }
 
+    /// <summary>Pins the route as the user does; an automatic route's fallback needs a Model Scout receipt instead.</summary>
     public Task PinAsync(string function, string provider, string model, string? fallbackProvider = null, string? fallbackModel = null)
         => Settings.SetFunctionPreferenceAsync(new LlmFunctionPreference
         {
@@ -160,7 +162,7 @@ internal sealed class RoutingHost : IDisposable
             PreferredModel = model,
             FallbackProvider = fallbackProvider,
             FallbackModel = fallbackModel
-        });
+        }, FunctionPreferenceWriteAuthority.UserPinned);
 
     public void Dispose()
     {

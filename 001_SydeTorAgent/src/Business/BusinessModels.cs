@@ -28,5 +28,6 @@ public sealed record BusinessBriefDefinition(string Name, BusinessKind Kind, str
     }
 }
 /// <summary>One observed source, stamped with the time the agent saw it.</summary>
-public sealed record BusinessEvidenceFact(string SourceIdentity, string SourceUrl, DateTimeOffset ObservedAtUtc, string[] Facts, bool Conflicting = false, bool CustomerConfirmed = false);
+public sealed record BusinessEvidenceFact(string SourceIdentity, string SourceUrl, DateTimeOffset ObservedAtUtc, string[] Facts, bool Conflicting = false, bool CustomerConfirmed = false,
+    bool ContactRouteMissing = false, bool QualificationResearchAvailable = true);
 public sealed record BusinessQualification(bool Qualified, string Reason, string[] MatchedCriteria);

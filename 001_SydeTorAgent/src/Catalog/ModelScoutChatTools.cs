@@ -1262,7 +1262,7 @@ public static class ModelScoutChatTools
     private static string NormalizeAuditFunctionType(string? functionType)
         => ModelScoutFunctionEvidence.NormalizeFunctionType(functionType);
 
-    private static IReadOnlyCollection<string> ExpandFunctionAuditKeys(string? functionType)
+    private static IReadOnlyList<string> ExpandFunctionAuditKeys(string? functionType)
     {
         var normalized = NormalizeAuditFunctionType(functionType);
         // Legacy names map onto the canonical keys. "agent-chat" also matches four older chat

@@ -69,7 +69,8 @@ public sealed partial class ContinualObjectiveProcessor : IContinualObjectivePro
             return;
         foreach (var reservation in budget.Reservations)
         {
-            if (reservation.MissionId != objectiveId ||
+            // The reservation names its mission by the objective id in text form.
+            if (reservation.MissionId.ToString() != objectiveId.ToString() ||
                 reservation.State != SydeTor.Abstractions.Budgets.MissionBudgetReservationState.Reserved)
             {
                 continue;

@@ -21,7 +21,7 @@ public sealed class WorkingCultureContextInjector(IAgentCultureStore store) : IC
         CultureInfo? culture = null;
         if (cultureName is not null)
         {
-            try { culture = CultureInfo.GetCultureInfo(cultureName); }
+            try { culture = CultureInfo.GetCultureInfo(cultureName, predefinedOnly: true); }
             catch (CultureNotFoundException) { cultureName = null; }
         }
         if (country is null && cultureName is null) return null;

@@ -571,6 +571,44 @@ public static partial class AgentRoutineLearningPolicy
         }
     }
 
+    /// <summary>
+    /// A stored history is valid when it is bound to a full scope, its revisions are each valid,
+    /// numbered 1..n in order with distinct ids, every parent is an earlier revision, at most one
+    /// candidate is staged, and the active pointer names its one Active revision.
+    /// </summary>
+    private static void ValidateHistory(AgentRoutineLearningHistory history)
+    {
+        ArgumentNullException.ThrowIfNull(history);
+        if (history.Key is null
+            || string.IsNullOrWhiteSpace(history.Key.ProfileId)
+            || string.IsNullOrWhiteSpace(history.Key.AgentId)
+            || string.IsNullOrWhiteSpace(history.Key.TaskId)
+            || history.Version < 0
+            || history.Revisions is null
+            || (history.Version == 0 && history.Revisions.Count != 0))
+        {
+            throw new AgentRoutineLearningConflictException("Learning history is malformed.");
+        }
+        var seen = new HashSet<Guid>();
+        for (var index = 0; index < history.Revisions.Count; index++)
+        {
+            AgentRoutineLearningRevision revision = history.Revisions[index]
+                ?? throw new AgentRoutineLearningConflictException("Learning history is malformed.");
+            ValidateRevision(revision);
+            if (revision.Sequence != index + 1
+                || (revision.ParentRevisionId is { } parent && !seen.Contains(parent))
+                || !seen.Add(revision.Id))
+            {
+                throw new AgentRoutineLearningConflictException("Learning history order or lineage is invalid.");
+            }
+        }
+        if (history.Revisions.Count(item => item.State == AgentRoutineLearningRevisionState.Staged) > 1)
+        {
+            throw new AgentRoutineLearningConflictException("Learning history holds more than one staged candidate.");
+        }
+        ValidateActivePointer(history);
+    }
+
     private static void ValidateActivePointer(AgentRoutineLearningHistory history)
     {
         AgentRoutineLearningRevision[] active = history.Revisions

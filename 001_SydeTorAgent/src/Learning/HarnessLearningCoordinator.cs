@@ -91,7 +91,7 @@ public HarnessLearningCoordinator(HarnessLearningHost host,ILlmRouter router,Har
  }
  public ToolDescriptor PreparationTool((string Provider,string Model)? route=null) => ToolDescriptor.Create<PreparationInput,PreparationResult>(
   "learning.prepare","learning","Prepare a JSON object from text already available in this turn. Fields are required output keys; absent values are null. Values must be copied literally from Source and are verified before return. Uses this profile's measured preparation strategy. No record changes or external actions. Use for structured preparation, not reasoning or paraphrasing.",
-  ToolCostClass.Expensive,ToolSideEffect.ReadOnly,(input,ct)=>PrepareOnRouteAsync(input,ct,route),intents:["extract","structured","prepare","fields","json"]);
+  ToolCostClass.Expensive,ToolSideEffect.ReadOnly,(input,ct)=>PrepareOnRouteAsync(input,ct,route),keywords:["extract","structured","prepare","fields","json"]);
  private bool Supported(LlmModelSelection candidate)
  {
   if(providers is null)return true;
@@ -158,7 +158,7 @@ public HarnessPreparationToolRegistration(IServiceScopeFactory scopes,ICapabilit
 public Task StartAsync(CancellationToken ct)
  {
   catalog.Register(ToolDescriptor.Create<PreparationInput,PreparationResult>("learning.prepare","learning","Extract verified literal values from source text into requested JSON Fields. Uses measured preparation learning; no external actions. Supply only text already authorized and available in the current turn. Missing values become null.",
-   ToolCostClass.Expensive,ToolSideEffect.ReadOnly,async(input,token)=>{using var scope=scopes.CreateScope();return await scope.ServiceProvider.GetRequiredService<HarnessLearningCoordinator>().PrepareAsync(input,token);},intents:["extract","structured","prepare","fields","json"]));
+   ToolCostClass.Expensive,ToolSideEffect.ReadOnly,async(input,token)=>{using var scope=scopes.CreateScope();return await scope.ServiceProvider.GetRequiredService<HarnessLearningCoordinator>().PrepareAsync(input,token);},keywords:["extract","structured","prepare","fields","json"]));
   return Task.CompletedTask;
  }
  /// <summary>Unregisters the preparation tool.</summary>

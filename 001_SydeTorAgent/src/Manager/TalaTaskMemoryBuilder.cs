@@ -167,13 +167,13 @@ public static class TalaTaskMemoryBuilder
         }
 
         return new TalaTaskMemoryEpisode(
-            topicKey: $"tala-turn:{turnRowId:N}",
-            title: title,
-            text: turnTaskText,
-            tags: tags,
-            observedAtUtc: observedAtUtc,
-            entities: entities,
-            relationships: relations);
+            SourceId: $"tala-turn:{turnRowId:N}",
+            Title: title,
+            FactText: turnTaskText,
+            Tags: tags,
+            ObservedAtUtc: observedAtUtc,
+            Entities: entities,
+            Relations: relations);
     }
 
     /// <summary>
@@ -247,13 +247,13 @@ public static class TalaTaskMemoryBuilder
         }
 
         return new TalaTaskMemoryEpisode(
-            topicKey: $"tala-mission:{mission.Id:N}",
-            title: title,
-            text: missionTaskText,
-            tags: tags,
-            observedAtUtc: mission.UpdatedAtUtc,
-            entities: entities,
-            relationships: relations);
+            SourceId: $"tala-mission:{mission.Id:N}",
+            Title: title,
+            FactText: missionTaskText,
+            Tags: tags,
+            ObservedAtUtc: mission.UpdatedAtUtc,
+            Entities: entities,
+            Relations: relations);
     }
 
     /// <summary>

@@ -5,7 +5,19 @@
  */
 namespace SydeTor.Agent.Marketing;
 
-public enum LeadBusinessPageKind { Unknown, OwnBusiness, Article, Directory }
+public enum LeadBusinessPageKind
+{
+    Unknown,
+    OwnBusiness,
+    Article,
+    Directory,
+    /// <summary>An article on the company's own site about its own service: research, not a service page.</summary>
+    CompanyOwnedContent,
+    // The page parser's names for the same kinds.
+    OwnService = OwnBusiness,
+    ResearchOnly = Article,
+    Ineligible = Directory,
+}
 
 public enum LeadExactResearchOutcome { Saved, Duplicate, NoFit, Unavailable, IdentityChanged }
 

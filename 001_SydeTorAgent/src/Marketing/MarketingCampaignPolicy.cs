@@ -112,7 +112,7 @@ public static class MarketingCampaignPolicy
         ArgumentNullException.ThrowIfNull(submission.Binding);
         if (submission.WriteMode is { } writeMode && !Enum.IsDefined(writeMode))
             throw new ArgumentException("Choose append or replace for this campaign write.");
-        MarketingCoordinationPolicy.RequireScope(submission.Binding, context, requireContext: true);
+        MarketingCoordinationPolicy.RequireScope(submission.Binding, context, currentSource: true);
         if (submission.Binding.ConnectionName.Length > 200
             || submission.Binding.ConnectionEndpoint?.Length is not > 0 or > 2048
             || !Uri.TryCreate(submission.Binding.ConnectionEndpoint, UriKind.Absolute, out var endpoint)

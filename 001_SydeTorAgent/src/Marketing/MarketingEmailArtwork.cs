@@ -29,7 +29,7 @@ namespace SydeTor.Agent.Marketing
                 asset.Sha256,
                 "inline",
                 "campaign-" + asset.Id.ToString("N") + "-" + asset.Sha256[..16]);
-            BusinessMessageMediaContract.Validate(media);
+            BusinessMessageMediaContract.Validate([media]);
             if (asset.MimeType != "image/png" ||
                 !BusinessMessageMediaContract.MatchesBytes(media, bytes))
                 throw new ArgumentException("The original email image must match its saved PNG bytes and hash.");
@@ -40,7 +40,7 @@ namespace SydeTor.Agent.Marketing
             MarketingCreativeDefinition creative,
             BusinessMessageMedia image)
         {
-            BusinessMessageMediaContract.Validate(image);
+            BusinessMessageMediaContract.Validate([image]);
             if (image.Disposition != "inline")
                 throw new ArgumentException("An email graphic needs an exact inline image.");
             var caption = WebUtility.HtmlEncode(creative.Caption)

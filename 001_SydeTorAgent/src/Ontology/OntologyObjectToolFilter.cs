@@ -176,7 +176,7 @@ public sealed class OntologyObjectToolFilter : IAgentTurnToolFilter
             return new ObjectRef(
                 Scope: scope,
                 TypeId: binding.TargetTypeId,
-                Id: fromInput!);
+                RecordId: fromInput!);
         }
 
         // Without an id in the input, the focused record is used only when its type matches

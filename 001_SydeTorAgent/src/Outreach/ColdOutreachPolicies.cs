@@ -423,26 +423,26 @@ public static partial class ColdOutreachPolicies
         if (manualPrewarmedOverride)
         {
             return new OutreachWarmupAllowance(
-                currentWarmupDay: FullRampWarmupDays,
-                requiredWarmupDays: resolvedWarmupDays,
-                isCleared: true,
-                maxAllowedDailyLimit: safeDailyCap,
-                currentAllowedDailyLimit: safeDailyCap,
-                currentWarmupPercentage: 10,
-                statusMessage: $"Warmed inbox (capped at {safeDailyCap}/day)"
+                WarmupDayNumber: FullRampWarmupDays,
+                RequiredWarmupDays: resolvedWarmupDays,
+                IsWarmupComplete: true,
+                ConfiguredDailyCap: safeDailyCap,
+                EffectiveColdSendLimitToday: safeDailyCap,
+                RecommendedWarmupEmailsToday: 10,
+                StageSummary: $"Warmed inbox (capped at {safeDailyCap}/day)"
             );
         }
 
         if (!warmupStartedAtUtc.HasValue || warmupStartedAtUtc.Value > nowUtc)
         {
             return new OutreachWarmupAllowance(
-                currentWarmupDay: 0,
-                requiredWarmupDays: resolvedWarmupDays,
-                isCleared: false,
-                maxAllowedDailyLimit: safeDailyCap,
-                currentAllowedDailyLimit: 0,
-                currentWarmupPercentage: 10,
-                statusMessage: $"Warmup not started yet (requires {resolvedWarmupDays}–{HardMaxDailyCapPerInbox - 9} days before cold outreach)."
+                WarmupDayNumber: 0,
+                RequiredWarmupDays: resolvedWarmupDays,
+                IsWarmupComplete: false,
+                ConfiguredDailyCap: safeDailyCap,
+                EffectiveColdSendLimitToday: 0,
+                RecommendedWarmupEmailsToday: 10,
+                StageSummary: $"Warmup not started yet (requires {resolvedWarmupDays}–{HardMaxDailyCapPerInbox - 9} days before cold outreach)."
             );
         }
 
@@ -456,13 +456,13 @@ public static partial class ColdOutreachPolicies
         {
             var remainingDays = resolvedWarmupDays - daysPassed;
             return new OutreachWarmupAllowance(
-                currentWarmupDay: currentDay,
-                requiredWarmupDays: resolvedWarmupDays,
-                isCleared: false,
-                maxAllowedDailyLimit: safeDailyCap,
-                currentAllowedDailyLimit: 0,
-                currentWarmupPercentage: relayWarmupLimit,
-                statusMessage: $"Warmup day {currentDay} of {resolvedWarmupDays} ({remainingDays} day{(remainingDays == 1 ? "" : "s")} left before cold sends unlock)"
+                WarmupDayNumber: currentDay,
+                RequiredWarmupDays: resolvedWarmupDays,
+                IsWarmupComplete: false,
+                ConfiguredDailyCap: safeDailyCap,
+                EffectiveColdSendLimitToday: 0,
+                RecommendedWarmupEmailsToday: relayWarmupLimit,
+                StageSummary: $"Warmup day {currentDay} of {resolvedWarmupDays} ({remainingDays} day{(remainingDays == 1 ? "" : "s")} left before cold sends unlock)"
             );
         }
 
@@ -471,13 +471,13 @@ public static partial class ColdOutreachPolicies
         {
             var rampLimit = Math.Min(safeDailyCap, 10);
             return new OutreachWarmupAllowance(
-                currentWarmupDay: currentDay,
-                requiredWarmupDays: resolvedWarmupDays,
-                isCleared: true,
-                maxAllowedDailyLimit: safeDailyCap,
-                currentAllowedDailyLimit: rampLimit,
-                currentWarmupPercentage: 15,
-                statusMessage: $"Post-warmup ramp (day {currentDay}): {rampLimit} cold emails/day"
+                WarmupDayNumber: currentDay,
+                RequiredWarmupDays: resolvedWarmupDays,
+                IsWarmupComplete: true,
+                ConfiguredDailyCap: safeDailyCap,
+                EffectiveColdSendLimitToday: rampLimit,
+                RecommendedWarmupEmailsToday: 15,
+                StageSummary: $"Post-warmup ramp (day {currentDay}): {rampLimit} cold emails/day"
             );
         }
 
@@ -485,25 +485,25 @@ public static partial class ColdOutreachPolicies
         {
             var rampLimit = Math.Min(safeDailyCap, 20);
             return new OutreachWarmupAllowance(
-                currentWarmupDay: currentDay,
-                requiredWarmupDays: resolvedWarmupDays,
-                isCleared: true,
-                maxAllowedDailyLimit: safeDailyCap,
-                currentAllowedDailyLimit: rampLimit,
-                currentWarmupPercentage: 12,
-                statusMessage: $"Post-warmup ramp (day {currentDay}): {rampLimit} cold emails/day"
+                WarmupDayNumber: currentDay,
+                RequiredWarmupDays: resolvedWarmupDays,
+                IsWarmupComplete: true,
+                ConfiguredDailyCap: safeDailyCap,
+                EffectiveColdSendLimitToday: rampLimit,
+                RecommendedWarmupEmailsToday: 12,
+                StageSummary: $"Post-warmup ramp (day {currentDay}): {rampLimit} cold emails/day"
             );
         }
 
         // Cleared at full cap
         return new OutreachWarmupAllowance(
-            currentWarmupDay: currentDay,
-            requiredWarmupDays: resolvedWarmupDays,
-            isCleared: true,
-            maxAllowedDailyLimit: safeDailyCap,
-            currentAllowedDailyLimit: safeDailyCap,
-            currentWarmupPercentage: 10,
-            statusMessage: $"Fully warmed (day {currentDay}): {safeDailyCap} cold emails/day"
+            WarmupDayNumber: currentDay,
+            RequiredWarmupDays: resolvedWarmupDays,
+            IsWarmupComplete: true,
+            ConfiguredDailyCap: safeDailyCap,
+            EffectiveColdSendLimitToday: safeDailyCap,
+            RecommendedWarmupEmailsToday: 10,
+            StageSummary: $"Fully warmed (day {currentDay}): {safeDailyCap} cold emails/day"
         );
     }
 
@@ -535,17 +535,17 @@ public static partial class ColdOutreachPolicies
         var summary = $"{safeDomains} secondary domains × {safeInboxesPerDomain} inboxes = {totalInboxes} inboxes sending up to {dailyCapacity} plain-text cold emails/day (~{monthlyCapacity:N0}/month across {safeSendingDays} weekdays).";
 
         return new OutreachInfrastructureEstimate(
-            secondaryDomains: safeDomains,
-            inboxesTotal: totalInboxes,
-            perInboxDailyCap: safeDailyCap,
-            dailyCapacity: dailyCapacity,
-            monthlyCapacity: monthlyCapacity,
-            monthlyDomainRegistrationCostUsd: monthlyDomainRegistrationCost,
-            monthlyMailboxSeatCostUsd: monthlyMailboxSeatCost,
-            monthlyExternalSequencerCostUsd: monthlyExternalSequencerCost,
-            protectiveVerificationReserveCostUsd: protectiveVerificationReserveCost,
-            totalMonthlyInfraCostUsd: totalMonthlyInfraCost,
-            summary: summary
+            SecondaryDomains: safeDomains,
+            TotalInboxes: totalInboxes,
+            PerInboxDailyCap: safeDailyCap,
+            SafeDailyColdEmails: dailyCapacity,
+            SafeMonthlyColdEmails: monthlyCapacity,
+            EstimatedDomainsMonthlyUsd: monthlyDomainRegistrationCost,
+            EstimatedMailboxesMonthlyUsd: monthlyMailboxSeatCost,
+            EstimatedSequencerMonthlyUsd: monthlyExternalSequencerCost,
+            EstimatedVerificationPerThousandUsd: protectiveVerificationReserveCost,
+            TotalFixedMonthlyUsd: totalMonthlyInfraCost,
+            Summary: summary
         );
     }
 

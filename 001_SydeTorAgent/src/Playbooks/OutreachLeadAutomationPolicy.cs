@@ -239,11 +239,11 @@ public static class OutreachLeadAutomationPolicy
                 Spec: spec,
                 Status: status,
                 PortalAccountId: portal?.Id,
-                MatchedPortalDisplayName: portal?.DisplayName,
+                PortalDisplayName: portal?.DisplayName,
                 HasSavedVaultLogin: hasVault,
-                IsWaitingUserCheckpoint: isPending,
+                HasPendingCheckpoint: isPending,
                 CrmConnectUrl: crmUrl,
-                LocalNextAction: nextAction,
+                NextActionSummary: nextAction,
                 SavedVaultLoginLabel: vaultLabel,
                 MatchedOwnerEmail: ownerHint));
         }
@@ -400,7 +400,7 @@ public static class OutreachLeadAutomationPolicy
             BusinessProfilePopulatedCount: profilePopulated,
             InferredBusinessName: inferredBusinessName,
             InferredPrimaryDomain: inferredPrimaryDomain,
-            InferredDomainLookalikes: inferredLookalikes,
+            SuggestedLookalikeDomains: inferredLookalikes,
             InferredServiceArea: inferredServiceArea,
             InferredOffer: inferredOffer,
             MissingBusinessProfileFields: missingProfileFields,
@@ -410,17 +410,17 @@ public static class OutreachLeadAutomationPolicy
             PlaybookTotalSteps: totalSteps,
             PlaybookCurrentStepId: playbook?.CurrentStep?.StepId,
             PlaybookCurrentStepTitle: playbook?.CurrentStep?.Title,
-            CanStartLeadDiscoveryImmediately: canStartLeadDiscoveryImmediately,
-            ReadyForPrimaryDomainCampaign: readyForPrimaryDomainCampaign,
-            Roles: roleSummaries,
+            CanStartImmediateLeadDiscovery: canStartLeadDiscoveryImmediately,
+            ReadyForColdOutreachSending: readyForPrimaryDomainCampaign,
+            RoleSummaries: roleSummaries,
             Providers: providerItems,
-            ImmediateActions: immediateActions,
-            BlockerActions: blockerActions,
-            NextProviderId: nextProvider,
-            Summary: summary,
+            AutomaticActionsAvailable: immediateActions,
+            HumanCheckpointsNeeded: blockerActions,
+            RecommendedNextProviderId: nextProvider,
+            PlainEnglishSummary: summary,
             VaultLoginCount: vaultLoginCount,
             NeedsPasswordVaultImport: needsVaultImport,
-            SecondaryDomainProtected: secondaryDomainProtected,
+            HasSecondaryOutreachDomain: secondaryDomainProtected,
             PrimaryDomainSafetyWarning: primaryDomainWarning);
     }
 
@@ -530,11 +530,11 @@ public static class OutreachLeadAutomationPolicy
         if (!string.IsNullOrWhiteSpace(inferredOffer)) fieldsSuggested.Add("Short business description");
 
         return new BusinessProfileBootstrapSuggestion(
-            SuggestedProfile: merged,
-            FieldsSuggested: fieldsSuggested,
-            InferredTargetAudience: inferredAudience,
-            PrimaryDomain: forWebsite,
-            Sources: sources);
+            MergedProfile: merged,
+            SuggestedFieldNames: fieldsSuggested,
+            SuggestedTargetAudience: inferredAudience,
+            InferredPrimaryDomain: forWebsite,
+            EvidenceSources: sources);
     }
 
     /// <summary>

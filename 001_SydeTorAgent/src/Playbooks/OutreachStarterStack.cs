@@ -32,6 +32,37 @@ public sealed record OutreachProviderSpec(
     string? CrmConnectionHint = null)
 {
     /// <summary>
+    /// Catalog form, called with named arguments after the portal category: the pricing summary
+    /// (the cost hint), the recommended use (the purpose), the starter flag, whether checkout
+    /// stays with the user, and the optional signup URL and CRM connection hint.
+    /// </summary>
+    public OutreachProviderSpec(
+        string providerId,
+        string displayName,
+        OutreachProviderRole role,
+        string canonicalDomain,
+        IReadOnlyList<string> alternateDomains,
+        string signupOrConsoleUrl,
+        string apiKeyOrConnectUrl,
+        string? crmConnectProviderSlug,
+        PortalAccountCategory portalCategory,
+        string pricingSummary,
+        string recommendedUse,
+        bool isDefaultStarterStack,
+        bool blockCheckout,
+        string? signupUrl = null,
+        string? connectHint = null)
+        : this(providerId, displayName, role, canonicalDomain, alternateDomains, signupOrConsoleUrl,
+            apiKeyOrConnectUrl, crmConnectProviderSlug, portalCategory, false, isDefaultStarterStack,
+            pricingSummary, recommendedUse, signupUrl, connectHint)
+    {
+        BlockCheckout = blockCheckout;
+    }
+
+    /// <summary>True when the purchase step must stay with the user.</summary>
+    public bool BlockCheckout { get; init; }
+
+    /// <summary>
     /// Browser entry URL for the portal (Chrome profile opens here). When the Vault already has
     /// this provider's credential, prefer <see cref="SignupOrConsoleUrl"/> (workspace) so the
     /// operator does not restart signup. Never use the API-key page as the primary browser URL.

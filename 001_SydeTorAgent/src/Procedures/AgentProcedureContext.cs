@@ -34,6 +34,9 @@ public sealed class AgentProcedureContext
     public AgentProcedureMode Mode { get; init; }
     public IAgentProcedurePlanner? Planner { get; init; }
     public AgentProcedureRecovery Recovery { get; init; }
+
+    /// <summary>When set, a run starts only while the stored history still has this version.</summary>
+    public long? ExpectedHistoryVersion { get; init; }
     public AgentRoutineLearningContext? RoutineLearningContext { get; init; }
 
     public required Func<ToolDescriptor, JsonObject, bool> AllowTool { get; init; }
@@ -60,6 +63,9 @@ public sealed class AgentProcedureContext
     internal Func<string, CancellationToken, Task>? PendingInvalidation { get; set; }
     public AgentProcedureAcceptanceCandidate? ExportPendingCandidate() => PendingCandidate;
 
+    /// <summary>Null until the host accepts (true) or rejects (false) the pending result.</summary>
+    public bool? Decision { get; private set; }
+
     /// <summary>
     /// The pending state is cleared before the callback is awaited, so a second call, or a call
     /// after Reject, returns false rather than accepting twice.
@@ -69,10 +75,11 @@ public sealed class AgentProcedureContext
         Func<CancellationToken, Task<bool>>? accept = PendingAcceptance;
         PendingAcceptance = null;
         PendingCandidate = null;
-        return accept is not null && await accept(ct).ConfigureAwait(false);
+        Decision = accept is not null && await accept(ct).ConfigureAwait(false);
+        return Decision.Value;
     }
 
-    public void Reject() { PendingAcceptance = null; PendingCandidate = null; }
+    public void Reject() { PendingAcceptance = null; PendingCandidate = null; Decision = false; }
     public async Task InvalidateAsync(string reason, CancellationToken ct = default)
     {
         // The reason must be 1 to 80 characters of lowercase ASCII letters, digits, '_' or '-',
@@ -122,7 +129,7 @@ public sealed class AgentProcedureContextFactory : IAgentProcedureContextFactory
             BindingFingerprint = bindingFingerprint,
             Inputs = inputs,
             Store = _store,
-            Mode = terminal ? AgentProcedureMode.ReplayWithHostOwnedCompletion : AgentProcedureMode.ReplayPrefixAndPredicteResidual,
+            Mode = terminal ? AgentProcedureMode.VerifiedCompletion : AgentProcedureMode.EvidencePreparation,
             RoutineLearningContext = routineLearningContext,
             AllowTool = (tool, _) => terminal
                 ? tool.SideEffect == ToolSideEffect.ReadOnly && tool.ResolveSideEffect is null

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using SydeTor.Abstractions;
-using SydeTor.Abstractions.Hosting;
 
 namespace SydeTor.Agent.Procedures;
 
@@ -30,7 +29,16 @@ public sealed record AgentProcedureRevision(
     DateTimeOffset CreatedAt,
     AgentProcedureRevisionState State = AgentProcedureRevisionState.Candidate,
     AgentProcedureVerification? Verification = null,
-    string? FailureCode = null);
+    string? FailureCode = null)
+{
+    /// <summary>The host inspection a rejected effect checkpoint refers to, if any.</summary>
+    public Guid? InspectionId { get; init; }
+
+    public string? InspectionLabel { get; init; }
+
+    /// <summary>Host proof that a checkpointed effect completed.</summary>
+    public AgentProcedureVerification? EffectInspection { get; init; }
+}
 
 /// <summary>
 /// ActiveRevisionId is nullable, so a history may have no active revision.
@@ -55,4 +63,8 @@ public sealed record AgentProcedureToolReceipt(
     bool HostCompletionVerified = false,
     string? FormattedResult = null,
     bool? OutcomeUncertain = null,
-    string? InvocationId = null);
+    string? InvocationId = null)
+{
+    /// <summary>Host proof that this effect completed; attached only when the host verified completion.</summary>
+    public AgentProcedureVerification? EffectInspection { get; init; }
+}

@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using SydeTor.Agent.Catalog;
 using SydeTor.Agent.Learning;
 using SydeTor.Abstractions.Tools;
+using SydeTor.Agent.Runtime;
+using SydeTor.Agent.ToolUseEngine;
 
 namespace SydeTor.Agent.Procedures;
 

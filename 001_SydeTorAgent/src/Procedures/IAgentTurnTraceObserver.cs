@@ -4,7 +4,6 @@
  */
 using SydeTor.Agent.Learning;
 using SydeTor.Agent.Procedures;
-using SydeTor.LlmRouting.Caching;
 
 namespace SydeTor.Agent.Procedures;
 

@@ -178,7 +178,7 @@ public sealed record AgentProcedureAcceptanceCandidate
             : null;
         // Promotion requires a target; any target, whatever the kind, must be the active, verified
         // revision bound to the same binding and tool fingerprints.
-        if (Kind == AgentProcedureAcceptanceCandidateKind.Promote &&
+        if (Kind == AgentProcedureAcceptanceCandidateKind.PromoteRevision &&
             TargetRevisionId is null ||
             TargetRevisionId is not null &&
             (target is null ||
@@ -191,7 +191,7 @@ public sealed record AgentProcedureAcceptanceCandidate
         }
 
         // target is non-null here because a Promote with a null target was rejected above.
-        if (Kind == AgentProcedureAcceptanceCandidateKind.Promote &&
+        if (Kind == AgentProcedureAcceptanceCandidateKind.PromoteRevision &&
             target!.Verification != Verification)
         {
             throw new InvalidDataException("Procedure promotion proof differs from its frozen verification.");

@@ -341,4 +341,15 @@ public sealed record AgentTurnRequest
     /// that candidate stay routable.
     /// </summary>
     public IReadOnlyCollection<string>? ExcludedToolIds { get; init; }
+
+    /// <summary>The ontology object this turn acts on; null when none.</summary>
+    public SydeTor.Abstractions.Ontology.ObjectRef? ActiveObjectRef { get; init; }
+
+    /// <summary>Turn-scoped view authority for <see cref="ActiveObjectRef"/>; null fails closed.</summary>
+    [JsonIgnore]
+    public SydeTor.Abstractions.Ontology.IObjectViewProvider? ObjectViewProvider { get; init; }
+
+    /// <summary>Turn-scoped rule authority for <see cref="ActiveObjectRef"/>; null fails closed.</summary>
+    [JsonIgnore]
+    public SydeTor.Abstractions.Ontology.IObjectRuleEvaluator? ObjectRuleEvaluator { get; init; }
 }

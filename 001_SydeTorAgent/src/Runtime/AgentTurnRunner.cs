@@ -157,6 +157,9 @@ public sealed class AgentTurnRunner : IAgentTurnRunner
             Transcript = transcript,
             Tools = toolRoute.Tools,
             TurnContext = turnToolContext,
+            ActiveObjectRef = request.ActiveObjectRef,
+            ObjectViewProvider = request.ObjectViewProvider,
+            ObjectRuleEvaluator = request.ObjectRuleEvaluator,
         };
 
         yield return new TurnStarted(turnId, effectiveProfile.Id, effectiveProfile.Name);

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using SydeTor.Abstractions;
 using SydeTor.Agent;
-using SydeTor.Memory;
 
 namespace SydeTor.Services.AgentTools;
 

@@ -1,6 +1,5 @@
 using System;
 using SydeTor.Abstractions;
-using SydeTor.Abstractions.Commerce;
 using SydeTor.Agent;
 
 namespace SydeTor.Services.Commerce;

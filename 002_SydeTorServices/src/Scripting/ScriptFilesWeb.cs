@@ -238,7 +238,7 @@ public sealed class ScriptWeb
         try
         {
             var r = await _http.SendAsync(new ServiceHttpRequest(method, url, AsReadOnly(headers),
-                body, AllowPrivateDestinations: _allowedHosts is null), _ct).ConfigureAwait(false);
+                body, AllowRedirects: _allowedHosts is null), _ct).ConfigureAwait(false);
             _activity?.Invoke($"HTTP {method} {SafeHost(url)} returned {r.Status}");
             return new ScriptWebResponse(r.Status, r.Body, r.Ok)
             {
@@ -265,7 +265,7 @@ public sealed class ScriptWeb
         try
         {
             var response = await _http.SendAsync(new ServiceHttpRequest(method, url, AsReadOnly(headers), null,
-                AllowPrivateDestinations: _allowedHosts is null, body, string.IsNullOrWhiteSpace(contentType) ? "application/octet-stream" : contentType), _ct).ConfigureAwait(false);
+                AllowRedirects: _allowedHosts is null, body, string.IsNullOrWhiteSpace(contentType) ? "application/octet-stream" : contentType), _ct).ConfigureAwait(false);
             _activity?.Invoke($"HTTP {method} {SafeHost(url)} returned {response.Status}");
             return new ScriptWebResponse(response.Status, response.Body, response.Ok) { ByteCount = response.ByteCount, BodySha256 = response.BodySha256, ContentType = response.ContentType };
         }

@@ -5,7 +5,8 @@
  * and ranks the rest by a weighted score of capability, speed, cost and reliability. The weights
  * follow the requested tier unless the request brings its own. Capability, speed and cost are
  * scored relative to the other candidates, so the best one on each scores 1. A decision is
- * returned, never a route change.
+ * returned, never a route change. ModelScoutRanker holds the ranking, so the router can rank
+ * candidates it probed itself by the same rules.
  */
 using SydeTor.Abstractions.LlmRouting;
 
@@ -19,7 +20,37 @@ public sealed class ModelScout(IEnumerable<IModelScoutCandidateSource> sources) 
         var candidates = new List<ModelScoutCandidate>();
         foreach (var source in sources)
             candidates.AddRange(await source.LoadCandidatesAsync(request, cancellationToken).ConfigureAwait(false));
+        return ModelScoutRanker.Rank(candidates, request);
+    }
+}
 
+public static class ModelScoutRanker
+{
+    /// <summary>
+    /// Ranks candidates the router measured itself for one function. A candidate that passed a
+    /// reference probe counts as available whatever its source said; the tier is Balanced.
+    /// </summary>
+    public static ModelScoutRecommendationDecision Rank(
+        IReadOnlyList<ModelScoutCandidate> candidates,
+        string functionType,
+        string? workloadClass,
+        bool requiresVision,
+        bool referenceProbed,
+        decimal? minimumCapabilityScore)
+    {
+        var request = new ModelScoutRecommendationRequest
+        {
+            FunctionType = functionType,
+            Workload = Enum.TryParse<LlmWorkloadKind>(workloadClass, ignoreCase: true, out var workload) ? workload : LlmWorkloadKind.Unspecified,
+            RequiresVision = requiresVision,
+            MinimumCapabilityScore = minimumCapabilityScore,
+            PersistAudit = false
+        };
+        return Rank(candidates, request, referenceProbed);
+    }
+
+    public static ModelScoutRecommendationDecision Rank(IReadOnlyList<ModelScoutCandidate> candidates, ModelScoutRecommendationRequest request, bool availabilityProven = false)
+    {
         var weights = request.Weights ?? WeightsFor(request.Tier);
         var maxCapability = candidates.Select(c => c.CapabilityScore).DefaultIfEmpty(0m).Max();
         var maxLatency = candidates.Select(c => c.EstimatedLatencyMs ?? 0m).DefaultIfEmpty(0m).Max();
@@ -27,7 +58,7 @@ public sealed class ModelScout(IEnumerable<IModelScoutCandidateSource> sources) 
         var ranked = candidates
             .Select(candidate =>
             {
-                var reason = Ineligibility(request, candidate);
+                var reason = Ineligibility(request, candidate, availabilityProven);
                 return new ModelScoutRankedCandidate(candidate, Score(candidate, weights, maxCapability, maxLatency, maxCost), reason is null, reason);
             })
             .OrderByDescending(item => item.IsEligible)
@@ -56,9 +87,9 @@ public sealed class ModelScout(IEnumerable<IModelScoutCandidateSource> sources) 
         _ => new ModelScoutScoreWeights(0.45m, 0.25m, 0.30m)
     };
 
-    private static string? Ineligibility(ModelScoutRecommendationRequest request, ModelScoutCandidate candidate)
+    private static string? Ineligibility(ModelScoutRecommendationRequest request, ModelScoutCandidate candidate, bool availabilityProven)
     {
-        if (!candidate.IsAvailable) return "The model is not available.";
+        if (!candidate.IsAvailable && !availabilityProven) return "The model is not available.";
         if (!string.IsNullOrWhiteSpace(request.Provider) && !string.Equals(candidate.Provider, request.Provider, StringComparison.OrdinalIgnoreCase))
             return $"Only {request.Provider} was requested.";
         if (request.AllowedProviders is { Count: > 0 } allowed && !allowed.Contains(candidate.Provider, StringComparer.OrdinalIgnoreCase))

@@ -240,10 +240,13 @@ public sealed class LlmRouterOptions
     /// <summary>The same setting as <see cref="RequiredTier"/>, under the name some callers use.</summary>
     public ModelScoutTier? RequiredModelTier { get => RequiredTier; set => RequiredTier = value; }
     public bool RequireMeasuredCapabilityScore { get; set; }
-    public bool RequireCurrentFunctionEvidence { get; set; }
+    public bool? RequireCurrentFunctionEvidence { get; set; }
     public bool BlockWeakerPolicyFallback { get; set; }
     public bool RequireCurrentWorkloadSizing { get; set; }
     public bool InteractiveSenseRetry { get; set; }
+
+    /// <summary>How strictly the call's result is checked; null takes the function type's profile.</summary>
+    public LlmAssuranceProfile? Assurance { get; set; }
     public string? PromptCacheKey { get; set; }
     public DateTimeOffset? ExternalWorkDeadline { get; set; }
     public LocalInferenceRoute? LocalInferenceRoute { get; set; }

@@ -33,6 +33,10 @@ public interface ILlmSettingsProvider
     Task<List<LlmProviderSettings>> GetAllProviderSettingsAsync();
 
     Task<SaveProviderResult> SaveProviderAsync(LlmProviderSettings settings, ProviderSaveSource source = ProviderSaveSource.UserEdit);
+
+    /// <summary>The signed route survival set stored for the function type, or null when the store keeps none.</summary>
+    Task<LlmRouteSurvivalSet?> GetRouteSurvivalSetAsync(string functionType, CancellationToken ct = default)
+        => Task.FromResult<LlmRouteSurvivalSet?>(null);
 }
 
 /// <summary>One provider's stored connection settings.</summary>

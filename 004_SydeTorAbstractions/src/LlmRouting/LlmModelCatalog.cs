@@ -29,6 +29,12 @@ public sealed record ModelCatalogEntry
     public int? MaxContextTokens { get; init; }
     public bool Blocked { get; init; }
     public string? BlockReason { get; init; }
+
+    /// <summary>The catalog's capability score of the route, when it carries one.</summary>
+    public decimal? CapabilityScore { get; init; }
+
+    /// <summary>How the route fared recently, when the catalog was joined with local call outcomes.</summary>
+    public ModelResilienceHealth? ResilienceHealth { get; init; }
     /// <summary>
     /// The default dictionary matches keys case-insensitively, but a value supplied through init
     /// keeps that dictionary's own comparer.

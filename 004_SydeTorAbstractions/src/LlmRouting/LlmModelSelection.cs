@@ -19,7 +19,7 @@ public sealed record LlmModelSelection
     public bool IsUserPinned { get; init; }
     public bool IsAdequate { get; init; } = true;
     public bool SelectedByLaneRouter { get; init; }
-    public bool AllowPreferenceMaterialization { get; init; }
+    public bool AllowPreferenceMaterialization { get; set; }
     public IReadOnlyList<string> Blockers { get; init; } = [];
 
     /// <summary>The key to send, when the router already resolved it.</summary>
@@ -45,19 +45,19 @@ public sealed record LlmModelSelection
     public int? MaxContextTokens { get; set; }
     public bool? SupportsToolUse { get; set; }
     public bool? SupportsStructuredOutput { get; set; }
-    public string? AuditCorrelationId { get; init; }
-    public ModelScoutDecisionRouteReceipt? ModelScoutDecisionReceipt { get; init; }
+    public string? AuditCorrelationId { get; set; }
+    public ModelScoutRuntimeDecisionReceipt? ModelScoutDecisionReceipt { get; init; }
 
     public decimal? FallbackCapabilityScore { get; init; }
     public ModelScoutCapabilityEvidenceKind? FallbackCapabilityEvidenceKind { get; init; }
     public string? FallbackCapabilityEvidenceSource { get; init; }
     public int? FallbackMaxContextTokens { get; init; }
-    public bool FallbackSupportsToolUse { get; init; }
-    public bool FallbackSupportsStructuredOutput { get; init; }
+    public bool? FallbackSupportsToolUse { get; init; }
+    public bool? FallbackSupportsStructuredOutput { get; init; }
     public string? FallbackAuditCorrelationId { get; init; }
-    public ModelScoutDecisionRouteReceipt? FallbackModelScoutDecisionReceipt { get; init; }
+    public ModelScoutRuntimeDecisionReceipt? FallbackModelScoutDecisionReceipt { get; init; }
 
-    public string? ExecutionAdmissionPrompt { get; init; }
+    public string? ExecutionAdmissionPrompt { get; set; }
     public DateTime? AdmittedAtUtc { get; init; }
     public DateTime? LaneAdmissionExpiresAtUtc { get; init; }
     public LlmRouteAdmissionReceipt? ValidatedAdmissionReceipt { get; init; }

@@ -12,6 +12,9 @@ public sealed record LlmCallContext(LlmInteractivity Interactivity, LlmPrivacyCl
     public LlmWorkloadKind Workload { get; init; }
     public int? LatencyBudgetMs { get; init; }
 
+    /// <summary>The token and spend ceiling of the call, or null when it has none.</summary>
+    public LlmCostEnvelope? Cost { get; init; }
+
     public static LlmCallContext Interactive { get; } = new(LlmInteractivity.UserWaiting);
     public static LlmCallContext Background { get; } = new(LlmInteractivity.Background);
 }
@@ -82,7 +85,13 @@ public sealed record LlmExecutionParameterDiagnostic(
 public sealed record BudgetPressureSnapshot
 {
     public decimal? MonthlyBudgetUsd { get; init; }
-    public decimal SpentThisMonthUsd { get; init; }
+    public decimal MonthToDateUsd { get; init; }
+
+    /// <summary>The share of the monthly budget spent so far, or null without a budget.</summary>
+    public decimal? BurnFraction => MonthlyBudgetUsd is > 0m ? MonthToDateUsd / MonthlyBudgetUsd.Value : null;
+
+    /// <summary>This month's spend if it goes on at the rate so far.</summary>
+    public decimal? ProjectedMonthUsd { get; init; }
 
     public static BudgetPressureSnapshot Unconstrained { get; } = new();
 }
@@ -132,6 +141,9 @@ public sealed record LlmRouteAdvisorRecommendation
     public bool BlockWeakerPolicyFallback { get; init; }
     public bool RequiresVision { get; init; }
     public string? Reason { get; init; }
+
+    /// <summary>Lets a successful bootstrap run be kept as the function's preference even when PersistPreference is false.</summary>
+    public bool AllowSuccessfulBootstrapMaterialization { get; init; }
 }
 
 /// <summary>One advisor's recommendation as weighed by the governor.</summary>
@@ -149,8 +161,20 @@ public sealed record LlmRoutingGovernorDecision
     public int Priority { get; init; }
     public LlmRouteAdvisorRecommendation? Recommendation { get; init; }
     public IReadOnlyList<LlmRoutingGovernorCandidate> Candidates { get; init; } = [];
-    public IReadOnlyList<string> Evaluations { get; init; } = [];
+    public IReadOnlyList<LlmRoutingGovernorEvaluation> Evaluations { get; init; } = [];
 }
+
+/// <summary>What one advisor answered when the governor asked it.</summary>
+public sealed record LlmRoutingGovernorEvaluation(
+    string AdvisorName,
+    LlmRoutePolicyKind PolicyKind,
+    int Priority,
+    bool Recommended,
+    string? Provider = null,
+    string? Model = null,
+    bool PersistPreference = false,
+    string? Reason = null,
+    string? ErrorMessage = null);
 
 /// <summary>Thrown when routing refuses every candidate; the message is shown to the owner.</summary>
 public sealed class LlmRouteSelectionBlockedException : InvalidOperationException

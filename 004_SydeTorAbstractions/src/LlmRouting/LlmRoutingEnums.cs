@@ -2,7 +2,7 @@
  * Holds the enums shared by the routing contracts; the using serves the three ModelScout prior
  * enums, which carry JsonStringEnumConverter and so serialize by member name, while the rest have
  * no attribute and, under default serializer options, serialize as numbers, so their member order
- * matters.
+ * matters. An extension tells which override provenances force a provider.
  */
 using System.Text.Json.Serialization;
 
@@ -144,7 +144,6 @@ public enum LlmOverrideProvenance
     VerificationModel,
     DeveloperDefaultGoverned,
     DeveloperDefaultResearch,
-    ForcesProvider,
     Adaptive,
     Agent,
     AdminContract
@@ -505,4 +504,14 @@ public enum ToolExecutionProtocol
     ResponsesNativeAsyncSingleAgent,
     Off = Conventional,
     OmitFromContext = Conventional
+}
+
+public static class LlmOverrideProvenanceExtensions
+{
+    extension(LlmOverrideProvenance provenance)
+    {
+        /// <summary>True when the override came from someone entitled to pin the provider: the user, a profile, a policy or an admin contract.</summary>
+        public bool ForcesProvider => provenance is LlmOverrideProvenance.User or LlmOverrideProvenance.Profile
+            or LlmOverrideProvenance.Policy or LlmOverrideProvenance.AdminContract or LlmOverrideProvenance.RouteAndModelOverride;
+    }
 }

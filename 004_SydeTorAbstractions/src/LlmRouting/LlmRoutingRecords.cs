@@ -18,6 +18,11 @@ public sealed record RoutingPolicy
     public decimal ModelScoutCostWeight { get; init; } = 20m;
     public ModelScoutConnectionPreference PreferredModelConnection { get; init; } = ModelScoutConnectionPreference.SubscriptionFirst;
     public decimal? SubscriptionQuotaThreshold { get; init; }
+    public decimal? UrgencyBoostMonthlyBudgetUsd { get; init; }
+    public decimal BudgetPressureThreshold { get; init; } = 0.8m;
+    public bool AllowUrgencyBoost { get; init; }
+    public bool AllowMeteredPipelineFallback { get; init; }
+    public decimal? MeteredPipelineDailyCapUsd { get; init; }
 
     public static RoutingPolicy Default { get; } = new();
 

@@ -11,5 +11,23 @@ namespace SydeTor.Abstractions.LlmRouting
 		string Provider,
 		string Model,
 		string Kind,
-		System.DateTime ExpiresAtUtc);
+		System.DateTime ExpiresAtUtc)
+	{
+		/// <summary>The capability envelope a replacement route was admitted under; it lasts as long as the selection.</summary>
+		public ModelScoutConstraintAdmission(decimal minimumCapabilityScore, ModelScoutTier requiredTier, bool requireMeasuredCapabilityScore, bool requireCurrentFunctionEvidence, bool requiresVision)
+			: this("", "", "", "capability-envelope", System.DateTime.MaxValue)
+		{
+			MinimumCapabilityScore = minimumCapabilityScore;
+			RequiredTier = requiredTier;
+			RequireMeasuredCapabilityScore = requireMeasuredCapabilityScore;
+			RequireCurrentFunctionEvidence = requireCurrentFunctionEvidence;
+			RequiresVision = requiresVision;
+		}
+
+		public decimal? MinimumCapabilityScore { get; init; }
+		public ModelScoutTier? RequiredTier { get; init; }
+		public bool RequireMeasuredCapabilityScore { get; init; }
+		public bool RequireCurrentFunctionEvidence { get; init; }
+		public bool RequiresVision { get; init; }
+	}
 }

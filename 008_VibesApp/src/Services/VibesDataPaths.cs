@@ -39,6 +39,8 @@ public sealed class VibesDataPaths
 
     public string RoutingAuditPath => Path.Combine(RootDirectory, "llm-routing-audit.json");
 
+    public string RoutingPolicyPath => Path.Combine(RootDirectory, "llm-routing-policy.json");
+
     public string LogPath => Path.Combine(RootDirectory, "vibes-debug.log");
 
     /// <summary>

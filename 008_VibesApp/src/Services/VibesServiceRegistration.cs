@@ -37,10 +37,12 @@ public static class VibesServiceRegistration
         // Scoped, so it must be resolved from a scope when passed to the host service bootstrap;
         // resolving it from the root provider can fail when scope validation is on.
         services.AddScoped<ISystemTroubleshooterService, SystemTroubleshooterService>();
+        services.AddSingleton<IVisionDescriptionService, RouterVisionDescriptionService>();
         services.AddSingleton<IVibeWebFetcher, HttpClientVibeWebFetcher>();
         services.AddSingleton<IVibeFileStore, LocalDiskVibeFileStore>();
 
         services.AddSingleton<ILlmRoutingAuditStore>(sp => new JsonLlmRoutingAuditStore(sp.GetRequiredService<VibesDataPaths>()));
+        services.AddSingleton<IRoutingPolicyStore>(sp => new JsonRoutingPolicyStore(sp.GetRequiredService<VibesDataPaths>()));
 
         services.AddSydeTorLlmRouting(o =>
         {

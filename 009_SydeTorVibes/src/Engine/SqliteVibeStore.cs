@@ -181,15 +181,25 @@ public sealed partial class SqliteVibeStore : IVibeStore, IDisposable
         table ??= await NewTableNameAsync(c, tx, app.Id, ct).ConfigureAwait(false);
         var report = await MigrateAsync(c, tx, table, previous, app, ct).ConfigureAwait(false);
 
+        var loaded = app.UpdatedUtc;
         app.UpdatedUtc = previous is null ? app.UpdatedUtc : VibeRecordVersions.Next(previous.UpdatedUtc);
-        await ExecAsync(c, tx, @"
-            INSERT INTO vibe_apps (id, slug, name, table_name, pinned, created_utc, updated_utc, json)
-            VALUES ($id, $slug, $name, $table, $pinned, $created, $updated, $json)
-            ON CONFLICT(id) DO UPDATE SET slug = excluded.slug, name = excluded.name, pinned = excluded.pinned,
-                updated_utc = excluded.updated_utc, json = excluded.json", ct,
-            ("$id", app.Id), ("$slug", app.Slug), ("$name", app.Name), ("$table", table), ("$pinned", app.Pinned ? 1L : 0L),
-            ("$created", Stamp(app.CreatedUtc)), ("$updated", Stamp(app.UpdatedUtc)), ("$json", Serialize(app))).ConfigureAwait(false);
-        await tx.CommitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await ExecAsync(c, tx, @"
+                INSERT INTO vibe_apps (id, slug, name, table_name, pinned, created_utc, updated_utc, json)
+                VALUES ($id, $slug, $name, $table, $pinned, $created, $updated, $json)
+                ON CONFLICT(id) DO UPDATE SET slug = excluded.slug, name = excluded.name, pinned = excluded.pinned,
+                    updated_utc = excluded.updated_utc, json = excluded.json", ct,
+                ("$id", app.Id), ("$slug", app.Slug), ("$name", app.Name), ("$table", table), ("$pinned", app.Pinned ? 1L : 0L),
+                ("$created", Stamp(app.CreatedUtc)), ("$updated", Stamp(app.UpdatedUtc)), ("$json", Serialize(app))).ConfigureAwait(false);
+            await tx.CommitAsync(ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // Nothing was stored, so the caller's copy keeps the version it was loaded with.
+            app.UpdatedUtc = loaded;
+            throw;
+        }
         _tables[app.Id] = table;
         return report;
     }
@@ -314,7 +324,7 @@ public sealed partial class SqliteVibeStore : IVibeStore, IDisposable
         {
             if (!oldById.TryGetValue(field.Id, out var was)
                 || (was.Type == field.Type && was.ReferenceMulti == field.ReferenceMulti)
-                || !string.Equals(was.Name, field.Name, StringComparison.OrdinalIgnoreCase))
+                || !columns.Contains(field.Name))
             {
                 continue;
             }

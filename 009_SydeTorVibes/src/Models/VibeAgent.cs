@@ -86,6 +86,9 @@ public sealed class VibeAgentTool
     /// <summary>Only approved tools can be called.</summary>
     public bool Approved { get; set; }
 
+    /// <summary>Whether the app's secure Tools view exposes the tool to the built-in chat assistant.</summary>
+    public bool ExposedToAssistant { get; set; }
+
     public DateTime? LastRunUtc { get; set; }
 
     /// <summary>"ok" when the last call succeeded.</summary>
