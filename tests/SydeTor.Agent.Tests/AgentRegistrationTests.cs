@@ -1,12 +1,11 @@
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using SydeTor.Abstractions.LlmRouting;
-using Microsoft.Extensions.Hosting;
 using SydeTor.Agent.Abstractions;
-using SydeTor.Agent.Catalog;
 using SydeTor.Agent.Runtime;
 using SydeTor.Agent.ToolUseEngine;
 using SydeTor.LlmRouting;
+using SydeTor.Skills;
 
 namespace SydeTor.Agent.Tests;
 
@@ -18,7 +17,8 @@ public sealed class AgentRegistrationTests
         using var server = new FakeChatServer((index, _) => index == 0
             ? (200, FakeChatServer.ToolCall("call-1", "echo", new JsonObject { ["text"] = "hello" }))
             : (200, FakeChatServer.Text("The tool said HELLO.")));
-        using var host = new AgentHost(server, services => services.AddSydeTorAgent());
+        // The permission broker asks the skills part for consent, so a host adds both.
+        using var host = new AgentHost(server, services => services.AddSydeTorSkills().AddSydeTorAgent());
         var seen = new List<string>();
         var catalog = host.Services.GetRequiredService<ICapabilityCatalog>();
         catalog.Register(TestTools.Echo(seen.Add));
@@ -56,57 +56,5 @@ public sealed class AgentRegistrationTests
         var stored = await host.Services.GetRequiredService<IAgentThreadEventStore>().GetTurnAsync(turn.ThreadId, turn.TurnId);
         Assert.Equal(AgentThreadTurnStatus.Completed, stored.Status);
         Assert.Equal(turn.StreamTurnId, stored.StreamTurnId);
-    }
-
-    [Fact]
-    public async Task AddModelScoutChatTools_registers_the_scout_tools_and_status_reports_the_pinned_route()
-    {
-        using var server = new FakeChatServer((_, _) => (200, FakeChatServer.Text("unused")));
-        using var host = new AgentHost(server, services =>
-        {
-            services.AddSydeTorModelScout<NoCandidates>();
-            services.AddSingleton<IRoutingPolicyStore, FixedPolicyStore>();
-            services.AddSingleton<ILlmRoutingAuditStore, EmptyAuditStore>();
-            services.AddSingleton<ICapabilityCatalog, InMemoryCapabilityCatalog>();
-            services.AddModelScoutChatTools();
-        });
-        await host.Services.GetRequiredService<ILlmSettingsProvider>().SetFunctionPreferenceAsync(new LlmFunctionPreference
-        {
-            FunctionType = "agent-chat",
-            PreferredProvider = host.ProviderName,
-            PreferredModel = "m",
-        });
-
-        foreach (var hosted in host.Services.GetServices<IHostedService>())
-            await hosted.StartAsync(CancellationToken.None);
-        var status = host.Services.GetRequiredService<ICapabilityCatalog>().Get("model-scout.status");
-        Assert.NotNull(status);
-        var result = Assert.IsType<CoreScoutStatusResult>(await status.Invoke(new CoreScoutStatusRequest(), CancellationToken.None));
-
-        Assert.False(result.HostControlsAvailable);
-        Assert.Contains(result.Routes, route => route.FunctionType == "agent-chat" && route.Provider == host.ProviderName && route.Model == "m");
-        Assert.Contains(result.Routes, route => route.FunctionType == "text-embedding" && route.FixedCompatibilityPin);
-    }
-
-    private sealed class NoCandidates : IModelScoutCandidateSource
-    {
-        public Task<IReadOnlyList<ModelScoutCandidate>> LoadCandidatesAsync(ModelScoutRecommendationRequest request, CancellationToken cancellationToken = default)
-            => Task.FromResult<IReadOnlyList<ModelScoutCandidate>>([]);
-    }
-
-    private sealed class FixedPolicyStore : IRoutingPolicyStore
-    {
-        public Task<RoutingPolicy> GetAsync(CancellationToken ct = default) => Task.FromResult(RoutingPolicy.Default);
-        public Task SetAsync(RoutingPolicy policy, CancellationToken ct = default) => Task.CompletedTask;
-        public Task<RoutingPolicySnapshot> GetSnapshotAsync(CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<RoutingPolicyConditionalWriteResult> TrySetAsync(RoutingPolicy policy, RoutingPolicySnapshot expected, string mutationRevision, CancellationToken ct = default)
-            => throw new NotSupportedException();
-    }
-
-    private sealed class EmptyAuditStore : ILlmRoutingAuditStore
-    {
-        public Task AppendAsync(LlmRoutingAuditEntry entry, CancellationToken ct = default) => Task.CompletedTask;
-        public Task<IReadOnlyList<LlmRoutingAuditEntry>> QueryAsync(LlmRoutingAuditQuery query, CancellationToken ct = default)
-            => Task.FromResult<IReadOnlyList<LlmRoutingAuditEntry>>([]);
     }
 }

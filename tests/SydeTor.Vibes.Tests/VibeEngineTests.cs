@@ -1,6 +1,11 @@
 using Microsoft.Extensions.DependencyInjection;
+using SydeTor.Services;
+using SydeTor.Services.Abstractions;
+using SydeTor.Services.Adapters;
+using SydeTor.Services.Sqlite;
 using SydeTor.Vibes;
 using SydeTor.Vibes.Abstractions;
+using SydeTor.Vibes.Agents;
 using SydeTor.Vibes.Models;
 using SydeTor.Vibes.Packaging;
 using SydeTor.Vibes.Samples;
@@ -288,5 +293,38 @@ public sealed class VibeEngineTests : IDisposable
         var apps = await _vibes.ListAppsAsync();
         Assert.Equal(VibeSampleLibrary.All().Count + 1, apps.Count);
         Assert.Equal(apps.Count, apps.Select(a => a.Slug).Distinct().Count());
+    }
+
+    [Fact]
+    public async Task Service_bootstrap_adds_web_fetch_once_and_fetches_through_the_web_fetcher()
+    {
+        await using var services = new ServiceCollection()
+            .AddSingleton<IServiceStore>(new SqliteServiceStore(new SqliteServiceStoreOptions { DatabasePath = Path.Combine(_dir, "services.db") }))
+            .AddSydeTorServices()
+            .BuildServiceProvider();
+        using var scope = services.CreateScope();
+        var catalog = scope.ServiceProvider.GetRequiredService<IServiceCatalog>();
+        var builtin = services.GetRequiredService<BuiltinServiceAdapter>();
+        var web = new EchoFetcher();
+
+        await VibeServiceBootstrap.EnsureAsync(catalog, builtin, web);
+        await VibeServiceBootstrap.EnsureAsync(catalog, builtin, web);
+
+        Assert.Single(await catalog.ListAsync(), s => s.Name == VibeServiceBootstrap.WebFetch);
+        var fetched = await catalog.CallAsync(VibeServiceBootstrap.WebFetch, new Dictionary<string, object?> { ["url"] = "https://example.com/rates" });
+        Assert.Equal((true, "GET https://example.com/rates"), (fetched.Ok, fetched.Output));
+        Assert.False((await catalog.CallAsync(VibeServiceBootstrap.WebFetch, new Dictionary<string, object?> { ["url"] = "file:///etc/hosts" })).Ok);
+        Assert.Equal(["https://example.com/rates"], web.Urls);
+    }
+
+    private sealed class EchoFetcher : IVibeWebFetcher
+    {
+        public List<string> Urls { get; } = [];
+
+        public Task<VibeWebResponse> GetAsync(string url, IDictionary<string, string>? headers = null, CancellationToken ct = default)
+        {
+            Urls.Add(url);
+            return Task.FromResult(new VibeWebResponse(200, "GET " + url, true));
+        }
     }
 }

@@ -9,7 +9,9 @@ public enum ToolCostClass
 {
     Trivial = 0,
     Cheap = 1,
+    LocalRead = Cheap,
     Moderate = 2,
+    BoundedNetworkRead = Moderate,
     External = 3,
     LlmCall = 4,
     Expensive = 5,

@@ -23,7 +23,7 @@ public sealed record AiUsageOverview(DateTime SinceUtc, int Calls, long InputTok
         // precise usage while overstating its cost. Rows without an identifier remain separate.
         var selected = all.Select((record, index) => (record, index))
             .Where(x => Utc(x.record.RequestTimestamp) >= sinceUtc && Utc(x.record.RequestTimestamp) <= untilUtc)
-            .GroupBy(x => x.record.PhysicalCallId != Guid.Empty ? x.record.PhysicalCallId.ToString()
+            .GroupBy(x => Convert.ToString(x.record.PhysicalCallId) is { Length: > 0 } physical && physical != Guid.Empty.ToString() ? physical
                 : "legacy:" + (x.record.UsageId?.ToString() ?? "row-" + x.index.ToString()))
             .Select(g => g.First().record).ToArray();
         var models = selected.GroupBy(r => (r.Provider, r.Model)).Select(g => new AiUsageGroup(

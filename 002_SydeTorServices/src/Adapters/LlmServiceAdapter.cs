@@ -1,5 +1,6 @@
 using System.Text.Json;
 using SydeTor.Abstractions.LlmRouting;
+using SydeTor.Services.Abstractions;
 
 namespace SydeTor.Services.Adapters;
 
