@@ -41,7 +41,7 @@ namespace SydeTor.Agent.ToolUseEngine;
 
 public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 {
-    private sealed partial class jq
+    private sealed partial class TurnState
     {
         /// <summary>
         /// Estimates input tokens at about four characters each, with the +3 rounding up. For
@@ -52,9 +52,9 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         /// </summary>
         internal LlmTaskDemand BuildTaskDemand(bool toolsOffered)
         {
-            LlmTaskDemand routingDemand = jag.session.RoutingDemand;
-            long systemPromptLength = jag.session.Profile.SystemPrompt?.Length ?? 0;
-            int? turnContextLength = jag.session.WorkingContext?.EphemeralTurnContextBlock?.Length;
+            LlmTaskDemand routingDemand = run.session.RoutingDemand;
+            long systemPromptLength = run.session.Profile.SystemPrompt?.Length ?? 0;
+            int? turnContextLength = run.session.WorkingContext?.EphemeralTurnContextBlock?.Length;
             var demand = new LlmTaskDemand
             {
                 IrreducibleInputTokens = (int)Math.Min(int.MaxValue,
@@ -73,7 +73,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         internal bool CanCompactWorkingContext()
         {
             return WorkingContextCodec.Digest(providerTranscript) != lastCompactionInputDigest
-                && jag.jac._workingContextCompactor != null
+                && run.engine._workingContextCompactor != null
                 && WorkingContextCodec.SafeBoundary(providerTranscript, Math.Max(currentTurnProviderStart, providerTranscript.Count - 4)) > 0;
         }
 
@@ -89,9 +89,9 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                 return false;
             }
 
-            AgentRepairAuthority repairAuthority = jag.session.RepairAuthority;
+            AgentRepairAuthority repairAuthority = run.session.RepairAuthority;
             return repairAuthority == null
-                || jag.session.UserRequestAuthorized
+                || run.session.UserRequestAuthorized
                 || tool.ResolveSideEffect != null
                 || RepairAuthorityPolicy.Evaluate(repairAuthority, tool, tool.SideEffect, false, null).Allowed;
         }
@@ -124,8 +124,8 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         /// </summary>
         internal ToolCallStartedEvent CaptureToolCallStart(ToolUsePart call)
         {
-            ToolDescriptor descriptor = btb(toolsById, call.Name) ?? btb(discoverableToolsById, call.Name);
-            ToolDispatchPlan plan = ToolDispatchPolicy.Capture(call.Name, call.Input, descriptor, SerializerOptions, jag.session.RequireDeclaredToolArguments);
+            ToolDescriptor descriptor = FindTool(toolsById, call.Name) ?? FindTool(discoverableToolsById, call.Name);
+            ToolDispatchPlan plan = ToolDispatchPolicy.Capture(call.Name, call.Input, descriptor, SerializerOptions, run.session.RequireDeclaredToolArguments);
             if (!string.IsNullOrWhiteSpace(call.Id))
             {
                 dispatchPlans[call.Id] = plan;
@@ -158,9 +158,9 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
             toolsById.Add(tool.ToolId, tool);
             toolDefs.Add(ToChatToolDefinition(tool));
-            jag.jac._logger.LogInformation(
+            run.engine._logger.LogInformation(
                 "Activated profile-authorized tool {Tool} dynamically for conversation {Conversation}.",
-                tool.ToolId, jag.session.ConversationId);
+                tool.ToolId, run.session.ConversationId);
             return true;
         }
 
@@ -185,19 +185,19 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         {
             return new LlmRouterOptions
             {
-                ModelRequest = jag.session.ModelRequest?.Snapshot(),
+                ModelRequest = run.session.ModelRequest?.Snapshot(),
                 OverrideProvider = pinnedProvider,
                 OverrideModel = pinnedModel,
                 OverrideProvenance = pinnedProvenance,
-                SessionId = jag.session.ConversationId,
-                TurnId = jag.session.TurnId,
-                RequestCancellationToken = jag.ct,
+                SessionId = run.session.ConversationId,
+                TurnId = run.session.TurnId,
+                RequestCancellationToken = run.ct,
                 RequiresToolUse = toolDefs.Count > 0,
                 RequiresVision = TranscriptContainsImage(providerTranscript),
                 RoutingUserText = routingUserRequest,
-                Interactivity = jag.session.Interactivity,
+                Interactivity = run.session.Interactivity,
                 TaskDemand = BuildTaskDemand(toolDefs.Count > 0),
-                DisableFallback = jag.session.DisableRouteFallback,
+                DisableFallback = run.session.DisableRouteFallback,
                 MinimumCapabilityScore = adaptiveRoute?.MinimumCapabilityScore,
             };
         }
@@ -214,13 +214,13 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             {
                 await work().ConfigureAwait(false);
             }
-            catch (OperationCanceledException) when (jag.ct.IsCancellationRequested)
+            catch (OperationCanceledException) when (run.ct.IsCancellationRequested)
             {
                 throw;
             }
             catch (Exception ex)
             {
-                jag.jac._logger.LogWarning(ex, "Adaptive reasoning state unavailable; continuing the admitted request without further adaptation.");
+                run.engine._logger.LogWarning(ex, "Adaptive reasoning state unavailable; continuing the admitted request without further adaptation.");
                 if (adaptive != null)
                 {
                     adaptive.State = null;
@@ -245,7 +245,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                 return;
             }
 
-            WorkingContextState working = jag.session.WorkingContext;
+            WorkingContextState working = run.session.WorkingContext;
             if (working is null)
             {
                 return;
@@ -254,13 +254,13 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             var refreshAuthority = working.RefreshAuthorityAsync;
             if (refreshAuthority != null)
             {
-                working.Authority = await refreshAuthority(jag.ct).ConfigureAwait(false);
+                working.Authority = await refreshAuthority(run.ct).ConfigureAwait(false);
             }
 
             var authority = new AdaptiveWorkAuthority(working.Authority.Digest, working.Authority.MissionStateVersion, "agent-chat");
-            if (adaptive.State.Authority.Digest != authority.Digest && jag.jac._adaptiveCoordinator is not null)
+            if (adaptive.State.Authority.Digest != authority.Digest && run.engine._adaptiveCoordinator is not null)
             {
-                adaptive.State = await jag.jac._adaptiveCoordinator.LoadAsync(adaptive.State.Identity, authority, jag.ct).ConfigureAwait(false);
+                adaptive.State = await run.engine._adaptiveCoordinator.LoadAsync(adaptive.State.Identity, authority, run.ct).ConfigureAwait(false);
                 adaptive.Pending = null;
                 adaptiveQueue.Clear();
             }
@@ -276,10 +276,10 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         /// </summary>
         internal async Task LoadAdaptiveStateAsync()
         {
-            adaptive.State = await jag.jac._adaptiveCoordinator.LoadAsync(
-                new AdaptiveWorkIdentity(adaptiveWorking.Identity.ProfileId, jag.session.ConversationId, adaptiveWorking.Identity.MissionId),
+            adaptive.State = await run.engine._adaptiveCoordinator.LoadAsync(
+                new AdaptiveWorkIdentity(adaptiveWorking.Identity.ProfileId, run.session.ConversationId, adaptiveWorking.Identity.MissionId),
                 new AdaptiveWorkAuthority(adaptiveWorking.Authority.Digest, adaptiveWorking.Authority.MissionStateVersion, "agent-chat"),
-                jag.ct).ConfigureAwait(false);
+                run.ct).ConfigureAwait(false);
 
             // When the stored state has no route, a route is built from the pinned provider and
             // model, but only if both are set.
@@ -354,20 +354,20 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
         /// <summary>
         /// Prefers a reference match on the current user message, scanning from the end. If that
-        /// object is no longer present, it tries the position jak() from the end, accepted only
+        /// object is no longer present, it tries the position CurrentTurnMessageCount() from the end, accepted only
         /// when in range and a user message. -1 means not found.
         /// </summary>
         internal int FindCurrentUserMessageIndex(IReadOnlyList<ChatMessage> messages)
         {
             for (int i = messages.Count - 1; i >= 0; i--)
             {
-                if (ReferenceEquals(messages[i], jag.userMessage))
+                if (ReferenceEquals(messages[i], run.userMessage))
                 {
                     return i;
                 }
             }
 
-            int index = messages.Count - jak();
+            int index = messages.Count - CurrentTurnMessageCount();
             if (index >= 0 && index < messages.Count && messages[index].Role == ChatRole.User)
             {
                 return index;
@@ -377,20 +377,20 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         }
 
         /// <summary>
-        /// Trims to the limit jal gives for adaptiveTranscriptMessageLimit, then locates the user
+        /// Trims to the limit TranscriptWindowFor gives for adaptiveTranscriptMessageLimit, then locates the user
         /// message within the trimmed list for turn freshness. Evidence synthesis replaces the
         /// result only when evidence is flagged and its text is non-blank.
         /// </summary>
         internal IReadOnlyList<ChatMessage> BuildRequestMessages()
         {
-            List<ChatMessage> trimmed = TrimTranscript(providerTranscript, jal(adaptiveTranscriptMessageLimit));
-            IReadOnlyList<ChatMessage> requestMessages = BuildRequestMessagesWithTurnFreshness(trimmed, jag.session.WorkingContext, FindCurrentUserMessageIndex(trimmed));
+            List<ChatMessage> trimmed = TrimTranscript(providerTranscript, TranscriptWindowFor(adaptiveTranscriptMessageLimit));
+            IReadOnlyList<ChatMessage> requestMessages = BuildRequestMessagesWithTurnFreshness(trimmed, run.session.WorkingContext, FindCurrentUserMessageIndex(trimmed));
             if (!hasRequiredEvidenceForSynthesis || string.IsNullOrWhiteSpace(requiredEvidenceResultForSynthesis))
             {
                 return requestMessages;
             }
 
-            return BuildRequiredEvidenceSynthesisMessages(jag.userMessage, requiredEvidenceResultForSynthesis, requestMessages);
+            return BuildRequiredEvidenceSynthesisMessages(run.userMessage, requiredEvidenceResultForSynthesis, requestMessages);
         }
 
         internal Task RecordPhysicalUsageAsync(LlmUsageCompletion usage)
@@ -433,7 +433,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         /// </summary>
         internal ToolSideEffect? ResolveCallSideEffect(ToolUsePart call)
         {
-            ToolDescriptor tool = btb(toolsById, call.Name) ?? btb(discoverableToolsById, call.Name);
+            ToolDescriptor tool = FindTool(toolsById, call.Name) ?? FindTool(discoverableToolsById, call.Name);
             if (tool is null)
             {
                 return null;

@@ -11,14 +11,14 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using SydeTor.Abstractions.Computer;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.Agent;
+using SydeTor.Agent.Runtime;
 using SydeTor.LlmRouting;
 
 namespace SydeTor.Agent.ToolUseEngine;
 
 public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 {
-    private sealed partial class TurnExecution
+    private sealed partial class TurnState
     {
         /// <summary>
         /// Shares turn state with the rest of the turn: lastCompactionInputDigest, the native
@@ -36,8 +36,8 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             lastCompactionInputDigest = WorkingContextCodec.Digest(providerTranscript);
             // Both snapshots are restored when the result is rejected or its checkpoint fails to
             // publish, undoing any native state written below.
-            var priorProjection = invocation.session.WorkingContext?.NeutralProjection;
-            var priorProviderState = invocation.session.WorkingContext?.ProviderState;
+            var priorProjection = run.session.WorkingContext?.NeutralProjection;
+            var priorProviderState = run.session.WorkingContext?.ProviderState;
             // Index of the first message holding a compaction part, or -1 when none has been made
             // yet.
             var compactionSource = providerTranscript.FindIndex(m =>
@@ -47,7 +47,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             // messages yields the projection followed by messages 3, 4 and 5.
             var compactionInput = compactionSource < 0
                 ? providerTranscript
-                : invocation.session.WorkingContext?.NeutralProjection is { } projection
+                : run.session.WorkingContext?.NeutralProjection is { } projection
                     ? [.. projection, .. providerTranscript.Skip(compactionSource + 1)]
                     : providerTranscript;
             // Computer sessions hand the compactor function-message equivalents of their computer
@@ -55,8 +55,8 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             var compactionMessages = computerBinding is null
                 ? compactionInput
                 : ComputerToolProjection.ToFunctionMessages(compactionInput);
-            var compactionProvider = contextRequest?.Options?.OverrideProvider ?? invocation.session.Profile.Provider;
-            var compactionModel = contextRequest?.Options?.OverrideModel ?? invocation.session.Profile.Model;
+            var compactionProvider = contextRequest?.Options?.OverrideProvider ?? run.session.Profile.Provider;
+            var compactionModel = contextRequest?.Options?.OverrideModel ?? run.session.Profile.Model;
             // Continuation counts as local when a local route is active, or when the provider name
             // is local and the model is not cloud-backed.
             var localContinuation = activeLocalRoute is not null
@@ -74,9 +74,9 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             // no bound.
             var projectedTranscriptBudget = contextBudget is { } budget
                 ? (int)(budget.TriggerTokens * 3.0)
-                : invocation.session.Profile.MaxRequestBytes <= 0
+                : run.session.Profile.MaxRequestBytes <= 0
                     ? 0
-                    : invocation.session.Profile.MaxRequestBytes;
+                    : run.session.Profile.MaxRequestBytes;
             // Keep bytes exist only when the bound exceeds the fixed overhead; with 120,000 and an
             // 8,000 overhead this leaves 112,000.
             var requestHasProviderBound = projectedTranscriptBudget > fixedRequestSize;
@@ -95,7 +95,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             var compactionPreserveTokens = keepBytes > compactionMaxOutputTokens
                 ? Math.Max(0, keepBytes / 2 - compactionMaxOutputTokens)
                 : 0;
-            var compacted = await invocation.engine._workingContextCompactor.CompactAsync(
+            var compacted = await run.engine._workingContextCompactor.CompactAsync(
                 new WorkingContextCompactionRequest(
                     compactionMessages,
                     reason,
@@ -107,8 +107,8 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                     16_000,
                     contextRequest,
                     compactIsMultimodal,
-                    PhaseSummary: modelRequest?.PhaseSummary,
-                    KeepFacts: modelRequest?.KeepFacts),
+                    ModelPhaseNote: modelRequest?.PhaseSummary,
+                    ModelPinnedFacts: modelRequest?.KeepFacts),
                 cancellationToken).ConfigureAwait(false);
             // The compactor declined, so no state has changed apart from the input digest.
             if (compacted is null)
@@ -135,8 +135,8 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             // the compaction above stands and the chain lineage stays untouched for a normal retry.
             if (maxOutputTokens is null
                 && computerBinding is null
-                && invocation.engine._contextOptions.PreferNativeCompaction
-                && (invocation.engine._contextCheckpoints?.Retention.PersistProviderState ?? true)
+                && run.engine._contextOptions.PreferNativeCompaction
+                && (run.engine._contextCheckpoints?.Retention.PersistProviderState ?? true)
                 && contextRequest is not null)
             {
                 // This block is reached only with no output-token cap, no computer binding, the
@@ -160,10 +160,9 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                 if (nativeCapability.Supported)
                     try
                     {
-                        var native = await invocation.engine.WithModelTurnContextAsync(invocation.session, () =>
-                            invocation.engine._languageModel.CompactContextAsync(
-                                compactRequest,
-                                cancellationToken)).ConfigureAwait(false);
+                        var native = await run.engine.WithModelTurnContextAsync(run.session,
+                            new FinalCompactionState { compactRequest = compactRequest, cancellationToken = cancellationToken, turn = this }
+                                .CompactAsync).ConfigureAwait(false);
                         // Native usage is added to the turn's reported tokens, with negative
                         // counts treated as zero.
                         if (native.Usage is { } nativeUsage)
@@ -179,7 +178,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                             // transcript the compactor measured.
                             if (nativeCharacters < compacted.OriginalCharacters)
                             {
-                                if (invocation.session.WorkingContext is { } nativeState)
+                                if (run.session.WorkingContext is { } nativeState)
                                 {
                                     // The compactor's messages become the neutral projection that
                                     // a later compaction substitutes for this native marker.
@@ -214,7 +213,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                         // Native compaction is an optimisation, not a contract. Any rejected,
                         // partial, or unsupported response leaves the ordinary checkpoint path
                         // intact so replayed execution can continue uninterrupted.
-                        invocation.engine._logger.LogInformation(
+                        run.engine._logger.LogInformation(
                             "Native compaction was unavailable; retaining the application checkpoint path " +
                             "({ExceptionType}).",
                             ex.GetType().Name);
@@ -224,7 +223,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             // state written above is restored.
             if (compacted.CompactedCharacters >= CountTranscriptCharacters(providerTranscript))
             {
-                if (invocation.session.WorkingContext is { } rejectedState)
+                if (run.session.WorkingContext is { } rejectedState)
                 {
                     rejectedState.NeutralProjection = priorProjection;
                     rejectedState.ProviderState = priorProviderState;
@@ -232,12 +231,12 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                 return null;
             }
             // Publication must be durable; on failure the prior state is restored first.
-            if (invocation.engine._contextCheckpoints is not null
-                && invocation.session.WorkingContext is { } state
-                && !await invocation.engine._contextCheckpoints.PublishAsync(
+            if (run.engine._contextCheckpoints is not null
+                && run.session.WorkingContext is { } state
+                && !await run.engine._contextCheckpoints.PublishAsync(
                     state,
                     compacted,
-                    invocation.session.Transcript.ToArray(),
+                    run.session.Transcript.ToArray(),
                     cancellationToken,
                     requireDurable: true).ConfigureAwait(false))
             {

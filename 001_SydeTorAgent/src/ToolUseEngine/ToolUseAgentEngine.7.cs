@@ -18,6 +18,8 @@ namespace SydeTor.Agent.ToolUseEngine;
 
 public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 {
+    private sealed partial class TurnState
+    {
     /// <summary>
     /// Returns the events from decisions recorded during this call, even when the resulting
     /// transition is later refused or skipped.
@@ -28,20 +30,20 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
         // Without a coordinator or state, both queues are left undrained and no events are
         // produced.
-        if( _adaptiveCoordinator is null || adaptive?.State is null )
+        if( run.engine._adaptiveCoordinator is null || adaptive?.State is null )
         {
             return events;
         }
 
         // Runs before the queues are drained, because observations below are judged against
         // adaptiveRoute.
-        await ResolveLiveAdaptiveRouteAsync().ConfigureAwait( false );
+        await RefreshAdaptiveAuthorityAsync().ConfigureAwait( false );
 
         // Each coordinator call returns the state the next call takes, so all usage is folded in
         // before any observation is evaluated.
         while( physicalUsage.TryDequeue( out AdaptiveUsageReference? usage ) )
         {
-            adaptive.State = await _adaptiveCoordinator.RecordUsageAsync( adaptive.State, usage, ct ).ConfigureAwait( false );
+            adaptive.State = await run.engine._adaptiveCoordinator.RecordUsageAsync( adaptive.State, usage, run.ct ).ConfigureAwait( false );
         }
 
         while( adaptiveQueue.TryDequeue( out AdaptiveReasoningObservation? obs ) )
@@ -51,12 +53,12 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             // unproven source call ids remain.
             if( adaptive.RequiresPersonalEvidence && obs.Evidence is AdaptiveEvidence.Unknown or AdaptiveEvidence.UnindexedCurrent )
             {
-                obs = obs with { Evidence = AdaptiveContextEvidence.Classify( hasCurrentClaims: true, session.WorkingContext.SourcePacks, session.WorkingContext.SourceProofComplete && session.WorkingContext.UnprovenSourceCallIds.Count == 0 ) };
+                obs = obs with { Evidence = AdaptiveContextEvidence.Classify( required: true, run.session.WorkingContext.SourcePacks, run.session.WorkingContext.SourceProofComplete && run.session.WorkingContext.UnprovenSourceCallIds.Count == 0 ) };
             }
             // A new decision is detected only by growth of the decision list, so an observation
             // that records nothing yields no event.
             int before = adaptive.State.Decisions.Count;
-            adaptive.State = await _adaptiveCoordinator.ObserveAsync( adaptive.State, obs, adaptiveRoute, Admission(), authoritativeUserRequest, adaptive.BudgetReference, ct ).ConfigureAwait( false );
+            adaptive.State = await run.engine._adaptiveCoordinator.ObserveAsync( adaptive.State, obs, adaptiveRoute, BuildRouterOptions(), authoritativeUserRequest, adaptive.BudgetReference, run.ct ).ConfigureAwait( false );
 
             if( adaptive.State.Decisions.Count <= before )
             {
@@ -99,18 +101,18 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
         // With fallback disabled, only the pinned route may pass: the provider is compared
         // ignoring case and the model exactly.
-        if( session.DisableRouteFallback &&
+        if( run.session.DisableRouteFallback &&
             !(string.Equals( target.Provider, pinnedProvider, StringComparison.OrdinalIgnoreCase ) &&
               string.Equals( target.Model, pinnedModel, StringComparison.Ordinal )) )
         {
-            adaptive.State = await _adaptiveCoordinator.RefuseProposalAsync( adaptive.State, applied, "host-route-fallback-disabled", "response-boundary", ct ).ConfigureAwait( false );
+            adaptive.State = await run.engine._adaptiveCoordinator.RefuseProposalAsync( adaptive.State, applied, "host-route-fallback-disabled", "response-boundary", run.ct ).ConfigureAwait( false );
             return events;
         }
 
         // Host/explicit provider-specific routes still readmit through the same canonical
         // pipeline, but only to the exact same provider/model and no weaker or contradictory
         // host/request policy.
-        LlmRouterOptions refreshed = Admission();
+        LlmRouterOptions refreshed = BuildRouterOptions();
         refreshed.OverrideProvider = target.Provider;
         refreshed.OverrideModel = target.Model;
         refreshed.OverrideProvenance = allowAnyProviderFallback ? LlmOverrideProvenance.ProviderFallback : initialRouteProvenance;
@@ -124,10 +126,10 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         LlmModelSelection selection = default!;
         try
         {
-            // Any router failure other than cancellation of ct is turned into a refusal below.
-            selection = await WithModelTurnContextAsync( session, () => router.SelectAsync( refreshed, metadataProvider, ct ) ).ConfigureAwait( false );
+            // Any router failure other than cancellation of run.ct is turned into a refusal below.
+            selection = await run.engine.WithModelTurnContextAsync( run.session, () => new FinalExecutionState { admission = refreshed, turn = this }.SelectModelAsync() ).ConfigureAwait( false );
         }
-        catch( OperationCanceledException ) when( ct.IsCancellationRequested )
+        catch( OperationCanceledException ) when( run.ct.IsCancellationRequested )
         {
             throw;
         }
@@ -138,7 +140,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
         if( readmit == 1 )
         {
-            adaptive.State = await _adaptiveCoordinator.RefuseProposalAsync( adaptive.State, applied, "canonical-readmission-unavailable", "response-boundary", ct ).ConfigureAwait( false );
+            adaptive.State = await run.engine._adaptiveCoordinator.RefuseProposalAsync( adaptive.State, applied, "canonical-readmission-unavailable", "response-boundary", run.ct ).ConfigureAwait( false );
             return events;
         }
 
@@ -150,7 +152,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             selection.Model != target.Model ||
             (selection.IsUserPinned && (!allowAnyProviderFallback || (adaptiveRoute?.Provider != target.Provider || adaptiveRoute?.Model != target.Model))) )
         {
-            adaptive.State = await _adaptiveCoordinator.RefuseProposalAsync( adaptive.State, applied, "authority-or-route-changed", "response-boundary", ct ).ConfigureAwait( false );
+            adaptive.State = await run.engine._adaptiveCoordinator.RefuseProposalAsync( adaptive.State, applied, "authority-or-route-changed", "response-boundary", run.ct ).ConfigureAwait( false );
             return events;
         }
 
@@ -160,7 +162,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         {
             // A failed detach returns without refusing and without setting Pending, so the applied
             // decision is left unmarked.
-            if( steerTx is not IChatContextBoundaryTransport detach || !await detach.TryDetachAsync( ct ).ConfigureAwait( false ) )
+            if( steerTx is not IChatContextBoundaryTransport detach || !await detach.TryDetachAsync( run.ct ).ConfigureAwait( false ) )
             {
                 return events;
             }
@@ -195,13 +197,13 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         {
             // Rebuilding needs both the checkpoint store and a working context; if either is
             // missing, the result is null and the proposal is refused.
-            IReadOnlyList<ChatMessage>? rebuilt = _contextCheckpoints is not null && session.WorkingContext is { } context
-                ? await _contextCheckpoints.ReconstructProviderAsync( context, providerTranscript, ct ).ConfigureAwait( false )
+            IReadOnlyList<ChatMessage>? rebuilt = run.engine._contextCheckpoints is not null && run.session.WorkingContext is { } context
+                ? await run.engine._contextCheckpoints.ReconstructProviderAsync( context, providerTranscript, run.ct ).ConfigureAwait( false )
                 : null;
 
             if( rebuilt is null )
             {
-                adaptive.State = await _adaptiveCoordinator.RefuseProposalAsync( adaptive.State, applied, "current-source-reconstruction-unavailable", "response-boundary", ct ).ConfigureAwait( false );
+                adaptive.State = await run.engine._adaptiveCoordinator.RefuseProposalAsync( adaptive.State, applied, "current-source-reconstruction-unavailable", "response-boundary", run.ct ).ConfigureAwait( false );
                 return events;
             }
 
@@ -222,5 +224,5 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         adaptive.Pending = applied;
         return events;
     }
-
+    }
 }

@@ -66,7 +66,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
                 try
                 {
-                    int? discoveredWindow = await this.jag.jac._router.GetRouteContextWindowAsync(
+                    int? discoveredWindow = await this.run.engine._router.GetRouteContextWindowAsync(
                             this.pinnedProvider,
                             this.pinnedModel,
                             token)
@@ -81,7 +81,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
                     // The byte limit comes only from router discovery; the catalog never supplies
                     // one.
-                    int? discoveredBytes = await this.jag.jac._router.GetRouteMaxInputBytesAsync(
+                    int? discoveredBytes = await this.run.engine._router.GetRouteMaxInputBytesAsync(
                             this.pinnedProvider,
                             this.pinnedModel,
                             token)
@@ -100,7 +100,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                 {
                     // A failure keeps whatever was already found. If the window call succeeded and
                     // the byte call threw, the discovered window is still used and cached.
-                    this.jag.jac._logger.LogDebug(
+                    this.run.engine._logger.LogDebug(
                         ex,
                         "Route context window for {Provider}/{Model} is unavailable; the preflight uses reviewed facts only.",
                         this.pinnedProvider,
@@ -119,9 +119,9 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             }
 
             if (byteLimit is > 0)
-                return ContextWindowBudget.ForInputByteLimit(byteLimit.Value, this.jag.jac._contextOptions, provider);
+                return ContextWindowBudget.ForInputByteLimit(byteLimit.Value, this.run.engine._contextOptions, provider);
             if (provider is > 0)
-                return ContextWindowBudget.For(provider.Value, this.jag.jac._contextOptions);
+                return ContextWindowBudget.For(provider.Value, this.run.engine._contextOptions);
 
             return null;
         }
@@ -140,14 +140,14 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         public FinalState iteration;
 
         /// <summary>
-        /// Steps run in a fixed order: await jbb, drain the usage queue, refresh the route state,
+        /// Steps run in a fixed order: await RefreshAdaptiveAuthorityAsync, drain the usage queue, refresh the route state,
         /// then record either the pending decision boundary or the observed route. Each coordinator
         /// call is given the State written back by the call before it. The references committed in
         /// the drain are passed to the boundary record.
         /// </summary>
         public async Task ConsumePhysicalUsageAsync()
         {
-            await this.iteration.preparation.turn.jbb().ConfigureAwait(false);
+            await this.iteration.preparation.turn.RefreshAdaptiveAuthorityAsync().ConfigureAwait(false);
             List<string> committed = [];
             // The loop ends only when TryDequeue reports the queue empty, so every queued
             // reference is recorded before the route is updated.
@@ -156,8 +156,8 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                 // The context object is captured before the await, so the returned snapshot goes
                 // to that object even if turn.adaptive is replaced while the call is pending.
                 AdaptiveAgentContext snapshot = this.iteration.preparation.turn.adaptive;
-                AdaptiveExecutionSnapshot durable = await this.iteration.preparation.turn.jag.jac._adaptiveCoordinator
-                    .RecordUsageAsync(this.iteration.preparation.turn.adaptive.State, reference, this.iteration.preparation.turn.jag.ct)
+                AdaptiveExecutionSnapshot durable = await this.iteration.preparation.turn.run.engine._adaptiveCoordinator
+                    .RecordUsageAsync(this.iteration.preparation.turn.adaptive.State, reference, this.iteration.preparation.turn.run.ct)
                     .ConfigureAwait(false);
                 snapshot.State = durable;
                 committed.Add(reference.Reference);
@@ -187,12 +187,12 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             if (decision is not null)
             {
                 AdaptiveAgentContext snapshot = this.iteration.preparation.turn.adaptive;
-                AdaptiveExecutionSnapshot durable = await this.iteration.preparation.turn.jag.jac._adaptiveCoordinator.RecordBoundaryAsync(
+                AdaptiveExecutionSnapshot durable = await this.iteration.preparation.turn.run.engine._adaptiveCoordinator.RecordBoundaryAsync(
                         this.iteration.preparation.turn.adaptive.State,
                         decision,
                         this.iteration.preparation.turn.adaptiveRoute,
                         this.iteration.preparation.turn.adaptiveBoundary,
-                        this.iteration.preparation.turn.jag.ct,
+                        this.iteration.preparation.turn.run.ct,
                         committed)
                     .ConfigureAwait(false);
                 snapshot.State = durable;
@@ -215,10 +215,10 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             else
             {
                 AdaptiveAgentContext snapshot = this.iteration.preparation.turn.adaptive;
-                AdaptiveExecutionSnapshot durable = await this.iteration.preparation.turn.jag.jac._adaptiveCoordinator.RecordObservedRouteAsync(
+                AdaptiveExecutionSnapshot durable = await this.iteration.preparation.turn.run.engine._adaptiveCoordinator.RecordObservedRouteAsync(
                         this.iteration.preparation.turn.adaptive.State,
                         this.iteration.preparation.turn.adaptiveRoute,
-                        this.iteration.preparation.turn.jag.ct)
+                        this.iteration.preparation.turn.run.ct)
                     .ConfigureAwait(false);
                 snapshot.State = durable;
             }
@@ -239,7 +239,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         /// </summary>
         public void VerifyAuthorizedDispatch(SydeTor.Agent.Catalog.ToolDescriptor tool, object input)
         {
-            if (!iteration.preparation.turn.jag.session.RequireDeclaredToolArguments)
+            if (!iteration.preparation.turn.run.session.RequireDeclaredToolArguments)
                 return;
 
             // Plan and descriptor are both looked up by call id. ReferenceEquals makes an
@@ -284,12 +284,12 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
             toolLeaseArmed = true;
             TimeSpan remainingHardDeadline = dispatch.iteration.preparation.turn.hasHardTimeout
-                ? dispatch.iteration.preparation.turn.jag.session.Profile.HardTimeout - (DateTime.UtcNow - dispatch.iteration.preparation.turn.turnStartedAt)
+                ? dispatch.iteration.preparation.turn.run.session.Profile.HardTimeout - (DateTime.UtcNow - dispatch.iteration.preparation.turn.turnStartedAt)
                 : Timeout.InfiniteTimeSpan;
 
-            toolCts.CancelAfter(dispatch.iteration.preparation.turn.hasHardTimeout && remainingHardDeadline > dispatch.iteration.preparation.turn.jag.jac.ToolSilenceBudget
+            toolCts.CancelAfter(dispatch.iteration.preparation.turn.hasHardTimeout && remainingHardDeadline > dispatch.iteration.preparation.turn.run.engine.ToolSilenceBudget
                 ? remainingHardDeadline
-                : dispatch.iteration.preparation.turn.jag.jac.ToolSilenceBudget);
+                : dispatch.iteration.preparation.turn.run.engine.ToolSilenceBudget);
         }
 
         /// <summary>
@@ -303,12 +303,12 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             if (dispatch.iteration.preparation.turn.toolsWithheld)
                 throw new ToolCallNotDispatchedException(
                     "The authenticated user withheld tools at a completed operation boundary; this call did not run.");
-            Guid? missionObjective = dispatch.iteration.preparation.turn.jag.session.TurnContext?.MissionObjectiveId;
+            Guid? missionObjective = dispatch.iteration.preparation.turn.run.session.TurnContext?.MissionObjectiveId;
             // A mission turn must supply ValidateMissionExecution. Without it the call fails with
             // InvalidOperationException instead of running unfenced.
             if (missionObjective is not null)
                 await (
-                        dispatch.iteration.preparation.turn.jag.session.TurnContext!.ValidateMissionExecution
+                        dispatch.iteration.preparation.turn.run.session.TurnContext!.ValidateMissionExecution
                             ?? throw new InvalidOperationException(
                                 "A mission dispatch requires its durable host execution fence."))
                     .Invoke(token);
@@ -323,19 +323,19 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                         null,
                         null)
                     .ConfigureAwait(false);
-            if (dispatch.iteration.preparation.turn.jag.jac._pendingToolCalls is not null)
-                await dispatch.iteration.preparation.turn.jag.jac._pendingToolCalls.RecordStartedAsync(
-                        dispatch.iteration.preparation.turn.jag.session.ConversationId,
+            if (dispatch.iteration.preparation.turn.run.engine._pendingToolCalls is not null)
+                await dispatch.iteration.preparation.turn.run.engine._pendingToolCalls.RecordStartedAsync(
+                        dispatch.iteration.preparation.turn.run.session.ConversationId,
                         dispatch.call.Id,
                         token)
                     .ConfigureAwait(false);
             using ToolWorkspaceObservation? observation =
                 await ToolWorkspaceObservation.BeginAsync(
-                        dispatch.iteration.preparation.turn.jag.jac._workspaceObserver,
-                        dispatch.iteration.preparation.turn.jag.session.TurnContext?.WorkspaceRoot,
+                        dispatch.iteration.preparation.turn.run.engine._workspaceObserver,
+                        dispatch.iteration.preparation.turn.run.session.TurnContext?.WorkspaceRoot,
                         tool,
                         input,
-                        dispatch.iteration.preparation.turn.jag.jac._logger,
+                        dispatch.iteration.preparation.turn.run.engine._logger,
                         token)
                     .ConfigureAwait(false);
             // Verification comes after every awaited gate, so the plan is compared with the input
@@ -345,13 +345,13 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             wasDispatched = true;
             // Without a configured accessor, a fresh AsyncLocal accessor is used.
             ICurrentTurnContextAccessor accessor =
-                dispatch.iteration.preparation.turn.jag.jac._turnContext
+                dispatch.iteration.preparation.turn.run.engine._turnContext
                 ?? new AsyncLocalCurrentTurnContextAccessor();
             CurrentTurnContext? prior = accessor.Current;
             // The ambient context is copied with MissionInvocationIsBounded taken from this tool.
             // The finally block restores the prior value even when the tool throws.
-            if (dispatch.iteration.preparation.turn.jag.session.TurnContext is not null)
-                accessor.Current = dispatch.iteration.preparation.turn.jag.session.TurnContext with
+            if (dispatch.iteration.preparation.turn.run.session.TurnContext is not null)
+                accessor.Current = dispatch.iteration.preparation.turn.run.session.TurnContext with
                 {
                     MissionInvocationIsBounded = tool.EnforcesMissionResourceBoundary
                 };
@@ -390,7 +390,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         public FinalState iteration;
 
         /// <summary>
-        /// The descriptor is found by name through btb. A missing descriptor or Scheduling delegate
+        /// The descriptor is found by name through FindTool. A missing descriptor or Scheduling delegate
         /// yields a default ToolSchedulingCapability. The returned request defers all work to its
         /// delegate, which the scheduler runs.
         /// </summary>
@@ -399,7 +399,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             string callId = call.Id;
             string toolName = call.Name;
             JsonObject arguments = call.Input;
-            SydeTor.Agent.Catalog.ToolDescriptor? descriptor = ToolUseAgentEngine.btb(iteration.preparation.turn.toolsById, call.Name);
+            SydeTor.Agent.Catalog.ToolDescriptor? descriptor = ToolUseAgentEngine.FindTool(iteration.preparation.turn.toolsById, call.Name);
             ToolSchedulingCapability capability = descriptor?.Scheduling?.Invoke(call.Input)
                                                   ?? new ToolSchedulingCapability();
             return new(
@@ -409,12 +409,12 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                 capability,
                 async (token) =>
                 {
-                    // When jcj approves the call, it is published on the channel and execution
+                    // When AuthorizeDispatchAsync approves the call, it is published on the channel and execution
                     // waits until the reader completes the acknowledgement.
                     // RunContinuationsAsynchronously keeps the reader's completion from running
                     // this continuation inline. Cancelling the token stops the wait before the
                     // call executes.
-                    if (await iteration.jcj(call).ConfigureAwait(false))
+                    if (await iteration.AuthorizeDispatchAsync(call).ConfigureAwait(false))
                     {
                         TaskCompletionSource acknowledged = new(
                             TaskCreationOptions.RunContinuationsAsynchronously);
@@ -423,7 +423,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                     }
 
                     ToolUseAgentEngine.ExecutedToolCall execution =
-                        await iteration.jcm(call, token);
+                        await iteration.ExecuteOneToolCallAsync(call, token);
                     // The execution is stored by call id before the result is mapped. A timeout
                     // result replaces the normal result, and a timeout also counts as an error.
                     iteration.localExecutions[call.Id] = execution;
@@ -432,7 +432,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                         execution.IsError || execution.Timeout is not null,
                         execution.WasDispatched,
                         execution.RawResult is IToolExecutionEvidence evidence && evidence.LocalProcessCompleted,
-                        iteration.preparation.turn.jag.jac._toolProgress?.WasCancelledByUser(call.Id) ?? false,
+                        iteration.preparation.turn.run.engine._toolProgress?.WasCancelledByUser(call.Id) ?? false,
                         execution.Timeout is not null)
                     {
                         WorkspaceChangeObserved = execution.WorkspaceChangeObserved,
@@ -477,8 +477,8 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         /// id cleared, so the full transcript is sent instead of continuing a stored response. Tool
         /// calls are not required. The spread copies the transcript as it is at call time.
         /// </summary>
-        public Task<ChatToolUseResponse> CompactAsync() => this.turn.jag.jac._router.ChatWithToolsAsync(
-            this.turn.jag.session.Profile.RoutingFunctionType,
+        public Task<ChatToolUseResponse> CompactAsync() => this.turn.run.engine._router.ChatWithToolsAsync(
+            this.turn.run.session.Profile.RoutingFunctionType,
             this.compactRequest with
             {
                 IsContextCompaction = true,
@@ -499,7 +499,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         /// Selection always uses the "agent-chat" function and the authoritative user request. The
         /// admission options may be null.
         /// </summary>
-        public Task<LlmModelSelection> SelectModelAsync() => this.turn.jag.jac._router.SelectOptimalModelAsync(
+        public Task<LlmModelSelection> SelectModelAsync() => this.turn.run.engine._router.SelectOptimalModelAsync(
             "agent-chat",
             this.turn.authoritativeUserRequest,
             this.admission);
@@ -528,11 +528,11 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         public Func<ToolUsePart, bool> dispatchFilter;
 
         /// <summary>
-        /// Replaces any earlier value with the current result of jbd.
+        /// Replaces any earlier value with the current result of TryApplyAdaptiveTransitionAsync.
         /// </summary>
         public async Task CollectAdaptiveChangesAsync()
         {
-            adaptiveChanges = await preparation.turn.jbd().ConfigureAwait(false);
+            adaptiveChanges = await preparation.turn.TryApplyAdaptiveTransitionAsync().ConfigureAwait(false);
         }
     }
 }

@@ -31,7 +31,7 @@ namespace SydeTor.Agent.ToolUseEngine;
 
 public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 {
-    private sealed partial class ka
+    private sealed partial class FinalState
     {
     /// <summary>
     /// Decides whether a tool call may be dispatched. A refusal records its reason under the
@@ -41,7 +41,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
     {
       // A null procedure yields null here, which is not false, so only an explicit false from
       // MayDispatch refuses the call.
-      if (this.jcg.jcf.procedure?.MayDispatch(call.Name, call.Input) == false)
+      if (this.preparation.turn.procedure?.MayDispatch(call.Name, call.Input) == false)
       {
         this.rejectedDispatches[call.Id] = "This state-changing step already completed. Continue from its confirmed result instead of repeating it.";
         return false;
@@ -49,7 +49,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
       // While a mission budget scope is active, the call needs a scheduler factory, a profile id
       // and a turn id; missing any one of them refuses it.
-      if (MissionBudgetExecutionScope.Current != null && (this.jcg.jcf.jag.jac._schedulerFactory == null || !(this.jcg.jcf.jag.session.TurnContext?.ProfileId).HasValue || this.jcg.jcf.jag.session.TurnId == null))
+      if (MissionBudgetExecutionScope.Current != null && (this.preparation.turn.run.engine._schedulerFactory == null || !(this.preparation.turn.run.session.TurnContext?.ProfileId).HasValue || this.preparation.turn.run.session.TurnId == null))
       {
         this.rejectedDispatches[call.Id] = "Configured mission budget requires durable tool scheduling with a profile and turn identity.";
         return false;
@@ -62,9 +62,9 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
       // The authority returns null to allow a call and a reason string to refuse it; when there is
       // no authority, the call is allowed.
-      System.Func<string, string, System.Threading.CancellationToken, System.Threading.Tasks.Task<string>> missionToolAuthority = this.jcg.jcf.jag.session.TurnContext?.ValidateMissionToolDispatchAsync;
+      System.Func<string, string, System.Threading.CancellationToken, System.Threading.Tasks.Task<string>> missionToolAuthority = this.preparation.turn.run.session.TurnContext?.ValidateMissionToolDispatchAsync;
       string str;
-      if (missionToolAuthority != null && (str = await missionToolAuthority(call.Name, call.Input.ToJsonString(), this.jcg.jcf.jag.ct).ConfigureAwait(false)) != null)
+      if (missionToolAuthority != null && (str = await missionToolAuthority(call.Name, call.Input.ToJsonString(), this.preparation.turn.run.ct).ConfigureAwait(false)) != null)
       {
         this.rejectedDispatches[call.Id] = str;
         return false;
@@ -89,16 +89,16 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
     internal bool IsUnresolved(SydeTor.Abstractions.LlmRouting.ToolUsePart item) => !this.resolvedCallIds.Contains(item.Id);
     }
 
-    private sealed class StreamAttemptScope { public AgentVisionRecovery recovery; public ContextWindowBudget? contextBudget; public IAsyncEnumerator<ToolUseStreamEvent> enumerator; public Exception streamFailure; public ToolUseAgentEngine.ka dispatch; public Func<System.Threading.Tasks.Task<bool>> advance;
+    private sealed class StreamAttemptScope { public AgentVisionRecovery recovery; public ContextWindowBudget? contextBudget; public IAsyncEnumerator<ToolUseStreamEvent> enumerator; public Exception streamFailure; public ToolUseAgentEngine.FinalState dispatch; public Func<System.Threading.Tasks.Task<bool>> advance;
       internal bool IsRequiredRecoveryTool(ToolDescriptor t) => t.ToolId == recovery.RequiredToolId;
 
-      internal System.Threading.Tasks.Task<string> RecoverVisionAsync() => recovery.RecoverAsync(dispatch.jcg.jcf.pinnedProvider, dispatch.jcg.jcf.pinnedModel, dispatch.jcg.jcf.jag.ct);
+      internal System.Threading.Tasks.Task<string> RecoverVisionAsync() => recovery.RecoverAsync(dispatch.preparation.turn.pinnedProvider, dispatch.preparation.turn.pinnedModel, dispatch.preparation.turn.run.ct);
 
       internal bool FitsRequestBudget(int size)
       {
         // A MaxRequestBytes of zero or less means no byte limit; with a limit of 1000, a size of
         // 1200 fails.
-        if ((dispatch.jcg.jcf.jag.session.Profile.MaxRequestBytes > 0) && (size > dispatch.jcg.jcf.jag.session.Profile.MaxRequestBytes))
+        if ((dispatch.preparation.turn.run.session.Profile.MaxRequestBytes > 0) && (size > dispatch.preparation.turn.run.session.Profile.MaxRequestBytes))
           return false;
 
         // With no context budget, only the byte limit applies.
@@ -110,28 +110,28 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
       internal async System.Threading.Tasks.Task RecordProviderFailureAsync()
       {
-        await dispatch.jcg.jcf.jbb().ConfigureAwait(false);
+        await dispatch.preparation.turn.RefreshAdaptiveAuthorityAsync().ConfigureAwait(false);
 
         // Usage records are drained in queue order, each result becoming the state passed to the
         // next call, so the order must hold.
-        while (dispatch.jcg.jcf.physicalUsage.TryDequeue(out AdaptiveUsageReference usage))
+        while (dispatch.preparation.turn.physicalUsage.TryDequeue(out AdaptiveUsageReference usage))
         {
-          AdaptiveAgentContext adaptive = dispatch.jcg.jcf.adaptive;
-          adaptive.State = await dispatch.jcg.jcf.jag.jac._adaptiveCoordinator.RecordUsageAsync(dispatch.jcg.jcf.adaptive.State, usage, dispatch.jcg.jcf.jag.ct).ConfigureAwait(false);
+          AdaptiveAgentContext adaptive = dispatch.preparation.turn.adaptive;
+          adaptive.State = await dispatch.preparation.turn.run.engine._adaptiveCoordinator.RecordUsageAsync(dispatch.preparation.turn.adaptive.State, usage, dispatch.preparation.turn.run.ct).ConfigureAwait(false);
         }
 
         // Sequence is always zero, and the GUID in "N" form gives each failure a distinct evidence
         // id.
         AdaptiveReasoningObservation observation = new AdaptiveReasoningObservation
         {
-          WorkId = dispatch.jcg.jcf.adaptive.State.Identity.WorkId,
+          WorkId = dispatch.preparation.turn.adaptive.State.Identity.WorkId,
           Sequence = 0L,
           EvidenceId = "provider-failure:" + Guid.NewGuid().ToString("N"),
           Failure = AdaptiveProviderFailure.Classify(streamFailure),
-          Evidence = AdaptiveContextEvidence.Classify(dispatch.jcg.jcf.adaptive.RequiresPersonalEvidence, dispatch.jcg.jcf.jag.session.WorkingContext.SourcePacks, dispatch.jcg.jcf.jag.session.WorkingContext.SourceProofComplete && dispatch.jcg.jcf.jag.session.WorkingContext.UnprovenSourceCallIds.Count == 0)
+          Evidence = AdaptiveContextEvidence.Classify(dispatch.preparation.turn.adaptive.RequiresPersonalEvidence, dispatch.preparation.turn.run.session.WorkingContext.SourcePacks, dispatch.preparation.turn.run.session.WorkingContext.SourceProofComplete && dispatch.preparation.turn.run.session.WorkingContext.UnprovenSourceCallIds.Count == 0)
         };
-        AdaptiveAgentContext observed = dispatch.jcg.jcf.adaptive;
-        observed.State = await dispatch.jcg.jcf.jag.jac._adaptiveCoordinator.ObserveAsync(dispatch.jcg.jcf.adaptive.State, observation, dispatch.jcg.jcf.adaptiveRoute, dispatch.jcg.jcf.jaz(), dispatch.jcg.jcf.authoritativeUserRequest, dispatch.jcg.jcf.adaptive.BudgetReference, dispatch.jcg.jcf.jag.ct).ConfigureAwait(false);
+        AdaptiveAgentContext observed = dispatch.preparation.turn.adaptive;
+        observed.State = await dispatch.preparation.turn.run.engine._adaptiveCoordinator.ObserveAsync(dispatch.preparation.turn.adaptive.State, observation, dispatch.preparation.turn.adaptiveRoute, dispatch.preparation.turn.BuildRouterOptions(), dispatch.preparation.turn.authoritativeUserRequest, dispatch.preparation.turn.adaptive.BudgetReference, dispatch.preparation.turn.run.ct).ConfigureAwait(false);
       }
     }
 
@@ -147,13 +147,13 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
           // reached.
           await nativeAcknowledged.Task.WaitAsync(token);
         }
-        ToolUseAgentEngine.ExecutedToolCall executedToolCall = await stream.dispatch.jcm(ready.Call, token);
+        ToolUseAgentEngine.ExecutedToolCall executedToolCall = await stream.dispatch.ExecuteOneToolCallAsync(ready.Call, token);
         // The outcome is stored by call id, replacing any earlier entry for the same id.
         stream.dispatch.localExecutions[ready.Call.Id] = executedToolCall;
         IToolExecutionEvidence evidence = executedToolCall.RawResult as SydeTor.Agent.Catalog.IToolExecutionEvidence;
         // A timeout message replaces the result and counts as an error. With no evidence or no
         // progress tracker, the local-completion and user-cancelled flags fall back to false.
-        return new ScheduledToolResult(executedToolCall.Timeout ?? executedToolCall.Result, executedToolCall.IsError || executedToolCall.Timeout is not null, executedToolCall.WasDispatched, evidence?.LocalProcessCompleted ?? false, stream.dispatch.jcg.jcf.jag.jac._toolProgress?.WasCancelledByUser(ready.Call.Id) ?? false, executedToolCall.Timeout is not null);
+        return new ScheduledToolResult(executedToolCall.Timeout ?? executedToolCall.Result, executedToolCall.IsError || executedToolCall.Timeout is not null, executedToolCall.WasDispatched, evidence?.LocalProcessCompleted ?? false, stream.dispatch.preparation.turn.run.engine._toolProgress?.WasCancelledByUser(ready.Call.Id) ?? false, executedToolCall.Timeout is not null);
       }
     }
 

@@ -77,7 +77,7 @@ public partial class OllamaLlmProvider :
     /// exception.
     /// </summary>
     private async Task<long> GetInstalledArtifactBytesAsync(
-        OllamaEndpointConfig node, string model, CancellationToken ct)
+        OllamaNodeState node, string model, CancellationToken ct)
     {
         try
         {
@@ -111,7 +111,7 @@ public partial class OllamaLlmProvider :
     /// never throw; only cancellation by the caller propagates.
     /// </summary>
     private async Task<(bool Succeeded, string? DigestSha256, string? Failure)> ResolveArtifactDigestAsync(
-        OllamaEndpointConfig node,
+        OllamaNodeState node,
         string model,
         bool verifiedLocal,
         bool forceRefresh,
@@ -196,7 +196,7 @@ public partial class OllamaLlmProvider :
     /// incomplete metadata or missing weights.
     /// </summary>
     private async Task<string?> ResolveExecutionFailureAsync(
-        OllamaEndpointConfig node,
+        OllamaNodeState node,
         string model,
         bool requireArtifact,
         CancellationToken ct)

@@ -31,7 +31,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
     /// failure.
     /// </summary>
     private async Task<ContextOverflowResolution> ResolveContextOverflowAsync(
-        LlmModelNode node,
+        OllamaNodeState node,
         OllamaChatRequest request,
         string prompt,
         int imageCount,
@@ -151,7 +151,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
     /// over a stored grant, and the grant over the preflight's safe initial window.
     /// </summary>
     private async Task<int?> ResolveRequestWindowAsync(
-        LlmModelNode node,
+        OllamaNodeState node,
         string model,
         int? safeInitialWindow,
         bool retryingWindow,
@@ -188,7 +188,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
     /// non-blank model; every other case counts as healthy.
     /// </summary>
     private async Task<OllamaRuntimePreflightAssessment> RunPreflightAsync(
-        LlmModelNode node,
+        OllamaNodeState node,
         string model,
         CancellationToken ct)
     {

@@ -15,7 +15,7 @@ namespace SydeTor.LlmRouting.Providers;
 
 public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, ILlmProvider, ILlmModelCatalogProvider, IOllamaModelWarmup, ILlmProviderRuntimeReadiness, ILlmProviderExecutionContract, IToolUseProviderSource, ILocalRuntimeServerChangeObserver
 {
-    async Task<string?> IOllamaModelWarmup.GetRuntimeVersionAsync(LlmCluster node, CancellationToken ct)
+    async Task<string?> IOllamaModelWarmup.GetRuntimeVersionAsync(OllamaNodeState node, CancellationToken ct)
     {
         try
         {
@@ -45,7 +45,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
     /// Verifies that the installed artifact still matches the digest required
     /// by the install lease.
     /// </summary>
-    private async Task EnsureOllamaTextArtifactAsync(LlmCluster node, string model, CancellationToken ct, OllamaInstallLease? lease)
+    private async Task EnsureOllamaTextArtifactAsync(OllamaNodeState node, string model, CancellationToken ct, OllamaInstallLease? lease)
     {
         string? expected = lease?.RequiredDigest;
         // With no lease or no required digest, nothing is verified.
@@ -55,7 +55,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
             throw new InvalidOperationException("The installed Ollama artifact no longer matches this run. Refresh and activate the exact version before inference.");
     }
 
-    private async Task EnsureTurnTargetAsync(LlmCluster node, LlmRequest turn, CancellationToken ct)
+    private async Task EnsureTurnTargetAsync(OllamaNodeState node, LlmToolChatTurn turn, CancellationToken ct)
     {
         string? requiredEndpoint = turn.RequiredEndpoint;
         if (requiredEndpoint != null && new Uri(node.Endpoint.TrimEnd('/')) != new Uri(requiredEndpoint.TrimEnd('/')))
@@ -83,7 +83,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
     }
 
     private async Task ProbeVisionCapabilityAsync(
-        LlmCluster node, string model, CancellationToken cancellationToken)
+        OllamaNodeState node, string model, CancellationToken cancellationToken)
     {
         var show = await TryGetModelMetadataAsync(node, model, cancellationToken).ConfigureAwait(false);
         if (show?.Capabilities is not null)

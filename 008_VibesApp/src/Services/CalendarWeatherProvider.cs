@@ -90,10 +90,8 @@ public sealed class CalendarWeatherProvider : ICalendarWeatherProvider
     private static async Task<List<CalendarWeatherDay>> ForecastAsync(
         HttpClient http, (string Name, double Latitude, double Longitude) place, VibeCalendarWeatherSpec spec, int days, CancellationToken ct)
     {
-        var url = string.Create(CultureInfo.InvariantCulture,
-            $"{ForecastUrl}?latitude={place.Latitude}&longitude={place.Longitude}&forecast_days={days}&timezone=auto&temperature_unit=fahrenheit" +
-            "&daily=weather_code,temperature_2m_max,temperature_2m_min,precipitation_probability_max" +
-            "&hourly=weather_code,temperature_2m,precipitation_probability");
+        var url = FormattableString.Invariant(
+            $"{ForecastUrl}?latitude={place.Latitude}&longitude={place.Longitude}&forecast_days={days}&timezone=auto&temperature_unit=fahrenheit&daily=weather_code,temperature_2m_max,temperature_2m_min,precipitation_probability_max&hourly=weather_code,temperature_2m,precipitation_probability");
         var json = await http.GetFromJsonAsync<JsonElement>(url, ct).ConfigureAwait(false);
         var daily = json.GetProperty("daily");
         var hourly = json.GetProperty("hourly");

@@ -225,7 +225,7 @@ public sealed class SystemTroubleshooterService : ISystemTroubleshooterService
         try
         {
             return new SystemTroubleshooterSnapshot(
-                ObservedAt: DateTimeOffset.Now,
+                CapturedLocal: DateTimeOffset.Now,
                 MachineName: Environment.MachineName,
                 UserName: Environment.UserName,
                 OSDescription: RuntimeInformation.OSDescription,

@@ -225,7 +225,7 @@ internal sealed class VibeRecordSql
                 if (!expectOperand) return null;
                 if (m.Groups["num"].Success)
                 {
-                    sql.Append(m.Groups["num"].Value);
+                    sql.Append(Param(double.Parse(m.Groups["num"].Value, CultureInfo.InvariantCulture)));
                 }
                 else
                 {

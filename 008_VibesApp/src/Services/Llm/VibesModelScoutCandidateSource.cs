@@ -37,7 +37,9 @@ public sealed class VibesModelScoutCandidateSource : IModelScoutCandidateSource
             if (!settings.IsLocalProvider && string.IsNullOrWhiteSpace(settings.ApiKey))
                 continue;
 
-            var model = request.ExactModel ?? settings.DefaultModel ?? _settings.GetDefaultModel(name);
+            var model = request.ExactModel ?? settings.DefaultModel;
+            if (string.IsNullOrWhiteSpace(model))
+                continue;
             var (input, output) = _costs.GetModelCost($"{name}/{model}");
             candidates.Add(new ModelScoutCandidate
             {
