@@ -2,7 +2,8 @@
  * Registers the routing part: the host's settings store, usage tracker, key provider, capability
  * and cost services as the options name them, the cooldown state, the provider registry, the
  * providers the options select, the lane route selector, an in-memory routing audit store unless
- * the host registered its own, and the router behind ILlmRouter. The router also takes whatever
+ * the host registered its own, and the router behind ILlmRouter. The local Ollama server is reached
+ * through the native driver (its /api endpoints), LM Studio through its OpenAI-compatible endpoint. The router also takes whatever
  * Model Scout, routing policy store, governor, route advisors, alert sink, activity signal, lane
  * inventory, model catalog, lane preferences and frontier gate the host registers. Providers are registered as
  * ILlmProvider services and the registry is built from all of them, so a host may add its own.
@@ -11,8 +12,10 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.LlmRouting.Configuration;
+using SydeTor.LlmRouting.LocalRuntime;
 using SydeTor.LlmRouting.Providers;
 using SydeTor.LlmRouting.Services;
 
@@ -35,14 +38,13 @@ public enum LlmCloudProviders
 public enum OllamaRegistration
 {
     None,
-    /// <summary>The Ollama server on this machine at its standard port.</summary>
+    /// <summary>The Ollama server on this machine: at OLLAMA_HOST when that is set, else at its standard port.</summary>
     Local
 }
 
 /// <summary>What AddSydeTorLlmRouting registers.</summary>
 public sealed class SydeTorLlmRoutingOptions
 {
-    internal const string LocalOllamaEndpoint = "http://localhost:11434/v1";
     internal const string LocalLMStudioEndpoint = "http://localhost:1234/v1";
 
     private readonly List<Action<IServiceCollection>> _registrations = [];
@@ -102,10 +104,10 @@ public static class LlmRoutingServiceCollectionExtensions
             services.AddSingleton<ILlmProvider, VeniceLlmProvider>();
         }
 
-        // Local servers speak the OpenAI-compatible API without a key, so each is a configured
-        // compatible source under the provider name its kind gives.
         if (options.Ollama == OllamaRegistration.Local)
-            AddLocalServer(services, "Ollama", SydeTorLlmRoutingOptions.LocalOllamaEndpoint, "llama3.1:8b");
+            AddLocalOllama(services);
+        // LM Studio speaks the OpenAI-compatible API without a key, so it is a configured
+        // compatible source under the provider name its kind gives.
         if (options.IncludeLMStudio)
             AddLocalServer(services, "LMStudio", SydeTorLlmRoutingOptions.LocalLMStudioEndpoint, "local-model");
 
@@ -146,6 +148,32 @@ public static class LlmRoutingServiceCollectionExtensions
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IModelScoutCandidateSource, TCandidateSource>());
         services.TryAddSingleton<IModelScout, ModelScout>();
         return services;
+    }
+
+    /// <summary>
+    /// The native Ollama driver over this machine's Ollama server, with whatever optional runtime
+    /// services (preflight, context-window observations, runtime manager, embedding placement)
+    /// the host registers. The server address is read once, here.
+    /// </summary>
+    private static void AddLocalOllama(IServiceCollection services)
+    {
+        var servers = AssetBackedLlmProviders.ForLocalServers(OllamaProviderFamily.LocalDaemonName);
+        OllamaSetupClient.ConfigureHttpClient(services);
+        services.AddOptions<ConcurrencyOptions>();
+        services.AddSingleton<ILlmProvider>(sp =>
+        {
+            var provider = new OllamaLlmProvider(
+                servers.Providers,
+                sp.GetRequiredService<IOptions<ConcurrencyOptions>>(),
+                sp.GetRequiredService<IHttpClientFactory>(),
+                sp.GetRequiredService<ILogger<OllamaLlmProvider>>());
+            provider.UseRuntimeServices(
+                sp.GetService<IOllamaRuntimePreflight>(),
+                sp.GetService<ILlmRouteContextWindowObservations>(),
+                sp.GetService<ILocalLlmRuntimeManager>(),
+                sp.GetService<IOllamaEmbeddingPlacementResolver>());
+            return provider;
+        });
     }
 
     /// <param name="model">The model a call uses when it names none; routed calls name the user's model.</param>

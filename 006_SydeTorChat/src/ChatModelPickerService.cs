@@ -15,7 +15,16 @@ public sealed class ChatModelPickerService(
     public async Task<ChatModelChoice> ResolveAsync(string functionType, string seedPrompt, bool preferVision, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
-        var selection = await router.SelectOptimalModelAsync(functionType, seedPrompt, requiresVision: preferVision).ConfigureAwait(false);
+        LlmModelSelection selection;
+        try
+        {
+            selection = await router.SelectOptimalModelAsync(functionType, seedPrompt, requiresVision: preferVision).ConfigureAwait(false);
+        }
+        catch (Exception) when (preferVision)
+        {
+            // Vision is preferred, not required: with no model that can read images, any chat model is chosen.
+            selection = await router.SelectOptimalModelAsync(functionType, seedPrompt, requiresVision: false).ConfigureAwait(false);
+        }
         var provider = registry.GetProvider(selection.Provider);
         return new ChatModelChoice(selection.Provider, selection.Model, provider?.SupportsVision(selection.Model) ?? false);
     }

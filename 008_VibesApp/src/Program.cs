@@ -1,8 +1,10 @@
+using System.Runtime.InteropServices;
+
 namespace Vibes.App;
 
 /// <summary>
 /// The process entry: builds the app, opens its window (App.CreateWindow, then the window's Created event, which runs
-/// App.InitializeAsync) and keeps the process running until it is stopped.
+/// App.InitializeAsync) and keeps the process running until it is stopped (Ctrl+C or a stop signal).
 /// </summary>
 public static class Program
 {
@@ -11,6 +13,11 @@ public static class Program
         var app = MauiProgram.CreateMauiApp();
         var window = app.Services.GetRequiredService<IApplication>().CreateWindow(null);
         window.Created();
-        Thread.Sleep(Timeout.Infinite);
+
+        // The web server the window starts handles the stop signals itself and then waits for Main to return.
+        using var stopped = new ManualResetEventSlim();
+        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, _ => stopped.Set());
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, _ => stopped.Set());
+        stopped.Wait();
     }
 }

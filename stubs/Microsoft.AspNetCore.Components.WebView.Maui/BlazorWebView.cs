@@ -66,7 +66,8 @@ public class BlazorWebView : View
         var hostPage = HostPage ?? "wwwroot/index.html";
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
-            ApplicationName = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name,
+            // The app whose components are shown names the static web assets (also when a test host starts it).
+            ApplicationName = (RootComponents.FirstOrDefault()?.ComponentType?.Assembly ?? System.Reflection.Assembly.GetEntryAssembly())?.GetName().Name,
             ContentRootPath = AppContext.BaseDirectory,
             WebRootPath = Path.GetDirectoryName(hostPage) is { Length: > 0 } root ? root : "wwwroot",
             EnvironmentName = Environments.Development,

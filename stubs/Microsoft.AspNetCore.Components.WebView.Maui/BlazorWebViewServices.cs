@@ -1,6 +1,6 @@
 // Stand-in (see BlazorWebView.cs): AddMauiBlazorWebView, and the bridge that lets the web server use the service
 // instances of the MAUI app: its singletons are handed on from the app's provider, its scoped and transient services
-// are made per Blazor circuit from the same registrations.
+// (and open generic registrations) are made per Blazor circuit from the same registrations.
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Maui.Hosting;
@@ -35,9 +35,11 @@ internal sealed class BlazorWebViewServices(IServiceCollection registrations) : 
         var seen = new Dictionary<(Type, object?), int>();
         foreach (var d in registrations.ToList())
         {
-            if (present.Contains(d.ServiceType) || d.ServiceType == typeof(IHostedService) || d.ServiceType.IsGenericTypeDefinition)
+            if (present.Contains(d.ServiceType) || d.ServiceType == typeof(IHostedService))
                 continue;
-            if (d.Lifetime != ServiceLifetime.Singleton)
+            // Open generics (such as the typed HTTP client factory) hold no instance to share, so
+            // they are made from the same registration.
+            if (d.Lifetime != ServiceLifetime.Singleton || d.ServiceType.IsGenericTypeDefinition)
             {
                 web.Add(d);
                 continue;

@@ -6,6 +6,7 @@ namespace SydeTor.Chat.Tests;
 public sealed class ChatModelPickerServiceTests
 {
     private readonly List<LlmFunctionPreference> _saved = [];
+    private bool _noVisionModel;
     private readonly ServiceProvider _services;
 
     public ChatModelPickerServiceTests()
@@ -24,6 +25,8 @@ public sealed class ChatModelPickerServiceTests
         });
         var router = Fake<ILlmRouter>.Create((method, args) => method switch
         {
+            nameof(ILlmRouter.SelectOptimalModelAsync) when _noVisionModel && (bool)args[3]! =>
+                Task.FromException<LlmModelSelection>(new InvalidOperationException("it cannot read images")),
             nameof(ILlmRouter.SelectOptimalModelAsync) => Task.FromResult(
                 _saved.LastOrDefault() is { } p
                     ? new LlmModelSelection { Provider = p.PreferredProvider!, Model = p.PreferredModel! }
@@ -85,5 +88,15 @@ public sealed class ChatModelPickerServiceTests
         Assert.Equal(("vibe-builder", "OpenAI", "gpt-4.1", true), (saved.FunctionType, saved.PreferredProvider, saved.PreferredModel, saved.IsEnabled));
         Assert.NotNull(saved.PinnedByUserAt);
         Assert.Equal(new ChatModelChoice("OpenAI", "gpt-4.1", true), after);
+    }
+
+    [Fact]
+    public async Task Preferring_vision_falls_back_to_a_model_that_cannot_read_images()
+    {
+        _noVisionModel = true;
+
+        var choice = await Picker.ResolveAsync("vibes-assistant-chat", "what apps do I have", preferVision: true);
+
+        Assert.Equal(new ChatModelChoice("Ollama", "llama3.2", false), choice);
     }
 }

@@ -16,7 +16,6 @@ using Microsoft.Extensions.Options;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Agent.Runtime;
 using SydeTor.LlmRouting.Configuration;
-using SydeTor.Skills.ToolRouting;
 
 namespace SydeTor.Agent.Routing;
 
@@ -150,7 +149,7 @@ public sealed class ModelScoutAgentLaneSource : IAgentLaneSource
         void AddLane(AgentLane lane)
         {
             var pair = ModelReasoningSelection.Split(lane.Model);
-            var route = $"{lane.Provider.Trim()}/{pair.Model.Trim()}{(string.IsNullOrWhiteSpace(lane.ReasoningEffort ?? pair.ReasoningEffort) ? string.Empty : "@" + (lane.ReasoningEffort ?? pair.ReasoningEffort)!.Trim())}";
+            var route = $"{lane.Provider.Trim()}/{pair.Model.Trim()}{(string.IsNullOrWhiteSpace(lane.ReasoningEffort ?? pair.Effort) ? string.Empty : "@" + (lane.ReasoningEffort ?? pair.Effort)!.Trim())}";
             if (!seenRoutes.Add(route)) return;
             lanes.Add(lane);
         }

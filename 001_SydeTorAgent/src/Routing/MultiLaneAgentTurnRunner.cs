@@ -89,7 +89,7 @@ public sealed class MultiLaneAgentTurnRunner : IAgentTurnRunner
     private readonly IAgentLaneSource? _laneSource;
 
     /// <summary>
-    /// Cooldown state checked before a lane is chosen, cleared after a Completed outcome and set
+    /// Cooldown state checked before a lane is chosen, cleared after a Delivered outcome and set
     /// after a RouteUnavailable outcome.
     /// </summary>
     private readonly AgentLaneHealthTracker _health;
@@ -232,7 +232,7 @@ public sealed class MultiLaneAgentTurnRunner : IAgentTurnRunner
 
 
     /// <summary>
-    /// Called only on the Completed path, which is why CompletedSuccessfully is fixed to true.
+    /// Called only on the Delivered path, which is why Succeeded is fixed to true.
     /// Turns with no observer, no observed calls or any user denial are skipped, so
     /// UserDeniedAnyTool is always false when a trace is recorded. Observer exceptions are logged
     /// at debug level and never change the turn's result.
@@ -267,7 +267,7 @@ public sealed class MultiLaneAgentTurnRunner : IAgentTurnRunner
 
                 finalAnswer,
 
-                CompletedSuccessfully: true,
+                Succeeded: true,
 
                 UserDeniedAnyTool: userDeniedAnyTool));
 
@@ -624,55 +624,55 @@ public sealed class MultiLaneAgentTurnRunner : IAgentTurnRunner
 
                 ModelOverride = modelSelection.Item1,
 
+
+                ReasoningEffort = lane.ReasoningEffort ?? modelSelection.Item2 ?? request.ReasoningEffort,
+
+                // Provenance precedence: the lane's known provenance; otherwise a known request
+                // provenance when the lane is an explicit pin; otherwise AdminContract.
+                RouteOverrideProvenance = lane.RouteProvenance.HasValue
+
+                    && lane.RouteProvenance.Value != LlmOverrideProvenance.Unknown
+
+                        ? lane.RouteProvenance.Value
+
+                        : lane.IsExplicitPin
+
+                          && request.RouteOverrideProvenance is { } requestProvenance
+
+                          && requestProvenance != LlmOverrideProvenance.Unknown
+
+                            ? requestProvenance
+
+                            : LlmOverrideProvenance.AdminContract,
+
+                // Tells the inner runner not to fall back on its own; switching lanes is handled by
+                // this loop.
+                DisableRouteFallback = true,
+
+                // This runner already selected the concrete lane.
+
+                BypassLaneOrchestration = true,
+
+                IsContinuation = continuationAttempt,
+
+                UserMessage = laneMessage,
+
+                AuthenticatedOriginalUserMessage = handOffOriginalUserMessage,
+
+                // Attachments are sent only while no model call has started. Once continuationAttempt
+                // is true, later attempts and retries go without them.
+                Images = continuationAttempt ? null : request.Images,
+
+                ImageBase64 = continuationAttempt ? null : request.ImageBase64,
+
+                ImageMediaType = continuationAttempt ? null : request.ImageMediaType,
+
+                Files = continuationAttempt ? null : request.Files,
+
+                // Uses the case-insensitive copy when it has entries; otherwise the request's original
+                // metadata, which may be null.
+                Metadata = laneMetadata.Count > 0 ? laneMetadata : request.Metadata,
             };
-
-            attemptRequest.ReasoningEffort = lane.ReasoningEffort ?? modelSelection.Item2 ?? request.ReasoningEffort;
-
-            // Provenance precedence: the lane's known provenance; otherwise a known request
-            // provenance when the lane is an explicit pin; otherwise AdminContract.
-            attemptRequest.RouteOverrideProvenance = lane.RouteProvenance.HasValue
-
-                && lane.RouteProvenance.Value != LlmOverrideProvenance.Unknown
-
-                    ? lane.RouteProvenance.Value
-
-                    : lane.IsExplicitPin
-
-                      && request.RouteOverrideProvenance is { } requestProvenance
-
-                      && requestProvenance != LlmOverrideProvenance.Unknown
-
-                        ? requestProvenance
-
-                        : LlmOverrideProvenance.AdminContract;
-
-            // Tells the inner runner not to fall back on its own; switching lanes is handled by
-            // this loop.
-            attemptRequest.DisableRouteFallback = true;
-
-            // This runner already selected the concrete lane.
-
-            attemptRequest.BypassLaneOrchestration = true;
-
-            attemptRequest.IsContinuation = continuationAttempt;
-
-            attemptRequest.UserMessage = laneMessage;
-
-            attemptRequest.AuthenticatedOriginalUserMessage = handOffOriginalUserMessage;
-
-            // Attachments are sent only while no model call has started. Once continuationAttempt
-            // is true, later attempts and retries go without them.
-            attemptRequest.Images = continuationAttempt ? null : request.Images;
-
-            attemptRequest.ImageBase64 = continuationAttempt ? null : request.ImageBase64;
-
-            attemptRequest.ImageMediaType = continuationAttempt ? null : request.ImageMediaType;
-
-            attemptRequest.Files = continuationAttempt ? null : request.Files;
-
-            // Uses the case-insensitive copy when it has entries; otherwise the request's original
-            // metadata, which may be null.
-            attemptRequest.Metadata = laneMetadata.Count > 0 ? laneMetadata : request.Metadata;
 
 
 
@@ -1077,9 +1077,9 @@ public sealed class MultiLaneAgentTurnRunner : IAgentTurnRunner
                 // tool behaviour as well as the final text and error.
                 var outcome = AgentRefusalClassifier.Classify(final, failureForClassification, mutatingSucceeded, errored?.FailureCategory, stuckAbort);
 
-                // Only a real TurnCompleted classified as Completed clears the lane's cooldown and
+                // Only a real TurnCompleted classified as Delivered clears the lane's cooldown and
                 // records a trace.
-                if (completed is not null && outcome == AgentLaneOutcomeKind.Completed)
+                if (completed is not null && outcome == AgentLaneOutcomeKind.Delivered)
 
                 {
 

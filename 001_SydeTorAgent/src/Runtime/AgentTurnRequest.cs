@@ -342,6 +342,19 @@ public sealed record AgentTurnRequest
     /// </summary>
     public IReadOnlyCollection<string>? ExcludedToolIds { get; init; }
 
+    /// <summary>
+    /// Set on the attempts a lane-orchestrating runner builds: the lane is already chosen, so the
+    /// request goes straight to the inner runner. Kept out of JSON, so no client can set it.
+    /// </summary>
+    [JsonIgnore]
+    public bool BypassLaneOrchestration { get; init; }
+
+    /// <summary>
+    /// Whether a lane that declines or only partly does the work may hand the turn to the next
+    /// lane; null leaves it to the lane set's default.
+    /// </summary>
+    public bool? AllowLaneHandOff { get; init; }
+
     /// <summary>The ontology object this turn acts on; null when none.</summary>
     public SydeTor.Abstractions.Ontology.ObjectRef? ActiveObjectRef { get; init; }
 

@@ -173,4 +173,11 @@ public sealed class TurnEventMapper : ITurnEventMapper
                 yield break;
         }
     }
+
+    /// <summary>
+    /// True when the failure, or one it wraps, is a routing-policy block: a terminal decision of
+    /// the route policy rather than a model or transport failure.
+    /// </summary>
+    public static bool ContainsRoutePolicyBlock(Exception? failure) =>
+        ToolUseAgentEngine.ClassifyTerminalFailure(failure) == SydeTor.Abstractions.LlmRouting.LlmFailureCategory.RoutingPolicyBlocked;
 }

@@ -39,6 +39,20 @@ internal readonly record struct ContextWindowBudget(
     }
 
     /// <summary>
+    /// A budget for a route that limits the request by bytes: the byte limit, at the same
+    /// 3-characters-per-token estimate, caps the window, and a known token window narrows it
+    /// further. 300000 bytes and a 128000-token window give For(100000, options).
+    /// </summary>
+    public static ContextWindowBudget ForInputByteLimit(
+        int maximumInputBytes,
+        WorkingContextCompactionOptions options,
+        int? windowTokens = null)
+    {
+        int byteWindow = Math.Max(1, maximumInputBytes / 3);
+        return For(windowTokens is > 0 ? Math.Min(windowTokens.Value, byteWindow) : byteWindow, options);
+    }
+
+    /// <summary>
     /// Rounds up, so 10 characters estimate as 4 tokens and any non-empty text costs at least one.
     /// </summary>
     public static int EstimateTokens(int characters) =>

@@ -16,26 +16,12 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Agent.Catalog;
-using SydeTor.Agent.State;
 using SydeTor.Agent.Communication;
-using SydeTor.Agent.Reasoning;
-using SydeTor.Agent.Sql;
-using SydeTor.Agent.Repository;
-using MissionRepo = SydeTor.Agent.Repository.MissionRepository;
-using ObjectivesRepo = SydeTor.Agent.Repository.ObjectivesRepository;
-using WorkItemsRepo = SydeTor.Agent.Repository.WorkItemsRepository;
-using PlanRepo = SydeTor.Agent.Repository.PlanRepository;
 using SydeTor.Agent.Runtime;
-using SydeTor.Agent.Runtime.ReactiveTick;
-using SydeTor.Agent.Assets;
-using SydeTor.Skills.Registry;
-using SydeTor.Skills.Contracts;
-using SydeTor.Skills.Runtime;
 using SydeTor.Agent.Procedures;
 using SydeTor.Skills;
 
 using SydeTor.LlmRouting.Models;
-using SydeTor.Agent.Catalog.Telemetry;
 
 namespace SydeTor.Agent.ToolUseEngine;
 
@@ -124,7 +110,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         /// </summary>
         internal ToolCallStartedEvent CaptureToolCallStart(ToolUsePart call)
         {
-            ToolDescriptor descriptor = FindTool(toolsById, call.Name) ?? FindTool(discoverableToolsById, call.Name);
+            ToolDescriptor descriptor = ResolveDispatchByRequestedName(toolsById, call.Name) ?? ResolveDispatchByRequestedName(discoverableToolsById, call.Name);
             ToolDispatchPlan plan = ToolDispatchPolicy.Capture(call.Name, call.Input, descriptor, SerializerOptions, run.session.RequireDeclaredToolArguments);
             if (!string.IsNullOrWhiteSpace(call.Id))
             {
@@ -433,7 +419,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         /// </summary>
         internal ToolSideEffect? ResolveCallSideEffect(ToolUsePart call)
         {
-            ToolDescriptor tool = FindTool(toolsById, call.Name) ?? FindTool(discoverableToolsById, call.Name);
+            ToolDescriptor tool = ResolveDispatchByRequestedName(toolsById, call.Name) ?? ResolveDispatchByRequestedName(discoverableToolsById, call.Name);
             if (tool is null)
             {
                 return null;

@@ -264,7 +264,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                 computerBinding = null;
                 var functionMessages = ComputerToolProjection.ToFunctionMessages(compacted.Messages)
                     .ToList();
-                if (binding.Observation.PngBase64 is { } png)
+                if (binding.Observation.ScreenshotPngBase64 is { } png)
                     functionMessages.Add(new ChatMessage(
                         ChatRole.User,
                         new ChatContentPart[]

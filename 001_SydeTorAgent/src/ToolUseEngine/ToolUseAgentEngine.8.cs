@@ -390,7 +390,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         public FinalState iteration;
 
         /// <summary>
-        /// The descriptor is found by name through FindTool. A missing descriptor or Scheduling delegate
+        /// The descriptor is found by name through ResolveDispatchByRequestedName. A missing descriptor or Scheduling delegate
         /// yields a default ToolSchedulingCapability. The returned request defers all work to its
         /// delegate, which the scheduler runs.
         /// </summary>
@@ -399,7 +399,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             string callId = call.Id;
             string toolName = call.Name;
             JsonObject arguments = call.Input;
-            SydeTor.Agent.Catalog.ToolDescriptor? descriptor = ToolUseAgentEngine.FindTool(iteration.preparation.turn.toolsById, call.Name);
+            SydeTor.Agent.Catalog.ToolDescriptor? descriptor = ToolUseAgentEngine.ResolveDispatchByRequestedName(iteration.preparation.turn.toolsById, call.Name);
             ToolSchedulingCapability capability = descriptor?.Scheduling?.Invoke(call.Input)
                                                   ?? new ToolSchedulingCapability();
             return new(

@@ -13,17 +13,12 @@ using System.Text.Json.Nodes;
 using SydeTor.Abstractions;
 using SydeTor.Abstractions.Budgets;
 using SydeTor.Abstractions.Computer;
-using SydeTor.Abstractions.Goals;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Abstractions.Ontology;
-using SydeTor.Agent.AgentDefinitions;
 using SydeTor.Agent.Catalog;
 using SydeTor.Agent.Communication;
-using SydeTor.Agent.Execution;
-using SydeTor.Agent.Glm;
 using SydeTor.Agent.Procedures;
 using SydeTor.Agent.Runtime;
-using SydeTor.Agent.Runtime.CodingAgent;
 using SydeTor.LlmRouting.Models;
 using SydeTor.Skills.Models;
 

@@ -12,4 +12,6 @@ public enum AdaptiveEvidence
     Absent,
     Personal,
     Task,
+    Unknown,
+    UnindexedCurrent,
 }

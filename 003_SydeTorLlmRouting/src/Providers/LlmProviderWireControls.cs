@@ -52,6 +52,8 @@ internal static class LlmProviderWireControls
             wire["__sydetor_request_cancellation_token"] = control.CancellationToken;
         if (control.PrivacyClass != LlmPrivacyClass.Unspecified)
             wire["__sydetor_request_privacy_class"] = control.PrivacyClass;
+        if (control.Interactivity != LlmInteractivity.Unspecified)
+            wire["__sydetor_request_interactivity"] = control.Interactivity;
         if (!string.IsNullOrWhiteSpace(control.ExpectedArtifactDigest))
             wire["__sydetor_expected_model_artifact_digest"] = control.ExpectedArtifactDigest;
     }

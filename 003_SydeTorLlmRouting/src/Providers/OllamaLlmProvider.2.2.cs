@@ -5,11 +5,11 @@ using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using SydeTor.Abstractions.Hardware;
+
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.Abstractions.Runtime;
+
 using SydeTor.Abstractions.Serialization;
-using SydeTor.Abstractions.Tooling;
+
 
 namespace SydeTor.LlmRouting.Providers;
 
@@ -27,7 +27,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
         var before = await GetInstalledArtifactDigestAsync(node, model, ct).ConfigureAwait(false);
         // Without a known digest there is nothing to pin the metadata to, so no evidence is
         // returned.
-        if (!before.Evidenced || before.Digest is null)
+        if (!before.Available || before.Digest is null)
             return null;
 
         var show = await TryGetModelMetadataAsync(node, model, ct, RequestMetadataTimeout).ConfigureAwait(false);
@@ -35,7 +35,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
         // the same artifact was installed before and after; a swap in between throws instead of
         // mixing evidence from two files.
         var after = await GetInstalledArtifactDigestAsync(node, model, ct).ConfigureAwait(false);
-        if (!after.Evidenced || !string.Equals(before.Digest, after.Digest, StringComparison.Ordinal))
+        if (!after.Available || !string.Equals(before.Digest, after.Digest, StringComparison.Ordinal))
             throw new InvalidOperationException("Model artifact changed while reading capability metadata.");
         if (show?.Capabilities is not { } rawCapabilities)
             return null;
@@ -47,7 +47,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
         // Deduplicated and ordinally sorted so the same set always yields the same array, e.g.
         // ["vision","tools","vision"] becomes ["tools","vision"].
         var capabilities = rawCapabilities.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray();
-        _visionCapabilityCache[model.Trim()] = capabilities.Contains("vision", StringComparer.Ordinal);
+        _visionCapabilityCache[NormalizeOllamaModelName(model)] = capabilities.Contains("vision", StringComparer.Ordinal);
         int? contextWindow = null;
         if (show.ModelInfo is { ValueKind: JsonValueKind.Object } info)
         {
@@ -72,17 +72,18 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
             before.Digest,
             DateTimeOffset.UtcNow,
             capabilities,
-            tools: capabilities.Contains("tools", StringComparer.Ordinal),
-            vision: capabilities.Contains("vision", StringComparer.Ordinal),
-            contextWindow: contextWindow,
-            evidence: $"provider-reported:ollama/api/show;artifact={before.Digest}");
+            SupportsToolUse: capabilities.Contains("tools", StringComparer.Ordinal),
+            SupportsVision: capabilities.Contains("vision", StringComparer.Ordinal),
+            SupportsStructuredOutput: null,
+            MaxContextTokens: contextWindow,
+            Source: $"provider-reported:ollama/api/show;artifact={before.Digest}");
     }
 
     private async Task<(bool Ok, List<string> Models, string? Error)> GetModelsFromNodeAsync(OllamaNodeState node, TimeSpan timeout, CancellationToken ct)
     {
         try
         {
-            using var http = CreateHttpClient(nodeEndpoint: node.Endpoint);
+            using var http = CreateHttpClient(endpoint: node.Endpoint);
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeoutCts.CancelAfter(timeout);
             using var response = await http.GetAsync($"{node.Endpoint}/api/tags", timeoutCts.Token).ConfigureAwait(false);

@@ -244,7 +244,7 @@ public partial class OllamaLlmProvider :
             return null;
 
         var node = SelectToolUseNode();
-        if (!await NodeServesWholeAsync(node, ct).ConfigureAwait(false))
+        if (!await IsNativeRuntimeAsync(node, ct).ConfigureAwait(false))
             return null;
 
         // Holds a window granted earlier for this model, or null if there is none.

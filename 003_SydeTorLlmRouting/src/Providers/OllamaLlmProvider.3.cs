@@ -262,7 +262,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
             var artifact = await AdmitArtifactAsync(node, turn.Model, ct).ConfigureAwait(false);
             try
             {
-                await PrepareToolTurnAsync(node, turn, ct).ConfigureAwait(false);
+                await EnsureTurnTargetAsync(node, turn, ct).ConfigureAwait(false);
 
                 var requestWindowTokens = await ResolveRequestWindowAsync(
                     node, turn.Model, preflight.SafeInitialContextWindowTokens, retryingWindow, ct).ConfigureAwait(false);
@@ -343,9 +343,9 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
                     if (overflow.Error is not null)
                     {
                         throw new LlmProviderHttpException(
+                            LlmFailureCategory.ContextOverflow,
                             overflow.Error,
-                            response.StatusCode,
-                            LlmFailureCategory.ContextOverflow);
+                            new HttpRequestException(overflow.Error, null, response.StatusCode));
                     }
 
                     // Any other failure is logged and thrown with the body trimmed to 500

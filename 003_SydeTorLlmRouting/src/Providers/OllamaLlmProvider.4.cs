@@ -15,7 +15,7 @@ namespace SydeTor.LlmRouting.Providers;
 
 public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, ILlmProvider, ILlmModelCatalogProvider, IOllamaModelWarmup, ILlmProviderRuntimeReadiness, ILlmProviderExecutionContract, IToolUseProviderSource, ILocalRuntimeServerChangeObserver
 {
-    async Task<string?> IOllamaModelWarmup.GetRuntimeVersionAsync(OllamaNodeState node, CancellationToken ct)
+    private async Task<string?> TryGetRuntimeVersionAsync(OllamaNodeState node, CancellationToken ct)
     {
         try
         {
@@ -45,13 +45,13 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
     /// Verifies that the installed artifact still matches the digest required
     /// by the install lease.
     /// </summary>
-    private async Task EnsureOllamaTextArtifactAsync(OllamaNodeState node, string model, CancellationToken ct, OllamaInstallLease? lease)
+    private async Task EnsureOllamaTextArtifactAsync(OllamaNodeState node, string model, CancellationToken ct, OllamaArtifactDispatchLease? lease)
     {
         string? expected = lease?.RequiredDigest;
         // With no lease or no required digest, nothing is verified.
         if (expected == null) return;
-        var installed = await GetInstalledArtifactDigestAsync(node, model, ct, hardwareProbeAllowed: true, serverAliasAllowed: true).ConfigureAwait(false);
-        if (!installed.Found || !ManagedOllamaArtifact.SameDigest(expected, installed.Digest))
+        var installed = await GetInstalledArtifactDigestAsync(node, model, ct, forceRefresh: true).ConfigureAwait(false);
+        if (!installed.Available || !ManagedOllamaArtifact.SameDigest(expected, installed.Digest))
             throw new InvalidOperationException("The installed Ollama artifact no longer matches this run. Refresh and activate the exact version before inference.");
     }
 

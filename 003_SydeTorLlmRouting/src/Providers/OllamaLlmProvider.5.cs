@@ -5,7 +5,7 @@ using Microsoft.Extensions.Options;
 using SydeTor.Abstractions.Serialization;
 using System.Text.Json;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.LlmRouting.Ollama;
+using SydeTor.LlmRouting.LocalRuntime;
 
 namespace SydeTor.LlmRouting.Providers;
 
@@ -67,7 +67,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
 
         try
         {
-            using var pullClient = CreateHttpClient(endpointBaseAddress: targetNode.Endpoint);
+            using var pullClient = CreateHttpClient(endpoint: targetNode.Endpoint);
             // A pull can run for many minutes, and HttpClient's default 100-second timeout would
             // cut it off.
             pullClient.Timeout = TimeSpan.FromMinutes(30);
@@ -241,7 +241,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
     }
 
     public async Task<string?> VerifyEmbeddingArtifactUnchangedAsync(
-        string node,
+        OllamaNodeState node,
         string model,
         string? expectedArtifactDigest,
         CancellationToken ct = default)
@@ -258,8 +258,7 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
             node,
             model,
             ct,
-            forceRefresh: false,
-            useRequestCache: false).ConfigureAwait(false);
+            forceRefresh: true).ConfigureAwait(false);
         // A null result means unchanged. A missing artifact counts as changed and is reported as
         // "missing".
         return found && string.Equals(

@@ -6,11 +6,8 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using SydeTor.Abstractions;
 using SydeTor.Abstractions.Agents;
-using SydeTor.Abstractions.Execution;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.Abstractions.NetworkPolicy;
-using SydeTor.Abstractions.Protocol;
-using SydeTor.Abstractions.Tooling;
+using LlmFunction = string;
 
 namespace SydeTor.LlmRouting.Providers;
 
@@ -93,5 +90,5 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
     }
 
     /// <summary>Refreshes every server's model set and capabilities when the host's local runtime inventory changes.</summary>
-    public void OnLocalRuntimeServersChanged() => _providersHolder.Replace(AssetBackedLlmProviders.ForLocalServers(_providersHolder.ProviderSet.BackendType));
+    public void OnLocalRuntimeServerChanged(string providerName) => _providersHolder.Replace(AssetBackedLlmProviders.ForLocalServers(_providersHolder.ProviderSet.BackendType));
 }

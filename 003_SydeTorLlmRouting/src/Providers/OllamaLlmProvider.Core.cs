@@ -18,7 +18,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.LlmRouting.Configuration;
-using SydeTor.LlmRouting.Estimation;
 using SydeTor.LlmRouting.LocalRuntime;
 
 namespace SydeTor.LlmRouting.Providers;
@@ -51,7 +50,9 @@ public partial class OllamaLlmProvider :
         string prompt,
         string? model = null,
         Dictionary<string, object>? executionSettings = null,
-        CancellationToken ct = default)
+        CancellationToken ct = default,
+        Func<string, Task>? onChunk = null,
+        IReadOnlyList<string>? images = null)
     {
         // The budget may be null. In that case every budget check below evaluates to false through
         // the null-conditional comparison, so nothing limits retries except the counters.
@@ -71,7 +72,7 @@ public partial class OllamaLlmProvider :
         // and then loop for a non-transient recovery call Start again, so elapsed time keeps
         // adding up across those passes.
         var stopwatch = Stopwatch.StartNew();
-        string? effectiveModel = await GetEffectiveModelAsync(model).ConfigureAwait(false);
+        string? effectiveModel = await GetSmartFallbackModelAsync(model).ConfigureAwait(false);
         var privacyClass = LlmReservedExecutionSettings.GetRequestPrivacyClass(executionSettings);
         var localOnly = privacyClass == LlmPrivacyClass.LocalOnly;
         // This gate needs only the model name, so it runs once before any node is leased. The
@@ -98,7 +99,7 @@ public partial class OllamaLlmProvider :
         prompt = PromptCaching.Strip(prompt);
         // State shared by all passes. cpuGrammarRecoveryAttempted allows the CPU fallback once.
         // tokenRepeatRetryCount is advanced by PrepareTokenRepeatRecovery. contextDemandObserved
-        // makes window resolution forceMeasured. retryDelayPending defers the backoff until the
+        // makes the next window resolution a retry. retryDelayPending defers the backoff until the
         // next node has been leased.
         var cpuGrammarRecoveryAttempted = false;
         var tokenRepeatRetryCount = 0;
@@ -121,12 +122,12 @@ public partial class OllamaLlmProvider :
             try
             {
                 // Repeated on every pass because the leased node can differ.
-                // GetLocalOnlyRejectionAsync returns a reason string, or null when this node may
+                // ResolveExecutionFailureAsync returns a reason string, or null when this node may
                 // serve the model.
                 if (localOnly)
                 {
-                    var localOnlyRejection = await GetLocalOnlyRejectionAsync(
-                        node, effectiveModel, ct).ConfigureAwait(false);
+                    var localOnlyRejection = await ResolveExecutionFailureAsync(
+                        node, effectiveModel, requireArtifact: true, ct).ConfigureAwait(false);
                     if (localOnlyRejection is not null)
                     {
                         stopwatch.Stop();
@@ -190,8 +191,8 @@ public partial class OllamaLlmProvider :
 
                 var client = CreateHttpClient(
                     timeout: null,
-                    strictObservableIdentity: artifactDispatchLease?.RequiredDigest is not null,
-                    baseAddress: node.Endpoint);
+                    verifiedLocal: artifactDispatchLease?.RequiredDigest is not null,
+                    endpoint: node.Endpoint);
 
                 try
                 {
@@ -201,7 +202,7 @@ public partial class OllamaLlmProvider :
                     var request = new OllamaChatRequest
                     {
                         Model = effectiveModel,
-                        Messages = [new OllamaMessage { Role = "user", Content = prompt }],
+                        Messages = [new OllamaMessage { Role = "user", Content = prompt, Images = images?.ToList() }],
                         Stream = UseStreaming
                     };
                     ApplyExecutionSettings(request, executionSettings);
@@ -212,14 +213,14 @@ public partial class OllamaLlmProvider :
                     // requestPreContextPayload refers to the same object as request, so
                     // ApplyContextWindow changes the request that is serialized next.
                     var requestPreContextPayload = request;
-                    // After a context overflow has been seen, forceMeasured is true. The pass that
-                    // follows the overflow therefore asks for a measured window rather than
-                    // starting from the preflight's safe initial value alone.
+                    // After a context overflow has been seen, retryingWindow is true. The pass that
+                    // follows the overflow therefore takes the window granted for it rather than
+                    // the loaded window or the preflight's safe initial value.
                     var contextWindow = await ResolveRequestWindowAsync(
                         node,
                         effectiveModel,
                         preflight.SafeInitialContextWindowTokens,
-                        forceMeasured: contextDemandObserved,
+                        retryingWindow: contextDemandObserved,
                         ct).ConfigureAwait(false);
                     ApplyContextWindow(requestPreContextPayload, contextWindow);
                     requestPreContextPayload = null!;
@@ -303,12 +304,12 @@ public partial class OllamaLlmProvider :
                             // a definite overflow message (Error), or return neither. When it
                             // returns neither, classification continues with the grammar check.
                             var overflow = await ResolveContextOverflowAsync(
-                                node, request, prompt, 0, response.StatusCode, errorContent,
+                                node, request, prompt, images?.Count ?? 0, response.StatusCode, errorContent,
                                 contextDemandObserved, ct).ConfigureAwait(false);
                             if (overflow.Retry)
                             {
-                                // Marks the demand so the next pass resolves its window with
-                                // forceMeasured. Start resumes the stopwatch, so the retry's time
+                                // Marks the demand so the next pass resolves its window as a
+                                // retry. Start resumes the stopwatch, so the retry's time
                                 // adds to the elapsed total.
                                 contextDemandObserved = true;
                                 stopwatch.Start();
@@ -417,7 +418,7 @@ public partial class OllamaLlmProvider :
                         // finalResponse may be null when no closing frame arrived, which is why
                         // every count and duration below is read null-conditionally.
                         var (content, reasoningContent, finalResponse, streamClosedByDoneFrame) =
-                            await ReadStreamingResponseAsync(response, node, ct, request.Format == "json").ConfigureAwait(false);
+                            await ReadStreamingResponseAsync(response, node, ct, request.Format == "json", onChunk).ConfigureAwait(false);
 
                         var promptEvalCount = finalResponse?.PromptEvalCount;
                         var evalCount = finalResponse?.EvalCount;
@@ -643,7 +644,7 @@ public partial class OllamaLlmProvider :
                     // Unlike the streamed path, the stopwatch here already stopped once the body
                     // was read.
                     var nonStreamingOverflow = await ResolveContextOverflowAsync(
-                        node, request, prompt, 0, nonStreamingResponse.StatusCode, responseContent,
+                        node, request, prompt, images?.Count ?? 0, nonStreamingResponse.StatusCode, responseContent,
                         contextDemandObserved, ct).ConfigureAwait(false);
                     if (nonStreamingOverflow.Retry)
                     {

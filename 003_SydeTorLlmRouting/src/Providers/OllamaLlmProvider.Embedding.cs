@@ -34,9 +34,8 @@ namespace SydeTor.LlmRouting.Providers
         /// </summary>
         public async Task<LlmEmbeddingResponse> GenerateEmbeddingAsync(
             string text,
-            string? model = null,
-            IReadOnlyDictionary<string, object>? executionSettings = null,
-            CancellationToken cancellationToken = default)
+            string model,
+            Dictionary<string, object>? executionSettings = null)
         {
             // The stopwatch runs across all attempts, so ResponseTimeMs on a late failure includes
             // the time spent on earlier attempts.
@@ -110,7 +109,7 @@ namespace SydeTor.LlmRouting.Providers
                 if (availability == EmbeddingModelAvailability.Missing && _options.AutoPullEmbeddingModel)
                 {
                     _logger.LogWarning("Pinned Ollama embedding model {Model} is not installed; attempting automatic pull before failing embedding request", requestedModelName);
-                    availability = await EnsurePinnedEmbeddingModelAvailableAsync(requestedModelName, ollamaToken).ConfigureAwait(false);
+                    availability = await EnsureEmbeddingModelAvailabilityAsync(requestedModelName, ollamaToken).ConfigureAwait(false);
                 }
                 // Any state other than Available ends the call. An unreachable runtime gets the
                 // start-Ollama message and every other state gets the pull hint; this response
@@ -142,9 +141,10 @@ namespace SydeTor.LlmRouting.Providers
                         {
                             // A non-null string is the rejection message; it ends the whole call
                             // at once without trying another node.
-                            var localOnlyRejection = await GetLocalOnlyRejectionAsync(
+                            var localOnlyRejection = await ResolveExecutionFailureAsync(
                                 node,
                                 requestedModelName,
+                                requireArtifact: true,
                                 ollamaToken).ConfigureAwait(false);
                             if (localOnlyRejection != null)
                             {
@@ -171,7 +171,7 @@ namespace SydeTor.LlmRouting.Providers
                             // installed digest, so a missing artifact or any differing digest
                             // counts as a mismatch. On attempt 0 or 1 the mismatch moves on to the
                             // next attempt; on attempt 2 it is returned as the error.
-                            if (!installedArtifactStatus.Exists
+                            if (!installedArtifactStatus.Available
                                 || !string.Equals(
                                     expectedArtifactDigest,
                                     EmbeddingModelIdentity.NormalizeDigest(installedArtifactStatus.Digest),
@@ -217,8 +217,8 @@ namespace SydeTor.LlmRouting.Providers
                         // an admission lease exists and names a required digest.
                         using var httpClient = CreateHttpClient(
                             ResolveEmbeddingTimeout(executionSettings),
-                            pinnedDispatch: artifactLease?.RequiredDigest is not null,
-                            sessionOwner: node.Endpoint);
+                            verifiedLocal: artifactLease?.RequiredDigest is not null,
+                            endpoint: node.Endpoint);
 
                         // Placement stays null unless a placement service is configured, an
                         // expected digest is supplied and the provider name is a local daemon;
@@ -274,8 +274,8 @@ namespace SydeTor.LlmRouting.Providers
                             var legacyJson = JsonSerializer.Serialize(legacyRequestPayload);
                             // The admitted artifact is verified again before the second request,
                             // because the first request has run since admission.
-                            await VerifyAdmittedArtifactAsync(
-                                artifactLease, node, requestedModelName, ollamaToken).ConfigureAwait(false);
+                            await EnsureOllamaTextArtifactAsync(
+                                node, requestedModelName, ollamaToken, artifactLease).ConfigureAwait(false);
                             using var legacyEmbedResponse = await httpClient.PostAsync(
                                 $"{node.Endpoint}{legacyApiPath}",
                                 new StringContent(legacyJson, Encoding.UTF8, "application/json"),
@@ -288,7 +288,7 @@ namespace SydeTor.LlmRouting.Providers
                                 // again, so a vector computed while the model changed is
                                 // discarded. The node is marked failed and the next attempt runs,
                                 // unless this was attempt 2.
-                                var legacyArtifactChange = await FindEmbeddingArtifactChangeAsync(
+                                var legacyArtifactChange = await VerifyEmbeddingArtifactUnchangedAsync(
                                     node, requestedModelName, expectedArtifactDigest, ollamaToken).ConfigureAwait(false);
                                 if (legacyArtifactChange is not null)
                                 {
@@ -340,7 +340,7 @@ namespace SydeTor.LlmRouting.Providers
                         {
                             // The same post-success artifact check as on the legacy path: a
                             // changed artifact marks the node failed and retries until attempt 2.
-                            var successArtifactChange = await FindEmbeddingArtifactChangeAsync(
+                            var successArtifactChange = await VerifyEmbeddingArtifactUnchangedAsync(
                                 node, requestedModelName, expectedArtifactDigest, ollamaToken).ConfigureAwait(false);
                             if (successArtifactChange is not null)
                             {

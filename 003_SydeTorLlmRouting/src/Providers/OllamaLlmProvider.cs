@@ -15,10 +15,10 @@ namespace SydeTor.LlmRouting.Providers;
 public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, ILlmProvider, ILlmModelCatalogProvider, IOllamaModelWarmup, ILlmProviderRuntimeReadiness, ILlmProviderExecutionContract, IToolUseProviderSource, ILocalRuntimeServerChangeObserver
 {
 
-    public async Task<IReadOnlyList<LlmEmbeddingResponse>> GenerateEmbeddingsAsync(
-        IReadOnlyList<string> texts,
+    public async Task<List<LlmEmbeddingResponse>> GenerateEmbeddingsAsync(
+        IList<string> texts,
         string model,
-        LlmExecutionSettings? executionSettings = null)
+        Dictionary<string, object>? executionSettings = null)
     {
         var responses = new List<LlmEmbeddingResponse>();
 

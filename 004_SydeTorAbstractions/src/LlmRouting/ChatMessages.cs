@@ -57,6 +57,13 @@ public sealed record ProviderContextBinding
     public string Model { get; init; } = "";
     public string AuthorityDigest { get; init; } = "";
     public string? ResponseId { get; init; }
+    public string? Endpoint { get; init; }
+
+    /// <summary>Names the credential the context was produced with; never the secret itself.</summary>
+    public string? CredentialReference { get; init; }
+
+    /// <summary>When the provider stops honouring the stored context, if it says.</summary>
+    public DateTimeOffset? ExpiresAtUtc { get; init; }
 }
 
 /// <summary>A provider-native reasoning item.</summary>
@@ -131,6 +138,9 @@ public sealed record ChatToolUseResponse
     public ChatStopReason StopReason { get; init; }
     public ChatUsage? Usage { get; init; }
     public string? ResponseId { get; init; }
+
+    /// <summary>The reasoning effort the request that produced this response asked for.</summary>
+    public string? RequestedReasoningEffort { get; init; }
 }
 
 /// <summary>Base of the events a streaming tool-use call yields.</summary>
@@ -181,9 +191,10 @@ public sealed record LlmEmbeddingResponse
 /// <summary>Receipt of one physical model call, handed to a usage observer when it completes.</summary>
 public sealed record LlmUsageCompletion
 {
-    public string UsageId { get; init; } = "";
+    /// <summary>Row id of the durable usage record; meaningful only when <see cref="WasDurablyRecorded"/>.</summary>
+    public long UsageId { get; init; }
     public string? FunctionType { get; init; }
-    public string? PhysicalCallId { get; init; }
+    public Guid? PhysicalCallId { get; init; }
     public string Provider { get; init; } = "";
     public string Model { get; init; } = "";
     public int InputTokens { get; init; }

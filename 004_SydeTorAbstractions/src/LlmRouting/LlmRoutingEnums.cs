@@ -76,7 +76,10 @@ public enum LlmInteractivity
     Conversation = UserWaiting,
     BackgroundInherited = Background,
     ProtectedSeamless = UserWaiting + 1,
-    FirstTokenSensitive = UserWaiting
+    FirstTokenSensitive = UserWaiting,
+
+    /// <summary>Work no one is watching, such as an unattended agent turn.</summary>
+    Unattended = Background
 }
 
 /// <summary>
@@ -249,7 +252,8 @@ public enum LlmTaskComplexity
     Complex,
     HighStakes,
     Low = Routine,
-    High = Complex
+    High = Complex,
+    Heavy = Complex
 }
 
 public enum LlmTaskPurpose
@@ -283,14 +287,20 @@ public enum LlmWorkLane
     Deep,
     Embedding,
     DeepWork = Deep,
-    FrontDoor = Chat
+    FrontDoor = Chat,
+
+    /// <summary>The reserve for deep work that only frontier models may take.</summary>
+    DeepReserve = Embedding + 1
 }
 
 public enum LlmWorkSurface
 {
     Unspecified,
     General,
-    EvidenceWorkspace
+    EvidenceWorkspace,
+
+    /// <summary>A chain of tool calls the model drives itself.</summary>
+    ToolChain
 }
 
 public enum LlmWorkloadKind
@@ -353,7 +363,8 @@ public enum ModelScoutConnectionPreference
     SubscriptionFirst,
     ApiFirst,
     Balanced,
-    Automatic = Balanced
+    Automatic = Balanced,
+    Unspecified = Balanced
 }
 
 public enum ModelScoutHostControlOutcome
@@ -423,7 +434,9 @@ public enum ModelScoutTier
     Frontier,
     Unassessed = -1,
     SmallEdge = -2,
-    Cheapest = Economy
+    Cheapest = Economy,
+    Interactive = Balanced,
+    Background = Economy
 }
 
 public enum OllamaMissingModelAction

@@ -7,6 +7,9 @@ namespace SydeTor.Abstractions.LlmRouting;
 public interface ILocalLlmRuntimeManager
 {
     Task<IDisposable> AcquireAsync(LocalLlmRuntimeRequest request, CancellationToken ct = default);
+
+    /// <summary>Shows work done outside the queue until the result is disposed; a manager that shows none returns null.</summary>
+    IDisposable? TrackActivity(LocalLlmRuntimeActivity activity) => null;
 }
 
 /// <summary>One request for the local runtime: which provider and model, and what kind of work.</summary>

@@ -123,7 +123,6 @@ public sealed class VibeAgentRunner : IVibeAgentRunner
             $"You are \"{agent.Name}\", an agent inside the app \"{app.Name}\"{(string.IsNullOrWhiteSpace(app.Description) ? "" : " (" + app.Description + ")")}.",
             "Your instruction:",
             agent.Instruction,
-            "What you can do: " + VibeAgentInstructionChat.DescribeAbilities(app, agent),
             "The app's records: " + VibeRecordTools.Entities(app) + ".",
         };
         foreach (var request in app.HumanRequests.Where(r => r.AgentName == agent.Name))

@@ -17,6 +17,7 @@ public sealed class VibeAssistantAppBuilder
 {
     public const string FunctionType = "vibe-builder";
 
+    private const string FieldTypeWords = "text, long_text, number, integer, boolean, date, date_time, select, multi_select, url, email, phone, currency, rating, reference, attachment, auto_number, percent";
     private const string FieldTypes = "\"text\",\"long_text\",\"number\",\"integer\",\"boolean\",\"date\",\"date_time\",\"select\",\"multi_select\",\"url\",\"email\",\"phone\",\"currency\",\"rating\",\"reference\",\"attachment\",\"auto_number\",\"percent\"";
 
     private const string AppSchema =
@@ -47,7 +48,7 @@ public sealed class VibeAssistantAppBuilder
         "\"action\":{\"type\":\"string\",\"enum\":[\"add_field\",\"remove_field\",\"rename_field\",\"set_type\",\"set_required\",\"set_options\",\"move_field\",\"set_width\",\"add_entity\",\"rename_app\",\"add_agent\"]}," +
         "\"entity\":{\"type\":\"string\",\"description\":\"Name of the entity the change is on; leave it out for the first one\"}," +
         "\"field\":{\"type\":\"string\",\"description\":\"Label of the field; the new entity's name for add_entity, the agent's name for add_agent, the new app name for rename_app\"}," +
-        "\"value\":{\"type\":\"string\",\"description\":\"add_field and set_type: the field type (" + FieldTypes + "); rename_field: the new label; set_required: true or false; move_field: the field to move it above; set_width: full or half; add_agent: its instruction\"}," +
+        "\"value\":{\"type\":\"string\",\"description\":\"add_field and set_type: the field type (" + FieldTypeWords + "); rename_field: the new label; set_required: true or false; move_field: the field to move it above; set_width: full or half; add_agent: its instruction\"}," +
         "\"options\":{\"type\":\"array\",\"items\":{\"type\":\"string\"},\"description\":\"set_options: the choices; add_agent: HH:mm times at which it runs by itself\"}}}}}}";
 
     private readonly ILlmRouter? _router;
@@ -63,6 +64,7 @@ public sealed class VibeAssistantAppBuilder
         if (_router is null || string.IsNullOrWhiteSpace(description))
             return await engine.CreateAppOfflineAsync(description, ct).ConfigureAwait(false);
 
+        VibeAppDefinition? designed;
         string rejection;
         try
         {
@@ -73,13 +75,7 @@ public sealed class VibeAssistantAppBuilder
                 (images is { Count: > 0 } ? "The attached images show what the app should look like or hold.\n" : "") +
                 "Description: " + description.Trim();
             var blueprint = await VibeAssistantCalls.AskJsonAsync<VibeAppBlueprint>(_router, FunctionType, prompt, images, ct).ConfigureAwait(false);
-            var (app, problem) = ToDefinition(blueprint);
-            if (app is not null)
-            {
-                app.SourcePrompt = description.Trim();
-                var saved = await engine.SaveAppAsync(app, ct).ConfigureAwait(false);
-                return new VibeBuildResult { Success = true, App = saved, Message = $"Built “{saved.Name}” with the assistant." };
-            }
+            (designed, var problem) = ToDefinition(blueprint);
             rejection = $"The assistant's design was not usable ({problem})";
         }
         catch (LlmRouteSelectionBlockedException)
@@ -89,11 +85,18 @@ public sealed class VibeAssistantAppBuilder
         }
         catch (JsonException ex)
         {
-            rejection = $"The assistant's answer was not the app design asked for ({ex.Message})";
+            (designed, rejection) = (null, $"The assistant's answer was not the app design asked for ({ex.Message})");
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
-            rejection = $"The assistant could not be used ({ex.Message})";
+            (designed, rejection) = (null, $"The assistant could not be used ({ex.Message})");
+        }
+
+        if (designed is not null)
+        {
+            designed.SourcePrompt = description.Trim();
+            var saved = await engine.SaveAppAsync(designed, ct).ConfigureAwait(false);
+            return new VibeBuildResult { Success = true, App = saved, Message = $"Built “{saved.Name}” with the assistant." };
         }
 
         var offline = await engine.CreateAppOfflineAsync(description, ct).ConfigureAwait(false);
@@ -135,6 +138,8 @@ public sealed class VibeAssistantAppBuilder
             return new VibeBuildResult { Success = false, App = app, Message = "The assistant could not be used: " + ex.Message };
         }
 
+        // Applying a field change always writes the reconciled form layout, so the comparison starts from it too.
+        foreach (var entity in app.Entities) entity.FormLayout = VibeFormLayout.Reconcile(entity.FormLayout, entity);
         var before = JsonSerializer.Serialize(app, VibeDefinitionJsonContext.Default.VibeAppDefinition);
         var notes = (edit?.Changes ?? []).Where(c => c is not null).Select(c => Apply(app, c, changeRequest.Trim())).ToList();
         if (JsonSerializer.Serialize(app, VibeDefinitionJsonContext.Default.VibeAppDefinition) == before)

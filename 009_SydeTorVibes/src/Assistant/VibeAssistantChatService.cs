@@ -37,14 +37,18 @@ public sealed class VibeAssistantChatService : IVibeAssistantChatService
         _router = router;
     }
 
-    public IReadOnlyList<VibeAssistantMessage> Messages => _messages;
+    /// <summary>A copy, so the page can render it while an answer is being added.</summary>
+    public IReadOnlyList<VibeAssistantMessage> Messages
+    {
+        get { lock (_messages) return [.. _messages]; }
+    }
 
     public async Task<string> AskAsync(string message, IReadOnlyList<ChatImageAttachment>? images, string? provider, string? model,
         Action<string>? onProgress = null, CancellationToken ct = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(message);
         if (_router is null) throw new InvalidOperationException("No model is set up for the assistant.");
-        _messages.Add(new VibeAssistantMessage(true, message.Trim()));
+        lock (_messages) _messages.Add(new VibeAssistantMessage(true, message.Trim()));
 
         var question = new ChatMessage(ChatRole.User,
             [new TextPart(message.Trim()), .. (images ?? []).Select(i => (ChatContentPart)new ImagePart(i.Base64Data, i.MediaType))]);
@@ -63,13 +67,13 @@ public sealed class VibeAssistantChatService : IVibeAssistantChatService
 
         _history.Add(ChatMessage.Text(ChatRole.User, message.Trim()));
         _history.Add(ChatMessage.Text(ChatRole.Assistant, answer));
-        _messages.Add(new VibeAssistantMessage(false, answer));
+        lock (_messages) _messages.Add(new VibeAssistantMessage(false, answer));
         return answer;
     }
 
     public void Reset()
     {
-        _messages.Clear();
+        lock (_messages) _messages.Clear();
         _history.Clear();
     }
 

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using SydeTor.Vibes.Abstractions;
+using SydeTor.Vibes.Builder;
 using SydeTor.Vibes.Internal;
 using SydeTor.Vibes.Models;
 
@@ -16,19 +17,21 @@ namespace SydeTor.Vibes;
 public sealed partial class VibeService : IVibeService
 {
     private readonly IVibeStore _store;
+    private readonly VibeAssistantAppBuilder? _assistant;
 
-    public VibeService(IVibeStore store)
+    public VibeService(IVibeStore store, VibeAssistantAppBuilder? assistant = null)
     {
         _store = store ?? throw new ArgumentNullException(nameof(store));
+        _assistant = assistant;
     }
 
     public Task InitializeAsync(CancellationToken ct = default) => _store.InitializeAsync(ct);
 
     // ── Building ─────────────────────────────────────────────────────────────
 
-    /// <summary>No assistant is configured in this engine, so the description goes to the offline generator.</summary>
+    /// <summary>Through the assistant (<see cref="VibeAssistantAppBuilder"/>) when one is wired in, else the offline generator.</summary>
     public Task<VibeBuildResult> CreateAppFromTextAsync(string description, IReadOnlyList<SydeTor.Chat.ChatImageAttachment>? images = null, CancellationToken ct = default) =>
-        CreateAppOfflineAsync(description, ct);
+        _assistant is null ? CreateAppOfflineAsync(description, ct) : _assistant.CreateAsync(this, description, images, ct);
 
     public async Task<VibeBuildResult> CreateAppOfflineAsync(string description, CancellationToken ct = default)
     {
@@ -49,9 +52,10 @@ public sealed partial class VibeService : IVibeService
         };
     }
 
-    /// <summary>Plain-English edits need the assistant; without one the app is left as it is.</summary>
+    /// <summary>Plain-English edits need the assistant (<see cref="VibeAssistantAppBuilder"/>); without one the app is left as it is.</summary>
     public async Task<VibeBuildResult> EditAppAsync(string appId, string changeRequest, IReadOnlyList<SydeTor.Chat.ChatImageAttachment>? images = null, CancellationToken ct = default)
     {
+        if (_assistant is not null) return await _assistant.EditAsync(this, appId, changeRequest, images, ct).ConfigureAwait(false);
         var app = await _store.GetAppAsync(appId, ct).ConfigureAwait(false);
         return new VibeBuildResult
         {

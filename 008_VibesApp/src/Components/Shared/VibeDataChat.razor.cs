@@ -1,25 +1,19 @@
-using System.Text;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using SydeTor.Abstractions.LlmRouting;
+using SydeTor.Vibes.Abstractions;
 using SydeTor.Vibes.Models;
 
 namespace Vibes.App.Components.Shared;
 
 /// <summary>
-/// "Ask about this data" on an app page: answers questions about the records the page shows (the
-/// active entity, view, search and report), using the model chosen for the "vibe-data-chat"
-/// function. Only the shown data is sent, and the answer must come from it.
+/// "Ask about this data" on an app page: questions about the app's records go to the data chat
+/// service, which answers from the app's own data and names what it rests on. The page hands in
+/// what it shows (entity, view, search, records, report); the prompt box names the shown records.
 /// </summary>
 public class VibeDataChat : ComponentBase
 {
-    public const string FunctionType = "vibe-data-chat";
-
-    /// <summary>At most this many records go to the model.</summary>
-    private const int MaxRecords = 200;
-
-    [Inject] private ILlmRouter Router { get; set; } = null!;
+    [Inject] private IVibeDataChatService DataChat { get; set; } = null!;
 
     [Parameter, EditorRequired] public VibeAppDefinition App { get; set; } = null!;
     [Parameter, EditorRequired] public VibeAppSchema Entity { get; set; } = null!;
@@ -72,7 +66,7 @@ public class VibeDataChat : ComponentBase
             builder.AddEventPreventDefaultAttribute(20, "onsubmit", true);
             builder.OpenElement(21, "input");
             builder.AddAttribute(22, "class", "vibe-input");
-            builder.AddAttribute(23, "placeholder", $"Ask about these {Entity.EntityNamePlural.ToLowerInvariant()}…");
+            builder.AddAttribute(23, "placeholder", $"Ask about these {Records.Count} {Entity.EntityNamePlural.ToLowerInvariant()}…");
             builder.AddAttribute(24, "disabled", _asking);
             builder.AddAttribute(25, "value", BindConverter.FormatValue(_question));
             builder.AddAttribute(26, "oninput", EventCallback.Factory.CreateBinder(this, (string value) => _question = value, _question));
@@ -106,9 +100,11 @@ public class VibeDataChat : ComponentBase
         _question = string.Empty;
         try
         {
-            var prompt = BuildPrompt(question);
-            var answer = await Task.Run(() => Router.GenerateResponseAsync(FunctionType, prompt));
-            _messages.Add((question, answer.Trim()));
+            var response = await Task.Run(() => DataChat.AnswerAsync(new VibeDataChatRequest { AppId = App.Id, Question = question }));
+            var answer = response.Citations.Count == 0
+                ? response.Answer.Trim()
+                : response.Answer.Trim() + "\n\nBased on: " + string.Join("; ", response.Citations);
+            _messages.Add((question, answer));
         }
         catch (Exception ex)
         {
@@ -120,35 +116,4 @@ public class VibeDataChat : ComponentBase
             _asking = false;
         }
     }
-
-    /// <summary>The question with the shown data: fields, view, search, report and the records as JSON-like lines.</summary>
-    private string BuildPrompt(string question)
-    {
-        var text = new StringBuilder();
-        text.AppendLine($"You answer questions about the data of the app \"{App.Name}\". Answer only from the data below; say so when it doesn't hold the answer. Be brief.");
-        text.AppendLine($"Records are {Entity.EntityNamePlural}. Fields: {string.Join(", ", Entity.Fields.Select(f => $"{f.Name} ({f.Label})"))}.");
-        if (ActiveView is not null)
-            text.AppendLine($"Shown view: {ActiveView.Name}.");
-        if (!string.IsNullOrWhiteSpace(Search))
-            text.AppendLine($"Search filter: {Search}.");
-        if (Report is { Rows.Count: > 0 })
-        {
-            text.AppendLine($"Report ({Report.Aggregate} of {Report.ValueLabel} by {Report.GroupByLabel}):");
-            foreach (var row in Report.Rows)
-                text.AppendLine($"- {row.GroupLabel}: count {row.Count}, value {row.AggregateValue}");
-        }
-        text.AppendLine($"{Records.Count} records{(Records.Count > MaxRecords ? $", the first {MaxRecords} shown" : "")}:");
-        foreach (var record in Records.Take(MaxRecords))
-        {
-            var values = record.Values.Select(v => $"{v.Key}: {Display(v.Value)}");
-            text.AppendLine("- " + string.Join("; ", values));
-        }
-        text.AppendLine();
-        text.AppendLine("Question: " + question);
-        return text.ToString();
-    }
-
-    /// <summary>References show the referenced record's title instead of its id.</summary>
-    private string Display(object? value)
-        => value?.ToString() is { } s && RefTitles.TryGetValue(s, out var title) ? title : value?.ToString() ?? "";
 }

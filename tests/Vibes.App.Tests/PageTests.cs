@@ -1,0 +1,161 @@
+using System.Net;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using SydeTor.Abstractions.LlmRouting;
+using SydeTor.Services.Abstractions;
+using SydeTor.Services.Adapters;
+using SydeTor.Vibes.Abstractions;
+using SydeTor.Vibes.Samples;
+using Vibes.App.Components.Pages;
+using Vibes.App.Platforms.Windows.Services;
+using Vibes.App.Services;
+
+namespace Vibes.App.Tests;
+
+/// <summary>
+/// One test per page, rendered over the services of AddVibesAppCore on a temp data folder (with the two
+/// registrations MauiProgram adds beside it). Outside servers are not reached: every HTTP client answers 404.
+/// </summary>
+public sealed class PageTests : IAsyncDisposable
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+
+    private readonly BunitContext _ctx = new();
+    private readonly string _data = Path.Combine(Path.GetTempPath(), "vibes-pages-" + Guid.NewGuid().ToString("n"));
+
+    public PageTests()
+    {
+        _ctx.Services.AddVibesAppCore(new VibesDataPaths(_data));
+        _ctx.Services.AddSingleton<IFolderPickerService, WindowsFolderPickerService>();
+        _ctx.Services.AddSingleton<VibeFileSaver>();
+        _ctx.Services.ConfigureHttpClientDefaults(http => http.ConfigurePrimaryHttpMessageHandler(() => new NotFoundHandler()));
+        _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+    }
+
+    private IVibeService Vibes => _ctx.Services.GetRequiredService<IVibeService>();
+    private NavigationManager Nav => _ctx.Services.GetRequiredService<NavigationManager>();
+
+    private async Task<SydeTor.Vibes.Models.VibeAppDefinition> TaskTrackerAsync()
+    {
+        await Vibes.InitializeAsync();
+        var built = await Vibes.CreateAppOfflineAsync("a task tracker");
+        Assert.True(built.Success, built.Message);
+        return built.App!;
+    }
+
+    [Fact]
+    public async Task Gallery_lists_the_apps()
+    {
+        await Vibes.InitializeAsync();
+        await VibeSampleSeeder.InstallAllAsync(Vibes);
+
+        var cut = _ctx.Render<Gallery>();
+
+        cut.WaitForAssertion(() => Assert.Equal(VibeSampleLibrary.All().Count, cut.FindAll("a.vibe-card").Count), Wait);
+        Assert.Contains("Task Tracker", cut.Markup);
+    }
+
+    [Fact]
+    public async Task Create_builds_an_app_and_opens_it()
+    {
+        await Vibes.InitializeAsync();
+        var cut = _ctx.Render<CreateApp>();
+
+        cut.Find("textarea").Input("a reading list of books with a status");
+        cut.FindAll("button").Single(b => b.TextContent.Contains("Build offline")).Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("/app/", Nav.Uri), Wait);
+        var app = Assert.Single(await Vibes.ListAppsAsync());
+        Assert.EndsWith("/app/" + app.Slug, Nav.Uri);
+    }
+
+    [Fact]
+    public async Task App_page_adds_a_record()
+    {
+        var app = await TaskTrackerAsync();
+        var cut = _ctx.Render<AppView>(p => p.Add(x => x.Slug, app.Slug));
+        cut.WaitForAssertion(() => Assert.Contains(app.Name, cut.Markup), Wait);
+
+        cut.FindAll("button").First(b => b.TextContent.Contains("Add ")).Click();
+        var title = app.Schema.Field(app.Schema.ResolveTitleField())!;
+        cut.Find("#f-" + title.Id).Change("Buy milk");
+        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Save").Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("Buy milk", cut.Markup), Wait);
+        Assert.Equal(1, await Vibes.CountRecordsAsync(app));
+    }
+
+    [Fact]
+    public async Task Designer_shows_the_app()
+    {
+        var app = await TaskTrackerAsync();
+        var cut = _ctx.Render<FormDesigner>(p => p.Add(x => x.Slug, app.Slug));
+
+        cut.WaitForAssertion(() => Assert.Contains(app.Schema.Fields[0].Label, cut.Markup), Wait);
+    }
+
+    [Fact]
+    public async Task Internals_show_the_app()
+    {
+        var app = await TaskTrackerAsync();
+        var cut = _ctx.Render<AppInternals>(p => p.Add(x => x.Slug, app.Slug));
+
+        cut.WaitForAssertion(() => Assert.Contains("Inside “" + app.Name + "”", cut.Markup), Wait);
+    }
+
+    [Fact]
+    public async Task Services_page_lists_the_services()
+    {
+        await VibesHostServiceBootstrap.EnsureAsync(
+            _ctx.Services.GetRequiredService<IServiceCatalog>(),
+            _ctx.Services.GetRequiredService<BuiltinServiceAdapter>(),
+            _ctx.Services.GetRequiredService<IInstalledAppCatalog>(),
+            _ctx.Services.GetRequiredService<ICalendarWeatherProvider>(),
+            _ctx.Services.GetRequiredService<ISystemTroubleshooterService>());
+
+        var cut = _ctx.Render<Vibes.App.Components.Pages.Services>();
+
+        cut.WaitForAssertion(() => Assert.Contains("installed_apps_list", cut.Markup), Wait);
+        Assert.Contains("calendar_weather_forecast", cut.Markup);
+    }
+
+    [Fact]
+    public async Task Settings_saves_a_provider_key()
+    {
+        var cut = _ctx.Render<Settings>();
+
+        cut.Find("input[placeholder='Paste your OpenAI key']").Change("sk-test-settings");
+        cut.FindAll("button").First(b => b.TextContent.Trim() == "Connect").Click();
+
+        var settings = _ctx.Services.GetRequiredService<ILlmSettingsProvider>();
+        cut.WaitForAssertion(() => Assert.Equal("sk-test-settings", settings.GetProviderSettingsAsync("OpenAI").Result?.ApiKey), Wait);
+        Assert.Equal("OpenAI", (await settings.GetFunctionPreferenceAsync("vibe-builder"))?.PreferredProvider);
+    }
+
+    [Fact]
+    public void Setup_saves_a_provider_key_before_it_checks_it()
+    {
+        var cut = _ctx.Render<SetupKey>();
+
+        cut.Find("input[type=password]").Input("sk-test-setup");
+        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Connect").Click();
+
+        // The check reaches no server here, so the page offers to go on with the saved key.
+        cut.WaitForAssertion(() => Assert.Contains("Continue anyway", cut.Markup), Wait);
+        var saved = _ctx.Services.GetRequiredService<ILlmSettingsProvider>().GetProviderSettingsAsync("OpenAI").Result;
+        Assert.Equal("sk-test-setup", saved?.ApiKey);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _ctx.DisposeAsync();
+        try { Directory.Delete(_data, recursive: true); } catch (IOException) { }
+    }
+
+    private sealed class NotFoundHandler : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound) { RequestMessage = request });
+    }
+}
