@@ -243,8 +243,7 @@ public sealed partial class SqliteVibeStore
             _ => VibeAggregate.Count,
         };
         var value = entity.Field(field);
-        var numeric = value is not null && (value.IsComputed || value.Type is VibeFieldType.Number or VibeFieldType.Integer
-            or VibeFieldType.Currency or VibeFieldType.Percent or VibeFieldType.Rating);
+        var numeric = value is not null && VibeReportRules.CanAggregateValue(value);
         return aggregate == VibeAggregate.Count || !numeric ? (VibeAggregate.Count, null) : (aggregate, value);
     }
 

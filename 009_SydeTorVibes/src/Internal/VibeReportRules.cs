@@ -10,9 +10,6 @@ internal static class VibeReportRules
     public static bool CanAggregateValue(VibeField field) =>
         field is not null
             && (field.Type is VibeFieldType.Number
-                or VibeFieldType.Money
-                or VibeFieldType.Duration
-                or VibeFieldType.Stt
-                or VibeFieldType.Tts
+                or VibeFieldType.Currency
                 || field.IsComputed);
 }
