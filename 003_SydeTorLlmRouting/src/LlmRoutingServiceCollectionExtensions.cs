@@ -151,15 +151,17 @@ public static class LlmRoutingServiceCollectionExtensions
     }
 
     /// <summary>
-    /// The native Ollama driver over this machine's Ollama server, with whatever optional runtime
-    /// services (preflight, context-window observations, runtime manager, embedding placement)
-    /// the host registers. The server address is read once, here.
+    /// The native Ollama driver over this machine's Ollama server, with the resource preflight
+    /// (unless the host registers its own) and whatever other runtime services (context-window
+    /// observations, runtime manager, embedding placement) the host registers. The server
+    /// address is read once, here.
     /// </summary>
     private static void AddLocalOllama(IServiceCollection services)
     {
         var servers = AssetBackedLlmProviders.ForLocalServers(OllamaProviderFamily.LocalDaemonName);
         OllamaSetupClient.ConfigureHttpClient(services);
         services.AddOptions<ConcurrencyOptions>();
+        services.TryAddSingleton<IOllamaRuntimePreflight, OllamaRuntimePreflight>();
         services.AddSingleton<ILlmProvider>(sp =>
         {
             var provider = new OllamaLlmProvider(

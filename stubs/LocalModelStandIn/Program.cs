@@ -1,14 +1,17 @@
 /*
- * Stand-in for a local model server, which can't be had here. It listens on 127.0.0.1 at the port the program
- * registers for its local Ollama server (11434; setting MODEL_STANDIN_PORT or --port) and speaks the OpenAI-compatible
- * chat protocol that the router uses for it: GET /v1/models lists one model (setting MODEL_STANDIN_MODEL or --model,
- * "standin" by default), POST /v1/chat/completions answers a chat, streamed or not. It has no model and no canned
- * answers; each reply is made from the request it gets:
- *  - a request that asks for JSON (response_format, or a prompt that carries a JSON Schema and asks for JSON) gets a
+ * Stand-in for a local model server (Ollama), which can't be had here. It listens on 127.0.0.1 at the port the program
+ * registers for its local Ollama server (11434; setting MODEL_STANDIN_PORT or --port) and speaks the part of Ollama's
+ * native API that the router's Ollama driver uses: GET /api/tags lists one model (setting MODEL_STANDIN_MODEL or
+ * --model, "standin" by default) with a sha256 digest, POST /api/show describes it, GET /api/ps (nothing loaded) and
+ * GET /api/version answer, and POST /api/chat answers a chat, as NDJSON lines or (stream false) one JSON object; a
+ * model it does not serve gets Ollama's 404. It has no model and no canned answers; each reply is made from the
+ * request it gets:
+ *  - a request that asks for JSON (format "json", or a prompt that carries a JSON Schema and asks for JSON) gets a
  *    minimal instance of that shape: required properties only, minItems items, enums and strings filled from the words
  *    of the request's last line (its question or description);
- *  - any other request gets a plain reply that says what it was asked.
+ *  - any other request, tool turns included (it calls no tool), gets a plain reply that says what it was asked.
  */
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -23,55 +26,78 @@ builder.Configuration.AddEnvironmentVariables("MODEL_STANDIN_");
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var port = builder.Configuration.GetValue("port", 11434);
 var model = builder.Configuration["model"] ?? "standin";
+var digest = "sha256:" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(model)));
+var architecture = "standin";
 
 var app = builder.Build();
 app.Urls.Add($"http://127.0.0.1:{port}");
 
-app.MapGet("/v1/models", () => Results.Json(new JsonObject
+app.MapGet("/api/version", () => Results.Json(new JsonObject { ["version"] = "0.12.0" }));
+app.MapGet("/api/ps", () => Results.Json(new JsonObject { ["models"] = new JsonArray() }));
+app.MapGet("/api/tags", () => Results.Json(new JsonObject
 {
-    ["object"] = "list",
-    ["data"] = new JsonArray(new JsonObject { ["id"] = model, ["object"] = "model", ["owned_by"] = "local" }),
+    ["models"] = new JsonArray(new JsonObject { ["name"] = model, ["model"] = model, ["size"] = 1_000_000L, ["digest"] = digest }),
 }));
 
-app.MapPost("/v1/chat/completions", async (HttpContext http) =>
+app.MapPost("/api/show", async (HttpContext http) =>
 {
     var body = await JsonNode.ParseAsync(http.Request.Body) as JsonObject ?? new JsonObject();
-    var reply = StandIn.Answer(body);
-    var promptWords = StandIn.Words(body["messages"]?.ToJsonString() ?? "").Count;
-    var usage = new JsonObject { ["prompt_tokens"] = promptWords, ["completion_tokens"] = StandIn.Words(reply).Count };
-    var name = (string?)body["model"] ?? model;
-    Console.WriteLine($"{DateTime.Now:HH:mm:ss} {name}: {(reply.StartsWith('{') ? "JSON" : "text")} reply, {reply.Length} chars");
-
-    if ((bool?)body["stream"] == true)
+    var name = (string?)body["model"] ?? (string?)body["name"] ?? "";
+    if (!StandIn.SameModel(name, model)) return NotFound(name);
+    return Results.Json(new JsonObject
     {
-        http.Response.ContentType = "text/event-stream";
-        foreach (var chunk in new[]
+        ["capabilities"] = new JsonArray("completion", "tools"),
+        ["model_info"] = new JsonObject
         {
-            new JsonObject { ["model"] = name, ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["delta"] = new JsonObject { ["role"] = "assistant", ["content"] = reply } }) },
-            new JsonObject { ["model"] = name, ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["delta"] = new JsonObject(), ["finish_reason"] = "stop" }), ["usage"] = usage },
-        })
-            await http.Response.WriteAsync("data: " + chunk.ToJsonString() + "\n\n");
-        await http.Response.WriteAsync("data: [DONE]\n\n");
-        return;
-    }
-
-    await http.Response.WriteAsJsonAsync(new JsonObject
-    {
-        ["id"] = "chatcmpl-" + Guid.NewGuid().ToString("N"),
-        ["object"] = "chat.completion",
-        ["model"] = name,
-        ["choices"] = new JsonArray(new JsonObject
-        {
-            ["index"] = 0,
-            ["finish_reason"] = "stop",
-            ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = reply },
-        }),
-        ["usage"] = usage,
+            ["general.architecture"] = architecture,
+            ["general.parameter_count"] = 1_000_000L,
+            [$"{architecture}.context_length"] = 32768,
+            [$"{architecture}.block_count"] = 1,
+            [$"{architecture}.attention.head_count"] = 1,
+            [$"{architecture}.embedding_length"] = 8,
+        },
     });
 });
 
-Console.WriteLine($"Local model stand-in on http://127.0.0.1:{port}/v1 (model \"{model}\")");
+app.MapPost("/api/chat", async (HttpContext http) =>
+{
+    var body = await JsonNode.ParseAsync(http.Request.Body) as JsonObject ?? new JsonObject();
+    var name = (string?)body["model"] ?? "";
+    if (!StandIn.SameModel(name, model))
+    {
+        await NotFound(name).ExecuteAsync(http);
+        return;
+    }
+
+    var reply = StandIn.Answer(body);
+    Console.WriteLine($"{DateTime.Now:HH:mm:ss} {name}: {(reply.StartsWith('{') ? "JSON" : "text")} reply, {reply.Length} chars");
+
+    // The closing line (done) carries the token counts, here the words of the request and of the reply.
+    JsonObject Line(string content, bool done)
+    {
+        var line = new JsonObject { ["model"] = name, ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = content }, ["done"] = done };
+        if (!done) return line;
+        line["done_reason"] = "stop";
+        line["prompt_eval_count"] = StandIn.Words(body["messages"]?.ToJsonString() ?? "").Count;
+        line["eval_count"] = StandIn.Words(reply).Count;
+        return line;
+    }
+
+    // Ollama streams unless the request says "stream": false.
+    if ((bool?)body["stream"] == false)
+    {
+        await http.Response.WriteAsJsonAsync(Line(reply, true));
+        return;
+    }
+    http.Response.ContentType = "application/x-ndjson";
+    await http.Response.WriteAsync(Line(reply, false).ToJsonString() + "\n");
+    await http.Response.WriteAsync(Line("", true).ToJsonString() + "\n");
+});
+
+Console.WriteLine($"Local model stand-in (Ollama API) on http://127.0.0.1:{port} (model \"{model}\")");
 app.Run();
+
+static IResult NotFound(string name) => Results.Json(new JsonObject { ["error"] = $"model \"{name}\" not found, try pulling it first" }, statusCode: 404);
 
 internal static partial class StandIn
 {
@@ -81,6 +107,12 @@ internal static partial class StandIn
         "can", "will", "its", "it's", "all", "any", "some", "please", "make", "want", "need", "would", "should", "also",
     };
 
+    /// <summary>Whether <paramref name="name"/> is <paramref name="served"/>, as Ollama compares names: case aside, ":latest" when no tag is given.</summary>
+    public static bool SameModel(string name, string served) =>
+        string.Equals(WithTag(name), WithTag(served), StringComparison.OrdinalIgnoreCase);
+
+    private static string WithTag(string name) => name.Contains(':') ? name : name + ":latest";
+
     /// <summary>The reply to one chat request.</summary>
     public static string Answer(JsonObject body)
     {
@@ -89,12 +121,9 @@ internal static partial class StandIn
         var all = string.Join("\n", texts.Select(t => t.Text));
         var question = texts.LastOrDefault(t => t.Role == "user").Text ?? "";
 
-        var format = (string?)body["response_format"]?["type"];
-        var shape = body["response_format"]?["json_schema"]?["schema"] as JsonObject
-            ?? JsonObjectsIn(question).LastOrDefault(IsSchema)
-            ?? JsonObjectsIn(all).LastOrDefault(IsSchema);
+        var shape = JsonObjectsIn(question).LastOrDefault(IsSchema) ?? JsonObjectsIn(all).LastOrDefault(IsSchema);
         var offeredTools = body["tools"] is JsonArray { Count: > 0 };
-        var asksJson = format is "json_object" or "json_schema"
+        var asksJson = body["format"]?.ToString() == "json"
             || !offeredTools && shape is not null && all.Contains("JSON", StringComparison.Ordinal);
         if (asksJson)
             return (shape is null ? new JsonObject() : Instance(shape, new WordSource(LastLine(question)))).ToJsonString();
@@ -227,12 +256,7 @@ internal static partial class StandIn
     private static bool IsSchema(JsonObject node) =>
         node["type"] is JsonValue && (node["properties"] is JsonObject || node["items"] is JsonObject || node["enum"] is JsonArray);
 
-    private static string TextOf(JsonNode? content) => content switch
-    {
-        JsonValue value when value.TryGetValue<string>(out var text) => text,
-        JsonArray parts => string.Join("\n", parts.OfType<JsonObject>().Where(p => (string?)p["type"] == "text").Select(p => (string?)p["text"])),
-        _ => "",
-    };
+    private static string TextOf(JsonNode? content) => content is JsonValue value && value.TryGetValue<string>(out var text) ? text : "";
 
     [GeneratedRegex(@"[\p{L}\p{N}](?:[\p{L}\p{N}'’:.\-]*[\p{L}\p{N}])?")]
     private static partial Regex WordPattern();

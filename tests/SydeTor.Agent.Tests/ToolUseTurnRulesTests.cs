@@ -189,6 +189,31 @@ public sealed class ToolUseTurnRulesTests
     }
 
     [Fact]
+    public async Task A_tool_a_search_found_is_offered_from_the_next_request_on()
+    {
+        using var server = new FakeChatServer((index, _) => index == 0
+            ? (200, FakeChatServer.ToolCall("s1", "find_tools", new JsonObject { ["text"] = "notes" }))
+            : (200, FakeChatServer.Text("ok")));
+        using var host = new AgentHost(server, services => services.AddSydeTorSkills().AddSydeTorAgent());
+        var search = ToolDescriptor.Create<EchoInput, JsonObject>("find_tools", "tests", "Finds tools.", ToolCostClass.Cheap, ToolSideEffect.ReadOnly,
+            (_, _) => Task.FromResult(new JsonObject { ["matches"] = new JsonArray(new JsonObject { ["toolId"] = "write_note" }, new JsonObject { ["toolId"] = "not_known" }) }));
+        var writer = ToolDescriptor.Create<EchoInput, EchoOutput>("write_note", "tests", "Writes a note.", ToolCostClass.Cheap, ToolSideEffect.WritesLocal,
+            (input, _) => Task.FromResult(new EchoOutput(input.Text)));
+        var basis = Session(host, [search], userAuthorized: true);
+        var session = new AgentSession
+        {
+            ConversationId = basis.ConversationId, Profile = basis.Profile, Transcript = [], Tools = [search],
+            DiscoverableTools = [writer], UserRequestAuthorized = true,
+        };
+
+        await RunAsync(host, session);
+
+        var offered = server.Requests.Select(r => r["tools"]!.AsArray().Select(t => (string)t!["function"]!["name"]!).ToArray()).ToList();
+        Assert.Equal(["find_tools"], offered[0]);
+        Assert.Equal(["find_tools", "write_note"], offered[1]);
+    }
+
+    [Fact]
     public async Task A_provider_failure_is_adaptive_evidence_and_a_decided_move_is_refused_when_fallback_is_disabled()
     {
         using var server = new FakeChatServer((_, _) => (401, FakeChatServer.Error("invalid api key")));

@@ -278,6 +278,20 @@ public sealed class OllamaDriverTests
     }
 
     [Fact]
+    public async Task Resource_preflight_blocks_a_model_larger_than_this_machine_before_it_loads()
+    {
+        using var server = new FakeOllamaServer((_, _) => (200, FakeOllamaServer.Stream("should not run")));
+        server.Tags.Add(new JsonObject { ["name"] = "giant:1t", ["size"] = 1L << 50, ["digest"] = FakeOllamaServer.Digest });
+        using var host = server.CreateHost();
+
+        var blocked = await Driver(host).GenerateResponseAsync("hello", "giant:1t");
+
+        Assert.False(blocked.Success);
+        Assert.Contains("exceeds this computer's usable memory", blocked.ErrorMessage);
+        Assert.Empty(Chats(server));
+    }
+
+    [Fact]
     public void Overflow_replies_are_read_and_windows_grow_within_the_model_trained_length()
     {
         Assert.True(OllamaContextWindowSizing.TryReadOverflow(HttpStatusCode.BadRequest,

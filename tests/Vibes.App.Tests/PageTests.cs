@@ -105,6 +105,30 @@ public sealed class PageTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task Import_previews_a_staged_package_and_installs_it()
+    {
+        var source = await TaskTrackerAsync();
+        var added = await Vibes.CreateRecordAsync(source, new SydeTor.Vibes.Models.VibeRecord
+        {
+            Values = { [source.Schema.ResolveTitleField()] = "Buy milk" },
+        });
+        Assert.True(added.Success);
+        var json = SydeTor.Vibes.Packaging.VibePackager.ToJson(await Vibes.ExportPackageAsync(source.Id));
+        _ctx.Services.GetRequiredService<SydeTor.Vibes.Sharing.VibeImportStagingService>()
+            .Stage(new SydeTor.Vibes.Sharing.StagedVibeImport(json, "paste", "pasted JSON"));
+
+        var cut = _ctx.Render<ImportVibe>();
+        Assert.Contains(source.Name, cut.Markup);
+        Assert.Contains("1 record", cut.Markup);
+        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Install").Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("/app/", Nav.Uri), Wait);
+        var installed = (await Vibes.ListAppsAsync()).Single(a => a.Id != source.Id);
+        Assert.EndsWith("/app/" + installed.Slug, Nav.Uri);
+        Assert.Equal(1, await Vibes.CountRecordsAsync(installed));
+    }
+
+    [Fact]
     public async Task Services_page_lists_the_services()
     {
         await VibesHostServiceBootstrap.EnsureAsync(
@@ -125,8 +149,10 @@ public sealed class PageTests : IAsyncDisposable
     {
         var cut = _ctx.Render<Settings>();
 
-        cut.Find("input[placeholder='Paste your OpenAI key']").Change("sk-test-settings");
-        cut.FindAll("button").First(b => b.TextContent.Trim() == "Connect").Click();
+        // The page goes on loading (subscription and Ollama checks) and re-renders meanwhile, so each find and its
+        // event run on the renderer together.
+        await cut.InvokeAsync(() => cut.Find("input[placeholder='Paste your OpenAI key']").Change("sk-test-settings"));
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Trim() == "Connect").Click());
 
         var settings = _ctx.Services.GetRequiredService<ILlmSettingsProvider>();
         cut.WaitForAssertion(() => Assert.Equal("sk-test-settings", settings.GetProviderSettingsAsync("OpenAI").Result?.ApiKey), Wait);

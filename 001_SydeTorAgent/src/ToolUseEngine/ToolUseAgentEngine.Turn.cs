@@ -4,13 +4,15 @@
  * helpers use (ToolUseAgentEngine.5, .6, .7, .8 and .Execution): the provider-facing transcript,
  * the active and discoverable tools, the pinned route, the adaptive-reasoning state and queues,
  * and the dispatch plans captured per call. The constructor sets these up from the session the way
- * TryRunLlmOutcomeAsync (ToolUseAgentEngine.3.2.cs) does, for the parts AgentSession holds.
+ * TryRunLlmOutcomeAsync (ToolUseAgentEngine.3.2.cs) does, for the parts AgentSession holds; the
+ * manual route admission, transcript appending and continuation checkpoint are its helpers too.
  */
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Agent.Catalog;
 using SydeTor.Agent.Procedures;
+using SydeTor.Agent.Runtime;
 using SydeTor.LlmRouting.Models;
 
 namespace SydeTor.Agent.ToolUseEngine;
@@ -40,6 +42,9 @@ public sealed partial class ToolUseAgentEngine
         public readonly string routingUserRequest;
         public readonly string authoritativeUserRequest;
         public readonly LocalInferenceRoute? activeLocalRoute;
+
+        /// <summary>The route switch the user asked for, admitted before the turn's first request.</summary>
+        public readonly RouteSwitchReceipt? manualTarget;
         public AgentProcedureRuntime? procedure;
 
         /// <summary>Index of the turn's user message in the session transcript.</summary>
@@ -97,6 +102,7 @@ public sealed partial class ToolUseAgentEngine
             this.currentTurnSessionStart = currentTurnSessionStart;
             routingUserRequest = authoritativeUserRequest = string.Concat(run.userMessage.Parts.OfType<TextPart>().Select(part => part.Text));
             activeLocalRoute = session.LocalInferenceRoute;
+            manualTarget = session.RouteSwitch?.InitialTarget;
             providerTranscript = session.Transcript.ToList();
             currentTurnProviderStart = currentTurnSessionStart;
             maxOutputTokens = profile.MaxOutputTokens;
@@ -146,6 +152,25 @@ public sealed partial class ToolUseAgentEngine
             run.session.WorkingContext is null || run.engine._contextCheckpoints is null
                 ? ClampWindowToCurrentTurn(limit, CurrentTurnMessageCount())
                 : 0;
+
+        /// <summary>
+        /// Admits the user's manual route switch. It passes silently only with no hold, no wait for
+        /// a lane boundary and a proof that matches the active local route; otherwise the switch is
+        /// held, reported with its held receipt when the Applying-to-Held change is made here.
+        /// </summary>
+        internal async Task<AgentChatEvent?> AdmitManualRouteAsync(CancellationToken token)
+        {
+            if (manualTarget is not { } target || run.session.RouteSwitch is not { } manual)
+                return null;
+            token.ThrowIfCancellationRequested();
+            var admission = await manual.AdmitAsync(target, token).ConfigureAwait(false);
+            if (admission.Hold is null && !admission.WaitForLaneBoundary && admission.Proof == activeLocalRoute)
+                return null;
+            var reason = admission.Hold ?? "The selected route's destination changed before dispatch.";
+            if (await manual.Control.ChangeAsync(target.RequestId, RouteSwitchStatus.Applying, RouteSwitchStatus.Held, reason).ConfigureAwait(false))
+                return new RouteSwitchBoundaryEvent(target with { Status = RouteSwitchStatus.Held, Reason = reason });
+            return new RouteContinuationHeldEvent(reason);
+        }
 
         /// <summary>
         /// Keeps the session transcript, the provider transcript and the native continuation input
