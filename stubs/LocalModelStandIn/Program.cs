@@ -70,7 +70,8 @@ app.MapPost("/api/chat", async (HttpContext http) =>
     }
 
     var reply = StandIn.Answer(body);
-    Console.WriteLine($"{DateTime.Now:HH:mm:ss} {name}: {(reply.StartsWith('{') ? "JSON" : "text")} reply, {reply.Length} chars");
+    var tools = body["tools"] is JsonArray { Count: > 0 } offered ? $", {offered.Count} tools offered" : "";
+    Console.WriteLine($"{DateTime.Now:HH:mm:ss} {name}: {(reply.StartsWith('{') ? "JSON" : "text")} reply, {reply.Length} chars{tools}");
 
     // The closing line (done) carries the token counts, here the words of the request and of the reply.
     JsonObject Line(string content, bool done)

@@ -4,6 +4,9 @@ using System.Text;
 using System.Text.Json;
 using SydeTor.Abstractions.Packaging;
 
+// The tests take loopback ports, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SydeTor.Abstractions.Tests;
 
 public class SignedAppUpdateClientTests

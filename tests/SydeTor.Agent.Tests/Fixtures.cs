@@ -12,6 +12,9 @@ using SydeTor.LlmRouting.Configuration;
 using SydeTor.LlmRouting.Providers;
 using SydeTor.LlmRouting.Services;
 
+// The tests change process-wide state (PATH) and take loopback ports, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SydeTor.Agent.Tests;
 
 /// <summary>An OpenAI-compatible chat endpoint on 127.0.0.1; each request is answered by the test's function.</summary>

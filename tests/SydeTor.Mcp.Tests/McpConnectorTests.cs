@@ -9,6 +9,9 @@ using SydeTor.Mcp.Abstractions;
 using SydeTor.Mcp.Models;
 using SydeTor.Mcp.OAuth;
 
+// The tests take loopback ports, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SydeTor.Mcp.Tests;
 
 [McpServerToolType]

@@ -7,6 +7,9 @@ using SydeTor.Services.Abstractions;
 using SydeTor.Services.Credentials;
 using SydeTor.Services.Sqlite;
 
+// The tests take loopback ports, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SydeTor.Services.Tests;
 
 /// <summary>The catalog as the program wires it: AddSydeTorServices over a SqliteServiceStore on a temp file.</summary>

@@ -15,6 +15,9 @@ using SydeTor.Vibes.Agents;
 using SydeTor.Vibes.Builder;
 using SydeTor.Vibes.Models;
 
+// The tests take loopback ports, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SydeTor.Vibes.Tests;
 
 /// <summary>
