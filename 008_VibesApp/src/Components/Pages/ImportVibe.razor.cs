@@ -55,14 +55,14 @@ public class ImportVibe : ComponentBase
             builder.AddAttribute(8, "rows", "10");
             builder.AddAttribute(9, "placeholder", "{ \"app\": { ... }, \"records\": [ ... ] }");
             builder.AddAttribute(10, "value", BindConverter.FormatValue(_json));
-            builder.AddAttribute(11, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => _json = value, _json));
+            builder.AddAttribute(11, "onchange", EventCallback.Factory.CreateBinder(this, (string? value) => _json = value ?? string.Empty, _json));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
             builder.OpenElement(12, "div");
             builder.AddAttribute(13, "class", "vibe-settings-card__actions");
             builder.OpenElement(14, "button");
             builder.AddAttribute(15, "class", "vibe-btn vibe-btn--primary");
-            builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Preview));
+            builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ReviewPasted));
             builder.AddAttribute(17, "disabled", string.IsNullOrWhiteSpace(_json));
             builder.AddContent(18, "Review");
             builder.CloseElement();
@@ -136,11 +136,29 @@ public class ImportVibe : ComponentBase
                 builder.CloseElement();
             }
             builder.CloseElement();
-            RenderCheck(builder, 42, _approveTools, v => _approveTools = v, "Approve these tools now (you can also approve them later on the app's internals page)");
+            builder.OpenElement(42, "label");
+            builder.AddAttribute(43, "class", "vibe-checkline");
+            builder.OpenElement(44, "input");
+            builder.AddAttribute(45, "type", "checkbox");
+            builder.AddAttribute(46, "checked", BindConverter.FormatValue(_approveTools));
+            builder.AddAttribute(47, "onchange", EventCallback.Factory.CreateBinder(this, (bool value) => _approveTools = value, _approveTools));
+            builder.SetUpdatesAttributeName("checked");
+            builder.CloseElement();
+            builder.AddContent(48, " Approve these tools now (you can also approve them later on the app's internals page)");
+            builder.CloseElement();
         }
         if (package.Records.Count > 0)
         {
-            RenderCheck(builder, 49, _includeRecords, v => _includeRecords = v, "Include its records");
+            builder.OpenElement(49, "label");
+            builder.AddAttribute(50, "class", "vibe-checkline");
+            builder.OpenElement(51, "input");
+            builder.AddAttribute(52, "type", "checkbox");
+            builder.AddAttribute(53, "checked", BindConverter.FormatValue(_includeRecords));
+            builder.AddAttribute(54, "onchange", EventCallback.Factory.CreateBinder(this, (bool value) => _includeRecords = value, _includeRecords));
+            builder.SetUpdatesAttributeName("checked");
+            builder.CloseElement();
+            builder.AddContent(55, " Include its records");
+            builder.CloseElement();
         }
 
         builder.OpenElement(70, "div");
@@ -161,20 +179,6 @@ public class ImportVibe : ComponentBase
         builder.CloseElement();
     }
 
-    private void RenderCheck(RenderTreeBuilder builder, int seq, bool value, Action<bool> set, string label)
-    {
-        builder.OpenElement(seq, "label");
-        builder.AddAttribute(seq + 1, "class", "vibe-checkline");
-        builder.OpenElement(seq + 2, "input");
-        builder.AddAttribute(seq + 3, "type", "checkbox");
-        builder.AddAttribute(seq + 4, "checked", BindConverter.FormatValue(value));
-        builder.AddAttribute(seq + 5, "onchange", EventCallback.Factory.CreateBinder(this, set, value));
-        builder.SetUpdatesAttributeName("checked");
-        builder.CloseElement();
-        builder.AddContent(seq + 6, " " + label);
-        builder.CloseElement();
-    }
-
     private void Preview()
     {
         _error = null;
@@ -187,6 +191,13 @@ public class ImportVibe : ComponentBase
             _package = null;
             _error = ex.Message;
         }
+    }
+
+    // Text edited in the paste box is no longer what the other page staged, so its source is dropped.
+    private void ReviewPasted()
+    {
+        _staged = null;
+        Preview();
     }
 
     private void StartOver()
