@@ -87,12 +87,20 @@ public sealed class PageTests : IAsyncDisposable
     }
 
     [Fact]
-    public async Task Designer_shows_the_app()
+    public async Task Designer_adds_a_field_and_saves_the_app()
     {
         var app = await TaskTrackerAsync();
         var cut = _ctx.Render<FormDesigner>(p => p.Add(x => x.Slug, app.Slug));
-
         cut.WaitForAssertion(() => Assert.Contains(app.Schema.Fields[0].Label, cut.Markup), Wait);
+
+        await cut.InvokeAsync(() => cut.Find("button.fd-add").Click());
+        await cut.InvokeAsync(() => cut.FindAll("input.fd-row__label").Last().Input("Reviewer"));
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == "Save changes").Click());
+
+        cut.WaitForAssertion(() => Assert.Contains("/app/" + app.Slug + "?saved=", Nav.Uri), Wait);
+        var saved = await Vibes.GetAppBySlugAsync(app.Slug);
+        Assert.Equal(app.Schema.Fields.Count + 1, saved!.Schema.Fields.Count);
+        Assert.Contains(saved.Schema.Fields, f => f.Label == "Reviewer");
     }
 
     [Fact]
