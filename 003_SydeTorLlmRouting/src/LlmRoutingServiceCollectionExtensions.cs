@@ -3,7 +3,8 @@
  * and cost services as the options name them, the cooldown state, the provider registry, the
  * providers the options select, the lane route selector, an in-memory routing audit store unless
  * the host registered its own, and the router behind ILlmRouter. The local Ollama server is reached
- * through the native driver (its /api endpoints), LM Studio through its OpenAI-compatible endpoint. The router also takes whatever
+ * through the native driver (its /api endpoints), LM Studio through its OpenAI-compatible endpoint,
+ * the Grok and Gemini CLIs through the subscription CLI process runner. The router also takes whatever
  * Model Scout, routing policy store, governor, route advisors, alert sink, activity signal, lane
  * inventory, model catalog, lane preferences and frontier gate the host registers. Providers are registered as
  * ILlmProvider services and the registry is built from all of them, so a host may add its own.
@@ -13,11 +14,13 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using SydeTor.Abstractions.Diagnostics;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.LlmRouting.Configuration;
 using SydeTor.LlmRouting.LocalRuntime;
 using SydeTor.LlmRouting.Providers;
 using SydeTor.LlmRouting.Services;
+using SydeTor.LlmRouting.ToolUse;
 
 namespace SydeTor.LlmRouting;
 
@@ -110,6 +113,8 @@ public static class LlmRoutingServiceCollectionExtensions
         // compatible source under the provider name its kind gives.
         if (options.IncludeLMStudio)
             AddLocalServer(services, "LMStudio", SydeTorLlmRoutingOptions.LocalLMStudioEndpoint, "local-model");
+        if (options.IncludeSubscriptionCliProviders)
+            AddSubscriptionCliProviders(services);
 
         services.TryAddSingleton<ILlmProviderRegistry, LlmProviderRegistry>();
         services.TryAddSingleton<ILaneRouteSelector, Routing.LaneRouteSelector>();
@@ -174,6 +179,35 @@ public static class LlmRoutingServiceCollectionExtensions
                 sp.GetService<ILlmRouteContextWindowObservations>(),
                 sp.GetService<ILocalLlmRuntimeManager>(),
                 sp.GetService<IOllamaEmbeddingPlacementResolver>());
+            return provider;
+        });
+    }
+
+    /// <summary>
+    /// The Grok and Gemini CLI providers, each with its tool-use adapter, over one process runner
+    /// (unless the host registers its own) and the readiness store. Their executables and time
+    /// limits come from SubscriptionCliProviderOptions.
+    /// </summary>
+    private static void AddSubscriptionCliProviders(IServiceCollection services)
+    {
+        services.AddOptions<SubscriptionCliProviderOptions>();
+        services.TryAddSingleton<IProviderReadinessStore, InMemoryProviderReadinessStore>();
+        services.TryAddSingleton<ISubscriptionCliProcessRunner>(sp => new DefaultSubscriptionCliProcessRunner(
+            sp.GetService<IProcessRunDiagnosticSink>(), sp.GetService<IOptions<SubscriptionCliProviderOptions>>()));
+        services.AddSingleton<ILlmProvider>(sp =>
+        {
+            var provider = new GrokCliLlmProvider(sp.GetRequiredService<IOptions<SubscriptionCliProviderOptions>>(),
+                sp.GetRequiredService<ISubscriptionCliProcessRunner>(), sp.GetRequiredService<ILogger<GrokCliLlmProvider>>(),
+                readinessStore: sp.GetRequiredService<IProviderReadinessStore>());
+            provider.ToolUse = new GrokCliToolUseProvider(provider, sp.GetRequiredService<ILogger<GrokCliToolUseProvider>>());
+            return provider;
+        });
+        services.AddSingleton<ILlmProvider>(sp =>
+        {
+            var provider = new GeminiCliLlmProvider(sp.GetRequiredService<IOptions<SubscriptionCliProviderOptions>>(),
+                sp.GetRequiredService<ISubscriptionCliProcessRunner>(), sp.GetRequiredService<ILogger<GeminiCliLlmProvider>>(),
+                sp.GetRequiredService<IProviderReadinessStore>());
+            provider.ToolUse = new GeminiCliToolUseProvider(provider, sp.GetRequiredService<ILogger<GeminiCliToolUseProvider>>());
             return provider;
         });
     }

@@ -1,7 +1,8 @@
 /*
  * Provider packs: one reviewed description per provider of how it is reached (a direct API, a
  * subscription command-line tool or OpenRouter), its tier defaults, and per-model facts such as
- * prices, cache multipliers and context size. ProviderPackCatalog holds the packs this build ships
+ * prices, cache multipliers and context size; a subscription tool's pack gives its command, built-in
+ * models and the arguments of a one-shot run. ProviderPackCatalog holds the packs this build ships
  * and answers lookups by provider name without regard to case. ContentSha256 identifies a pack's
  * exact content, so admission evidence recorded against one pack is refused for another.
  */
@@ -118,6 +119,34 @@ public static class ProviderPackCatalog
                     DefaultModel = "zai-org-glm-5-2",
                     DefaultModels = ["zai-org-glm-5-2", "venice-uncensored-1-2"],
                     PreferredModels = ["zai-org-glm-5-2"]
+                }
+            },
+            new ProviderPackDocument
+            {
+                PackId = "grok-cli-v1",
+                ProviderName = "GrokCli",
+                ExecutionDialect = "subscription-cli",
+                ModelPrefix = "grok-cli",
+                SubscriptionCli = new SubscriptionCliProviderPack
+                {
+                    Command = "grok",
+                    BuiltInModels = ["grok-cli:default"],
+                    InferenceArguments = ["--prompt-file", "{promptPath}", "--output-format", "json"],
+                    ModelArgument = "--model"
+                }
+            },
+            new ProviderPackDocument
+            {
+                PackId = "gemini-cli-v1",
+                ProviderName = "GeminiCli",
+                ExecutionDialect = "subscription-cli",
+                ModelPrefix = "gemini-cli",
+                SubscriptionCli = new SubscriptionCliProviderPack
+                {
+                    Command = "gemini",
+                    BuiltInModels = ["gemini-cli:default", "gemini-cli:gemini-2.5-pro", "gemini-cli:gemini-2.5-flash"],
+                    InferenceArguments = ["--output-format", "json"],
+                    ModelArgument = "--model"
                 }
             }
         }.ToDictionary(pack => pack.ProviderName, StringComparer.OrdinalIgnoreCase);
