@@ -75,7 +75,8 @@ public sealed class DefaultSubscriptionCliProcessRunner : ISubscriptionCliProces
             }
             catch (OperationCanceledException)
             {
-                process.Kill(entireProcessTree: true);
+                try { process.Kill(entireProcessTree: true); }
+                catch (InvalidOperationException) { } // it exited just now
                 ct.ThrowIfCancellationRequested();
                 timedOut = true;
                 throw new TimeoutException($"{Path.GetFileName(request.FileName)} did not finish within {request.Timeout.TotalSeconds:0} s.");
