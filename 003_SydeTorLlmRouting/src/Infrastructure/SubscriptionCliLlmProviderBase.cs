@@ -33,7 +33,6 @@ public abstract class SubscriptionCliLlmProviderBase : ILlmProvider, ILlmModelCa
         ILogger logger,
         IProviderReadinessStore? readinessStore)
     {
-        ArgumentNullException.ThrowIfNull(options);
         ProcessRunner = runner;
         _logger = logger;
         _readinessStore = readinessStore;
@@ -156,18 +155,8 @@ public abstract class SubscriptionCliLlmProviderBase : ILlmProvider, ILlmModelCa
     /// <summary>The call's positive "timeout_seconds" setting, else the configured limit.</summary>
     protected TimeSpan GetTimeout(Dictionary<string, object?>? executionSettings)
     {
-        if (executionSettings?.TryGetValue("timeout_seconds", out var value) == true && value is not null)
-        {
-            try
-            {
-                var seconds = Convert.ToDouble(value is System.Text.Json.JsonElement json ? json.GetDouble() : value, System.Globalization.CultureInfo.InvariantCulture);
-                if (seconds > 0) return TimeSpan.FromSeconds(seconds);
-            }
-            catch (Exception ex) when (ex is FormatException or InvalidCastException or InvalidOperationException or OverflowException)
-            {
-            }
-        }
-
+        if (executionSettings?.TryGetValue("timeout_seconds", out var value) == true && ExecutionSettingValues.ToDouble(value) is > 0 and var seconds)
+            return TimeSpan.FromSeconds(seconds);
         return TimeSpan.FromSeconds(Math.Max(1, ExecutableOptions.TimeoutSeconds));
     }
 

@@ -2,16 +2,16 @@
  * Runs a subscription command-line tool as a child process: the arguments go in as an argument
  * list (a Windows batch file through WindowsBatchLaunch), the request's standard input is written
  * and closed, and standard output and error are read up to the configured number of characters.
- * A run past its time limit is killed with its process tree and reported as a TimeoutException;
- * cancelling the call kills it too. The run's containment file (the prompt, for example) is
- * deleted when it ends. Runs that share a containment workload key run one at a time. Each
+ * The child is registered in a ChildProcessLifetimeContainment under the run's workload key, so a
+ * run past its time limit (reported as a TimeoutException) or a cancelled call leaves no process
+ * tree behind. The run's containment file (the prompt, for example) is deleted when it ends. Each
  * finished run is handed to the diagnostic sink when there is one.
  */
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text;
 using Microsoft.Extensions.Options;
 using SydeTor.Abstractions.Diagnostics;
+using SydeTor.Abstractions.Processes;
 using SydeTor.LlmRouting.Configuration;
 using SydeTor.LlmRouting.Services;
 
@@ -21,7 +21,6 @@ public sealed class DefaultSubscriptionCliProcessRunner : ISubscriptionCliProces
 {
     private readonly IProcessRunDiagnosticSink? _diagnosticSink;
     private readonly int _maximumOutputCharacters;
-    private readonly ConcurrentDictionary<string, SemaphoreSlim> _workloads = new(StringComparer.Ordinal);
 
     public DefaultSubscriptionCliProcessRunner(IProcessRunDiagnosticSink? diagnosticSink, IOptions<SubscriptionCliProviderOptions>? options)
     {
@@ -32,15 +31,14 @@ public sealed class DefaultSubscriptionCliProcessRunner : ISubscriptionCliProces
     /// <summary>The containment workload a run belongs to; null leaves it to LegacyContainmentWorkloadKey.</summary>
     public Func<SubscriptionCliProcessRequest, string?>? ContainmentWorkloadKeySelector { get; init; }
 
-    /// <summary>The workload of runs the selector does not place; null lets them run side by side.</summary>
+    /// <summary>The workload of runs the selector does not place; when null, the run's provider names it.</summary>
     public string? LegacyContainmentWorkloadKey { get; init; }
 
     public async Task<SubscriptionCliProcessResult> RunAsync(SubscriptionCliProcessRequest request, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(request);
-        var key = ContainmentWorkloadKeySelector?.Invoke(request) ?? LegacyContainmentWorkloadKey;
-        var gate = key is null ? null : _workloads.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
-        if (gate is not null) await gate.WaitAsync(ct).ConfigureAwait(false);
+        var key = ContainmentWorkloadKeySelector?.Invoke(request) ?? LegacyContainmentWorkloadKey
+            ?? "subscription-cli-" + (request.ProviderName ?? Path.GetFileNameWithoutExtension(request.FileName));
         var started = Stopwatch.GetTimestamp();
         int? exitCode = null;
         var timedOut = false;
@@ -51,6 +49,9 @@ public sealed class DefaultSubscriptionCliProcessRunner : ISubscriptionCliProces
             request.ValidateFinalLaunch?.Invoke(info);
             using var process = new Process { StartInfo = info };
             process.Start();
+            // Disposed last, it kills whatever of the tree still runs.
+            using var containment = ChildProcessLifetimeContainment.Register(process, key, job: null, logger: null,
+                $"{request.ProviderName ?? Path.GetFileName(request.FileName)} {request.Operation}");
             var output = ReadBoundedAsync(process.StandardOutput);
             var error = ReadBoundedAsync(process.StandardError);
             try
@@ -75,8 +76,6 @@ public sealed class DefaultSubscriptionCliProcessRunner : ISubscriptionCliProces
             }
             catch (OperationCanceledException)
             {
-                try { process.Kill(entireProcessTree: true); }
-                catch (InvalidOperationException) { } // it exited just now
                 ct.ThrowIfCancellationRequested();
                 timedOut = true;
                 throw new TimeoutException($"{Path.GetFileName(request.FileName)} did not finish within {request.Timeout.TotalSeconds:0} s.");
@@ -97,7 +96,6 @@ public sealed class DefaultSubscriptionCliProcessRunner : ISubscriptionCliProces
                 catch (UnauthorizedAccessException) { }
             }
 
-            gate?.Release();
             _diagnosticSink?.Record(new ProcessRunDiagnostic(request.FileName, request.ProviderName, request.Operation.ToString(),
                 exitCode, Stopwatch.GetElapsedTime(started), timedOut, truncated));
         }

@@ -16,6 +16,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using SydeTor.Abstractions.LlmRouting;
+using static SydeTor.LlmRouting.Providers.ExecutionSettingValues;
 
 namespace SydeTor.LlmRouting.Providers;
 
@@ -346,27 +347,7 @@ public partial class OllamaLlmProvider
         if (value is not null) (request.Options ??= [])[key] = value;
     }
 
-    /// <summary>Settings read back from JSON arrive as JsonElement; they become plain numbers, text and flags.</summary>
-    private static object? Plain(object? value) => value is JsonElement element
-        ? element.ValueKind switch
-        {
-            JsonValueKind.Number => element.GetDouble(),
-            JsonValueKind.String => element.GetString(),
-            JsonValueKind.True => true,
-            JsonValueKind.False => false,
-            _ => null
-        }
-        : value;
-
     private static int? ToInt(object? value) => ToDouble(value) is { } number ? (int)Math.Round(number) : null;
-
-    private static double? ToDouble(object? value) => Plain(value) switch
-    {
-        null or bool => null,
-        string text => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : null,
-        IConvertible convertible => convertible.ToDouble(CultureInfo.InvariantCulture),
-        _ => null
-    };
 
     private static bool? ToBool(object? value) => Plain(value) switch
     {
