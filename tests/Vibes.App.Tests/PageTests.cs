@@ -62,8 +62,8 @@ public sealed class PageTests : IAsyncDisposable
         await Vibes.InitializeAsync();
         var cut = _ctx.Render<CreateApp>();
 
-        cut.Find("textarea").Input("a reading list of books with a status");
-        cut.FindAll("button").Single(b => b.TextContent.Contains("Build offline")).Click();
+        await cut.InvokeAsync(() => cut.Find("textarea").Input("a reading list of books with a status"));
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Contains("Build offline")).Click());
 
         cut.WaitForAssertion(() => Assert.Contains("/app/", Nav.Uri), Wait);
         var app = Assert.Single(await Vibes.ListAppsAsync());
@@ -77,10 +77,11 @@ public sealed class PageTests : IAsyncDisposable
         var cut = _ctx.Render<AppView>(p => p.Add(x => x.Slug, app.Slug));
         cut.WaitForAssertion(() => Assert.Contains(app.Name, cut.Markup), Wait);
 
-        cut.FindAll("button").First(b => b.TextContent.Contains("Add ")).Click();
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("Add ")).Click());
         var title = app.Schema.Field(app.Schema.ResolveTitleField())!;
-        cut.Find("#f-" + title.Id).Change("Buy milk");
-        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Save").Click();
+        cut.WaitForElement("#f-" + title.Id, Wait);
+        await cut.InvokeAsync(() => cut.Find("#f-" + title.Id).Change("Buy milk"));
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == "Save").Click());
 
         cut.WaitForAssertion(() => Assert.Contains("Buy milk", cut.Markup), Wait);
         Assert.Equal(1, await Vibes.CountRecordsAsync(app));
@@ -128,7 +129,7 @@ public sealed class PageTests : IAsyncDisposable
         var cut = _ctx.Render<ImportVibe>();
         Assert.Contains(source.Name, cut.Markup);
         Assert.Contains("1 record", cut.Markup);
-        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Install").Click();
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == "Install").Click());
 
         cut.WaitForAssertion(() => Assert.Contains("/app/", Nav.Uri), Wait);
         var installed = (await Vibes.ListAppsAsync()).Single(a => a.Id != source.Id);
@@ -168,12 +169,12 @@ public sealed class PageTests : IAsyncDisposable
     }
 
     [Fact]
-    public void Setup_saves_a_provider_key_before_it_checks_it()
+    public async Task Setup_saves_a_provider_key_before_it_checks_it()
     {
         var cut = _ctx.Render<SetupKey>();
 
-        cut.Find("input[type=password]").Input("sk-test-setup");
-        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Connect").Click();
+        await cut.InvokeAsync(() => cut.Find("input[type=password]").Input("sk-test-setup"));
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == "Connect").Click());
 
         // The check reaches no server here, so the page offers to go on with the saved key.
         cut.WaitForAssertion(() => Assert.Contains("Continue anyway", cut.Markup), Wait);
