@@ -3,8 +3,9 @@
  * picks the route in a fixed order: an explicit override (provider and model), the function's
  * stored preference, the lane selector when the host supplies a model catalog and an inventory,
  * Model Scout through the routing governor, and last the default model of the first enabled
- * provider in settings (for an embedding function, the default embedding model of the first local
- * provider that embeds). Nothing there blocks the call. The hard-requirement check rejects a route
+ * provider in settings, or with none a model the local Ollama server lists (for an embedding
+ * function, the default embedding model of the first local provider that embeds). Nothing there
+ * blocks the call. The hard-requirement check rejects a route
  * only on what is known about it, so an unknown capability does not stop a call. Model Scout
  * candidates are executable only when their provider is connected, the route can run the
  * function, is not cooling down (unless rate-limited fallback is allowed) and meets the capability
@@ -109,8 +110,9 @@ public partial class LlmRouter
 
     /// <summary>
     /// The default model of the first enabled provider in settings that is connected, lowest
-    /// priority first, optionally only the named provider. An embedding function instead takes the
-    /// default embedding model of the first local provider that embeds.
+    /// priority first, optionally only the named provider; with none, the first model the
+    /// registered local Ollama server lists. An embedding function instead takes the default
+    /// embedding model of the first local provider that embeds.
     /// </summary>
     private async Task<LlmModelSelection?> SettingsDefaultSelectionAsync(string functionType, string? onlyProvider)
     {
@@ -135,7 +137,22 @@ public partial class LlmRouter
                         && (constraint is null || string.Equals(p.ProviderName, constraint, StringComparison.OrdinalIgnoreCase)))
             .OrderBy(p => p.Priority)
             .FirstOrDefault();
-        return configured is null ? null : new LlmModelSelection
+        if (configured is null)
+        {
+            var ollama = _providerRegistry.GetProvider(OllamaProviderFamily.LocalDaemonName);
+            var listed = ollama is null || (constraint is not null && !string.Equals(constraint, ollama.ProviderName, StringComparison.OrdinalIgnoreCase))
+                ? null
+                : (await ollama.GetAvailableModelsAsync().ConfigureAwait(false)).FirstOrDefault();
+            return listed is null ? null : new LlmModelSelection
+            {
+                Provider = ollama!.ProviderName,
+                Model = listed,
+                Reason = "Default model of the local Ollama server",
+                IsDefault = true
+            };
+        }
+
+        return new LlmModelSelection
         {
             Provider = configured.ProviderName,
             Model = configured.DefaultModel!,

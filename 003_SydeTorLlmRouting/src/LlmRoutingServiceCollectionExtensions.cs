@@ -4,7 +4,7 @@
  * providers the options select, the lane route selector, an in-memory routing audit store unless
  * the host registered its own, and the router behind ILlmRouter. The local Ollama server is reached
  * through the native driver (its /api endpoints), LM Studio through its OpenAI-compatible endpoint,
- * the Grok and Gemini CLIs through the subscription CLI process runner. The router also takes whatever
+ * the Grok, Gemini, Claude Code and Codex CLIs through the subscription CLI process runner. The router also takes whatever
  * Model Scout, routing policy store, governor, route advisors, alert sink, activity signal, lane
  * inventory, model catalog, lane preferences and frontier gate the host registers. Providers are registered as
  * ILlmProvider services and the registry is built from all of them, so a host may add its own.
@@ -184,9 +184,9 @@ public static class LlmRoutingServiceCollectionExtensions
     }
 
     /// <summary>
-    /// The Grok and Gemini CLI providers, each with its tool-use adapter, over one process runner
-    /// (unless the host registers its own) and the readiness store. Their executables and time
-    /// limits come from SubscriptionCliProviderOptions.
+    /// The Grok and Gemini CLI providers, each with its tool-use adapter, and the Claude Code and
+    /// Codex CLI providers, over one process runner (unless the host registers its own) and the
+    /// readiness store. Their executables and time limits come from SubscriptionCliProviderOptions.
     /// </summary>
     private static void AddSubscriptionCliProviders(IServiceCollection services)
     {
@@ -210,6 +210,12 @@ public static class LlmRoutingServiceCollectionExtensions
             provider.ToolUse = new GeminiCliToolUseProvider(provider, sp.GetRequiredService<ILogger<GeminiCliToolUseProvider>>());
             return provider;
         });
+        services.AddSingleton<ILlmProvider>(sp => new ClaudeCodeLlmProvider(sp.GetRequiredService<IOptions<SubscriptionCliProviderOptions>>(),
+            sp.GetRequiredService<ISubscriptionCliProcessRunner>(), sp.GetRequiredService<ILogger<ClaudeCodeLlmProvider>>(),
+            sp.GetRequiredService<IProviderReadinessStore>()));
+        services.AddSingleton<ILlmProvider>(sp => new CodexCliLlmProvider(sp.GetRequiredService<IOptions<SubscriptionCliProviderOptions>>(),
+            sp.GetRequiredService<ISubscriptionCliProcessRunner>(), sp.GetRequiredService<ILogger<CodexCliLlmProvider>>(),
+            sp.GetRequiredService<IProviderReadinessStore>()));
     }
 
     /// <param name="model">The model a call uses when it names none; routed calls name the user's model.</param>

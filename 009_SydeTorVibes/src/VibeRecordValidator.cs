@@ -307,7 +307,7 @@ public static class VibeRecordValidator
     {
         error = null;
 
-        if (field.Type is VibeFieldType.Number or VibeFieldType.Currency or VibeFieldType.Percent or VibeFieldType.Rating)
+        if (field.Type is VibeFieldType.Number or VibeFieldType.Integer or VibeFieldType.Currency or VibeFieldType.Percent or VibeFieldType.Rating)
         {
             if (field.Min.HasValue || field.Max.HasValue)
             {

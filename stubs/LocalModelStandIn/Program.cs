@@ -7,9 +7,13 @@
  * model it does not serve gets Ollama's 404. It has no model and no canned answers; each reply is made from the
  * request it gets:
  *  - a request that asks for JSON (format "json", or a prompt that carries a JSON Schema and asks for JSON) gets a
- *    minimal instance of that shape: required properties only, minItems items, enums and strings filled from the words
- *    of the request's last line (its question or description);
- *  - any other request, tool turns included (it calls no tool), gets a plain reply that says what it was asked.
+ *    minimal instance of that shape: required properties and those whose name the request's words hold, minItems items,
+ *    enums and strings filled from the words of the request's last line (its question or description);
+ *  - a request that offers tools and whose latest user turn (or else system prompt) names one of them, as
+ *    "catalog.search_services" or "catalog_search_services", gets a call to that tool: its arguments a minimal instance
+ *    of the tool's parameters, filled from the words after the name on that line;
+ *  - a request that ends with tool results gets a plain reply that holds them;
+ *  - any other request gets a plain reply that says what it was asked.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -69,14 +73,17 @@ app.MapPost("/api/chat", async (HttpContext http) =>
         return;
     }
 
-    var reply = StandIn.Answer(body);
+    var call = StandIn.ToolCall(body);
+    var reply = call is null ? StandIn.Answer(body) : "";
     var tools = body["tools"] is JsonArray { Count: > 0 } offered ? $", {offered.Count} tools offered" : "";
-    Console.WriteLine($"{DateTime.Now:HH:mm:ss} {name}: {(reply.StartsWith('{') ? "JSON" : "text")} reply, {reply.Length} chars{tools}");
+    Console.WriteLine($"{DateTime.Now:HH:mm:ss} {name}: {(call is not null ? $"call to {call["function"]!["name"]}" : reply.StartsWith('{') ? "JSON reply" : "text reply")}, {reply.Length} chars{tools}");
 
-    // The closing line (done) carries the token counts, here the words of the request and of the reply.
-    JsonObject Line(string content, bool done)
+    // The closing line (done) carries the token counts, here the words of the request and of the reply; a tool call
+    // rides on the line that carries the reply.
+    JsonObject Line(string content, bool done, JsonObject? toolCall = null)
     {
         var line = new JsonObject { ["model"] = name, ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = content }, ["done"] = done };
+        if (toolCall is not null) line["message"]!["tool_calls"] = new JsonArray(toolCall);
         if (!done) return line;
         line["done_reason"] = "stop";
         line["prompt_eval_count"] = StandIn.Words(body["messages"]?.ToJsonString() ?? "").Count;
@@ -87,11 +94,11 @@ app.MapPost("/api/chat", async (HttpContext http) =>
     // Ollama streams unless the request says "stream": false.
     if ((bool?)body["stream"] == false)
     {
-        await http.Response.WriteAsJsonAsync(Line(reply, true));
+        await http.Response.WriteAsJsonAsync(Line(reply, true, call));
         return;
     }
     http.Response.ContentType = "application/x-ndjson";
-    await http.Response.WriteAsync(Line(reply, false).ToJsonString() + "\n");
+    await http.Response.WriteAsync(Line(reply, false, call).ToJsonString() + "\n");
     await http.Response.WriteAsync(Line("", true).ToJsonString() + "\n");
 });
 
@@ -121,6 +128,9 @@ internal static partial class StandIn
         var texts = messages.OfType<JsonObject>().Select(m => (Role: (string?)m["role"], Text: TextOf(m["content"]))).ToList();
         var all = string.Join("\n", texts.Select(t => t.Text));
         var question = texts.LastOrDefault(t => t.Role == "user").Text ?? "";
+        var results = messages.OfType<JsonObject>().Reverse().TakeWhile(m => (string?)m["role"] == "tool").Reverse().ToList();
+        if (results.Count > 0)
+            return string.Join(" ", results.Select(m => $"{(string?)m["tool_name"] ?? "The tool"} answered: {TextOf(m["content"])}"));
 
         var shape = JsonObjectsIn(question).LastOrDefault(IsSchema) ?? JsonObjectsIn(all).LastOrDefault(IsSchema);
         var offeredTools = body["tools"] is JsonArray { Count: > 0 };
@@ -131,6 +141,29 @@ internal static partial class StandIn
 
         var asked = LastLine(question);
         return asked.Length == 0 ? "You asked me nothing." : $"You asked: {asked}";
+    }
+
+    /// <summary>
+    /// A call to the offered tool that the latest user turn (or else the system prompt, where an agent's instruction is)
+    /// names first, "." standing for "_"; its arguments are a minimal instance of its parameters, filled from the words
+    /// after the name on that line. None when no tool is named, or when the request ends with a tool's result.
+    /// </summary>
+    public static JsonObject? ToolCall(JsonObject body)
+    {
+        var messages = (body["messages"] as JsonArray ?? []).OfType<JsonObject>().ToList();
+        if (body["tools"] is not JsonArray tools || (string?)messages.LastOrDefault()?["role"] == "tool") return null;
+        foreach (var role in new[] { "user", "system" })
+        {
+            var text = TextOf(messages.LastOrDefault(m => (string?)m["role"] == role)?["content"]);
+            var named = tools.Select(t => t?["function"]).OfType<JsonObject>().Where(f => (string?)f["name"] is { Length: > 0 })
+                .Select(f => (Function: f, At: Regex.Match(text, Regex.Escape((string)f["name"]!).Replace("_", "[._]"), RegexOptions.IgnoreCase)))
+                .Where(x => x.At.Success).OrderBy(x => x.At.Index).FirstOrDefault();
+            if (named.Function is null) continue;
+            var words = new WordSource(text[(named.At.Index + named.At.Length)..].Split('\n')[0]);
+            var arguments = named.Function["parameters"] is JsonObject schema ? Instance(schema, words) : new JsonObject();
+            return new JsonObject { ["function"] = new JsonObject { ["name"] = named.Function["name"]!.DeepClone(), ["arguments"] = arguments } };
+        }
+        return null;
     }
 
     /// <summary>A minimal value of <paramref name="schema"/>.</summary>
@@ -148,6 +181,8 @@ internal static partial class StandIn
                 var properties = schema["properties"] as JsonObject;
                 foreach (var name in (schema["required"] as JsonArray ?? []).Select(n => (string?)n).OfType<string>())
                     result[name] = properties?[name] is JsonObject property ? Instance(property, words) : words.Next();
+                foreach (var (name, property) in properties ?? new JsonObject())
+                    if (!result.ContainsKey(name) && property is JsonObject optional && words.Names(name)) result[name] = Instance(optional, words);
                 return result;
             case "array":
                 var array = new JsonArray();
@@ -182,6 +217,9 @@ internal static partial class StandIn
             return char.ToUpperInvariant(word[0]) + word[1..];
         }
 
+        /// <summary>Whether the request's words hold every part of <paramref name="name"/> (both of <c>calendarWeather</c>).</summary>
+        public bool Names(string name) => Parts(name).All(_all.Contains);
+
         /// <summary>The value most of whose parts the request names (the first value when none is named); the words it used are not handed out again.</summary>
         public string Pick(IReadOnlyList<string> values)
         {
@@ -202,7 +240,7 @@ internal static partial class StandIn
             CamelBoundary().Replace(value, "$1 $2").ToLowerInvariant().Split([' ', '_', '-', '.'], StringSplitOptions.RemoveEmptyEntries).ToList();
     }
 
-    /// <summary>The words (letters and digits, with inner ' : . -) of <paramref name="text"/>.</summary>
+    /// <summary>The words (letters and digits, with inner ' : . - _, so that names such as weather_api stay whole) of <paramref name="text"/>.</summary>
     public static List<string> Words(string text) => WordPattern().Matches(text).Select(m => m.Value).ToList();
 
     /// <summary>The last non-empty line outside JSON, without a leading label such as "Description:".</summary>
@@ -259,7 +297,7 @@ internal static partial class StandIn
 
     private static string TextOf(JsonNode? content) => content is JsonValue value && value.TryGetValue<string>(out var text) ? text : "";
 
-    [GeneratedRegex(@"[\p{L}\p{N}](?:[\p{L}\p{N}'’:.\-]*[\p{L}\p{N}])?")]
+    [GeneratedRegex(@"[\p{L}\p{N}](?:[\p{L}\p{N}'’:.\-_]*[\p{L}\p{N}])?")]
     private static partial Regex WordPattern();
 
     [GeneratedRegex(@"^[\p{L} ]{1,30}:\s+")]

@@ -5,6 +5,8 @@ public sealed class SubscriptionCliProviderOptions
 {
     public SubscriptionCliExecutableOptions GrokCli { get; set; } = new();
     public SubscriptionCliExecutableOptions GeminiCli { get; set; } = new();
+    public SubscriptionCliExecutableOptions ClaudeCode { get; set; } = new();
+    public SubscriptionCliExecutableOptions CodexCli { get; set; } = new();
 
     /// <summary>Characters kept from each of a run's standard output and error; the rest is dropped and the run marked truncated.</summary>
     public int MaximumOutputCharacters { get; set; } = 4 * 1024 * 1024;

@@ -14,6 +14,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.LlmRouting.Configuration;
+using SydeTor.LlmRouting.ProviderPacks;
 using SydeTor.LlmRouting.Providers;
 
 namespace SydeTor.LlmRouting.Infrastructure;
@@ -152,6 +153,21 @@ public abstract class SubscriptionCliLlmProviderBase : ILlmProvider, ILlmModelCa
     protected string GetWorkingDirectory()
         => ExecutableOptions.WorkingDirectory is { } directory && Directory.Exists(directory) ? directory : Path.GetTempPath();
 
+    /// <summary>A run of the pack's one-shot arguments, then its model flag and the model when the call names one, with the prompt on standard input.</summary>
+    protected SubscriptionCliProcessRequest StandardInputRequest(SubscriptionCliProviderPack pack, string executable, string prompt, string routerModel,
+        string normalizedCliModel, Dictionary<string, object?>? executionSettings)
+    {
+        var arguments = pack.InferenceArguments.ToList();
+        if (!string.IsNullOrWhiteSpace(normalizedCliModel) && pack.ModelArgument is { } flag)
+        {
+            arguments.Add(flag);
+            arguments.Add(normalizedCliModel);
+        }
+
+        return new SubscriptionCliProcessRequest(executable, arguments, prompt, GetWorkingDirectory(), GetTimeout(executionSettings),
+            null, ProviderName, SubscriptionCliProcessOperation.Inference, SubscriptionCliProcessPriority.Background, routerModel);
+    }
+
     /// <summary>The call's positive "timeout_seconds" setting, else the configured limit.</summary>
     protected TimeSpan GetTimeout(Dictionary<string, object?>? executionSettings)
     {
@@ -217,11 +233,12 @@ public abstract class SubscriptionCliLlmProviderBase : ILlmProvider, ILlmModelCa
         }
     }
 
-    /// <summary>"prefix:model" becomes "model"; the provider's default model becomes "" so the tool picks.</summary>
+    /// <summary>"prefix:model" becomes "model"; the provider's default model, or "default" as Settings saves it, becomes "" so the tool picks.</summary>
     private string NormalizeModel(string model)
     {
         var trimmed = model?.Trim() ?? "";
-        if (trimmed.Length == 0 || trimmed.Equals(SubscriptionCliCatalog.DefaultModelForProvider(ProviderName), StringComparison.OrdinalIgnoreCase))
+        if (trimmed.Length == 0 || trimmed.Equals("default", StringComparison.OrdinalIgnoreCase)
+            || trimmed.Equals(SubscriptionCliCatalog.DefaultModelForProvider(ProviderName), StringComparison.OrdinalIgnoreCase))
             return "";
         return SupportsModel(trimmed) ? trimmed[(trimmed.IndexOf(':') + 1)..] : trimmed;
     }

@@ -148,6 +148,35 @@ public static class ProviderPackCatalog
                     InferenceArguments = ["--output-format", "json"],
                     ModelArgument = "--model"
                 }
+            },
+            new ProviderPackDocument
+            {
+                PackId = "claude-code-v1",
+                ProviderName = "ClaudeCode",
+                ExecutionDialect = "subscription-cli",
+                ModelPrefix = "claude-code",
+                SubscriptionCli = new SubscriptionCliProviderPack
+                {
+                    Command = "claude",
+                    BuiltInModels = ["claude-code:default"],
+                    InferenceArguments = ["-p", "--input-format", "text", "--output-format", "text"],
+                    ModelArgument = "--model"
+                }
+            },
+            new ProviderPackDocument
+            {
+                PackId = "codex-cli-v1",
+                ProviderName = "CodexCli",
+                ExecutionDialect = "subscription-cli",
+                ModelPrefix = "codex-cli",
+                SubscriptionCli = new SubscriptionCliProviderPack
+                {
+                    Command = "codex",
+                    BuiltInModels = ["codex-cli:default"],
+                    InferenceArguments = ["-c", "approval_policy='never'", "exec", "--cd", "{workingDirectory}", "--skip-git-repo-check",
+                        "--sandbox", "read-only", "--json", "--output-last-message", "{outputPath}", "-"],
+                    ModelArgument = "--model"
+                }
             }
         }.ToDictionary(pack => pack.ProviderName, StringComparer.OrdinalIgnoreCase);
 

@@ -50,17 +50,7 @@ public sealed class GeminiCliLlmProvider : SubscriptionCliLlmProviderBase
         string routerModel,
         string normalizedCliModel,
         Dictionary<string, object?>? executionSettings)
-    {
-        var arguments = CliPack.InferenceArguments.ToList();
-        if (!string.IsNullOrWhiteSpace(normalizedCliModel) && CliPack.ModelArgument is { } flag)
-        {
-            arguments.Add(flag);
-            arguments.Add(normalizedCliModel);
-        }
-
-        return new SubscriptionCliProcessRequest(executable, arguments, prompt, GetWorkingDirectory(), GetTimeout(executionSettings),
-            null, ProviderName, SubscriptionCliProcessOperation.Inference, SubscriptionCliProcessPriority.Background, routerModel);
-    }
+        => StandardInputRequest(CliPack, executable, prompt, routerModel, normalizedCliModel, executionSettings);
 
     protected override string? CheckStructuredError(SubscriptionCliProcessRequest request, SubscriptionCliProcessResult result)
     {

@@ -26,12 +26,19 @@ public sealed record CalendarWeatherHour(DateTime TimeLocal, string Summary, dou
 /// in Fahrenheit). Days come from the calendar's event locations; days without events use the
 /// spec's default location when it asks for them. No SwarmMarshal calendar can be read on this
 /// computer, so only the default-location days are forecast and the result says so. Failures are
-/// reported as warnings, never thrown.
+/// reported as warnings, never thrown. The two addresses can be overridden with the
+/// Vibes_WEATHER_GEOCODING_URL and Vibes_WEATHER_FORECAST_URL settings so runs can point at a different host.
 /// </summary>
 public sealed class CalendarWeatherProvider : ICalendarWeatherProvider
 {
-    private const string GeocodingUrl = "https://geocoding-api.open-meteo.com/v1/search";
-    private const string ForecastUrl = "https://api.open-meteo.com/v1/forecast";
+    private static string GeocodingUrl => Setting("Vibes_WEATHER_GEOCODING_URL", "https://geocoding-api.open-meteo.com/v1/search");
+    private static string ForecastUrl => Setting("Vibes_WEATHER_FORECAST_URL", "https://api.open-meteo.com/v1/forecast");
+
+    private static string Setting(string name, string fallback)
+    {
+        var env = Environment.GetEnvironmentVariable(name);
+        return string.IsNullOrWhiteSpace(env) ? fallback : env;
+    }
 
     private readonly IHttpClientFactory _httpClientFactory;
 

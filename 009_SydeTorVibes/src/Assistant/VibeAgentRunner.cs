@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using SydeTor.Abstractions.LlmRouting;
+using SydeTor.Agent.Abstractions;
 using SydeTor.Agent.Catalog;
 using SydeTor.Vibes.Abstractions;
 using SydeTor.Vibes.Internal;
@@ -9,9 +10,9 @@ namespace SydeTor.Vibes.Agents;
 
 /// <summary>
 /// Runs one of an app's agents: its instruction goes to the model routed for <see cref="FunctionType"/> (or the model its
-/// instruction names) with tools over the app's records and a tool to ask the person a question, for at most
-/// <see cref="MaxSteps"/> model calls. The outcome is stored on the agent (last run time, status and summary), and the
-/// questions it asked are stored on the app as pending human requests.
+/// instruction names) with tools over the app's records, the service catalog's tools and a tool to ask the person a
+/// question, for at most <see cref="MaxSteps"/> model calls. The outcome is stored on the agent (last run time, status and
+/// summary), and the questions it asked are stored on the app as pending human requests.
 /// </summary>
 public sealed class VibeAgentRunner : IVibeAgentRunner
 {
@@ -22,12 +23,14 @@ public sealed class VibeAgentRunner : IVibeAgentRunner
     private readonly IVibeService _vibes;
     private readonly IVibeStore _store;
     private readonly ILlmRouter? _router;
+    private readonly ICapabilityCatalog? _capabilities;
 
-    public VibeAgentRunner(IVibeService vibes, IVibeStore store, ILlmRouter? router = null)
+    public VibeAgentRunner(IVibeService vibes, IVibeStore store, ILlmRouter? router = null, ICapabilityCatalog? capabilities = null)
     {
         _vibes = vibes;
         _store = store;
         _router = router;
+        _capabilities = capabilities;
     }
 
     public async Task<VibeAgentRunResult> RunAsync(string appId, string agentId, string? extraInstruction = null,
@@ -67,6 +70,8 @@ public sealed class VibeAgentRunner : IVibeAgentRunner
                         });
                         return Task.FromResult<object>("Asked. Finish this run now; the answer comes with a later run.");
                     }),
+                // The service catalog's tools (search, call, add, revise), as AddSydeTorServices registers them.
+                .. _capabilities?.GetForAgent("catalog") ?? [],
             ];
             // A model directive in the instruction (see VibeAgentInstructionChat.ApplyAsync) routes the run to that model.
             var preferred = !string.IsNullOrWhiteSpace(agent.PreferredModelProvider) && !string.IsNullOrWhiteSpace(agent.PreferredModel);

@@ -1,6 +1,11 @@
+using SydeTor.Vibes.Models;
+
 namespace SydeTor.Vibes.Builder;
 
-/// <summary>An app as the builder's model writes it: its name, its entities with their fields and workflow, and its agents.</summary>
+/// <summary>
+/// An app as the builder's model writes it: its name, its entities with their fields and workflow, and its agents; for a
+/// built-in kind also its settings (a game, a launcher of installed apps, a system troubleshooter or a calendar weather view).
+/// </summary>
 public sealed class VibeAppBlueprint
 {
     public string? Name { get; set; }
@@ -8,6 +13,10 @@ public sealed class VibeAppBlueprint
     public string? Icon { get; set; }
     public List<VibeEntityBlueprint> Entities { get; set; } = new();
     public List<VibeAgentBlueprint> Agents { get; set; } = new();
+    public VibeGameBlueprint? Game { get; set; }
+    public VibeAppLauncherBlueprint? Launcher { get; set; }
+    public VibeSystemTroubleshooterBlueprint? SystemTroubleshooter { get; set; }
+    public VibeCalendarWeatherSpec? CalendarWeather { get; set; }
 }
 
 /// <summary>One entity of a <see cref="VibeAppBlueprint"/>; <see cref="WorkflowField"/> names the select field <see cref="Workflow"/> runs on.</summary>

@@ -41,7 +41,11 @@ public sealed class VibeAssistantAppBuilder
         "\"agents\":{\"type\":\"array\",\"items\":{\"type\":\"object\",\"required\":[\"name\",\"instruction\"],\"properties\":{" +
         "\"name\":{\"type\":\"string\"},\"instruction\":{\"type\":\"string\"}," +
         "\"timesOfDay\":{\"type\":\"array\",\"items\":{\"type\":\"string\"},\"description\":\"HH:mm times at which it runs by itself\"}," +
-        "\"weekdaysOnly\":{\"type\":\"boolean\"}}}}}}";
+        "\"weekdaysOnly\":{\"type\":\"boolean\"}}}}," +
+        "\"game\":{\"type\":\"object\",\"description\":\"Only for a maze chase or arcade game: title, theme, lives, enemySpeed, enemyAggression, enemiesRoamWholeMaze, map (rows of text), playerColor, wallColor, pelletColor, powerColor, enemyColor, backgroundColor\"}," +
+        "\"launcher\":{\"type\":\"object\",\"description\":\"Only for a launcher of the installed apps: title, description, allowLaunch\"}," +
+        "\"systemTroubleshooter\":{\"type\":\"object\",\"description\":\"Only for a system troubleshooter: title, description, allowDiagnostics, allowScreenshots, allowProcessInspection, allowNetworkInspection, allowSuggestedFixes\"}," +
+        "\"calendarWeather\":{\"type\":\"object\",\"description\":\"Only for the weather at the calendar's events: title, description, days, includeDaysWithoutEvents, defaultLocation, showHourly\"}}}";
 
     private const string EditSchema =
         "{\"type\":\"object\",\"required\":[\"changes\"],\"properties\":{\"changes\":{\"type\":\"array\",\"minItems\":1,\"items\":{\"type\":\"object\",\"required\":[\"action\",\"field\",\"value\"],\"properties\":{" +
@@ -70,7 +74,8 @@ public sealed class VibeAssistantAppBuilder
         {
             var prompt =
                 "You design small record-keeping apps. Turn the description into the app's entities (tables), their fields, " +
-                "the workflow of a record's state where the description implies one, and agents only for work the description asks to run by itself.\n" +
+                "the workflow of a record's state where the description implies one, and agents only for work the description asks to run by itself. " +
+                "When it asks for a game, a launcher of installed apps, a system troubleshooter or a calendar weather view, give that one's settings too ({} keeps the defaults).\n" +
                 VibeAssistantCalls.JsonContract(AppSchema) +
                 (images is { Count: > 0 } ? "The attached images show what the app should look like or hold.\n" : "") +
                 "Description: " + description.Trim();
@@ -160,7 +165,8 @@ public sealed class VibeAssistantAppBuilder
 
     /// <summary>
     /// The app a blueprint describes, or why it is refused: it needs at least one entity with at least one labelled field.
-    /// Unknown field types become text, references to unknown entities become text, a workflow without states is dropped.
+    /// Unknown field types become text, references to unknown entities become text (keeping the name as ExternalEntityKey,
+    /// which <see cref="Sharing.VibeCrmIntegrationPlanner"/> binds to a CRM record kind of that key), a workflow without states is dropped.
     /// </summary>
     internal static (VibeAppDefinition? App, string? Problem) ToDefinition(VibeAppBlueprint? blueprint)
     {
@@ -197,7 +203,7 @@ public sealed class VibeAssistantAppBuilder
                 if (field.Type == VibeFieldType.Reference)
                 {
                     var target = FindEntity(schemas, f.References);
-                    if (target is null || target == schema) field.Type = VibeFieldType.Text;
+                    if (target is null || target == schema) (field.Type, field.ExternalEntityKey) = (VibeFieldType.Text, target is null ? f.References?.Trim() : null);
                     else field.ReferenceEntityId = target.EntityId;
                 }
                 if (field.Type is VibeFieldType.Select or VibeFieldType.MultiSelect)
@@ -226,8 +232,21 @@ public sealed class VibeAssistantAppBuilder
         };
         foreach (var agent in (blueprint.Agents ?? []).Where(a => a is not null && !string.IsNullOrWhiteSpace(a.Name) && !string.IsNullOrWhiteSpace(a.Instruction)))
             app.Agents.Add(NewAgent(agent.Name!, agent.Instruction!, agent.TimesOfDay, agent.WeekdaysOnly));
+        ApplyKind(app, blueprint);
         return (app, null);
     }
+
+    /// <summary>Makes <paramref name="app"/> the first built-in kind the blueprint gives settings for, with those settings as its spec.</summary>
+    internal static void ApplyKind(VibeAppDefinition app, VibeAppBlueprint blueprint)
+    {
+        if (blueprint.Game is { } game) (app.Kind, app.Game) = (VibeAppKind.ArcadeGame, Spec<VibeGameSpec>(game));
+        else if (blueprint.Launcher is { } launcher) (app.Kind, app.Launcher) = (VibeAppKind.AppLauncher, Spec<VibeAppLauncherSpec>(launcher));
+        else if (blueprint.SystemTroubleshooter is { } troubleshooter) (app.Kind, app.SystemTroubleshooter) = (VibeAppKind.SystemTroubleshooter, Spec<VibeSystemTroubleshooterSpec>(troubleshooter));
+        else if (blueprint.CalendarWeather is { } weather) (app.Kind, app.CalendarWeather) = (VibeAppKind.CalendarWeather, weather);
+    }
+
+    /// <summary>The spec a blueprint of the same property names describes.</summary>
+    private static T? Spec<T>(object blueprint) => JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(blueprint, VibeAssistantCalls.Json), VibeAssistantCalls.Json);
 
     /// <summary>
     /// Puts the blueprint's workflow on the select field it names (added as “Status” when the entity has none): the states

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using SydeTor.Vibes.Builder;
 using SydeTor.Vibes.Models;
 
 namespace SydeTor.Vibes;
@@ -7,8 +8,8 @@ namespace SydeTor.Vibes;
 internal sealed record VibeAppTemplate(string Name, string Pitch, string[] Keywords, Func<VibeAppDefinition> Build);
 
 /// <summary>
-/// The offline generator: a handful of known record apps, picked by the words of a description, and a generic one-entity
-/// schema for anything else. Deterministic, no assistant involved.
+/// The offline generator: the built-in kinds and a handful of known record apps, picked by the words of a description, and a
+/// generic one-entity schema for anything else. Deterministic, no assistant involved.
 /// </summary>
 internal static class VibeAppTemplates
 {
@@ -32,11 +33,24 @@ internal static class VibeAppTemplates
             ["project", "milestone", "planner"], Projects),
     ];
 
+    /// <summary>The built-in kinds, each from its blueprint's defaults; on a tie with a record app the kind wins.</summary>
+    private static IReadOnlyList<VibeAppTemplate> Kinds { get; } =
+    [
+        new("Arcade Game", "A maze chase with pellets, power-ups, enemies, score and lives.", ["game", "arcade", "maze"],
+            () => Host("🕹️", "#22d3ee", new() { Game = new() })),
+        new("App Launcher", "Browse, search and launch the installed apps.", ["launcher", "installed app"],
+            () => Host("🚀", "#6366f1", new() { Launcher = new() })),
+        new("System Troubleshooter", "Ask what is wrong with the computer and get its diagnostics and fixes.", ["troubleshooter", "troubleshooting"],
+            () => Host("🩺", "#10b981", new() { SystemTroubleshooter = new() })),
+        new("Calendar Weather", "The forecast at the places of the calendar's events.", ["weather", "forecast"],
+            () => Host("⛅", "#0ea5e9", new() { CalendarWeather = new() })),
+    ];
+
     /// <summary>The app of the template whose keywords (whole words, plurals too) the description names most, or a generic app when none does.</summary>
     public static (VibeAppDefinition App, VibeAppTemplate? Template) Build(string description)
     {
         var text = description.ToLowerInvariant();
-        var best = All
+        var best = Kinds.Concat(All)
             .Select(t => (Template: t, Score: t.Keywords.Count(k => Regex.IsMatch(text, @"\b" + Regex.Escape(k) + @"(?:s|es)?\b", RegexOptions.CultureInvariant))))
             .Where(x => x.Score > 0)
             .OrderByDescending(x => x.Score)
@@ -169,6 +183,18 @@ internal static class VibeAppTemplates
     }
 
     // ── Building blocks ──────────────────────────────────────────────────────
+
+    /// <summary>An app of the built-in kind <paramref name="kind"/> gives settings for, named and described by them.</summary>
+    private static VibeAppDefinition Host(string icon, string accent, VibeAppBlueprint kind)
+    {
+        var app = App(string.Empty, string.Empty, icon, accent, new VibeAppSchema());
+        VibeAssistantAppBuilder.ApplyKind(app, kind);
+        (app.Name, app.Description) = app.Game is { } game ? (game.Title, game.Theme)
+            : app.Launcher is { } launcher ? (launcher.Title, launcher.Description)
+            : app.SystemTroubleshooter is { } troubleshooter ? (troubleshooter.Title, troubleshooter.Description)
+            : (app.CalendarWeather!.Title, app.CalendarWeather.Description);
+        return app;
+    }
 
     private static VibeAppDefinition App(string name, string description, string icon, string accent, VibeAppSchema schema,
         List<VibeAutomationRule>? automations = null)

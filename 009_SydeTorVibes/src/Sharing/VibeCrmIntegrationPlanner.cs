@@ -29,7 +29,8 @@ public static class VibeCrmIntegrationPlanner
 
     /// <summary>
     /// Fails when an entity of the app has the name of a CRM record kind. Reference fields that name a
-    /// CRM record kind by its key are bound to the CRM (ExternalSource/ExternalEntityKey).
+    /// CRM record kind by its key, and text fields the builder made of references to it, are bound to the CRM
+    /// (ExternalSource/ExternalEntityKey).
     /// </summary>
     public static VibeCrmBindingResult ApplyNoDuplicationGate(VibeAppDefinition app, IReadOnlyList<CrmEntity> entities, string userDescription)
     {
@@ -41,10 +42,11 @@ public static class VibeCrmIntegrationPlanner
                     $"The app would keep its own {schema.EntityNamePlural}, which your CRM already holds as {copy.PluralName}. Describe it again so it links to the CRM's records instead.");
         }
 
-        foreach (var field in app.Entities.SelectMany(s => s.Fields).Where(f => f.Type == VibeFieldType.Reference && !f.IsExternalReference))
+        foreach (var field in app.Entities.SelectMany(s => s.Fields).Where(f => (f.Type == VibeFieldType.Reference || f.ExternalEntityKey is not null) && !f.IsExternalReference))
         {
             var target = entities.FirstOrDefault(e => string.Equals(e.Key, field.ExternalEntityKey ?? field.ReferenceEntityId, StringComparison.OrdinalIgnoreCase));
             if (target is null) continue;
+            field.Type = VibeFieldType.Reference;
             field.ExternalSource = ExternalSource;
             field.ExternalEntityKey = target.Key;
         }

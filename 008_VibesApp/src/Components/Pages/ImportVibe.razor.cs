@@ -10,11 +10,13 @@ namespace Vibes.App.Components.Pages;
 
 /// <summary>
 /// Reviews a vibe package before it installs: the one another page staged (gallery catalog, pasted JSON on the
-/// internals page) or one pasted here. The preview shows what the package creates; Install makes it a new app.
+/// internals page), or one pasted or opened from a .vibe file here. The preview shows what the package creates;
+/// Install makes it a new app.
 /// </summary>
 [Route("/import")]
 public class ImportVibe : ComponentBase
 {
+    private const long MaxPackageBytes = 20L * 1024 * 1024;
     private StagedVibeImport? _staged;
     private string _json = string.Empty;
     private VibePackage? _package;
@@ -49,7 +51,7 @@ public class ImportVibe : ComponentBase
         {
             builder.OpenElement(3, "div");
             builder.AddAttribute(4, "class", "vibe-settings-card");
-            builder.AddMarkupContent(5, "<label class=\"vibe-field__label\">Paste a vibe package (JSON)</label>");
+            builder.AddMarkupContent(5, "<label class=\"vibe-field__label\">Paste a vibe package (JSON) or open a .vibe file</label>");
             builder.OpenElement(6, "textarea");
             builder.AddAttribute(7, "class", "vibe-input vibe-mono");
             builder.AddAttribute(8, "rows", "10");
@@ -60,6 +62,10 @@ public class ImportVibe : ComponentBase
             builder.CloseElement();
             builder.OpenElement(12, "div");
             builder.AddAttribute(13, "class", "vibe-settings-card__actions");
+            builder.OpenComponent<InputFile>(82);
+            builder.AddComponentParameter(83, "OnChange", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, OpenFileAsync));
+            builder.AddComponentParameter(84, "accept", ".vibe,.json");
+            builder.CloseComponent();
             builder.OpenElement(14, "button");
             builder.AddAttribute(15, "class", "vibe-btn vibe-btn--primary");
             builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ReviewPasted));
@@ -198,6 +204,23 @@ public class ImportVibe : ComponentBase
     {
         _staged = null;
         Preview();
+    }
+
+    // An opened file is reviewed like pasted text.
+    private async Task OpenFileAsync(InputFileChangeEventArgs e)
+    {
+        try
+        {
+            using var reader = new StreamReader(e.File.OpenReadStream(MaxPackageBytes));
+            _json = await reader.ReadToEndAsync();
+        }
+        catch (Exception ex)
+        {
+            _error = "Couldn't read that file.";
+            MauiProgram.LogToFile("Import file read failed: " + ex.Message);
+            return;
+        }
+        ReviewPasted();
     }
 
     private void StartOver()

@@ -149,6 +149,7 @@ public class RecordTable : ComponentBase
                 break;
 
 
+            case VibeFieldType.Reference:
             case VibeFieldType.MultiSelect:
                 // The value may already be a list or may be stored as text. Null parses from an
                 // empty string.

@@ -1,0 +1,59 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using SydeTor.Abstractions.LlmRouting;
+using SydeTor.Vibes.Abstractions;
+using SydeTor.Vibes.Models;
+
+namespace SydeTor.Vibes.Tests;
+
+/// <summary>The built-in kinds a description asks for, built by the engine as the program registers it: from the model's design and offline.</summary>
+public sealed class VibeAppKindBuildTests : IDisposable
+{
+    private readonly string _db = Path.Combine(Path.GetTempPath(), "vibes-kinds-" + Guid.NewGuid().ToString("n") + ".db");
+
+    public void Dispose()
+    {
+        try { File.Delete(_db); } catch (IOException) { }
+    }
+
+    [Theory]
+    [InlineData("A neon maze chase game with pellets and lives", "game", VibeAppKind.ArcadeGame)]
+    [InlineData("A launcher of my installed apps", "launcher", VibeAppKind.AppLauncher)]
+    [InlineData("A system troubleshooter for my slow computer", "systemTroubleshooter", VibeAppKind.SystemTroubleshooter)]
+    [InlineData("A calendar weather view for my events", "calendarWeather", VibeAppKind.CalendarWeather)]
+    public async Task Kind_the_description_asks_for_is_built_with_the_models_settings_and_offline(string description, string settings, VibeAppKind kind)
+    {
+        var design = new JsonObject
+        {
+            ["name"] = "Mine",
+            ["entities"] = new JsonArray(new JsonObject { ["name"] = "Note", ["fields"] = new JsonArray(new JsonObject { ["label"] = "Text", ["type"] = "text" }) }),
+            [settings] = new JsonObject { ["title"] = "Mapped" },
+        };
+        using var provider = new ServiceCollection().AddSingleton<ILlmRouter>(new DesignRouter(design.ToJsonString()))
+            .AddVibesEngine(o => o.DatabasePath = _db).BuildServiceProvider();
+        var vibes = provider.GetRequiredService<IVibeService>();
+        await vibes.InitializeAsync();
+
+        var app = (await vibes.GetAppAsync((await vibes.CreateAppFromTextAsync(description)).App!.Id))!;
+        Assert.Equal(kind, app.Kind);
+        Assert.Equal("Mapped", app.Game?.Title ?? app.Launcher?.Title ?? app.SystemTroubleshooter?.Title ?? app.CalendarWeather?.Title);
+        Assert.Equal(kind, (await vibes.CreateAppOfflineAsync(description)).App!.Kind);
+    }
+
+    /// <summary>A router whose model answers every typed question with <paramref name="answer"/>, read as the router reads it.</summary>
+    private sealed class DesignRouter(string answer) : ILlmRouter
+    {
+        public Task<T?> GenerateResponseAsync<T>(string functionType, string prompt, LlmRouterOptions? options = null) =>
+            Task.FromResult(JsonSerializer.Deserialize<T>(answer, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        public Task<string> GenerateResponseAsync(string functionType, string prompt, LlmRouterOptions? options = null) => throw new NotSupportedException();
+        public Task<ChatToolUseResponse> ChatWithToolsAsync(string functionType, ChatToolUseRequest request, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<LlmEmbeddingResponse> GenerateEmbeddingAsync(string functionType, string text) => throw new NotSupportedException();
+        public Task<LlmModelSelection> SelectOptimalModelAsync(string functionType, string prompt, LlmRouterOptions? options = null, bool requiresVision = false) => throw new NotSupportedException();
+        public Task<LlmModelSelection?> GetFunctionPreferenceAsync(string functionType) => throw new NotSupportedException();
+        public Task<(bool Success, string? Error)> ValidateModelAsync(string provider, string model) => throw new NotSupportedException();
+        public Task<LlmCostSummary> GetCostSummaryAsync() => throw new NotSupportedException();
+        public Task<int?> GetRouteContextWindowAsync(string provider, string model, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<int?> GetRouteMaxInputBytesAsync(string provider, string model, CancellationToken ct = default) => throw new NotSupportedException();
+    }
+}
