@@ -12,6 +12,13 @@ using SydeTor.LlmRouting.Services;
 
 namespace SydeTor.LlmRouting.Tests;
 
+/// <summary>Each test picks the Ollama server it reaches; one running on this machine (the model stand-in) is never it.</summary>
+internal static class NoAmbientOllama
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Initialize() => Environment.SetEnvironmentVariable("OLLAMA_HOST", "127.0.0.1:9");
+}
+
 /// <summary>An OpenAI-compatible endpoint on 127.0.0.1 that answers each model as the test says.</summary>
 internal sealed class FakeChatServer : IDisposable
 {

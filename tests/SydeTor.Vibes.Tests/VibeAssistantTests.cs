@@ -20,6 +20,13 @@ using SydeTor.Vibes.Models;
 
 namespace SydeTor.Vibes.Tests;
 
+/// <summary>Each test picks the Ollama server it reaches; one running on this machine (the model stand-in) is never it.</summary>
+internal static class NoAmbientOllama
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Initialize() => Environment.SetEnvironmentVariable("OLLAMA_HOST", "127.0.0.1:9");
+}
+
 /// <summary>
 /// The assistant's jobs as the program registers them (model routing, chat, AddVibesEngine), with the model reached at an
 /// OpenAI-compatible listener on 127.0.0.1 that the settings make the default route.

@@ -53,6 +53,8 @@ public sealed class RecordTableAndImportFileTests : IAsyncDisposable
         var source = await BuildAsync("a task tracker");
         var json = VibePackager.ToJson(await Vibes.ExportPackageAsync(source.Id));
 
+        var appsChanged = 0;
+        _ctx.Services.GetRequiredService<VibesUiState>().AppsChanged += () => appsChanged++;
         var cut = _ctx.Render<ImportVibe>();
         await cut.InvokeAsync(() => cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText(json, "tasks.vibe")));
         cut.WaitForAssertion(() => Assert.Contains(source.Name, cut.Markup), Wait);
@@ -61,6 +63,7 @@ public sealed class RecordTableAndImportFileTests : IAsyncDisposable
         cut.WaitForAssertion(() => Assert.Equal(2, Vibes.ListAppsAsync().Result.Count), Wait);
         var installed = (await Vibes.ListAppsAsync()).Single(a => a.Id != source.Id);
         Assert.EndsWith("/app/" + installed.Slug, _ctx.Services.GetRequiredService<NavigationManager>().Uri);
+        Assert.Equal(1, appsChanged); // the sidebar's MY APPS list reloads
     }
 
     public async ValueTask DisposeAsync()

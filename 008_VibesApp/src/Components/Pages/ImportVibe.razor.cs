@@ -5,6 +5,7 @@ using SydeTor.Vibes.Abstractions;
 using SydeTor.Vibes.Models;
 using SydeTor.Vibes.Packaging;
 using SydeTor.Vibes.Sharing;
+using Vibes.App.Services;
 
 namespace Vibes.App.Components.Pages;
 
@@ -27,6 +28,7 @@ public class ImportVibe : ComponentBase
 
     [Inject] private NavigationManager Nav { get; set; } = null!;
     [Inject] private IVibeService Vibes { get; set; } = null!;
+    [Inject] private VibesUiState UiState { get; set; } = null!;
     [Inject] private VibeImportStagingService ImportStaging { get; set; } = null!;
 
     protected override void OnInitialized()
@@ -241,6 +243,7 @@ public class ImportVibe : ComponentBase
             var result = await Vibes.ImportPackageJsonAsync(_json, _includeRecords, approveImportedTools: _approveTools);
             if (result.Success && result.App is not null)
             {
+                UiState.NotifyAppsChanged();
                 Nav.NavigateTo("/app/" + result.App.Slug);
                 return;
             }
