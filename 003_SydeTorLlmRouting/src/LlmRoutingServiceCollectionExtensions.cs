@@ -210,12 +210,8 @@ public static class LlmRoutingServiceCollectionExtensions
             provider.ToolUse = new GeminiCliToolUseProvider(provider, sp.GetRequiredService<ILogger<GeminiCliToolUseProvider>>());
             return provider;
         });
-        services.AddSingleton<ILlmProvider>(sp => new ClaudeCodeLlmProvider(sp.GetRequiredService<IOptions<SubscriptionCliProviderOptions>>(),
-            sp.GetRequiredService<ISubscriptionCliProcessRunner>(), sp.GetRequiredService<ILogger<ClaudeCodeLlmProvider>>(),
-            sp.GetRequiredService<IProviderReadinessStore>()));
-        services.AddSingleton<ILlmProvider>(sp => new CodexCliLlmProvider(sp.GetRequiredService<IOptions<SubscriptionCliProviderOptions>>(),
-            sp.GetRequiredService<ISubscriptionCliProcessRunner>(), sp.GetRequiredService<ILogger<CodexCliLlmProvider>>(),
-            sp.GetRequiredService<IProviderReadinessStore>()));
+        services.AddSingleton<ILlmProvider, ClaudeCodeLlmProvider>();
+        services.AddSingleton<ILlmProvider, CodexCliLlmProvider>();
     }
 
     /// <param name="model">The model a call uses when it names none; routed calls name the user's model.</param>

@@ -46,6 +46,20 @@ public sealed class ContinualRegistrationTests
         ["hostDisposition"] = disposition,
     }.ToJsonString();
 
+    /// <summary>The continual agent as AddSydeTorContinualAgent registers it, with an in-memory store, the executor and the route pinned to the server.</summary>
+    private static AgentHost ContinualHost(FakeChatServer server, FixedOutputExecutor executor, PinnedAuditRoute route)
+    {
+        var host = new AgentHost(server, services =>
+        {
+            services.AddSydeTorContinualAgent();
+            services.AddSingleton<IContinualObjectiveStore, InMemoryContinualObjectiveStore>();
+            services.AddSingleton<IContinualObjectiveExecutor>(executor);
+            services.AddSingleton<IContinualAcceptanceRouteAuthority>(route);
+        });
+        route.Provider = host.ProviderName;
+        return host;
+    }
+
     internal static ContinualObjectiveStart Start(string text) => new()
     {
         Surface = "tests",
@@ -64,14 +78,7 @@ public sealed class ContinualRegistrationTests
         using var server = new FakeChatServer((_, _) => (200, FakeChatServer.Text(Audit("delivered", "completed"))));
         var route = new PinnedAuditRoute();
         var executor = new FixedOutputExecutor("Paris is the capital of France.");
-        using var host = new AgentHost(server, services =>
-        {
-            services.AddSydeTorContinualAgent();
-            services.AddSingleton<IContinualObjectiveStore, InMemoryContinualObjectiveStore>();
-            services.AddSingleton<IContinualObjectiveExecutor>(executor);
-            services.AddSingleton<IContinualAcceptanceRouteAuthority>(route);
-        });
-        route.Provider = host.ProviderName;
+        using var host = ContinualHost(server, executor, route);
         using var scope = host.Services.CreateScope();
         var processor = scope.ServiceProvider.GetRequiredService<IContinualObjectiveProcessor>();
 
@@ -94,14 +101,7 @@ public sealed class ContinualRegistrationTests
         using var server = new FakeChatServer((_, _) => (200, FakeChatServer.Text(Audit("retry", null))));
         var route = new PinnedAuditRoute();
         var executor = new FixedOutputExecutor("I will look into it.");
-        using var host = new AgentHost(server, services =>
-        {
-            services.AddSydeTorContinualAgent();
-            services.AddSingleton<IContinualObjectiveStore, InMemoryContinualObjectiveStore>();
-            services.AddSingleton<IContinualObjectiveExecutor>(executor);
-            services.AddSingleton<IContinualAcceptanceRouteAuthority>(route);
-        });
-        route.Provider = host.ProviderName;
+        using var host = ContinualHost(server, executor, route);
         using var scope = host.Services.CreateScope();
         var processor = scope.ServiceProvider.GetRequiredService<IContinualObjectiveProcessor>();
         var store = scope.ServiceProvider.GetRequiredService<IContinualObjectiveStore>();

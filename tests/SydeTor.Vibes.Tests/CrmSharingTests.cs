@@ -42,18 +42,6 @@ public sealed class CrmSharingTests : IDisposable
         }
     }
 
-    /// <summary>A builder's model that answers every typed question with <see cref="Answer"/>.</summary>
-    public class DesignModel : DispatchProxy
-    {
-        public string Answer = "";
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            var type = method!.ReturnType.GetGenericArguments()[0];
-            return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(type).Invoke(null, [JsonSerializer.Deserialize(Answer, type, JsonSerializerOptions.Web)]);
-        }
-    }
-
     [Fact]
     public async Task Create_with_crm_data_links_reference_fields_to_the_crm_kinds_and_refuses_a_copy()
     {
@@ -64,8 +52,7 @@ public sealed class CrmSharingTests : IDisposable
         Assert.Equal("Email", Assert.Single(Assert.Single(entities).Fields).Label);
 
         // The builder's model links a follow-up to the CRM's contacts, as the planner's prompt asks; the gate binds it.
-        var router = DispatchProxy.Create<ILlmRouter, DesignModel>();
-        ((DesignModel)(object)router).Answer = """{"name":"Follow-ups","entities":[{"name":"Follow-up","fields":[{"label":"Note","type":"text"},{"label":"Contact","type":"reference","references":"contacts"}]}]}""";
+        var router = DesignModel.Answering("""{"name":"Follow-ups","entities":[{"name":"Follow-up","fields":[{"label":"Note","type":"text"},{"label":"Contact","type":"reference","references":"contacts"}]}]}""");
         using var provider = new ServiceCollection().AddSingleton(router).AddVibesEngine(o => o.DatabasePath = _db).BuildServiceProvider();
         var vibes = provider.GetRequiredService<IVibeService>();
         await vibes.InitializeAsync();
@@ -91,5 +78,24 @@ public sealed class CrmSharingTests : IDisposable
         var result = await share.PushAsync("http://crm/v1", " good ", package, true);
         Assert.Equal((true, "Follow ups (2)"), (result.Ok, result.Name));
         Assert.Equal(true, (bool?)crm.Shared?["includeRecords"]);
+    }
+}
+
+/// <summary>A builder's model that answers every typed question with the same JSON, read as the router reads it.</summary>
+public class DesignModel : DispatchProxy
+{
+    private string _answer = "";
+
+    public static ILlmRouter Answering(string answer)
+    {
+        var router = Create<ILlmRouter, DesignModel>();
+        ((DesignModel)(object)router)._answer = answer;
+        return router;
+    }
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args)
+    {
+        var type = method!.ReturnType.GetGenericArguments()[0];
+        return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(type).Invoke(null, [JsonSerializer.Deserialize(_answer, type, JsonSerializerOptions.Web)]);
     }
 }

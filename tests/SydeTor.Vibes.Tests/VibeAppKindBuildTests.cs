@@ -1,7 +1,5 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
-using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Vibes.Abstractions;
 using SydeTor.Vibes.Models;
 
@@ -30,7 +28,7 @@ public sealed class VibeAppKindBuildTests : IDisposable
             ["entities"] = new JsonArray(new JsonObject { ["name"] = "Note", ["fields"] = new JsonArray(new JsonObject { ["label"] = "Text", ["type"] = "text" }) }),
             [settings] = new JsonObject { ["title"] = "Mapped" },
         };
-        using var provider = new ServiceCollection().AddSingleton<ILlmRouter>(new DesignRouter(design.ToJsonString()))
+        using var provider = new ServiceCollection().AddSingleton(DesignModel.Answering(design.ToJsonString()))
             .AddVibesEngine(o => o.DatabasePath = _db).BuildServiceProvider();
         var vibes = provider.GetRequiredService<IVibeService>();
         await vibes.InitializeAsync();
@@ -39,21 +37,5 @@ public sealed class VibeAppKindBuildTests : IDisposable
         Assert.Equal(kind, app.Kind);
         Assert.Equal("Mapped", app.Game?.Title ?? app.Launcher?.Title ?? app.SystemTroubleshooter?.Title ?? app.CalendarWeather?.Title);
         Assert.Equal(kind, (await vibes.CreateAppOfflineAsync(description)).App!.Kind);
-    }
-
-    /// <summary>A router whose model answers every typed question with <paramref name="answer"/>, read as the router reads it.</summary>
-    private sealed class DesignRouter(string answer) : ILlmRouter
-    {
-        public Task<T?> GenerateResponseAsync<T>(string functionType, string prompt, LlmRouterOptions? options = null) =>
-            Task.FromResult(JsonSerializer.Deserialize<T>(answer, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
-        public Task<string> GenerateResponseAsync(string functionType, string prompt, LlmRouterOptions? options = null) => throw new NotSupportedException();
-        public Task<ChatToolUseResponse> ChatWithToolsAsync(string functionType, ChatToolUseRequest request, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<LlmEmbeddingResponse> GenerateEmbeddingAsync(string functionType, string text) => throw new NotSupportedException();
-        public Task<LlmModelSelection> SelectOptimalModelAsync(string functionType, string prompt, LlmRouterOptions? options = null, bool requiresVision = false) => throw new NotSupportedException();
-        public Task<LlmModelSelection?> GetFunctionPreferenceAsync(string functionType) => throw new NotSupportedException();
-        public Task<(bool Success, string? Error)> ValidateModelAsync(string provider, string model) => throw new NotSupportedException();
-        public Task<LlmCostSummary> GetCostSummaryAsync() => throw new NotSupportedException();
-        public Task<int?> GetRouteContextWindowAsync(string provider, string model, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<int?> GetRouteMaxInputBytesAsync(string provider, string model, CancellationToken ct = default) => throw new NotSupportedException();
     }
 }

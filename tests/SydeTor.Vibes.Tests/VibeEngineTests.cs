@@ -317,6 +317,18 @@ public sealed class VibeEngineTests : IDisposable
         Assert.Equal(["https://example.com/rates"], web.Urls);
     }
 
+    [Fact]
+    public async Task Inventory_refuses_a_quantity_below_its_min()
+    {
+        var app = await BuildAsync("an inventory of my supplies");
+
+        var (ok, validation, _) = await _vibes.CreateRecordAsync(app, new VibeRecord { Values = new() { ["item"] = "Tape", ["quantity"] = "-1" } });
+
+        Assert.False(ok);
+        Assert.Equal("Quantity must be at least 0.", Assert.Single(validation.Errors).Message);
+        Assert.Equal(0, await _vibes.CountRecordsAsync(app));
+    }
+
     private sealed class EchoFetcher : IVibeWebFetcher
     {
         public List<string> Urls { get; } = [];

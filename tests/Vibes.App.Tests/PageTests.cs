@@ -1,11 +1,14 @@
 using System.Net;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Services.Abstractions;
 using SydeTor.Services.Adapters;
 using SydeTor.Vibes.Abstractions;
+using SydeTor.Vibes.Models;
+using SydeTor.Vibes.Packaging;
 using SydeTor.Vibes.Samples;
 using Vibes.App.Components.Pages;
 using Vibes.App.Platforms.Windows.Services;
@@ -14,7 +17,7 @@ using Vibes.App.Services;
 namespace Vibes.App.Tests;
 
 /// <summary>
-/// One test per page, rendered over the services of AddVibesAppCore on a temp data folder (with the two
+/// The pages' jobs, rendered over the services of AddVibesAppCore on a temp data folder (with the two
 /// registrations MauiProgram adds beside it). Outside servers are not reached: every HTTP client answers 404.
 /// </summary>
 public sealed class PageTests : IAsyncDisposable
@@ -180,6 +183,41 @@ public sealed class PageTests : IAsyncDisposable
         cut.WaitForAssertion(() => Assert.Contains("Continue anyway", cut.Markup), Wait);
         var saved = _ctx.Services.GetRequiredService<ILlmSettingsProvider>().GetProviderSettingsAsync("OpenAI").Result;
         Assert.Equal("sk-test-setup", saved?.ApiKey);
+    }
+
+    [Fact]
+    public async Task Tasks_table_shows_the_linked_projects_name()
+    {
+        await Vibes.InitializeAsync();
+        var app = (await Vibes.CreateAppOfflineAsync("a project planner")).App!;
+        var project = (await Vibes.CreateRecordAsync(app, new VibeRecord { EntityId = "projects", Values = { ["name"] = "Launch" } })).Record!;
+        Assert.True((await Vibes.CreateRecordAsync(app, new VibeRecord { EntityId = "tasks", Values = { ["title"] = "Write copy", ["project"] = project.Id } })).Success);
+
+        var cut = _ctx.Render<AppView>(p => p.Add(x => x.Slug, app.Slug));
+        cut.WaitForAssertion(() => Assert.Contains("Launch", cut.Markup), Wait);
+        await cut.InvokeAsync(() => cut.FindAll("button.vibe-entitytab").Single(b => b.TextContent == "Tasks").Click());
+
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("td"), td => td.TextContent == "Launch"), Wait);
+        Assert.DoesNotContain(project.Id, cut.Markup);
+    }
+
+    [Fact]
+    public async Task Import_installs_an_opened_vibe_file()
+    {
+        var source = await TaskTrackerAsync();
+        var json = VibePackager.ToJson(await Vibes.ExportPackageAsync(source.Id));
+
+        var appsChanged = 0;
+        _ctx.Services.GetRequiredService<VibesUiState>().AppsChanged += () => appsChanged++;
+        var cut = _ctx.Render<ImportVibe>();
+        await cut.InvokeAsync(() => cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText(json, "tasks.vibe")));
+        cut.WaitForAssertion(() => Assert.Contains(source.Name, cut.Markup), Wait);
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == "Install").Click());
+
+        cut.WaitForAssertion(() => Assert.Equal(2, Vibes.ListAppsAsync().Result.Count), Wait);
+        var installed = (await Vibes.ListAppsAsync()).Single(a => a.Id != source.Id);
+        Assert.EndsWith("/app/" + installed.Slug, Nav.Uri);
+        Assert.Equal(1, appsChanged); // the sidebar's MY APPS list reloads
     }
 
     public async ValueTask DisposeAsync()
