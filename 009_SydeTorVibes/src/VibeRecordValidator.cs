@@ -199,7 +199,7 @@ public static class VibeRecordValidator
         static bool IsDateType(VibeField f) =>
             f.Type is VibeFieldType.Date or VibeFieldType.DateTime;
         static bool IsNumericType(VibeField f) =>
-            f.Type is VibeFieldType.Number or VibeFieldType.Currency or VibeFieldType.Percent or VibeFieldType.Rating;
+            f.Type is VibeFieldType.Number or VibeFieldType.Integer or VibeFieldType.Currency or VibeFieldType.Percent or VibeFieldType.Rating;
 
         cmp = 0;
 

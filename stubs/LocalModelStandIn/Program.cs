@@ -8,13 +8,16 @@
  * request it gets:
  *  - a request that asks for JSON (format "json", or a prompt that carries a JSON Schema and asks for JSON) gets a
  *    minimal instance of that shape: required properties and those whose name the request's words hold, minItems items,
- *    enums and strings filled from the words of the request's last line (its question or description);
+ *    enums and strings filled from the words of the request's last line (its question or description); a property
+ *    whose name the line names (showHourly as "show hourly") takes the word that follows the name there: a number for
+ *    integer and number, true/false/on/off for boolean, else that word;
  *  - a request that offers tools and whose latest user turn (or else system prompt) names one of them, as
  *    "catalog.search_services" or "catalog_search_services", gets a call to that tool: its arguments a minimal instance
  *    of the tool's parameters, filled from the words after the name on that line;
  *  - a request that ends with tool results gets a plain reply that holds them;
  *  - any other request gets a plain reply that says what it was asked.
  */
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -166,11 +169,11 @@ internal static partial class StandIn
         return null;
     }
 
-    /// <summary>A minimal value of <paramref name="schema"/>.</summary>
-    private static JsonNode? Instance(JsonObject schema, WordSource words)
+    /// <summary>A minimal value of <paramref name="schema"/>; the first of <paramref name="said"/> (the words after its name) that fits its type, when any does.</summary>
+    private static JsonNode? Instance(JsonObject schema, WordSource words, List<string>? said = null)
     {
         if (schema["const"] is { } constant) return constant.DeepClone();
-        if ((schema["anyOf"] ?? schema["oneOf"]) is JsonArray { Count: > 0 } choices && choices[0] is JsonObject first) return Instance(first, words);
+        if ((schema["anyOf"] ?? schema["oneOf"]) is JsonArray { Count: > 0 } choices && choices[0] is JsonObject first) return Instance(first, words, said);
         if (schema["enum"] is JsonArray { Count: > 0 } values) return words.Pick(values.Select(v => v?.ToString() ?? "").ToList());
         var type = schema["type"] is JsonArray types ? types.Select(t => (string?)t).FirstOrDefault(t => t != "null") : (string?)schema["type"];
         type ??= schema["properties"] is not null ? "object" : schema["items"] is not null ? "array" : "string";
@@ -180,9 +183,9 @@ internal static partial class StandIn
                 var result = new JsonObject();
                 var properties = schema["properties"] as JsonObject;
                 foreach (var name in (schema["required"] as JsonArray ?? []).Select(n => (string?)n).OfType<string>())
-                    result[name] = properties?[name] is JsonObject property ? Instance(property, words) : words.Next();
+                    result[name] = properties?[name] is JsonObject property ? Instance(property, words, words.After(name)) : words.Next();
                 foreach (var (name, property) in properties ?? new JsonObject())
-                    if (!result.ContainsKey(name) && property is JsonObject optional && words.Names(name)) result[name] = Instance(optional, words);
+                    if (!result.ContainsKey(name) && property is JsonObject optional && words.Names(name)) result[name] = Instance(optional, words, words.After(name));
                 return result;
             case "array":
                 var array = new JsonArray();
@@ -190,21 +193,24 @@ internal static partial class StandIn
                 for (var i = 0; i < count; i++) array.Add(schema["items"] is JsonObject items ? Instance(items, words) : words.Next());
                 return array;
             case "integer":
-                return (int?)(double?)schema["minimum"] ?? 0;
+                return said?.Select(w => int.TryParse(w, CultureInfo.InvariantCulture, out var n) ? n : (int?)null).FirstOrDefault(n => n is not null)
+                    ?? (int?)(double?)schema["minimum"] ?? 0;
             case "number":
-                return (double?)schema["minimum"] ?? 0;
+                return said?.Select(w => double.TryParse(w, CultureInfo.InvariantCulture, out var n) ? n : (double?)null).FirstOrDefault(n => n is not null)
+                    ?? (double?)schema["minimum"] ?? 0;
             case "boolean":
-                return false;
+                return said?.Select(w => w.ToLowerInvariant() switch { "true" or "on" => true, "false" or "off" => (bool?)false, _ => null }).FirstOrDefault(b => b is not null) ?? false;
             case "null":
                 return null;
             default:
-                return words.Next();
+                return said?.FirstOrDefault() ?? words.Next();
         }
     }
 
     /// <summary>The words of the request, handed out in turn (again from the start once used up); an enum takes the value they name.</summary>
     private sealed class WordSource(string line)
     {
+        private readonly List<string> _words = Words(line);
         private readonly List<string> _all = Words(line).Select(w => w.ToLowerInvariant()).ToList();
         private readonly List<string> _left = Words(line).Where(w => w.Length >= 3 && !Stopwords.Contains(w)).ToList();
         private int _next;
@@ -219,6 +225,14 @@ internal static partial class StandIn
 
         /// <summary>Whether the request's words hold every part of <paramref name="name"/> (both of <c>calendarWeather</c>).</summary>
         public bool Names(string name) => Parts(name).All(_all.Contains);
+
+        /// <summary>The words that follow <paramref name="name"/>'s parts, in turn, where the request names them (“Seattle” after “default location” for defaultLocation).</summary>
+        public List<string> After(string name)
+        {
+            var parts = Parts(name);
+            return Enumerable.Range(0, Math.Max(0, _all.Count - parts.Count))
+                .Where(i => _all.Skip(i).Take(parts.Count).SequenceEqual(parts)).Select(i => _words[i + parts.Count]).ToList();
+        }
 
         /// <summary>The value most of whose parts the request names (the first value when none is named); the words it used are not handed out again.</summary>
         public string Pick(IReadOnlyList<string> values)

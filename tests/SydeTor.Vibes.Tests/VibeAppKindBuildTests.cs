@@ -38,4 +38,18 @@ public sealed class VibeAppKindBuildTests : IDisposable
         Assert.Equal("Mapped", app.Game?.Title ?? app.Launcher?.Title ?? app.SystemTroubleshooter?.Title ?? app.CalendarWeather?.Title);
         Assert.Equal(kind, (await vibes.CreateAppOfflineAsync(description)).App!.Kind);
     }
+
+    [Fact]
+    public async Task Edit_of_a_kind_app_puts_the_settings_the_model_gives_over_its_spec_and_says_what_changed()
+    {
+        using var provider = new ServiceCollection().AddSingleton(DesignModel.Answering("""{"days":3,"defaultLocation":"Seattle","showHourly":true,"nothing":1}"""))
+            .AddVibesEngine(o => o.DatabasePath = _db).BuildServiceProvider();
+        var vibes = provider.GetRequiredService<IVibeService>();
+        await vibes.InitializeAsync();
+
+        var result = await vibes.EditAppAsync((await vibes.CreateAppOfflineAsync("A calendar weather view")).App!.Id, "days 3, default location Seattle, show hourly on");
+        Assert.Equal((true, "Days: 14 → 3, Default location: none → Seattle, Show hourly: off → on."), (result.Success, result.Message));
+        var weather = (await vibes.GetAppAsync(result.App!.Id))!.CalendarWeather!;
+        Assert.Equal((3, "Seattle", true, "Calendar Weather"), (weather.Days, weather.DefaultLocation, weather.ShowHourly, weather.Title));
+    }
 }

@@ -329,6 +329,23 @@ public sealed class VibeEngineTests : IDisposable
         Assert.Equal(0, await _vibes.CountRecordsAsync(app));
     }
 
+    [Fact]
+    public async Task Rule_between_two_integer_fields_compares_them_as_numbers()
+    {
+        var built = await BuildAsync("chores");
+        var schema = built.Schema;
+        schema.Fields.Add(new VibeField { Name = "fewest", Label = "Fewest guests", Type = VibeFieldType.Integer });
+        schema.Fields.Add(new VibeField { Name = "most", Label = "Most guests", Type = VibeFieldType.Integer });
+        schema.RecordRules.Add(new VibeRecordRule { Kind = VibeRecordRuleKind.Compare, Field = "most", OtherField = "fewest", Op = VibeFilterOp.GreaterOrEqual });
+        var (app, _) = await _vibes.UpdateAppSchemaAsync(built.Id, schema);
+
+        await AddAsync(app, null, ("title", "Party"), ("fewest", "9"), ("most", "10"));
+        var (ok, validation, _) = await _vibes.CreateRecordAsync(app, new VibeRecord { Values = new() { ["title"] = "Dinner", ["fewest"] = "10", ["most"] = "9" } });
+
+        Assert.False(ok);
+        Assert.Equal("Most guests must be at least Fewest guests.", Assert.Single(validation.Errors).Message);
+    }
+
     private sealed class EchoFetcher : IVibeWebFetcher
     {
         public List<string> Urls { get; } = [];

@@ -1,6 +1,7 @@
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Essentials.Host;
+using Microsoft.Maui.Storage;
 using SydeTor.Vibes.Abstractions;
 using Vibes.App.Components.Pages;
 using Vibes.App.Platforms.Windows.Services;
@@ -65,6 +66,40 @@ public sealed class MauiEssentialsTests : IAsyncDisposable
         var again = _ctx.Render<Settings>();
         again.WaitForAssertion(() => Assert.Equal("vk_test", again.Find("input[placeholder='vk_…']").GetAttribute("value")), Wait);
         Assert.Equal("http://crm.test/api", again.Find("input[placeholder='https://team.crm.example']").GetAttribute("value"));
+    }
+
+    [Fact]
+    public async Task Build_offline_with_crm_data_builds_what_was_described_and_refuses_a_copy_of_the_crms_contacts()
+    {
+        _ctx.Services.ConfigureHttpClientDefaults(http => http.ConfigurePrimaryHttpMessageHandler(() => new Crm()));
+        Preferences.Default.Set("vibes.crm.base_url", "http://crm.test/v1");
+        await SecureStorage.Default.SetAsync("vibes.crm.api_key", "vk_test");
+        await Vibes.InitializeAsync();
+
+        async Task<IRenderedComponent<CreateApp>> BuildAsync(string description)
+        {
+            var cut = _ctx.Render<CreateApp>();
+            await cut.InvokeAsync(() => cut.Find("input[type=checkbox]").Change(true));
+            await cut.InvokeAsync(() => cut.Find("textarea").Input(description));
+            await ClickAsync(cut, "Build offline");
+            return cut;
+        }
+
+        var followUps = await BuildAsync("Follow-up calls with a due date, a note and an outcome");
+        var nav = _ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>();
+        followUps.WaitForAssertion(() => Assert.Contains("/app/", nav.Uri), Wait);
+        var contacts = await BuildAsync("A list of my contacts");
+        contacts.WaitForAssertion(() => Assert.Contains("which your CRM already holds as Contacts", contacts.Markup), Wait);
+        Assert.Single(await Vibes.ListAppsAsync());
+    }
+
+    /// <summary>A CRM whose key reads its one record kind, Contacts.</summary>
+    private sealed class Crm : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+            => Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(request.RequestUri!.AbsolutePath.EndsWith("/me")
+                ? """{"user":"Dana","scopes":["data:read"]}"""
+                : """[{"key":"contacts","name":"Contact","pluralName":"Contacts","fields":[{"key":"email","label":"Email","type":"email"}]}]""") });
     }
 
     [Fact]

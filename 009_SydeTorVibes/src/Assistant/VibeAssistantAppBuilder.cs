@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Chat;
 using SydeTor.Vibes.Abstractions;
@@ -11,7 +12,8 @@ namespace SydeTor.Vibes.Builder;
 /// Builds and edits apps from plain English with the assistant routed for <see cref="FunctionType"/>: creation asks for a
 /// <see cref="VibeAppBlueprint"/> (schema, workflows, agents), checks and normalizes it and saves the app, falling back to the
 /// offline generator when no assistant is set up or its answer is rejected; an edit asks for a list of changes
-/// (<see cref="VibeAppEditBlueprint"/>) and applies those that fit the app.
+/// (<see cref="VibeAppEditBlueprint"/>) and applies those that fit the app, or for an app of a built-in kind for the
+/// settings of its spec that change.
 /// </summary>
 public sealed class VibeAssistantAppBuilder
 {
@@ -110,7 +112,10 @@ public sealed class VibeAssistantAppBuilder
         return offline;
     }
 
-    /// <summary>Asks the assistant for the changes <paramref name="changeRequest"/> means and saves the app with those that apply.</summary>
+    /// <summary>
+    /// Asks the assistant for the changes <paramref name="changeRequest"/> means and saves the app with those that apply; for
+    /// an app of a built-in kind, for the settings of its spec that change, which replace the current ones.
+    /// </summary>
     public async Task<VibeBuildResult> EditAsync(IVibeService engine, string appId, string changeRequest, IReadOnlyList<ChatImageAttachment>? images, CancellationToken ct)
     {
         var app = await engine.GetAppAsync(appId, ct).ConfigureAwait(false);
@@ -119,16 +124,31 @@ public sealed class VibeAssistantAppBuilder
         const string noAssistant = "Changing an app in plain English needs an assistant, and none is set up. You can still change its fields in the form designer.";
         if (_router is null) return new VibeBuildResult { Success = false, App = app, Message = noAssistant };
 
-        VibeAppEditBlueprint? edit;
+        var settings = Settings(app);
+        VibeAppEditBlueprint? edit = null;
+        (object Spec, List<string> Changes)? settingsEdit = null;
         try
         {
-            var prompt =
-                "You change small record-keeping apps. This is the app now:\n" +
-                JsonSerializer.Serialize(Outline(app), VibeAssistantCalls.Json) + "\n" +
-                "Turn the change request into changes to it.\n" +
-                VibeAssistantCalls.JsonContract(EditSchema) +
-                "Change request: " + changeRequest.Trim();
-            edit = await VibeAssistantCalls.AskJsonAsync<VibeAppEditBlueprint>(_router, FunctionType, prompt, images, ct).ConfigureAwait(false);
+            if (settings is not null)
+            {
+                var answer = await VibeAssistantCalls.AskJsonAsync<JsonObject>(_router, FunctionType,
+                    "You change the settings of an app. These are its settings now:\n" +
+                    JsonSerializer.Serialize(settings, VibeAssistantCalls.Json) + "\n" +
+                    "Give the settings the change request changes, with their new values, and leave the others out.\n" +
+                    VibeAssistantCalls.JsonContract(SettingsSchema(settings)) +
+                    "Change request: " + changeRequest.Trim(), images, ct).ConfigureAwait(false);
+                settingsEdit = Merge(settings, answer);
+            }
+            else
+            {
+                var prompt =
+                    "You change small record-keeping apps. This is the app now:\n" +
+                    JsonSerializer.Serialize(Outline(app), VibeAssistantCalls.Json) + "\n" +
+                    "Turn the change request into changes to it.\n" +
+                    VibeAssistantCalls.JsonContract(EditSchema) +
+                    "Change request: " + changeRequest.Trim();
+                edit = await VibeAssistantCalls.AskJsonAsync<VibeAppEditBlueprint>(_router, FunctionType, prompt, images, ct).ConfigureAwait(false);
+            }
         }
         catch (LlmRouteSelectionBlockedException)
         {
@@ -141,6 +161,14 @@ public sealed class VibeAssistantAppBuilder
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             return new VibeBuildResult { Success = false, App = app, Message = "The assistant could not be used: " + ex.Message };
+        }
+
+        if (settingsEdit is var (spec, changes))
+        {
+            if (changes.Count == 0) return new VibeBuildResult { Success = false, App = app, Message = "I couldn't turn that into a change. Try naming the setting to change." };
+            (app.Game, app.Launcher, app.SystemTroubleshooter, app.CalendarWeather) = (spec as VibeGameSpec ?? app.Game, spec as VibeAppLauncherSpec ?? app.Launcher,
+                spec as VibeSystemTroubleshooterSpec ?? app.SystemTroubleshooter, spec as VibeCalendarWeatherSpec ?? app.CalendarWeather);
+            return new VibeBuildResult { Success = true, App = await engine.SaveAppAsync(app, ct).ConfigureAwait(false), Message = string.Join(", ", changes) + "." };
         }
 
         // Applying a field change always writes the reconciled form layout, so the comparison starts from it too.
@@ -357,6 +385,54 @@ public sealed class VibeAssistantAppBuilder
         var value = kind is VibeFormOpKind.AddField or VibeFormOpKind.SetType ? ParseFieldType(change.Value)?.ToString() : change.Value;
         return string.Join(" ", VibeFormCommandApplier.Apply(schema, [new VibeFormOp(kind.Value, field, value)]));
     }
+
+    /// <summary>The settings of an app of a built-in kind (the spec's defaults when it has none yet); null for a record app.</summary>
+    private static object? Settings(VibeAppDefinition app) => app.Kind switch
+    {
+        VibeAppKind.ArcadeGame => app.Game ?? new VibeGameSpec(),
+        VibeAppKind.AppLauncher => app.Launcher ?? new VibeAppLauncherSpec(),
+        VibeAppKind.SystemTroubleshooter => app.SystemTroubleshooter ?? new VibeSystemTroubleshooterSpec(),
+        VibeAppKind.CalendarWeather => app.CalendarWeather ?? new VibeCalendarWeatherSpec(),
+        _ => null,
+    };
+
+    /// <summary>A JSON Schema of the properties of <paramref name="settings"/>, none required, so an answer gives only those it changes.</summary>
+    private static string SettingsSchema(object settings) => new JsonObject
+    {
+        ["type"] = "object",
+        ["properties"] = new JsonObject(VibeAssistantCalls.Json.GetTypeInfo(settings.GetType()).Properties.Select(p => KeyValuePair.Create(p.Name, (JsonNode?)(
+            p.PropertyType == typeof(int) ? new JsonObject { ["type"] = "integer" }
+            : p.PropertyType == typeof(double) ? new JsonObject { ["type"] = "number" }
+            : p.PropertyType == typeof(bool) ? new JsonObject { ["type"] = "boolean" }
+            : p.PropertyType == typeof(List<string>) ? new JsonObject { ["type"] = "array", ["items"] = new JsonObject { ["type"] = "string" } }
+            : new JsonObject { ["type"] = "string" })))),
+    }.ToJsonString();
+
+    /// <summary>
+    /// <paramref name="settings"/> with the properties <paramref name="answer"/> gives over them, and what changed, as
+    /// “Days: 14 → 3”. Throws <see cref="JsonException"/> when a value does not fit its property.
+    /// </summary>
+    private static (object Spec, List<string> Changes) Merge(object settings, JsonObject? answer)
+    {
+        var current = JsonSerializer.SerializeToNode(settings, VibeAssistantCalls.Json)!.AsObject();
+        var merged = (JsonObject)current.DeepClone();
+        foreach (var (name, value) in answer ?? [])
+            if (merged.ContainsKey(name)) merged[name] = value?.DeepClone();
+        var spec = merged.Deserialize(settings.GetType(), VibeAssistantCalls.Json)!;
+        var changes = JsonSerializer.SerializeToNode(spec, VibeAssistantCalls.Json)!.AsObject()
+            .Where(p => !JsonNode.DeepEquals(p.Value, current[p.Key]))
+            .Select(p => $"{Capitalize(string.Concat(p.Key.Select(c => char.IsUpper(c) ? " " + char.ToLowerInvariant(c) : c.ToString())))}: {Shown(current[p.Key])} → {Shown(p.Value)}")
+            .ToList();
+        return (spec, changes);
+    }
+
+    private static string Shown(JsonNode? value) => value switch
+    {
+        null => "none",
+        JsonArray rows => $"{rows.Count} rows",
+        _ when value.GetValueKind() is JsonValueKind.True or JsonValueKind.False => (bool)value ? "on" : "off",
+        _ => value.ToString() is { Length: > 0 } text ? text : "none",
+    };
 
     // ── Shared ───────────────────────────────────────────────────────────────
 

@@ -272,7 +272,7 @@ public class CreateApp : ComponentBase
 
             // Run off the main thread.
             var result = await Task.Run(() => offline
-                ? Vibes.CreateAppOfflineAsync(buildDescription)
+                ? Vibes.CreateAppOfflineAsync(userDescription)
                 : Vibes.CreateAppFromTextAsync(buildDescription, images));
 
             // Both checks are required. A success flag with no App is treated the same as a
