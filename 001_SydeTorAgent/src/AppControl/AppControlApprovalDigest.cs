@@ -119,7 +119,7 @@ public sealed record AppControlApprovalDigest(
             {
                 var shown = OneLine(body, MaxBody);
                 lines.Append("Body: ").Append(shown);
-                if (shown.Length < body.Length)
+                if (shown.Length > MaxBody)
                 {
                     lines.Append(" (showing ").Append(MaxBody).Append(" of ").Append(body.Length)
                         .Append(" characters; the approval covers the whole message)");
