@@ -251,7 +251,7 @@ public sealed class LoopbackJsonEndpoint : IAsyncDisposable
             // here.
             return Json(await _handler(body, ct).ConfigureAwait(false));
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
