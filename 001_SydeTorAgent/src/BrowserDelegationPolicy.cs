@@ -211,7 +211,8 @@ internal static partial class BrowserDelegationPolicy
     private static bool MentionsExternalSocialNetworkingTarget(string text)
     {
         // These domains count on any mention; Zoom and meet.google also need a meeting marker.
-        if (ContainsAny(text, "linkedin", "x.com", "twitter.com", "instagram.com", "facebook.com"))
+        if (ContainsAny(text, "linkedin", "twitter.com", "instagram.com", "facebook.com")
+            || Regex.IsMatch(text ?? string.Empty, @"(?<![A-Za-z0-9_-])x\.com(?![A-Za-z0-9_-])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
             return true;
 
         if (HasAny(text, "zoom"))
