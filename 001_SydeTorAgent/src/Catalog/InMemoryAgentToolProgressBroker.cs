@@ -99,6 +99,7 @@ public sealed class InMemoryAgentToolProgressBroker : IAgentToolProgressBroker
 
         var entry = new Entry(toolName ?? string.Empty, cancellation, silenceBudget);
         _tracked[toolCallId] = entry;
+        entry.RestartSilenceWatchdog();
         return new Registration(this, toolCallId);
     }
 
