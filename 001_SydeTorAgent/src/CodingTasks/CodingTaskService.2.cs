@@ -207,29 +207,38 @@ public sealed class CodingTaskService : ICodingTaskService
                     .ConfigureAwait(false);
                 // The status check comes after "add -A", so untracked files created by the CLI
                 // count as changes too.
-                hasChanges = !string.IsNullOrWhiteSpace(status.StandardOutput);
+                var hasUncommitted = !string.IsNullOrWhiteSpace(status.StandardOutput);
+                // Commits the CLI made itself move HEAD past the base commit and count as changes.
+                var headAfter = await GitAsync(
+                    worktreePath, ["rev-parse", "HEAD"], CancellationToken.None)
+                    .ConfigureAwait(false);
+                hasChanges = hasUncommitted
+                    || (baseCommit.Length > 0 && !string.Equals(headAfter.StandardOutput.Trim(), baseCommit, StringComparison.Ordinal));
 
                 diffStat = string.Empty;
                 if (hasChanges)
                 {
-                    // Inline identity so the commit works with no global git config.
-                    var commit = await GitAsync(
-                        worktreePath,
-                        [
-                            "-c", "user.name=SwarmMarshal Agent",
-                            "-c", "user.email=agent@swarmmarshal.local",
-                            "commit", "-m", request.Title.Trim(),
-                            "-m", "Automated fix attempt by SwarmMarshal agent.",
-                        ],
-                        CancellationToken.None).ConfigureAwait(false);
-                    if (commit.ExitCode != 0)
+                    if (hasUncommitted)
                     {
-                        // Here the worktree and branch are deliberately not cleaned up, so the
-                        // staged changes survive for manual recovery.
-                        return Fail(
-                            $"The CLI made changes but git commit failed: {Tail(Combine(commit), 500)}. " +
-                            $"The worktree at '{worktreePath}' is kept for inspection.",
-                            cli, branchName, transcriptTail, stopwatch: stopwatch);
+                        // Inline identity so the commit works with no global git config.
+                        var commit = await GitAsync(
+                            worktreePath,
+                            [
+                                "-c", "user.name=SwarmMarshal Agent",
+                                "-c", "user.email=agent@swarmmarshal.local",
+                                "commit", "-m", request.Title.Trim(),
+                                "-m", "Automated fix attempt by SwarmMarshal agent.",
+                            ],
+                            CancellationToken.None).ConfigureAwait(false);
+                        if (commit.ExitCode != 0)
+                        {
+                            // Here the worktree and branch are deliberately not cleaned up, so the
+                            // staged changes survive for manual recovery.
+                            return Fail(
+                                $"The CLI made changes but git commit failed: {Tail(Combine(commit), 500)}. " +
+                                $"The worktree at '{worktreePath}' is kept for inspection.",
+                                cli, branchName, transcriptTail, stopwatch: stopwatch);
+                        }
                     }
 
                     // Post-commit diff = base → HEAD, the truth of what the branch contains.
@@ -248,7 +257,7 @@ public sealed class CodingTaskService : ICodingTaskService
                 // Precedence: timeout beats a non-zero exit, which beats "no changes". Success
                 // means a clean exit that produced a commit.
                 var errorMessage = cliResult.TimedOut
-                    ? $"The '{cli}' CLI hit the {options.TimeoutMinutes}-minute timeout and its process " +
+                    ? $"The '{cli}' CLI hit the {Math.Max(1, options.TimeoutMinutes)}-minute timeout and its process " +
                       $"tree was killed." + (hasChanges
                           ? " Partial changes were committed on the branch for inspection."
                           : string.Empty)
