@@ -188,28 +188,35 @@ public sealed class CodingTaskService(
                 // the preceding "add -A", new untracked files also show up here, and any non-blank
                 // output counts as a change.
                 var status = await GitAsync(worktreePath, ["status", "--porcelain"], CancellationToken.None).ConfigureAwait(false);
-                var hasChanges = !string.IsNullOrWhiteSpace(status.StandardOutput);
+                var hasUncommitted = !string.IsNullOrWhiteSpace(status.StandardOutput);
+                // Commits the CLI made itself also count as changes.
+                var headCommit = (await GitAsync(worktreePath, ["rev-parse", "HEAD"], CancellationToken.None).ConfigureAwait(false)).StandardOutput.Trim();
+                var hasChanges = hasUncommitted
+                    || (baseCommit.Length > 0 && headCommit.Length > 0 && headCommit != baseCommit);
                 var diffStat = string.Empty;
                 if (hasChanges)
                 {
-                    // 5. Commit the fix on the branch so the inspection repo isn't
-                    //    left dirty. ("-c user.email=…" keeps the commit working on
-                    //    machines with no global git identity.)
-                    var commit = await GitAsync(worktreePath,
-                    [
-                        "-c", "user.name=Lanverel Agent",
-                        "-c", "user.email=agent@lanverel.local",
-                        "commit", "-m", request.Title.Trim(),
-                        "-m", "Automated fix attempt by Lanverel agent.",
-                    ], CancellationToken.None).ConfigureAwait(false);
-                    // This returns without cleanup, so the worktree and the staged changes stay on
-                    // disk. WorktreePath is not set on this result; the path appears only in the
-                    // error text.
-                    if (commit.ExitCode != 0)
-                        return Fail(
-                            $"The CLI made changes but git commit failed: {Tail(Combine(commit), 500)}. "
-                            + $"The worktree at '{worktreePath}' is kept for inspection.",
-                            cli, branch, transcriptTail);
+                    if (hasUncommitted)
+                    {
+                        // 5. Commit the fix on the branch so the inspection repo isn't
+                        //    left dirty. ("-c user.email=…" keeps the commit working on
+                        //    machines with no global git identity.)
+                        var commit = await GitAsync(worktreePath,
+                        [
+                            "-c", "user.name=Lanverel Agent",
+                            "-c", "user.email=agent@lanverel.local",
+                            "commit", "-m", request.Title.Trim(),
+                            "-m", "Automated fix attempt by Lanverel agent.",
+                        ], CancellationToken.None).ConfigureAwait(false);
+                        // This returns without cleanup, so the worktree and the staged changes stay on
+                        // disk. WorktreePath is not set on this result; the path appears only in the
+                        // error text.
+                        if (commit.ExitCode != 0)
+                            return Fail(
+                                $"The CLI made changes but git commit failed: {Tail(Combine(commit), 500)}. "
+                                + $"The worktree at '{worktreePath}' is kept for inspection.",
+                                cli, branch, transcriptTail);
+                    }
 
                     // baseCommit was read before the CLI ran, so this range also covers any
                     // commits the CLI made itself, not only the one made above.
@@ -234,7 +241,7 @@ public sealed class CodingTaskService(
                 }
                 else if (run.TimedOut)
                 {
-                    error = $"The '{cli}' CLI was silent for {options.TimeoutMinutes} minutes and its process "
+                    error = $"The '{cli}' CLI was silent for {timeout.TotalMinutes} minutes and its process "
                             + $"tree was killed." + (hasChanges ? " Partial changes were committed on the branch for inspection." : string.Empty);
                 }
                 else if (run.ExitCode != 0)
