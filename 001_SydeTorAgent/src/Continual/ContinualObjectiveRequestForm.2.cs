@@ -25,7 +25,7 @@ public static partial class ContinualObjectiveRequestForm
         if (string.IsNullOrWhiteSpace(objectiveText)) return false;
         var rest = objectiveText.Trim();
         for (var i = 0; i < MaxLeadIns && TrySkipLeadIn(ref rest); i++) { }
-        // Splits at sentence ends followed by a letter, at semicolons and newlines, at ", and", ",
+        // Splits at sentence ends followed by whitespace and a letter, at semicolons and newlines, at ", and", ",
         // but", "then" and "and then", and at " and " or " but " before please, kindly or
         // can/could/would/will/shall you/we. Empty pieces are dropped, and if none remain the
         // result is false.
@@ -82,7 +82,8 @@ public static partial class ContinualObjectiveRequestForm
 
             // Otherwise every coordinated part must be a question on its own, e.g. "what is A and
             // why B".
-            return coordinatedClauses.All(IsSingleInformationClause);
+            return coordinatedClauses.All(part => IsSingleInformationClause(
+                rest.EndsWith('?') && !part.TrimEnd().EndsWith('?') ? part.TrimEnd() + '?' : part));
         }
         // A match at the start is enough, with or without a '?'.
         if (InformationClause().IsMatch(rest)) return true;
@@ -170,7 +171,7 @@ public static partial class ContinualObjectiveRequestForm
     [GeneratedRegex(@"^(?:can|can['’]t|could|couldn['’]t|would|wouldn['’]t|will|won['’]t|shall)\s+(?:you|we)\b(?!\s+(?:please\s+)?(?:tell|explain|describe|summari[sz]e)\b)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex PoliteCommand();
 
-    [GeneratedRegex(@"(?<=[.!?])\s*(?=\p{L})|;\s*|[\r\n]+|,\s*(?:and|but)\s+|(?:,?\s+)(?:and\s+then|then)\s+|\s+(?:and|but)\s+(?=(?:please|kindly|(?:can|could|would|will|shall)\s+(?:you|we))\b)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"(?<=[.!?])\s+(?=\p{L})|;\s*|[\r\n]+|,\s*(?:and|but)\s+|(?:,?\s+)(?:and\s+then|then)\s+|\s+(?:and|but)\s+(?=(?:please|kindly|(?:can|could|would|will|shall)\s+(?:you|we))\b)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex IndependentClauses();
 
     [GeneratedRegex(@"\s+(?:and|but)\s+|,\s*|\s+[—–]\s*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
