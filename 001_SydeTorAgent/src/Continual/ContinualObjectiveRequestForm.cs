@@ -88,7 +88,8 @@ public static partial class ContinualObjectiveRequestForm
                 IsCoordinatedQuestionWithNominalList(parts, current.EndsWith('?'))) return true;
             // Otherwise every piece must be an information clause on its own, so "Explain the plan
             // and send it" fails on "send it".
-            return parts.All(IsSingleInformationClause);
+            return parts.All(part => IsSingleInformationClause(
+                current.EndsWith('?') && !part.TrimEnd().EndsWith('?') ? part.TrimEnd() + '?' : part));
         }
         // A single clause passes when it opens with a question word, an explain-style verb or a
         // polite request to tell, explain or show.
@@ -197,11 +198,11 @@ public static partial class ContinualObjectiveRequestForm
     [GeneratedRegex(@"^(?:(?:is|are|was|were|do|does|did|has|have|had|could|should|would|must)(?:n['’]t)?|am|can|can['’]t|will|won['’]t|may|might|shall)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex AuxiliaryQuestion();
     [GeneratedRegex(@"^(?:can|can['’]t|could|couldn['’]t|would|wouldn['’]t|will|won['’]t|shall)\s+(?:you|we)\b(?!\s+(?:please\s+)?(?:tell|explain|describe|summari[sz]e|list|identify|outline|review|compare|show)\b)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex PoliteCommand();
     /// <summary>
-    /// Splits between independent clauses at these points: after '.', '!' or '?' when a letter
-    /// follows, at semicolons and line breaks, at ", and" or ", but", at "then" or "and then", and
-    /// at a bare "and" or "but" that introduces a new request such as "and could you".
+    /// Splits between independent clauses at these points: after '.', '!' or '?' when whitespace
+    /// and a letter follow, at semicolons and line breaks, at ", and" or ", but", at "then" or
+    /// "and then", and at a bare "and" or "but" that introduces a new request such as "and could you".
     /// </summary>
-    [GeneratedRegex(@"(?<=[.!?])\s*(?=\p{L})|;\s*|[\r\n]+|,\s*(?:and|but)\s+|(?:,?\s+)(?:and\s+then|then)\s+|\s+(?:and|but)\s+(?=(?:please|kindly|(?:can|could|would|will|shall)\s+(?:you|we))\b)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex IndependentClauses();
+    [GeneratedRegex(@"(?<=[.!?])\s+(?=\p{L})|;\s*|[\r\n]+|,\s*(?:and|but)\s+|(?:,?\s+)(?:and\s+then|then)\s+|\s+(?:and|but)\s+(?=(?:please|kindly|(?:can|could|would|will|shall)\s+(?:you|we))\b)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex IndependentClauses();
     [GeneratedRegex(@"\s+(?:and|but)\s+|,\s*|\s+[—–]\s*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex CoordinatedClauses();
     [GeneratedRegex(@"^(?:what|why|how|when|where|who|whom|whose|which|is|are|was|were|do|does|did|has|have|had|could|should|would|must|am|can|will|may|might|shall)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex QuestionOpening();
     [GeneratedRegex(@"^\p{L}+\??$", RegexOptions.CultureInvariant)] private static partial Regex SingleQuestionTerm();
