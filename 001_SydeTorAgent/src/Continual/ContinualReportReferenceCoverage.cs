@@ -57,7 +57,8 @@ public static partial class ContinualReportReferenceCoverage
             {
                 // If a label kind is not required, or is required more than once, the whole result
                 // is null.
-                var expected = required.SingleOrDefault(r => r.Kind == label.Kind);
+                var candidates = required.Where(r => r.Kind == label.Kind).Take(2).ToArray();
+                var expected = candidates.Length == 1 ? candidates[0] : null;
                 if (expected is null)
                 {
                     return null;
