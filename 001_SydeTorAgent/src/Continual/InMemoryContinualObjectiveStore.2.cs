@@ -37,10 +37,10 @@ public sealed class InMemoryContinualObjectiveStore : IContinualObjectiveStore
                 // entry always has a row.
                 var existing = _rows[existingId];
                 // Rejoining requires the same conversation and executor; the comparison uses the
-                // stored trimmed values against untrimmed input, so surrounding whitespace in the
-                // second request causes a rejection.
-                if (!string.Equals(existing.ConversationId, start.ConversationId, StringComparison.Ordinal) ||
-                    !string.Equals(existing.ExecutorKey, start.ExecutorKey, StringComparison.Ordinal))
+                // stored trimmed values against trimmed input, so surrounding whitespace in the
+                // second request is ignored.
+                if (!string.Equals(existing.ConversationId, start.ConversationId.Trim(), StringComparison.Ordinal) ||
+                    !string.Equals(existing.ExecutorKey, start.ExecutorKey.Trim(), StringComparison.Ordinal))
                     throw new InvalidOperationException(
                         $"Continual objective idempotency key '{start.IdempotencyKey}' was reused for another conversation or executor.");
                 return Task.FromResult(existing);
