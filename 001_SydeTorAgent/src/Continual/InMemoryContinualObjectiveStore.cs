@@ -61,8 +61,8 @@ public sealed class InMemoryContinualObjectiveStore(System.TimeProvider? timePro
             if (_identity.TryGetValue(identity, out Guid existingId))
             {
                 ContinualObjectiveSnapshot row = _rows[existingId];
-                if (!string.Equals(row.ConversationId, start.ConversationId, StringComparison.Ordinal) ||
-                    !string.Equals(row.ExecutorKey, start.ExecutorKey, StringComparison.Ordinal))
+                if (!string.Equals(row.ConversationId, start.ConversationId.Trim(), StringComparison.Ordinal) ||
+                    !string.Equals(row.ExecutorKey, start.ExecutorKey.Trim(), StringComparison.Ordinal))
                 {
                     throw new InvalidOperationException(
                         $"Continual objective idempotency key '{start.IdempotencyKey}' was reused for another conversation or executor.");
