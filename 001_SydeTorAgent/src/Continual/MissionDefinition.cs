@@ -69,7 +69,7 @@ public sealed record MissionDefinition
                 || !Uri.TryCreate(inspection.InspectUrl, UriKind.Absolute, out var uri)
                 || uri.Scheme is not ("http" or "https")
                 || uri.UserInfo.Length != 0 || uri.Fragment.Length != 0
-                || JsonNode.Parse(inspection.DispatchInputJson) is not JsonObject)
+                || !IsJsonObject(inspection.DispatchInputJson))
             {
                 throw new ArgumentException(
                     "Outcome inspection requires an exact external tool input, read endpoint and expected content digest.");
@@ -133,6 +133,18 @@ public sealed record MissionDefinition
             {
                 throw new ArgumentException("Evidence input selectors must be valid JSON.", ex);
             }
+        }
+    }
+
+    private static bool IsJsonObject(string json)
+    {
+        try
+        {
+            return JsonNode.Parse(json) is JsonObject;
+        }
+        catch (JsonException)
+        {
+            return false;
         }
     }
 }
