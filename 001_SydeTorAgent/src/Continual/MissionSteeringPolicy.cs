@@ -110,7 +110,7 @@ public static class MissionSteeringPolicy
             };
         }
         // Sequence is 1-based. PriorAuthorityRevision is taken before this request's exclusions.
-        var receipt = new MissionSteeringReceipt(request.AuthorId, request.IdempotencyKey, requestDigest, mission.ConstraintVersion, current.SteeringHistory.Count + 1L, now, request.Message, changed, restriction?.AllowedSourceAccountIds is not null)
+        var receipt = new MissionSteeringReceipt(request.AuthorId, request.IdempotencyKey, requestDigest, mission.ConstraintVersion, current.SteeringHistory.Count + 1L, now, request.Message, changed, restriction?.AllowedSourceAccountIds is not null || restriction?.ResourceExclusions.Count > 0)
         {
             Kind = request.Kind,
             PriorReceiptSequence = current.LastEventSequence,
