@@ -89,7 +89,7 @@ public static class MissionVerification
         if (receipt.IsError) return Fail(CriterionOutcome.Fail, "The executed observation failed; repair the reported error and rerun this check.", receipt);
         if (receipt.ArtifactEvidenceError is not null)
             return Fail(CriterionOutcome.Inconclusive, "The latest observation could not be preserved or independently captured; inspect and reverify it.", receipt);
-        if (req.MustBeReadOnly && receipt.SideEffect != ToolSideEffect.ReadOnly ||
+        if (req.MustBeReadOnly && receipt.SideEffect != ContinualSideEffectClass.ReadOnly ||
             string.IsNullOrWhiteSpace(receipt.Result) || req.ResultContains is not null && !receipt.Result.Contains(req.ResultContains, StringComparison.Ordinal))
             return Fail(CriterionOutcome.Fail, "The latest observation does not satisfy the assigned selector.", receipt);
 
