@@ -70,7 +70,7 @@ internal sealed class DemandControlIntentClassificationTransport
                     cancellationToken)
                 .ConfigureAwait(true)
             : await (promptMessage is null
-                    ? transport(request with { Role = AgentLlmRequestRoles.ClassificationCall, Payload = promptMessage?.Content?.FlattenForTransport() }, cancellationToken)
+                    ? transport(request with { Role = AgentLlmRequestRoles.ClassificationCall }, cancellationToken)
                     : EscalatePayloadJsonCallAsync(
                         request with { Role = AgentLlmRequestRoles.ClassificationCall },
                         promptMessage,
@@ -102,7 +102,7 @@ internal sealed class DemandControlIntentClassificationTransport
             rendered = await _state.LlmHost.RenderPromptAsync(
                     new LlmPromptRenderRequest(
                         promptMessage,
-                        promptBudget ?? TimeSpan.FromSeconds(DemandControlRequestPolicy.HardFloorTokensFor(request) * LlmPromptRenderTimeoutPolicy.DefaultMillisecondsPerToken),
+                        promptBudget ?? TimeSpan.FromMilliseconds(DemandControlRequestPolicy.HardFloorTokensFor(request) * LlmPromptRenderTimeoutPolicy.DefaultMillisecondsPerToken),
                         promptDecision?.PromptSystemBlocks ?? Array.Empty<string>(),
                         promptDecision?.PromptSectionBlocks ?? Array.Empty<AgentLlmPromptSectionBlock>(),
                         promptDecision is null ? null : () => _promptTokenBudget(promptDecision.Request, promptDecision),
