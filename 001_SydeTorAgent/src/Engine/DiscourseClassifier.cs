@@ -87,6 +87,7 @@ public static partial class DiscourseClassifier
         // The guard means FirstSentence returns null only for null or whitespace-only input. Any
         // other input gives a string.
         if (string.IsNullOrWhiteSpace(message)) return null;
+        message = message.TrimStart();
         var input = message.AsSpan();
         // The pattern can match the empty string and is anchored with ^, so Match always succeeds
         // at index 0. For "Can you tell me? Is it up?" it matches "Can you tell me?" (16 chars).
@@ -96,8 +97,8 @@ public static partial class DiscourseClassifier
         // Index is always 0 here, so end equals the match length. The slice below runs from the
         // start of the message up to and including the sentence-ender.
         var end = match.Index + length;
-        // A zero-length match happens when the message opens with a newline; the whole message
-        // is returned then.
+        // Leading whitespace, including newlines, is trimmed first, so a zero-length match does not
+        // occur; the whole message would be returned then.
         return length == 0 ? input.ToString() : input[match.Index..end].Trim().ToString();
     }
 
