@@ -125,13 +125,14 @@ public static class AgentLibraryExecutionPolicy
     }
     /// <summary>
     /// Maps a permitted URL back to the configured source whose home URL has the same authority,
-    /// ignoring case; returns null for disallowed URLs or when no source matches.
+    /// ignoring case; returns null for disallowed URLs or when no single source matches.
     /// </summary>
     public static AgentLibrarySourceBinding? SourceForUrl(AgentLibraryInstallation installation, string url)
     {
         if (!AllowsUrl(installation, url)) return null;
-        return installation.Sources.SingleOrDefault(s =>
-            string.Equals(new Uri(s.HomeUrl).Authority, new Uri(url).Authority, StringComparison.OrdinalIgnoreCase));
+        var matches = installation.Sources.Where(s =>
+            string.Equals(new Uri(s.HomeUrl).Authority, new Uri(url).Authority, StringComparison.OrdinalIgnoreCase)).Take(2).ToList();
+        return matches.Count == 1 ? matches[0] : null;
     }
     /// <summary>
     /// Both sides are trimmed and compared ignoring case; a blank expected value or an empty
