@@ -81,12 +81,11 @@ public static class TalaTaskMemoryBuilder
             return false;
         }
 
-        // One tool outside TrivialReadOnlyTools is enough, and so are any two successful calls,
-        // even two read-only ones. So ["chats.list"] is skipped, ["chats.list", "chats.read"] is
-        // recorded, and ["calendar.create-event"] is recorded.
+        // At least one tool outside TrivialReadOnlyTools is required, however many read-only
+        // calls succeeded. So ["chats.list"] and ["chats.list", "chats.read"] are skipped, and
+        // ["calendar.create-event"] is recorded.
         return successfulToolNames.Any(t =>
-            !string.IsNullOrWhiteSpace(t) && !TrivialReadOnlyTools.Contains(t))
-            || successfulToolNames.Count >= 2;
+            !string.IsNullOrWhiteSpace(t) && !TrivialReadOnlyTools.Contains(t));
     }
 
     /// <summary>
