@@ -57,7 +57,7 @@ public sealed class FileSocialProspectingJournal:ISocialProspectingJournal,IAsyn
     /// </summary>
     public async Task<bool> ReserveDispatchAsync(Guid id,CancellationToken ct){var entry=Entries.Single(e=>e.Id==id);var now=_clock.GetUtcNow();if(!_plan.FollowEnabled||entry.State!=SocialFollowState.Candidate||entry.Evidence.ObservedAt<now.AddDays(-7)||Entries.Count(e=>e.State==SocialFollowState.Following)>=_plan.MaxFollows||_state.Entries.Count(e=>e.DispatchedAt?.UtcDateTime.Date==now.UtcDateTime.Date)>=3)return false;entry.State=SocialFollowState.Dispatching;entry.DispatchedAt=now;entry.Detail="Follow reserved before browser dispatch.";_state.Events.Add(new(id,entry.State,entry.Detail,now));await SaveAsync(ct);return true;}
     public async Task RecordOutcomeAsync(Guid id,SocialFollowOutcome outcome,CancellationToken ct){var e=Entries.Single(x=>x.Id==id);e.State=outcome.State;e.Detail=outcome.Detail;_state.Events.Add(new(id,outcome.State,outcome.Detail,_clock.GetUtcNow()));await SaveAsync(ct);}
-    public Guid OperationIdFor(string targetId)=>Entries.Single(e=>e.Evidence.Person.Id==targetId).Id;
+    public Guid OperationIdFor(string targetId)=>_state.Entries.Single(e=>e.Evidence.Person.Id.Equals(targetId,StringComparison.OrdinalIgnoreCase)).Id;
     public async Task<bool> BindCrmDestinationAsync(string destination,CancellationToken ct)
     {if(_state.CrmDestinations.TryGetValue(_assignmentId,out var saved))return saved==destination;_state.CrmDestinations.Add(_assignmentId,destination);await SaveAsync(ct);return true;}
     /// <summary>
