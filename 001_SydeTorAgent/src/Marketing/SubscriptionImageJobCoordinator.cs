@@ -73,7 +73,8 @@ public sealed class SubscriptionImageJobCoordinator
             if (previous.State != "Completed") throw Held();
             var original = await lease.ReadOriginalAsync(previous, ct).ConfigureAwait(false);
             RequireImage(original, policy.MaximumOriginalBytes);
-            if (original.Sha256 != previous.ImageSha256 || original.Width != previous.Width ||
+            if (!string.Equals(original.Sha256, previous.ImageSha256, StringComparison.OrdinalIgnoreCase) ||
+                original.Width != previous.Width ||
                 original.Height != previous.Height || original.Bytes.Length != previous.Bytes)
                 throw new InvalidDataException("The saved original no longer matches its receipt.");
             await Guard(ct).ConfigureAwait(false);
