@@ -701,7 +701,7 @@ public static partial class ColdOutreachPolicies
         }
 
         var bodyWithoutFooter = StripTrailingOptOutLine(normalizedBody);
-        var wordCount = WordRegex().Matches(MergeTokenRegex().Replace(normalizedBody, "word")).Count;
+        var wordCount = WordRegex().Matches(MergeTokenRegex().Replace(bodyWithoutFooter, "word")).Count;
         if (wordCount > hardMaxWords)
         {
             blockingIssues.Add($"Message is {wordCount} words (hard maximum is {hardMaxWords} words). Shorten the message before sending.");
