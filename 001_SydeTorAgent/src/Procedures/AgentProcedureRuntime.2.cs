@@ -282,7 +282,7 @@ public sealed class AgentProcedureRuntime
     {
         ct.ThrowIfCancellationRequested();
         _receipts.Add(receipt);
-        if (receipt.InvocationId is not null) _pendingDispatches.Remove(receipt.InvocationId);
+        _pendingDispatches.Remove(receipt.InvocationId!);
         if (ProtectsEffects && receipt is { IsError: false, WasDispatched: true, MayHaveSideEffects: true })
             _hasEffectCheckpoint = true;
         // OutcomeUncertain null counts as uncertain. Only an explicit false lets a dispatched,
