@@ -308,7 +308,20 @@ public static class CrystalJcsCanonicalizer
                 sb.Append("false");
                 break;
             case JsonValueKind.String:
-                WriteString(sb, val.GetValue<string>());
+                if (val.TryGetValue(out string? str))
+                {
+                    WriteString(sb, str);
+                }
+                else
+                {
+                    // Values such as dates, Guids or chars report String but are stored as other
+                    // CLR types, so their JSON text is parsed back to obtain the string.
+                    using (JsonDocument retainString = JsonDocument.Parse(
+                        val.ToJsonString(), new JsonDocumentOptions { AllowTrailingCommas = false }))
+                    {
+                        WriteElement(sb, retainString.RootElement);
+                    }
+                }
                 break;
             case JsonValueKind.Number:
                 WriteNumberValue(sb, val);
