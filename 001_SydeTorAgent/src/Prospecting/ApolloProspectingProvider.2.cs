@@ -127,7 +127,7 @@ public sealed class ApolloProspectingProvider(HttpClient client) : ProspectProvi
     {
         string? id = Text(value, "id"); string? first = Text(value, "first_name"), last = Text(value, "last_name"); string? name = Text(value, "name") ?? string.Join(" ", new[] { first, last }.Where(x => !string.IsNullOrEmpty(x)));
         if (string.IsNullOrEmpty(id) && string.IsNullOrEmpty(name)) return null;
-        string? company = Text(value, "organization", "primary_domain"); if (company != null) try { company = NormalizeDomain(company); } catch (ArgumentException) { return null; }
+        string? company = Text(value, "organization", "primary_domain") ?? searchedDomain; if (company != null) try { company = NormalizeDomain(company); } catch (ArgumentException) { return null; }
         string? email = SafeEmail(Text(value, "email")); string? title = Text(value, "title");
         return new ProspectPerson { ProviderId = Metadata.Id, ProviderRecordId = id, Name = name, FirstName = first, LastName = last, CompanyDomain = company, Title = title, Email = email, EmailStatus = Text(value, "email_status"), LinkedInUrl = Text(value, "linkedin_url"), Assertions = Assertions(source ?? Root + "people/match", id ?? name + "@" + company, ("Name", name), ("Title", title), ("Email", email), ("CompanyDomain", company)), MetadataJson = RecordMetadata(value) };
     }
