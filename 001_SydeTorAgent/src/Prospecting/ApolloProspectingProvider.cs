@@ -211,9 +211,10 @@ public sealed class ApolloProspectingProvider : ProspectProviderHttp, ICompanyDi
         var name = Text(value, "name") ?? string.Join(" ", new[] { first, last }.Where(x => !string.IsNullOrEmpty(x)));
         if (string.IsNullOrEmpty(id) && string.IsNullOrEmpty(name)) return null;
         var companyDomain = Text(value, "organization", "primary_domain");
-        // A domain that NormalizeDomain rejects drops the person, while a missing domain leaves
-        // CompanyDomain null.
+        // A domain that NormalizeDomain rejects drops the person, while a missing domain takes the
+        // searched domain, or stays null when there is none.
         if (companyDomain is not null) try { companyDomain = NormalizeDomain(companyDomain); } catch (ArgumentException) { return null; }
+        if (searchedDomain is not null) { if (companyDomain is null) companyDomain = searchedDomain; else if (!MatchesDomain(companyDomain, searchedDomain)) return null; }
         var email = SafeEmail(Text(value, "email")); var title = Text(value, "title");
         return new()
         {
