@@ -77,7 +77,7 @@ public sealed class BuiltWithProspectingProvider(HttpClient client) : ProspectPr
             });
         }
         var nextOffset = Text(root.Value, "NextOffset");
-        return new(companies.Take(search.Limit).ToArray(), nextOffset == "END" ? null : nextOffset);
+        return new(companies.ToArray(), nextOffset == "END" ? null : nextOffset);
     }
 
     public async Task<IReadOnlyList<ProspectTechnology>> GetTechnologiesAsync(
