@@ -72,7 +72,7 @@ public static class ProspectQualificationPolicy
         }
         foreach (var text in spec.Keywords.Concat(spec.Signals).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            var suggestion = proposed?.SingleOrDefault(x => x.Criterion == text);
+            var suggestion = proposed?.FirstOrDefault(x => x.Criterion == text);
             var valid = suggestion is null ? null : company.Assertions.FirstOrDefault(x => Valid(x, now) && x.SourceReference == suggestion.SourceReference && !string.IsNullOrWhiteSpace(suggestion.Quote) && x.Value.Contains(suggestion.Quote, StringComparison.Ordinal));
             if (valid is not null && suggestion!.Status is "Match" or "Mismatch" &&
                 suggestion.Score is >= 0 and <= 100)
