@@ -44,7 +44,7 @@ public sealed class AgentLaneHealthTracker
         if (!_unavailable.TryGetValue(key, out var entry)) return false;
         if (entry.Until <= _time.GetUtcNow())
         {
-            _unavailable.TryRemove(key, out _);
+            _unavailable.TryRemove(KeyValuePair.Create(key, entry));
             return false;
         }
         // 90 seconds left gives 1.5 minutes, rounded up to 2; Max keeps the figure at least 1.
