@@ -125,8 +125,8 @@ public sealed class AgentTurnRunner : IAgentTurnRunner
                                       || !string.IsNullOrWhiteSpace(request.ModelOverride));
         var effectiveProfile = resolved.Snapshot with
         {
-            Provider = request.ProviderOverride ?? resolved.Snapshot.Provider,
-            Model = request.ModelOverride ?? resolved.Snapshot.Model,
+            Provider = string.IsNullOrWhiteSpace(request.ProviderOverride) ? resolved.Snapshot.Provider : request.ProviderOverride,
+            Model = string.IsNullOrWhiteSpace(request.ModelOverride) ? resolved.Snapshot.Model : request.ModelOverride,
             RouteProvenance = routeBothOverridden
                 ? SydeTor.Abstractions.LlmRouting.LlmOverrideProvenance.UserRequestBoth
                 : routeOnlyOverridden
