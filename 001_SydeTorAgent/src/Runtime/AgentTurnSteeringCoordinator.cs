@@ -16,9 +16,6 @@ public sealed class AgentTurnSteeringCoordinator : IAgentTurnSteeringCoordinator
         AgentThreadItemKind.SteeringDeliveryChanged
     };
 
-    private static readonly IReadOnlySet<AgentThreadItemKind> AcceptedKind =
-        new HashSet<AgentThreadItemKind> { AgentThreadItemKind.SteeringAccepted };
-
     private readonly IAgentThreadEventStore _threadEvents;
     private readonly IMissionSteeringAuthority? _missionAuthority;
     private readonly ConcurrentDictionary<string, ActiveTurn> _active;
@@ -60,6 +57,13 @@ public sealed class AgentTurnSteeringCoordinator : IAgentTurnSteeringCoordinator
         string conversationId,
         Guid durableTurnId,
         string streamTurnId)
+        => Register(conversationId, durableTurnId, streamTurnId, holdGate: false);
+
+    private ActiveTurn Register(
+        string conversationId,
+        Guid durableTurnId,
+        string streamTurnId,
+        bool holdGate)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(conversationId);
         ArgumentException.ThrowIfNullOrWhiteSpace(streamTurnId);
@@ -67,6 +71,7 @@ public sealed class AgentTurnSteeringCoordinator : IAgentTurnSteeringCoordinator
             throw new ArgumentException("A durable turn id is required.", nameof(durableTurnId));
 
         var state = new ActiveTurn(conversationId.Trim(), durableTurnId, streamTurnId.Trim());
+        if (holdGate) state.Gate.Wait();
         if (!_turns.TryAdd(state.Key, state))
             throw new InvalidOperationException($"Turn '{state.StreamTurnId}' is already registered for steering.");
         // A newer turn replaces the previous one as the conversation's active turn. Only a
@@ -97,17 +102,17 @@ public sealed class AgentTurnSteeringCoordinator : IAgentTurnSteeringCoordinator
         AgentTurnSteeringRegistration registration,
         CancellationToken ct = default)
     {
-        // Register runs before the gate is taken, so the turn is already visible to SteerAsync;
-        // SteerAsync then waits on the gate until recovery has finished and Registration is set.
-        var state = (ActiveTurn)Register(
+        // Register takes the gate before the turn becomes visible to SteerAsync, so SteerAsync
+        // waits on the gate until recovery has finished and Registration is set.
+        var state = Register(
             registration.ConversationId,
             registration.DurableTurnId,
-            registration.StreamTurnId);
-        var entered = false;
+            registration.StreamTurnId,
+            holdGate: true);
+        var entered = true;
         try
         {
-            await state.Gate.WaitAsync(ct).ConfigureAwait(false);
-            entered = true;
+            ct.ThrowIfCancellationRequested();
             state.Registration = registration;
 
             var accepted = new Dictionary<string, TurnSteeringAccepted>(StringComparer.Ordinal);
@@ -246,27 +251,38 @@ public sealed class AgentTurnSteeringCoordinator : IAgentTurnSteeringCoordinator
             var id = SteeringId(request);
             // A receipt may exist only in the event store, for example after a restart or from a
             // registration that skipped it, so the store is searched before treating the key as
-            // new; a match is replayed into this turn's queue.
+            // new; a match not yet applied is replayed into this turn's queue.
             if (!state.Accepted.ContainsKey(id))
             {
                 var cursor = AgentThreadCursor.Start;
+                TurnSteeringAccepted? found = null;
+                var wasApplied = false;
                 for (;;)
                 {
                     var page = await _threadEvents.ReadItemsByKindAsync(
                         state.ConversationId,
                         cursor,
-                        AcceptedKind,
+                        RecoveryKinds,
                         1000,
                         ct).ConfigureAwait(false);
-                    if (page.Items.Select(i => i.Event).OfType<TurnSteeringAccepted>()
-                        .FirstOrDefault(a => a.SteeringId == id) is { } durable)
+                    foreach (var item in page.Items)
                     {
-                        state.Remember(durable);
-                        state.Enqueue(new AgentTurnSteeringUpdate(durable.SteeringId, durable.Message));
-                        break;
+                        if (item.Event is TurnSteeringAccepted a && a.SteeringId == id)
+                            found ??= a;
+                        if (item.Event is TurnSteeringApplied done && done.SteeringId == id)
+                            wasApplied = true;
+                        if (item.Event is TurnSteeringDeliveryChanged change &&
+                            change.SteeringId == id && change.Status == "Applied")
+                            wasApplied = true;
                     }
                     if (!page.HasMore) break;
                     cursor = page.NextCursor;
+                }
+                if (found is { } durable)
+                {
+                    state.Remember(durable);
+                    if (!wasApplied)
+                        state.Enqueue(new AgentTurnSteeringUpdate(durable.SteeringId, durable.Message));
                 }
             }
             if (state.Accepted.TryGetValue(id, out var previous))
