@@ -47,10 +47,10 @@ public sealed partial record ExplicitSteeringIntent(
     private static partial Regex PersonalOnlyRegex();
 
     // Without an action verb this wording can either be a destination or a casual remark.
-    [GeneratedRegex(@"\b(?:make\s+(?:it|the\s+reminder)|move\b[^.!?]{0,80}|reschedule\b[^.!?]{0,80}|remind\s+me\b[^.!?]{0,80})\s+(?:to\s+)?tomorrow\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b(?:make\s+the\s+reminder|move\b[^.!?]{0,80}|reschedule\b[^.!?]{0,80}|remind\s+me\b[^.!?]{0,80})\s+(?:to\s+)?tomorrow\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex MoveTomorrowRegex();
 
     // Inside a personal-only correction, this can refer only to the active reminder.
-    [GeneratedRegex(@"\band\s+(?:make\s+it\s+)?tomorrow\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b(?:and\s+(?:make\s+it\s+)?|make\s+it\s+(?:to\s+)?)tomorrow\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex MakeItTomorrowRegex();
 }
