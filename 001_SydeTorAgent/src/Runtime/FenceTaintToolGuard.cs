@@ -606,13 +606,19 @@ public sealed class FenceTaintToolGuard : IToolInvocationGuard
         var index = 0;
         while ((index = text.IndexOf(host, index, StringComparison.Ordinal)) >= 0)
         {
-            if (index == 0)
+            var end = index + host.Length;
+            var rightBoundary = end == text.Length
+                || (!char.IsLetterOrDigit(text[end])
+                    && text[end] != '-'
+                    && (text[end] != '.' || end + 1 >= text.Length || !char.IsLetterOrDigit(text[end + 1])));
+
+            if (index == 0 && rightBoundary)
             {
                 return true;
             }
 
-            var before = text[index - 1];
-            if (before != '-' && before != '.' && !char.IsLetterOrDigit(before))
+            var before = index == 0 ? ' ' : text[index - 1];
+            if (rightBoundary && before != '-' && before != '.' && !char.IsLetterOrDigit(before))
             {
                 return true;
             }
