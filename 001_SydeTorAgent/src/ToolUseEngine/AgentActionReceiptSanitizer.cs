@@ -100,8 +100,8 @@ public static partial class AgentActionReceiptSanitizer
     {
         // Group 1 keeps the key word while the separator and value are replaced, so "password:
         // abc" becomes "password(redacted)".
-        var masked = InlineAssignmentRegex().Replace(text, "${1}" + Redacted);
-        return BearerTokenRegex().Replace(masked, "Bearer " + Redacted);
+        var masked = BearerTokenRegex().Replace(text, "Bearer " + Redacted);
+        return InlineAssignmentRegex().Replace(masked, "${1}" + Redacted);
     }
 
     private static string Limit(string value, int maximumCharacters)
@@ -116,7 +116,7 @@ public static partial class AgentActionReceiptSanitizer
             : value[..Math.Max(0, maximumCharacters - 15)] + "… (truncated)";
     }
 
-    [GeneratedRegex(@"(?i)\b(password|secret|token|api[_-]?key|credential|authorization)\s*[:=]\s*([^\s,;]+)")]
+    [GeneratedRegex(@"(?i)(?<![A-Za-z0-9])(password|secret|token|api[_-]?key|credential|authorization)\s*[:=]\s*([^\s,;]+)")]
     private static partial Regex InlineAssignmentRegex();
 
     [GeneratedRegex(@"(?i)\bBearer\s+[A-Za-z0-9._~+/-]+=*")]
