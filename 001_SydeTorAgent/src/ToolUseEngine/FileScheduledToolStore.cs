@@ -200,9 +200,14 @@ public sealed class FileScheduledToolStore(
             // touching the file.
             var ownedFile = Interlocked.Exchange(ref file, null);
             if (ownedFile is null) return;
-            // The handle is closed first, and the ticket file is deleted even if closing throws.
+            // The handle is closed first, and deleting the ticket file is attempted even if closing
+            // throws; a waiter that opened the closed ticket in between deletes it itself.
             try { await ownedFile.DisposeAsync(); }
-            finally { File.Delete(path); }
+            finally
+            {
+                try { File.Delete(path); }
+                catch (IOException) { }
+            }
         }
     }
 
