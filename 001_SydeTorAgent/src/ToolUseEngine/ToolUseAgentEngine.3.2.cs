@@ -107,8 +107,11 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
         if (adaptive is not null)
         {
+            var minimumRoute = adaptiveRoute;
             adaptiveRoute = adaptive.State.CurrentRoute ?? (pinnedProvider != null && pinnedModel != null
                 ? new AdaptiveRouteState(pinnedProvider, pinnedModel) : null);
+            if (minimumRoute?.MinimumCapabilityScore is { } minimumScore)
+                adaptiveRoute = adaptiveRoute is null ? minimumRoute : adaptiveRoute with { MinimumCapabilityScore = minimumScore };
             adaptive.EffectiveEffort = adaptiveRoute?.Effort;
             // When the transcript carries a configuration update, the earlier original effort is
             // kept, falling back to the current effort. Otherwise the current effort is the
