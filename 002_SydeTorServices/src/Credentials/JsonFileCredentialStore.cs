@@ -13,19 +13,21 @@ public sealed class JsonFileCredentialStore : ICredentialStore
     private readonly string _path;
     private readonly object _lock = new();
     private Dictionary<string, string> _secrets;
+    private bool _loadPending;
 
     public JsonFileCredentialStore(string filePath)
     {
         _path = filePath;
-        // A missing or unparseable file yields an empty store, and the next Save writes that state
-        // over the file.
-        _secrets = Load(_path);
+        // A missing file yields an empty store. An unreadable or unparseable file is read again
+        // before the next Save, which fails rather than write over the file.
+        try { _secrets = Load(_path); }
+        catch { _secrets = new(); _loadPending = true; }
     }
 
     private static Dictionary<string, string> Load(string path)
     {
         try { if (File.Exists(path)) return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? new(); }
-        catch { }
+        catch (FileNotFoundException) { }
         return new();
     }
 
@@ -35,6 +37,13 @@ public sealed class JsonFileCredentialStore : ICredentialStore
         // a change to it.
         lock (_lock)
         {
+            if (_loadPending)
+            {
+                var stored = Load(_path);
+                foreach (var kv in _secrets) stored[kv.Key] = kv.Value;
+                _secrets = stored;
+                _loadPending = false;
+            }
             var dir = Path.GetDirectoryName(_path);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             File.WriteAllText(_path, JsonSerializer.Serialize(_secrets));
