@@ -119,7 +119,7 @@ public static partial class BusinessPublicPageParser
             }
             routes.Add(route.AbsoluteUri);
         }
-        string fullText = string.Join(" ", doc.Body?.QuerySelectorAll("*").Where(x => x.ChildElementCount == 0 && x.Closest("nav,header,aside,blockquote,[role='navigation']") is null).Take(4096).Select(x => x.TextContent) ?? Array.Empty<string>());
+        string fullText = string.Join(" ", doc.Body?.Descendants<IText>().Where(x => x.ParentElement?.Closest("nav,header,aside,blockquote,[role='navigation']") is null).Take(4096).Select(x => x.Data) ?? Array.Empty<string>());
         fullText = fullText[..Math.Min(fullText.Length, 100_000)];
         foreach (System.Text.RegularExpressions.Match match in LiteralEmail().Matches(fullText).Take(20))
         {
