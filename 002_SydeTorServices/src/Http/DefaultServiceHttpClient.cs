@@ -55,10 +55,15 @@ public sealed class DefaultServiceHttpClient : IServiceHttpClient
             // message as the body and success false.
             using var msg = new HttpRequestMessage(new HttpMethod(request.Method), request.Url);
             msg.Headers.TryAddWithoutValidation("User-Agent", _userAgent);
-            if (request.Headers is not null)
-                foreach (var h in request.Headers) msg.Headers.TryAddWithoutValidation(h.Key, h.Value);
             if (!string.IsNullOrEmpty(request.Body))
                 msg.Content = new StringContent(request.Body, Encoding.UTF8, "application/json");
+            if (request.Headers is not null)
+                foreach (var h in request.Headers)
+                    if (!msg.Headers.TryAddWithoutValidation(h.Key, h.Value) && msg.Content is not null)
+                    {
+                        if (string.Equals(h.Key, "Content-Type", StringComparison.OrdinalIgnoreCase)) msg.Content.Headers.ContentType = null;
+                        msg.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
+                    }
             using var resp = await client.SendAsync(msg, ct).ConfigureAwait(false);
             var body = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             // Non-success statuses come back with their body rather than throwing. On the
