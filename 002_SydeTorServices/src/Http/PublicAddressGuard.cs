@@ -44,6 +44,7 @@ public static class PublicAddressGuard
         }
         if (ip.AddressFamily == AddressFamily.InterNetworkV6)
         {
+            if (b.All(x => x == 0)) return true; // :: unspecified
             if (ip.IsIPv6LinkLocal || ip.IsIPv6SiteLocal || ip.IsIPv6UniqueLocal) return true;
             if (ip.IsIPv4MappedToIPv6) return IsNonPublic(ip.MapToIPv4(), blockLoopback);
         }
