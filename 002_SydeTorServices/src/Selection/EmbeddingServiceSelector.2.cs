@@ -37,7 +37,7 @@ public sealed class EmbeddingServiceSelector : IServiceSelector
         {
             queryVec = await _embedder.EmbedAsync(query, ct).ConfigureAwait(false);
         }
-        catch
+        catch when (!ct.IsCancellationRequested)
         {
             queryVec = null;
         }
@@ -49,14 +49,14 @@ public sealed class EmbeddingServiceSelector : IServiceSelector
             var text = $"{s.Name}. {s.Description}. When to use: {s.WhenToUse}. {string.Join(", ", s.Tags)}";
             // Services with identical text share one cached vector. Entries are never evicted for
             // the life of this instance.
-            var key = text.GetHashCode().ToString();
+            var key = text;
             if (!_cache.TryGetValue(key, out var vec))
             {
                 try
                 {
                     vec = await _embedder.EmbedAsync(text, ct).ConfigureAwait(false);
                 }
-                catch
+                catch when (!ct.IsCancellationRequested)
                 {
                     vec = null;
                 }
