@@ -45,7 +45,7 @@ public sealed class EmbeddingServiceSelector : IServiceSelector
         {
             queryVec = await _embedder.EmbedAsync(query, ct).ConfigureAwait(false);
         }
-        catch
+        catch when (!ct.IsCancellationRequested)
         {
             queryVec = null;
         }
@@ -74,7 +74,7 @@ public sealed class EmbeddingServiceSelector : IServiceSelector
                 if (!string.Equals(identity, refreshedIdentity, StringComparison.Ordinal))
                     return await _fallback.SelectAsync(query, candidates, kind, limit, ct).ConfigureAwait(false);
                 try { vec = await _embedder.EmbedAsync(text, ct).ConfigureAwait(false); }
-                catch { vec = null; }
+                catch when (!ct.IsCancellationRequested) { vec = null; }
                 var identityAfterCandidate = NormalizeIdentity(_embedder.CacheIdentity);
                 if (vec is null || vec.Length != queryVec.Length
                     || !string.Equals(identity, identityAfterCandidate, StringComparison.Ordinal))
