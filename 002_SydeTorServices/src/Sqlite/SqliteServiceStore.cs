@@ -130,7 +130,7 @@ public sealed class SqliteServiceStore : IServiceStore, IAsyncDisposable, IDispo
         {
             var conn = await ConnAsync(ct).ConfigureAwait(false);
             await using var cmd = conn.CreateCommand();
-            cmd.CommandText = $"SELECT json FROM {Table} WHERE {col} = $v COLLATE NOCASE LIMIT 1";
+            cmd.CommandText = $"SELECT json FROM {Table} WHERE {col} = $v COLLATE NOCASE ORDER BY {col} = $v DESC LIMIT 1";
             cmd.Parameters.AddWithValue("$v", value);
             var raw = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false) as string;
             return raw is null ? null : Read(raw);
