@@ -143,7 +143,7 @@ public partial class LlmRouter : ILlmRouter
             {
                 // This throw escapes the method because the retry flag is true, and the matching
                 // catch filter rethrows it instead of logging.
-                if (options?.BlockWeakerPolicyFallback == true)
+                if (blockWeakerPolicyFallback)
                     throw new LlmRouteSelectionBlockedException(
                         "Model Scout model check stopped making progress before a model could be selected.");
 
