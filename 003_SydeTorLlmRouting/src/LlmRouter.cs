@@ -266,7 +266,8 @@ namespace SydeTor.LlmRouting
                                 ExecutionAdmissionPrompt = failedSelection.ExecutionAdmissionPrompt,
                                 AdmittedAtUtc = DateTime.UtcNow,
                                 ProviderExecutionCapacityScope = options?.ProviderExecutionCapacityScope,
-                                ProviderExecutionCapacity = processCapacity
+                                ProviderExecutionCapacity = processCapacity,
+                                ProviderExecutionLimiter = limiter
                             };
                             selectedLimiter = limiter;
                             selectedCapacity = processCapacity;
@@ -288,13 +289,15 @@ namespace SydeTor.LlmRouting
 
                     if (selectedPrimary is not null)
                     {
+                        selectedCapacity = null;
+                        selectedLimiter = null;
                         return selectedPrimary;
                     }
                 }
                 finally
                 {
                     // Disposes the capacity and releases the limiter slot the loop kept for its
-                    // chosen candidate when this block is left.
+                    // chosen candidate when this block is left without returning it.
                     selectedCapacity?.Dispose();
                     selectedLimiter?.Release();
                 }
@@ -402,24 +405,30 @@ namespace SydeTor.LlmRouting
             }
 
             LlmModelSelection selectedModel;
-            // This timeout scope covers only the selection. Selection is asked to require vision
-            // and not to consume quota admission.
-            using (OperationTimeout.Begin(
-                GetModelTimeoutWithOverride(LlmCallContext.Interactive, options), "select", "image model",
-                TimeoutSource.Reasoning))
+            try
             {
-                selectedModel = await SelectOptimalModelInternalAsync(
-                    ModelScoutFunctionCatalog.ImageGeneration, request.Prompt, options, requiresVision: true, consumeQuotaAdmission: false)
-                    .ConfigureAwait(false);
+                // This timeout scope covers only the selection. Selection is asked to require vision
+                // and not to consume quota admission.
+                using (OperationTimeout.Begin(
+                    GetModelTimeoutWithOverride(LlmCallContext.Interactive, options), "select", "image model",
+                    TimeoutSource.Reasoning))
+                {
+                    selectedModel = await SelectOptimalModelInternalAsync(
+                        ModelScoutFunctionCatalog.ImageGeneration, request.Prompt, options, requiresVision: true, consumeQuotaAdmission: false)
+                        .ConfigureAwait(false);
+                }
             }
-            // From here on the options again hold the caller's values, so the later fallback to
-            // options.RequiredModelTier sees the caller's original tier.
-            if (options is not null)
+            finally
             {
-                options.MinimumCapabilityScore = previousMinimum;
-                options.RequiredModelTier = previousTier;
-                options.RequireMeasuredCapabilityScore = previousMeasured;
-                options.RequireCurrentFunctionEvidence = previousCurrentEvidence;
+                // From here on the options again hold the caller's values, so the later fallback to
+                // options.RequiredModelTier sees the caller's original tier.
+                if (options is not null)
+                {
+                    options.MinimumCapabilityScore = previousMinimum;
+                    options.RequiredModelTier = previousTier;
+                    options.RequireMeasuredCapabilityScore = previousMeasured;
+                    options.RequireCurrentFunctionEvidence = previousCurrentEvidence;
+                }
             }
             // An inadequate selection returns its blockers joined by single spaces, with no call
             // and no outcome recording.
@@ -568,7 +577,7 @@ namespace SydeTor.LlmRouting
                         item.OperationId == paidOperationId);
                     // The fresh snapshot must belong to the same profile and reference and list
                     // this mission as a member. The reservation must belong to this mission, be
-                    // Dispatched, have a positive cost no greater than the quote's upper bound,
+                    // Dispatched, have a positive cost that covers the quote's upper bound,
                     // and carry the quote's price version.
                     if (latestMissionBudget is null
                         || latestMissionBudget.ProfileId != options.MissionBudget.ProfileId
@@ -578,7 +587,7 @@ namespace SydeTor.LlmRouting
                         || reservation.MissionId != options.MissionBudget.MissionId
                         || reservation.State != MissionBudgetReservationState.Dispatched
                         || reservation.Estimate.CostUsd is not > 0m
-                        || reservation.Estimate.CostUsd > priceQuote.UpperBoundUsd
+                        || reservation.Estimate.CostUsd < priceQuote.UpperBoundUsd
                         || reservation.PriceVersion != priceQuote.PriceVersion)
                     {
                         throw new MissionBudgetExceededException("The exact durable image reservation is not dispatched, funded and owned by this mission.");
