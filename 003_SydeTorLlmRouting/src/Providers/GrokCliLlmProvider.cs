@@ -406,6 +406,7 @@ public sealed class GrokCliLlmProvider : SubscriptionCliLlmProviderBase
     private static int? ReadNonNegativeInt(JsonElement obj, string name)
     {
         return obj.TryGetProperty(name, out var value)
+               && value.ValueKind == JsonValueKind.Number
                && value.TryGetInt32(out var number)
                && number >= 0
             ? number
