@@ -126,15 +126,15 @@ public partial class OllamaLlmProvider : ILlmModelCapabilityEvidenceProvider, IL
 
     /// <summary>
     /// Connectivity probe over the routing-ordered nodes: the first node that answers its model
-    /// list within five seconds is marked healthy; each node that does not is marked failed.
+    /// list within the given timeout is marked healthy; each node that does not is marked failed.
     /// </summary>
     public async Task<bool> CheckConnectivityAsync(TimeSpan timeout, CancellationToken ct = default)
     {
         foreach (var node in GetOrderedNodesForRouting(true))
         {
-            // Nodes are tried in routing order with five seconds each, stopping at the first that
-            // answers.
-            var (ok, _, error) = await GetModelsFromNodeAsync(node, TimeSpan.FromSeconds(5), ct).ConfigureAwait(false);
+            // Nodes are tried in routing order with the given timeout each, stopping at the first
+            // that answers.
+            var (ok, _, error) = await GetModelsFromNodeAsync(node, timeout, ct).ConfigureAwait(false);
             if (ok)
             {
                 node.MarkSuccess();
