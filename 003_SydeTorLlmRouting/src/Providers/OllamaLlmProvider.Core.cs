@@ -295,6 +295,7 @@ public partial class OllamaLlmProvider :
                                         effectiveModel);
                                     // Loops without incrementing attempt or scheduling a delay.
                                     // The flag set above prevents a second pull.
+                                    stopwatch.Start();
                                     continue;
                                 }
                             }
@@ -556,6 +557,7 @@ public partial class OllamaLlmProvider :
                                 "Ollama returned thinking output but empty content for {Model} on {Node}; retrying with think=false",
                                 effectiveModel,
                                 node.Name);
+                            stopwatch.Start();
                             continue;
                         }
 
@@ -636,6 +638,7 @@ public partial class OllamaLlmProvider :
                             _logger.LogInformation(
                                 "Ollama automatic pull succeeded for {Model}; retrying request",
                                 effectiveModel);
+                            stopwatch.Start();
                             continue;
                         }
                     }
