@@ -133,6 +133,7 @@ namespace SydeTor.LlmRouting.Providers
                 // node.
                 for (var attempt = 0; attempt <= maxAttempts - 1; attempt++)
                 {
+                    sw.Start();
                     using var lease = await AcquireNodeLeaseAsync(executionSettings, ollamaToken).ConfigureAwait(false);
                     var node = lease.Node;
                     try
