@@ -88,6 +88,12 @@ internal static class SubscriptionCliModelDiscovery
         return new SubscriptionCliBoundedTextCapture(retained.ToString(), false);
     }
 
+    private static JsonDocument? TryParseLine(string line)
+    {
+        try { return JsonDocument.Parse(line); }
+        catch (JsonException) { return null; }
+    }
+
     internal static List<string> Parse(string output, SubscriptionCliCatalogProtocol protocol, string prefix)
     {
         var identifiers = new List<string>();
@@ -95,7 +101,8 @@ internal static class SubscriptionCliModelDiscovery
         // skipped.
         foreach (var line in output.Split('\n', StringSplitOptions.RemoveEmptyEntries))
         {
-            using var document = JsonDocument.Parse(line);
+            using var document = TryParseLine(line);
+            if (document is null) continue;
             JsonElement models;
             if (protocol == SubscriptionCliCatalogProtocol.AppServerV1)
             {
