@@ -132,7 +132,7 @@ public sealed class LaneRouteSelector : ILaneRouteSelector
         // When the exact model row exists, its own IsLocal flag decides. Otherwise the provider
         // row's flag is used, or a route kind of "local".
         var isLocal = match?.IsLocal ?? providerRow.IsLocal || string.Equals(routeKind, "local", StringComparison.OrdinalIgnoreCase);
-        var isLanNode = match?.IsLanNode ?? providerRow.IsLanNode || OllamaProviderFamily.IsLanNode(provider);
+        var isLanNode = (match?.IsLanNode ?? providerRow.IsLanNode) || OllamaProviderFamily.IsLanNode(provider);
 
         // A local model must appear in inventory as the exact provider/model row. Cloud models are
         // allowed through on the provider row alone.
@@ -637,6 +637,7 @@ public sealed class LaneRouteSelector : ILaneRouteSelector
         var catalogModels = catalog.Models ?? Array.Empty<ModelCatalogEntry>();
         var inventoryMatch = inventory
             .Where(i => i.IsEnabled && i.IsAuthenticated && !i.IsInCooldown
+                        && !string.IsNullOrWhiteSpace(i.Model)
                         && string.Equals(i.Provider?.Trim(), provider, StringComparison.OrdinalIgnoreCase))
             .Select(i =>
             {
