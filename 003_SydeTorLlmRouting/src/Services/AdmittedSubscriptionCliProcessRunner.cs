@@ -49,11 +49,13 @@ public sealed class InferenceAdmissionValidator : IInferenceAdmission
     {
         // The projection file must be an absolute path whose SHA-256 matches the configured digest
         // before any of it is parsed, so a swapped or edited file is refused rather than read.
-        if (!Path.IsPathFullyQualified(ProofPath) || !MatchesHash(ProofPath, ProofSha256))
+        var proofBytes = Path.IsPathFullyQualified(ProofPath) && File.Exists(ProofPath)
+            ? File.ReadAllBytes(ProofPath) : null;
+        if (proofBytes is null || !MatchesBytes(proofBytes, ProofSha256))
             throw Denied("Evidence projection is missing or changed.");
 
         var proof = JsonSerializer.Deserialize<InferenceAdmissionEvidence>(
-            File.ReadAllBytes(ProofPath), Json)
+            proofBytes, Json)
             ?? throw Denied("Evidence projection is invalid.");
         var pack = ProviderPackCatalog.GetRequired(Provider);
         // Freshness window: VerifiedAtUtc may be up to 5 minutes ahead of now for clock skew and
@@ -69,9 +71,12 @@ public sealed class InferenceAdmissionValidator : IInferenceAdmission
             || proof.VerifiedAtUtc > DateTimeOffset.UtcNow.AddMinutes(5)
             || proof.VerifiedAtUtc < DateTimeOffset.UtcNow - (MaximumAge ?? TimeSpan.FromDays(1)))
             throw Denied("Current route, executable, embedded provider pack or source proof has no admission.");
-        // The source evidence was hash-checked above, so its status must agree with the projection
+        // The source evidence bytes parsed here are hash-checked, so its status must agree with the projection
         // and explicitly grant inference-only execution; a missing or non-true flag denies.
-        using var evidence = JsonDocument.Parse(File.ReadAllBytes(proof.SourceEvidencePath));
+        var evidenceBytes = File.ReadAllBytes(proof.SourceEvidencePath);
+        if (!MatchesBytes(evidenceBytes, proof.SourceEvidenceSha256))
+            throw Denied("Current route, executable, embedded provider pack or source proof has no admission.");
+        using var evidence = JsonDocument.Parse(evidenceBytes);
         if (!evidence.RootElement.TryGetProperty("status", out var status)
             || status.GetString() != proof.SourceEvidenceStatus
             || !evidence.RootElement.TryGetProperty("admissibleInferenceOnly", out var inference)
@@ -232,6 +237,11 @@ public sealed class InferenceAdmissionValidator : IInferenceAdmission
     private static bool MatchesHash(string path, string expected)
         => File.Exists(path) && expected is { Length: 64 }
            && string.Equals(HashFile(path), expected, StringComparison.OrdinalIgnoreCase);
+
+    private static bool MatchesBytes(byte[] bytes, string expected)
+        => expected is { Length: 64 }
+           && string.Equals(Convert.ToHexStringLower(SHA256.HashData(bytes)), expected,
+                StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Relative paths never count as equal; paths are compared after normalization, ignoring case
