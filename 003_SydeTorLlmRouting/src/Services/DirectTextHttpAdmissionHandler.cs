@@ -127,7 +127,7 @@ public sealed class DirectTextHttpAdmissionHandler : DelegatingHandler
                 Observe(receipt with { Phase = "completed", FinishedAtUtc = DateTimeOffset.UtcNow, ResponseStatus = responseStatus, ResponseBytes = responseBytes, ResponseSha256 = responseDigest, ResponseContentSha256 = responseContentDigest, ElapsedMilliseconds = stopwatch.ElapsedMilliseconds });
                 return response;
             }
-            catch (Exception error) { Observe(receipt with { Phase = "failed", FinishedAtUtc = DateTimeOffset.UtcNow, ElapsedMilliseconds = stopwatch.ElapsedMilliseconds, FailureCategory = error.GetType().Name, ResponseStatus = responseStatus, ResponseBytes = responseBytes, ResponseSha256 = responseDigest }); throw; }
+            catch (Exception error) { Observe(receipt with { Phase = "failed", FinishedAtUtc = DateTimeOffset.UtcNow, ElapsedMilliseconds = stopwatch.ElapsedMilliseconds, FailureCategory = error.GetType().Name, ResponseStatus = responseStatus, ResponseBytes = responseBytes, ResponseSha256 = responseDigest, ResponseContentSha256 = responseContentDigest }); throw; }
         }
         finally { physical.Dispose(); }
     }
