@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Net;
+using System.Security.Cryptography;
 using SydeTor.Abstractions.LlmRouting;
 
 namespace SydeTor.LlmRouting.Services;
@@ -59,19 +60,21 @@ public sealed class DirectTextHttpAdmissionValidator : IInferenceAdmission
     {
         // The file hash is checked before the JSON is parsed, so a changed file is refused without
         // its contents being trusted.
-        if (!Path.IsPathFullyQualified(proof) || !File.Exists(proof)
-            || !SameHash(InferenceAdmissionValidator.HashFile(proof), digest))
+        if (!Path.IsPathFullyQualified(proof) || !File.Exists(proof))
             throw Denied("HTTP evidence is missing or changed.");
-        // The file is read a second time after hashing, so a change made between the hash and this
-        // read is not covered by the hash check.
+        byte[] proofBytes = File.ReadAllBytes(proof);
+        if (!SameHash(Sha256Hex(proofBytes), digest))
+            throw Denied("HTTP evidence is missing or changed.");
+        // The file is read once, and the same bytes that were hashed are the ones parsed here.
         DirectTextHttpAdmissionEvidence e = JsonSerializer.Deserialize<DirectTextHttpAdmissionEvidence>(
-            File.ReadAllBytes(proof), Json) ?? throw Denied("HTTP evidence is invalid.");
+            proofBytes, Json) ?? throw Denied("HTTP evidence is invalid.");
         if (requireServer && e.ServerIdentity is null)
             throw Denied("Current OS-backed local server identity is required.");
         Uri current = ReviewedEndpoint(ep);
         // Freshness allows five minutes of clock skew into the future and up to one day in the
         // past. The upper size bounds are hard caps, so a 2 MiB request limit is refused even
         // though the record's own default is 1 MiB.
+        byte[] receipt;
         if (e.SchemaVersion != 1 || e.Transport != "direct-text-http"
             || e.Protocol != "ollama-native-v1" || e.Provider != exp || e.Model != mdl
             || ReviewedEndpoint(e.Endpoint) != current || string.IsNullOrWhiteSpace(e.ServerVersion)
@@ -84,9 +87,9 @@ public sealed class DirectTextHttpAdmissionValidator : IInferenceAdmission
             || e.MaximumRequestBytes is < 4096 or > 1048576
             || e.MaximumResponseBytes is < 4096 or > 16777216 || e.TimeoutSeconds is < 10 or > 600
             || !Path.IsPathFullyQualified(e.SourceEvidencePath) || !File.Exists(e.SourceEvidencePath)
-            || !SameHash(InferenceAdmissionValidator.HashFile(e.SourceEvidencePath), e.SourceEvidenceSha256))
+            || !SameHash(Sha256Hex(receipt = File.ReadAllBytes(e.SourceEvidencePath)), e.SourceEvidenceSha256))
             throw Denied("The exact local transport, route, artifact or bounded evidence changed.");
-        using JsonDocument doc = JsonDocument.Parse(File.ReadAllBytes(e.SourceEvidencePath));
+        using JsonDocument doc = JsonDocument.Parse(receipt);
         JsonElement root = doc.RootElement;
         // The health receipt has to repeat every routing field the evidence claims. A missing or
         // non-string property counts as a mismatch, so an absent "model" is refused rather than
@@ -116,8 +119,10 @@ public sealed class DirectTextHttpAdmissionValidator : IInferenceAdmission
     public void ValidateModelCapabilityEvidence(LlmModelCapabilityEvidence evidence)
     {
         DirectTextHttpAdmissionEvidence admission = ValidateEvidence();
-        using JsonDocument doc = JsonDocument.Parse(File.ReadAllBytes(admission.SourceEvidencePath));
-        if (evidence.Provider != admission.Provider || evidence.Model != admission.Model
+        byte[] receipt = File.ReadAllBytes(admission.SourceEvidencePath);
+        using JsonDocument doc = JsonDocument.Parse(receipt);
+        if (!SameHash(Sha256Hex(receipt), admission.SourceEvidenceSha256)
+            || evidence.Provider != admission.Provider || evidence.Model != admission.Model
             || evidence.Transport != admission.Protocol
             || ReviewedEndpoint(evidence.Endpoint) != ReviewedEndpoint(admission.Endpoint)
             || !SameHash(evidence.ArtifactDigest, admission.ModelDigest)
@@ -151,6 +156,7 @@ public sealed class DirectTextHttpAdmissionValidator : IInferenceAdmission
     /// same hash count as equal.
     /// </summary>
     static bool SameHash(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+    private static string Sha256Hex(byte[] data) => Convert.ToHexString(SHA256.HashData(data));
     internal static UnauthorizedAccessException Denied(string reason)
         => new("Inference admission denied: " + reason);
 }
