@@ -56,7 +56,7 @@ public sealed class InMemoryProviderReadinessStore : IProviderReadinessStore
         _records.AddOrUpdate(normalized, _ => { updated = true; return stamped; }, (_, existing) =>
         {
             // Cancellation is stronger than a stale worker's Healthy observation.
-            if (stamped.State == ProviderReadinessState.UserCancelled && existing.State == ProviderReadinessState.Healthy)
+            if (stamped.State == ProviderReadinessState.Healthy && existing.State == ProviderReadinessState.UserCancelled)
                 return existing;
             var candidate = stamped;
             // Preserve validated per-process identity when a discovery/invocation
