@@ -404,29 +404,32 @@ namespace SydeTor.LlmRouting.Services
         {
             return Task.Run(() =>
             {
-                var settings = LoadSettings();
-                if (settings.TryGetValue(functionType, out _))
+                lock (PreferenceWriteGate)
                 {
-                    // Already configured by the user — never override.
-                    return false;
-                }
+                    var settings = LoadSettings();
+                    if (settings.TryGetValue(functionType, out _))
+                    {
+                        // Already configured by the user — never override.
+                        return false;
+                    }
 
-                // When a fallback argument is null, a built-in vendor and model are used instead.
-                // For example, ("x", "p", "m") stores preferred p/m, the built-in fallback pair,
-                // MaxRetries 2, and false for both vision flags.
-                settings[functionType] = new LlmFunctionPreference
-                {
-                    FunctionType = functionType,
-                    PreferredProvider = preferredProvider,
-                    PreferredModel = preferredModel,
-                    FallbackProvider = fallbackProvider ?? "Anthropic",
-                    FallbackModel = fallbackModel ?? "claude-sonnet-4-6",
-                    MaxRetries = 2,
-                    RequiresVision = requiresVision,
-                    SkipNonVisionModels = requiresVision
-                };
-                SaveSettings(settings);
-                return true;
+                    // When a fallback argument is null, a built-in vendor and model are used instead.
+                    // For example, ("x", "p", "m") stores preferred p/m, the built-in fallback pair,
+                    // MaxRetries 2, and false for both vision flags.
+                    settings[functionType] = new LlmFunctionPreference
+                    {
+                        FunctionType = functionType,
+                        PreferredProvider = preferredProvider,
+                        PreferredModel = preferredModel,
+                        FallbackProvider = fallbackProvider ?? "Anthropic",
+                        FallbackModel = fallbackModel ?? "claude-sonnet-4-6",
+                        MaxRetries = 2,
+                        RequiresVision = requiresVision,
+                        SkipNonVisionModels = requiresVision
+                    };
+                    SaveSettings(settings);
+                    return true;
+                }
             });
         }
     }
