@@ -44,7 +44,8 @@ public static class LlmModelCapabilityEvidenceResolver
         // string.
         route.CapabilityEvidenceSource = route.CapabilityEvidenceSource is null
             ? evidence.Source
-            : route.CapabilityEvidenceSource.Contains(evidence.Source, StringComparison.Ordinal)
+            : route.CapabilityEvidenceSource.Split(';').Any(s =>
+                    s == evidence.Source || s == "fresh-declaration:" + evidence.Source)
                 ? route.CapabilityEvidenceSource
                 : route.CapabilityEvidenceSource + ";fresh-declaration:" + evidence.Source;
     }
