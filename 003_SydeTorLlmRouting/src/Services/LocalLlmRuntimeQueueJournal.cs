@@ -101,7 +101,7 @@ internal sealed partial class LocalLlmRuntimeQueueJournal
         try
         {
             // Before the directory exists, only in-memory rows are returned, unsorted.
-            if (!Directory.Exists(_directory)) return new(rows, rows.Count > 0);
+            if (!Directory.Exists(_directory)) return new(rows, orphaned);
             foreach (var file in Directory.EnumerateFiles(_directory, "*.json"))
             {
                 try
