@@ -48,7 +48,7 @@ public static class RoutingTaskCostAnalyzer
         var attributed = samples
             .Where(s => !string.IsNullOrWhiteSpace(s.FunctionType))
             .Where(s => functionFilter == null
-                || string.Equals(s.FunctionType, functionFilter, StringComparison.OrdinalIgnoreCase))
+                || string.Equals(s.FunctionType!.Trim(), functionFilter, StringComparison.OrdinalIgnoreCase))
             .GroupBy(s => s.FunctionType!.Trim(), StringComparer.OrdinalIgnoreCase);
 
         var results = new List<RoutingTaskFunctionSummary>();
