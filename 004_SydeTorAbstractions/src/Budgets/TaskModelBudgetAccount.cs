@@ -183,6 +183,7 @@ public sealed class TaskModelBudgetAccount
         };
         // Spend above the reviewed cap cannot be refunded retroactively, but
         // must not pass silently: record it for the operator.
-        LastHold = reported?.CostUsd > charge.Quote.CeilingUsd ? "The provider reported more than its reviewed ceiling. Inspect this charge." : null;
+        if (reported?.CostUsd > charge.Quote.CeilingUsd)
+            LastHold = "The provider reported more than its reviewed ceiling. Inspect this charge.";
     }
 }
