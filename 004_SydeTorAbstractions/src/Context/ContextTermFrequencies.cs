@@ -75,7 +75,7 @@ public sealed class ContextTermFrequencies
                 return true;
             }
 
-            if (normalized.EndsWith('s')
+            if (normalized.EndsWith("s", StringComparison.OrdinalIgnoreCase)
                 && _documentFrequencies.TryGetValue(normalized[..^1], out documentFrequency))
             {
                 return true;
