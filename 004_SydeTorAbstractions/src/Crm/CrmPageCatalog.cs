@@ -52,7 +52,7 @@ public static class CrmPageCatalog
     [
         new("setup", "Business setup", "Configure the connections and limits for your business.", "/business/setup", "fa-gear", true),
         new("operations", "Business work", "Review the work your business is doing.", "/business/operations", "fa-briefcase", true),
-        new("prospects", "Leads", "Research and manage prospects.", "/business/setup", "fa-users", true),
+        new("prospects", "Leads", "Research and manage prospects.", "/business/prospecting", "fa-users", true),
         new("cases", "Sales & delivery", "Follow sales, delivery and customer outcomes.", "/business/cases", "fa-box", true),
         new("nurture", "Follow-up & replies", "Review customer follow-up and replies.", "/business/nurture", "fa-reply", true)
     ];
