@@ -407,9 +407,9 @@ public static class LlmRouteSurvivalSetValidation
         Append(canonical, "decisionReason", decision.Reason);
         Append(canonical, "decisionEvidenceVersion", decision.EvidenceVersion);
         // A null RoutingPrior appends empty values for all four prior fields.
-        Append(canonical, "decisionRoutingPriorQuality", decision.RoutingPrior?.Quality.ToString());
-        Append(canonical, "decisionRoutingPriorSpeed", decision.RoutingPrior?.Speed.ToString());
-        Append(canonical, "decisionRoutingPriorCapacity", decision.RoutingPrior?.CapacityEfficiency.ToString());
+        Append(canonical, "decisionRoutingPriorQuality", decision.RoutingPrior?.Quality.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        Append(canonical, "decisionRoutingPriorSpeed", decision.RoutingPrior?.Speed.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        Append(canonical, "decisionRoutingPriorCapacity", decision.RoutingPrior?.CapacityEfficiency.ToString(System.Globalization.CultureInfo.InvariantCulture));
         Append(canonical, "decisionRoutingPriorSource", decision.RoutingPrior?.Source);
     }
 
