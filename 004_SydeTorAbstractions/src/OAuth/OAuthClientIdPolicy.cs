@@ -48,8 +48,10 @@ public static class OAuthClientIdPolicy
         }
 
         var path = parsed.AbsolutePath;
+        var rawPath = parsed.OriginalString.Split('?')[0];
         if (path == "/" || path == "" || parsed.OriginalString.Contains("/./", StringComparison.Ordinal) ||
-            parsed.OriginalString.Contains("/../", StringComparison.Ordinal))
+            parsed.OriginalString.Contains("/../", StringComparison.Ordinal) ||
+            rawPath.EndsWith("/.", StringComparison.Ordinal) || rawPath.EndsWith("/..", StringComparison.Ordinal))
         {
             return "client_id must have a path without dot segments.";
         }
