@@ -932,8 +932,8 @@ public sealed class PortalAccountDiscoveryPolicy : IPortalAccountDiscoveryPolicy
         // below run in order, the first hit wins, and Other is the fallback.
         var blob = (domain + " " + string.Join(' ', hints.Where(h => !string.IsNullOrWhiteSpace(h)))).ToLowerInvariant();
 
-        // These checks are plain substring tests, unlike the word-bounded regexes that follow.
-        if (domain.EndsWith(".gov", StringComparison.OrdinalIgnoreCase) || blob.Contains("irs") || blob.Contains("tax") || blob.Contains("dmv"))
+        // These checks are word-bounded, like the regexes that follow.
+        if (domain.EndsWith(".gov", StringComparison.OrdinalIgnoreCase) || Regex.IsMatch(blob, @"\b(irs|tax|taxes|dmv)\b"))
         {
             return PortalAccountCategory.Government;
         }
