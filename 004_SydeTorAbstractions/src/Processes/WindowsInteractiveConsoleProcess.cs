@@ -88,7 +88,7 @@ internal static class WindowsInteractiveConsoleProcess
         var startup = new StartupInfo
         {
             Size = Marshal.SizeOf<StartupInfo>(),
-            Flags = StartfUseShowWindow | StartfUseStdHandles,
+            Flags = StartfUseShowWindow,
             Show = showWindow,
             StdInput = 0,
             StdOutput = 0,
