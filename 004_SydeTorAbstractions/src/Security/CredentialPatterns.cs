@@ -302,7 +302,7 @@ public static partial class CredentialPatterns
             var bare = eq < 0 ? name : name[..eq];
             if (bare.Length == 0) continue;
             if (!bare.All(character => char.IsAsciiLetterOrDigit(character) || character is '-' or '_')) continue;
-            if (!IsCredentialProperty(bare)) continue;
+            if (!IsCredentialProperty(bare) && bare != "P") continue;
             // The inline value after '=' or ':' is used when present. Otherwise the next argument
             // is taken and consumed so it is not read as a flag; a credential flag in last place
             // yields "". For example, "-P abc" yields "abc".
@@ -428,7 +428,7 @@ public static partial class CredentialPatterns
         return null;
     }
 
-    [GeneratedRegex(@"\b(?:password|passwd|pwd|secret|api[ _-]?key|access[ _-]?key|client[ _-]?secret|token)\b\s*[:=]", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"\b(?:password|passwd|pwd|secret|api[ _-]?key|access[ _-]?key|client[ _-]?secret|token)\b[""']?\s*[:=]", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex CredentialAssignmentPrefixRegex();
 
     /// <summary>
