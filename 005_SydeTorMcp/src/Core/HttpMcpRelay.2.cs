@@ -48,7 +48,7 @@ public sealed class HttpMcpRelay : IAsyncDisposable
                 {
                     ["Authorization"] = $"Bearer {bearer}"
                 }
-        }, new HttpClient(new OriginBoundHandler(endpoint)), ownsHttpClient: true);
+        }, new HttpClient(new OriginBoundHandler(endpoint) { InnerHandler = new HttpClientHandler { AllowAutoRedirect = false } }), ownsHttpClient: true);
         // Any failure after the transport exists disposes it before rethrowing; cancellation is
         // rethrown as-is so callers can tell it apart from a connect failure.
         try
