@@ -220,13 +220,27 @@ public class McpConnectorManager : IMcpConnectorManager
                 "Use one of 'stdio', 'http', 'sse', 'streamable-http'.");
         }
 
-        // If listing tools fails, the exception propagates and the client is never added to the
-        // map.
-        var tools = await client.ListToolsAsync(cancellationToken: ct);
+        // If listing tools fails, the client is disposed, the exception propagates and the client
+        // is never added to the map.
+        IList<McpClientTool> tools;
+        try
+        {
+            tools = await client.ListToolsAsync(cancellationToken: ct);
+        }
+        catch
+        {
+            await client.DisposeAsync();
+            throw;
+        }
         // ToolCount is a snapshot taken at connect time; later tool changes on the server do not
         // update it.
         var managedConnection = new ManagedConnection(connectionId, options.Name, transportLabel, client, DateTime.UtcNow, tools.Count);
         _connections[connectionId] = managedConnection;
+        if (_disposed && _connections.TryRemove(connectionId, out _))
+        {
+            await client.DisposeAsync();
+            throw new ObjectDisposedException(nameof(McpConnectorManager));
+        }
 
         _logger.LogInformation(
             "Connected to MCP server '{Name}' ({Transport}) — {ToolCount} tools available [ConnectionId={Id}]",
