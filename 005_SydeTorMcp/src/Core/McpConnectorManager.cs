@@ -453,7 +453,18 @@ public class McpConnectorManager : IMcpConnectorManager
 
         // Client is set before the connection is published, so GetConnection never returns an
         // entry without a client.
-        _connections[connectionId] = managed;
+        bool registered;
+        lock (_lifecycleLock)
+        {
+            registered = !_disposed;
+            if (registered) _connections[connectionId] = managed;
+        }
+        if (!registered)
+        {
+            managed.Closing = true;
+            await DisposeClientQuietlyAsync(client, connectionId);
+            throw new ObjectDisposedException(nameof(McpConnectorManager));
+        }
         _logger.LogInformation("Connected to MCP server '{Name}' via {Transport} [ConnectionId={Id}]",
             options.Name, options.TransportType, connectionId);
 
