@@ -43,6 +43,7 @@ public sealed class McpSessionPool<T> : IAsyncDisposable, IDisposable where T : 
     private readonly List<Entry> _entries=new(); private readonly TimeProvider _clock;
     private readonly TimeSpan _idle; private readonly int _capacity; private bool _disposed;
     private long _epoch;
+    private readonly Dictionary<string,long> _ownerEpochs=new();
 
     public McpSessionPool(int capacity=16, TimeSpan? idleLifetime=null, TimeProvider? clock=null)
     {
@@ -61,11 +62,12 @@ public sealed class McpSessionPool<T> : IAsyncDisposable, IDisposable where T : 
             List<Entry> evict=new();
             Entry? existing;
             Lease? lease=null;
-            long epoch;
+            long epoch, ownerEpoch;
             lock(_sync)
             {
                 ObjectDisposedException.ThrowIf(_disposed,this);
                 epoch=_epoch;
+                ownerEpoch=_ownerEpochs.GetValueOrDefault(owner);
                 var now=_clock.GetUtcNow();
                 // An older stamp cannot be selected by that agent again. It is
                 // removed as soon as its final lease ends. Unused or aged
@@ -102,7 +104,7 @@ public sealed class McpSessionPool<T> : IAsyncDisposable, IDisposable where T : 
             var value=await create(ct).ConfigureAwait(false);
             lock(_sync)
             {
-                if(!_disposed&&!ct.IsCancellationRequested&&epoch==_epoch)
+                if(!_disposed&&!ct.IsCancellationRequested&&epoch==_epoch&&ownerEpoch==_ownerEpochs.GetValueOrDefault(owner))
                 { var e=new Entry(owner,stamp,value,_clock.GetUtcNow()){Users=1};_entries.Add(e);return new Lease(this,e); }
             }
             await value.DisposeAsync().ConfigureAwait(false);
@@ -118,8 +120,8 @@ public sealed class McpSessionPool<T> : IAsyncDisposable, IDisposable where T : 
         List<Entry> evict=new();
         lock(_sync)
         {
-            // Covers creation races: an in-flight creation captures this epoch.
-            _epoch++;
+            // Covers creation races: an in-flight creation captures this agent's epoch.
+            _ownerEpochs[owner]=_ownerEpochs.GetValueOrDefault(owner)+1;
             foreach(var e in _entries.Where(e=>e.Owner==owner).ToArray())
             {
                 e.Retired=true;
