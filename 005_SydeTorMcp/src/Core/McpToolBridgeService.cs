@@ -76,7 +76,7 @@ public class McpToolBridgeService : IMcpToolBridge
                         "Bridged {Count} tools from MCP server '{Name}'",
                         tools.Count, connection.Name);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!ct.IsCancellationRequested)
                 {
                     _logger.LogWarning(ex, "Failed to list tools from MCP server '{Name}'", connection.Name);
                 }
@@ -85,10 +85,11 @@ public class McpToolBridgeService : IMcpToolBridge
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to refresh MCP tool bridge");
+            throw;
         }
 
-        // The cache is always replaced, even after a top-level failure, which can leave it empty
-        // until the next refresh.
+        // The cache is replaced only when the refresh completes; a top-level failure or
+        // cancellation leaves the previous cache in place.
         lock (_lock)
         {
             _cachedSkills = skills;
