@@ -121,9 +121,9 @@ public sealed class CodexTomlConfigFormat : IMcpClientConfigFormat
         }
         else
         {
-            // The server table itself is the primary block and is rewritten in place; any
-            // other tables of the server (such as its environment sub-table) are removed,
-            // since the rewritten table renders them again.
+            // The server table itself is the primary block and is rewritten in place; its
+            // environment sub-table is removed, since the rewritten table renders it again.
+            // Other sub-tables of the server are left where they are.
             var primary = analysis.Blocks.FirstOrDefault(block => block.Path.Count == 2)
                           ?? analysis.Blocks[0];
 
@@ -147,7 +147,8 @@ public sealed class CodexTomlConfigFormat : IMcpClientConfigFormat
                 (primary.Start, primary.ContentEnd, Render(serverName, entry, newLine, preserved)),
             };
             edits.AddRange(analysis.Blocks
-                .Where(block => !ReferenceEquals(block, primary))
+                .Where(block => !ReferenceEquals(block, primary)
+                    && block.Path.Count == 3 && block.Path[2] == "env")
                 .Select(block => (block.Start, block.ExtendedEnd, string.Empty)));
             updated = ApplyEdits(text, edits);
         }
