@@ -234,6 +234,47 @@ public class SkillExecutor : ISkillExecutor
                 return SkillResult.Fail($"Skill is disabled: {skillId}");
             }
 
+            // Authorized as in ExecuteAsync: declared Safe-level permissions are implied, and
+            // other missing permissions go through consent before the policy is asked again.
+            SkillExecutionContext Granting(IEnumerable<string> permissionIds) => new()
+            {
+                UserId = context.UserId,
+                SessionId = context.SessionId,
+                Parameters = context.Parameters,
+                GrantedPermissions = context.GrantedPermissions.Concat(permissionIds)
+                    .Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
+                AllowSandboxEscape = context.AllowSandboxEscape,
+                CorrelationId = context.CorrelationId,
+                Metadata = context.Metadata,
+                CancellationToken = context.CancellationToken
+            };
+
+            context = Granting(skill.RequiredPermissions
+                .Where(p => p.Level == PermissionLevel.Safe)
+                .Select(p => p.PermissionId));
+            var securityCheck = await _securityPolicy.CheckExecutionAllowedAsync(skill, context, ct);
+            if (!securityCheck.IsAllowed && securityCheck.MissingPermissions.Count > 0)
+            {
+                var consentRequest = new PermissionConsentRequest
+                {
+                    SkillId = skillId,
+                    SkillName = skill.Name,
+                    FunctionName = functionName,
+                    SessionId = context.SessionId,
+                    MissingPermissions = securityCheck.MissingPermissions
+                };
+                var consent = await _consentService.RequestConsentAsync(consentRequest, ct);
+                if (consent.Approved)
+                {
+                    context = Granting(securityCheck.MissingPermissions.Select(p => p.PermissionId));
+                    securityCheck = await _securityPolicy.CheckExecutionAllowedAsync(skill, context, ct);
+                }
+            }
+            if (!securityCheck.IsAllowed)
+            {
+                return SkillResult.Fail($"Security check failed: {securityCheck.DenialReason}");
+            }
+
             // Sandboxing fence: unless the options allow network access, network and
             // file-write permissions are only kept when the skill declared them in
             // its manifest.
