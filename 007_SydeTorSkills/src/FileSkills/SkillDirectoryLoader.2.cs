@@ -160,6 +160,10 @@ public class SkillDirectoryLoader : ISkillLoader
 
             return skill;
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to load skill from {Path}", skillMdPath);
