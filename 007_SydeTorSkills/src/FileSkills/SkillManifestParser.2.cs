@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace SydeTor.Skills.FileSkills
 {
     /// <summary>
@@ -224,7 +226,7 @@ namespace SydeTor.Skills.FileSkills
                     case "temperature":
                         // An unparseable number is ignored, yet the key is still marked explicit
                         // below, so a metadata value cannot take its place.
-                        if (float.TryParse(value, out var temp))
+                        if (float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var temp))
                             manifest.Temperature = temp;
                         break;
                     case "max_tokens":
@@ -289,7 +291,7 @@ namespace SydeTor.Skills.FileSkills
                         manifest.Keywords = SplitAllowedTools(value.Replace(',', ' '));
                         break;
                     case "temperature":
-                        if (float.TryParse(value, out var temp))
+                        if (float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var temp))
                             manifest.Temperature = temp;
                         break;
                     case "max_tokens":
@@ -376,7 +378,7 @@ namespace SydeTor.Skills.FileSkills
 
         /// <summary>
         /// Parses a YAML sequence ("- item" lines). Stops at the first
-        /// non-blank line that is not an indented sequence item.
+        /// non-blank line that is not a sequence item.
         /// </summary>
         private static List<string> ParseStringList(List<string> lines, ref int i)
         {
@@ -388,7 +390,7 @@ namespace SydeTor.Skills.FileSkills
                 var trimmed = line.TrimStart();
                 // An indented line that is not an item also ends the list, and "-item" without a
                 // space is accepted.
-                if (!trimmed.StartsWith('-') || GetIndent(line) == 0)
+                if (!trimmed.StartsWith('-') || (GetIndent(line) == 0 && !trimmed.StartsWith("- ") && trimmed != "-"))
                     break;
                 var val = trimmed[1..].Trim();
                 // A bare "-" adds nothing.
