@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace SydeTor.Skills.FileSkills;
@@ -302,7 +303,7 @@ public static class SkillManifestParser
                 case "temperature":
                     // A value that fails to parse is dropped silently and the existing value
                     // stays. The key is still claimed below, so metadata cannot supply it.
-                    if (float.TryParse(value, out var temp))
+                    if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var temp))
                     {
                         manifest.Temperature = temp;
                     }
@@ -395,7 +396,7 @@ public static class SkillManifestParser
                     manifest.Keywords = SplitAllowedTools(rawValue.Replace(',', ' '));
                     break;
                 case "temperature":
-                    if (float.TryParse(rawValue, out var temperature))
+                    if (float.TryParse(rawValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var temperature))
                     {
                         manifest.Temperature = temperature;
                     }
