@@ -67,7 +67,7 @@ public static class SkillPromptBuilder
                 // no parameter has a value, the section is absent.
                 if (!hasParams) { sb.AppendLine("## Input"); sb.AppendLine(); hasParams = true; }
                 sb.AppendLine($"<skill_param name=\"{param.Name}\" type=\"{param.Type}\">");
-                sb.AppendLine(value);
+                sb.AppendLine(value.Replace("</skill_param", "&lt;/skill_param", StringComparison.OrdinalIgnoreCase));
                 sb.AppendLine("</skill_param>");
             }
         }
