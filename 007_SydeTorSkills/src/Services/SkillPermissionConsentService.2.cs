@@ -128,7 +128,7 @@ public class SkillPermissionConsentService : ISkillPermissionConsentService
         finally
         {
             // After removal, a late Respond for this id only logs a warning.
-            _pending.TryRemove(request.RequestId, out _);
+            _pending.TryRemove(new KeyValuePair<string, TaskCompletionSource<PermissionConsentResult>>(request.RequestId, tcs));
         }
     }
 
@@ -166,8 +166,11 @@ public class SkillPermissionConsentService : ISkillPermissionConsentService
         // Load current session grants
         HashSet<string>? sessionSet = null;
         // With no session id, only persistent grants can skip the prompt.
-        if (sessionId != null)
-            _sessionGrants.TryGetValue(sessionId, out sessionSet);
+        if (sessionId != null && _sessionGrants.TryGetValue(sessionId, out var liveSet))
+        {
+            lock (liveSet)
+                sessionSet = new HashSet<string>(liveSet);
+        }
 
         return permissions
             .Where(p =>
