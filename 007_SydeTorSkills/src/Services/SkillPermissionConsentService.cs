@@ -147,7 +147,7 @@ public class SkillPermissionConsentService : ISkillPermissionConsentService
         finally
         {
             // Once the entry is removed, a late Respond for this id only logs a warning.
-            _pending.TryRemove(request.RequestId, out _);
+            _pending.TryRemove(new KeyValuePair<string, TaskCompletionSource<PermissionConsentResult>>(request.RequestId, tcs));
         }
     }
 
