@@ -38,6 +38,7 @@ public class AppInternals : ComponentBase
     private string _json = string.Empty;
     private bool _loading = true;
     private string? _loadedSlug;
+    private string? _crmLoadedSlug;
     private bool _showJson;
     private bool _sourceDialogOpen;
     private string _sourceDialogTitle = string.Empty;
@@ -1349,7 +1350,11 @@ public class AppInternals : ComponentBase
                 _recordCount = await Vibes.CountRecordsAsync(_app);
                 // The JSON snapshot is taken at load time. It goes stale until the next LoadAsync.
                 _json = JsonSerializer.Serialize(_app, JsonOpts);
-                await LoadCrmShareSettingsAsync();
+                if (_crmLoadedSlug != Slug)
+                {
+                    _crmLoadedSlug = Slug;
+                    await LoadCrmShareSettingsAsync();
+                }
             }
         }
         catch (Exception ex)
@@ -2047,9 +2052,9 @@ public class AppInternals : ComponentBase
         _toolBusy = true;
         try
         {
-            // The tool is deleted under the name typed in the dialog, not the name of the tool
-            // that was opened. Errors are only logged, and the dialog stays open.
-            await ToolHost().DeleteAsync(_tName.Trim());
+            // The tool is deleted under the name of the tool that was opened, not the name typed
+            // in the dialog. Errors are only logged, and the dialog stays open.
+            await ToolHost().DeleteAsync(_tool!.Name);
             await ReloadAfterToolChangeAsync(keepOpenToolName: null);
             _tool = null;
         }
