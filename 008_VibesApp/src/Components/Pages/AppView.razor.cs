@@ -1949,7 +1949,8 @@ namespace Vibes.App.Components.Pages
                 var all = await Vibes.GetHistoryAsync(_app, recordId, entityId: entityId);
                 // The list is reversed from the order GetHistoryAsync returns before display. The
                 // pill shows the full count.
-                _history = all.Reverse().ToList();
+                if (_editingId == recordId)
+                    _history = all.Reverse().ToList();
             }
             catch (Exception ex) { MauiProgram.LogToFile("AppView history failed: " + ex.Message); }
             // InvokeAsync is needed because this can run unawaited from OpenEdit. The re-render
@@ -2079,6 +2080,8 @@ namespace Vibes.App.Components.Pages
                     // confirmation with that blocker instead of closing.
                     _deleteImpact = result.Impact;
                     _deleteError = result.Error;
+                    if (_deleteImpact is null)
+                        _formError = _deleteError ?? "Couldn't delete — please try again.";
                     _confirmDeleteRecord = true;
                 }
                 else
@@ -2090,7 +2093,7 @@ namespace Vibes.App.Components.Pages
                     await LoadRecordsAsync();
                 }
             }
-            catch (Exception ex) { _deleteError = "Couldn't delete — please try again."; MauiProgram.LogToFile("DeleteRecord failed: " + ex.Message); }
+            catch (Exception ex) { _deleteError = "Couldn't delete — please try again."; if (_deleteImpact is null) _formError = _deleteError; MauiProgram.LogToFile("DeleteRecord failed: " + ex.Message); }
         }
 
         private void CancelDeleteRecord()
