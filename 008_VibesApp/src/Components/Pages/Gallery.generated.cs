@@ -32,6 +32,13 @@ using Vibes.App.Services;
             {
                 __builder.AddMarkupContent(3, "<div class=\"vibe-loading\">Loading your apps…</div>");
             }
+            else if (_loadError is not null)
+            {
+                __builder.OpenElement(84, "div");
+                __builder.AddAttribute(85, "class", "vibe-alert vibe-alert--error");
+                __builder.AddContent(86, _loadError);
+                __builder.CloseElement();
+            }
             else if (_apps.Count == 0)
             {
                 __builder.AddMarkupContent(4, "<div class=\"vibe-empty\"><div class=\"vibe-empty__icon\">🪄</div>\r\n            <h2>Make your first app</h2>\r\n            <p class=\"vibe-muted\">Describe what you want to track and Vibes builds it — fields, forms, and all.</p>\r\n            <a class=\"vibe-btn vibe-btn--primary vibe-btn--lg\" href=\"/create\">Get started</a></div>");
@@ -169,6 +176,13 @@ using Vibes.App.Services;
                 __builder.CloseElement();
             }
             __builder.CloseElement();
+            if (_templateError is not null)
+            {
+                __builder.OpenElement(87, "div");
+                __builder.AddAttribute(88, "class", "vibe-alert vibe-alert--error");
+                __builder.AddContent(89, _templateError);
+                __builder.CloseElement();
+            }
             __builder.CloseElement();
             __builder.CloseElement();
         }
@@ -186,6 +200,8 @@ using Vibes.App.Services;
     private IReadOnlyList<VibeSample> _templates = VibeSampleLibrary.All();
     private bool _loading = true;
     private bool _installing;
+    private string? _loadError;
+    private string? _templateError;
     private bool _catalogLoading = true;
     private VibeCatalogManifest? _catalog;
     private string? _catalogError;
@@ -298,10 +314,10 @@ using Vibes.App.Services;
                 return cards;
             });
             // The list is replaced only on success; on failure the previous list (empty at first)
-            // remains, and the page then shows the empty-state prompt.
+            // remains, and the page then shows a load error instead of the empty-state prompt.
             _apps = built;
         }
-        catch (Exception ex) { MauiProgram.LogToFile("Gallery load failed: " + ex.Message); }
+        catch (Exception ex) { MauiProgram.LogToFile("Gallery load failed: " + ex.Message); _loadError = "Couldn't load your apps right now. Please try again later."; }
         finally { _loading = false; StateHasChanged(); }
     }
 
@@ -319,7 +335,7 @@ using Vibes.App.Services;
             UiState.NotifyAppsChanged();
             Nav.NavigateTo("/app/" + app.Slug);
         }
-        catch (Exception ex) { MauiProgram.LogToFile("Install template failed: " + ex.Message); }
+        catch (Exception ex) { MauiProgram.LogToFile("Install template failed: " + ex.Message); _templateError = "That template couldn't be installed. Please try again."; }
         finally { _installing = false; }
     }
 
