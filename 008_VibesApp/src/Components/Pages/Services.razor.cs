@@ -295,7 +295,7 @@ public class Services : ComponentBase
                 builder.OpenElement(160, "textarea");
                 builder.AddAttribute(161, "class", "vibe-input");
                 builder.AddAttribute(162, "rows", "6");
-                builder.AddAttribute(163, "placeholder", "var b = await Web.Get(&quot;https://…&quot;); return b;");
+                builder.AddAttribute(163, "placeholder", "var b = await Web.Get(\"https://…\"); return b;");
                 AddBoundValue(builder, 164, _source, v => _source = v);
                 builder.CloseElement();
             }
