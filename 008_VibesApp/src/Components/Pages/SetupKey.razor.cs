@@ -168,12 +168,14 @@ public class SetupKey : ComponentBase
         // Re-render before the first await so the buttons disable and "Checking…" shows during the
         // save and the probe.
         StateHasChanged();
+        var saved = false;
         try
         {
             // The settings are saved before the probe, so a failed probe still leaves them stored
             // and "Continue anyway" can proceed.
             await VibesApiKeyGate.ConnectCloudProviderAsync(
                 SettingsProvider, _selected.Name, Model, _apiKey.Trim());
+            saved = true;
 
             // Best-effort probe; a bad key fails this call, so reflect it in the UI.
             var (reachable, error) = await Router.ValidateModelAsync(_selected.Name, Model);
@@ -196,8 +198,8 @@ public class SetupKey : ComponentBase
         {
             // This catches exceptions from both the save and the probe. Only the message goes to
             // the log file, never the key.
-            _ok = false; _savedButUnverified = true;
-            _message = "Saved, but couldn't verify the key.";
+            _ok = false; _savedButUnverified = saved;
+            _message = saved ? "Saved, but couldn't verify the key." : "Couldn't save the key.";
             MauiProgram.LogToFile("Setup key verify failed: " + ex.Message);
         }
         finally
