@@ -10,7 +10,7 @@ namespace Vibes.App.Components.Shared;
 /// <summary>
 /// Renders a field value: the computed <c>displayCode</c> when the field has one
 /// (icon + text + colour + badge), otherwise a plain dispatcher-formatted string. The
-/// display runs once per (field, value) and is cached.
+/// display runs once per (field, record, value) and is cached.
 /// </summary>
 public class FormattedValue : ComponentBase
 {
@@ -26,6 +26,9 @@ public class FormattedValue : ComponentBase
     private VibeDisplayResult? _result;
     private string? _lastCode;
     private object? _lastValue;
+    private object? _lastRecord;
+    private object? _lastValues;
+    private int _version;
 
     // Whitelisted tokens get a themed class; hex values go to style.
     private static readonly HashSet<string> Tokens = new(StringComparer.OrdinalIgnoreCase)
@@ -93,21 +96,27 @@ public class FormattedValue : ComponentBase
 
     protected override async Task OnParametersSetAsync()
     {
-        if (Field is null || Record is null) { _result = null; return; }
+        if (Field is null || Record is null) { _version++; _result = null; return; }
         var v = Value;
         if (string.IsNullOrWhiteSpace(Field.DisplayCode))
         {
+            _version++;
             _result = null;
             return;
         }
         // The cache hit also needs a stored result, so a field that previously produced no result
         // is run again.
-        if (Field.DisplayCode == _lastCode && Equals(v, _lastValue) && _result is not null)
+        if (Field.DisplayCode == _lastCode && Equals(v, _lastValue) && _result is not null
+            && ReferenceEquals(Record, _lastRecord) && ReferenceEquals(Record.Values, _lastValues))
             return; // grid re-render with identical input → cached.
         // The code and value are recorded before the await, so the next parameter set compares
         // against this input.
         _lastCode = Field.DisplayCode;
         _lastValue = v;
-        _result = await VibeDisplayRunner.RenderAsync(Field, v, Record.Values);
+        _lastRecord = Record;
+        _lastValues = Record.Values;
+        var version = ++_version;
+        var result = await VibeDisplayRunner.RenderAsync(Field, v, Record.Values);
+        if (version == _version) _result = result;
     }
 }
