@@ -187,6 +187,7 @@ public class InstalledAppsLauncher : ComponentBase
                     // This stops the button click from bubbling to the row, so the Open button's
                     // handler is the one that handles the click.
                     builder.AddEventStopPropagationAttribute(78, "onclick", true);
+                    builder.AddEventStopPropagationAttribute(81, "ondblclick", true);
                     // The button is disabled while this row is opening. LaunchAsync also ignores
                     // launches from other rows during that time.
                     builder.AddAttribute(79, "disabled", !CanLaunch || _launchingId == item.Id);
