@@ -64,7 +64,7 @@ public sealed class InstalledAppCatalog : IInstalledAppCatalog
             // are never split.
             var psi = new System.Diagnostics.ProcessStartInfo { FileName = "open", UseShellExecute = false, CreateNoWindow = true };
             psi.ArgumentList.Add(app.LaunchPath);
-            System.Diagnostics.Process.Start(psi);
+            System.Diagnostics.Process.Start(psi)?.Dispose();
             return;
         }
 
@@ -74,7 +74,7 @@ public sealed class InstalledAppCatalog : IInstalledAppCatalog
         {
             FileName = app.LaunchPath,
             UseShellExecute = true,
-        });
+        })?.Dispose();
     }
 
     private static IEnumerable<(string Path, string Source)> GetRoots()
