@@ -12,6 +12,8 @@ public sealed class JsonCredentialStore : ICredentialStore
     private readonly string _path;
     private readonly object _lock = new();
     private Dictionary<string, string> _secrets;
+    // Set when the file on disk could not be read, so Save does not replace it blindly.
+    private bool _loadFailed;
 
     public JsonCredentialStore(VibesDataPaths paths)
     {
@@ -20,7 +22,7 @@ public sealed class JsonCredentialStore : ICredentialStore
         _secrets = Load(_path);
     }
 
-    private static Dictionary<string, string> Load(string path)
+    private Dictionary<string, string> Load(string path)
     {
         try
         {
@@ -32,6 +34,7 @@ public sealed class JsonCredentialStore : ICredentialStore
         catch
         {
             // Corrupt file → start empty; never crash the gateway over a missing secret.
+            _loadFailed = true;
         }
         return new Dictionary<string, string>();
     }
@@ -43,7 +46,20 @@ public sealed class JsonCredentialStore : ICredentialStore
     private void Save()
     {
         lock (_lock)
+        {
+            if (_loadFailed)
+            {
+                _loadFailed = false;
+                foreach (var entry in Load(_path)) _secrets.TryAdd(entry.Key, entry.Value);
+                // Still unreadable: keep a copy of it before the map replaces it.
+                if (_loadFailed)
+                {
+                    File.Copy(_path, _path + ".unreadable", overwrite: true);
+                    _loadFailed = false;
+                }
+            }
             File.WriteAllText(_path, System.Text.Json.JsonSerializer.Serialize(_secrets));
+        }
     }
 
     public Task SetAsync(string name, string secret, CancellationToken ct = default)
