@@ -224,7 +224,9 @@ public sealed class JsonLlmSettingsProvider : ILlmSettingsProvider
             candidate.UpdatedBy = LlmPreferenceAuthors.User;
             // The first user pin time is kept on later user writes and is set only when no pin
             // time exists yet.
-            candidate.PinnedByUserAt ??= DateTime.UtcNow;
+            candidate.PinnedByUserAt ??= existing is not null && LlmPreferenceAuthors.IsUserPinned(existing.PinnedByUserAt)
+                ? existing.PinnedByUserAt
+                : DateTime.UtcNow;
         }
 
         _data.Preferences.Add(candidate);
