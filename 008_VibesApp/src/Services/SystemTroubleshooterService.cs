@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using SydeTor.Chat;
 using SydeTor.Vibes.Models;
 
@@ -77,7 +78,7 @@ public sealed class SystemTroubleshooterService : ISystemTroubleshooterService
             AddNetworkGuidance(question.Snapshot, evidence, actions);
         else if (MentionsAny(lower, "disk", "drive", "storage", "space", "full"))
             AddDiskGuidance(question.Snapshot, evidence, actions);
-        else if (MentionsAny(lower, "memory", "ram", "out of memory"))
+        else if (MentionsAny(lower, "memory", "out of memory") || Regex.IsMatch(lower, @"\bram\b"))
             AddMemoryGuidance(question.Snapshot, evidence, actions);
         else if (MentionsAny(lower, "crash", "crashed", "blue screen", "bsod", "reboot", "restart", "error", "did what it did"))
             AddCrashGuidance(question.Snapshot, evidence, actions);
@@ -314,7 +315,7 @@ public sealed class SystemTroubleshooterService : ISystemTroubleshooterService
         // with LF-only output the whole text becomes one block.
         foreach (var block in output.Split("\r\n\r\n", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
-            var provider = FindLineValue(block, "Provider Name:");
+            var provider = FindLineValue(block, "Source:");
             var eventId = FindLineValue(block, "Event ID:");
             var level = FindLineValue(block, "Level:");
             var date = FindLineValue(block, "Date:");
