@@ -86,10 +86,15 @@ internal sealed class VibesAutomationBridge : IAsyncDisposable
                 var path = parts[1].Split('?', 2)[0];
 
                 var contentLength = 0;
+                var hasOrigin = false;
                 string? line;
                 while (!string.IsNullOrEmpty(line = await reader.ReadLineAsync()))
                 {
                     var idx = line.IndexOf(':');
+                    if (idx > 0 && string.Equals(line[..idx].Trim(), "Origin", StringComparison.OrdinalIgnoreCase))
+                    {
+                        hasOrigin = true;
+                    }
                     if (idx > 0 && string.Equals(line[..idx], "Content-Length", StringComparison.OrdinalIgnoreCase)
                         && int.TryParse(line[(idx + 1)..].Trim(), out var parsedLength))
                     {
@@ -127,6 +132,12 @@ internal sealed class VibesAutomationBridge : IAsyncDisposable
 
                 if (method == "POST" && path == "/eval")
                 {
+                    if (hasOrigin)
+                    {
+                        await WriteTextAsync(stream, 403, "Forbidden", "Forbidden");
+                        return;
+                    }
+
                     var result = await ExecuteScriptAsync(body);
                     await WriteJsonAsync(stream, new { ok = true, result });
                     return;
