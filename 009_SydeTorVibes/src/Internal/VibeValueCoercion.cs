@@ -27,7 +27,7 @@ public static class VibeValueCoercion
             case VibeFieldType.Currency:
                 // Invariant culture is tried first so "1.5" always means one and a half; the
                 // current culture is the fallback for locale forms such as "1,5".
-                if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var d)) return d;
+                if (double.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var d)) return d;
                 if (double.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out d)) return d;
                 throw new FormatException($"'{raw}' is not a valid number for '{field.Label}'.");
 
