@@ -168,7 +168,8 @@ public static class VibeRecordValidator
                 if (!ConditionHolds(when, rule.WhenOp, rule.WhenValue, whenVal))
                     continue;
 
-                coerced.TryGetValue(field.Name, out var thisVal);
+                if (!coerced.TryGetValue(field.Name, out var thisVal))
+                    continue;
                 if (!IsBlank(thisVal))
                     continue;
 
@@ -299,6 +300,7 @@ public static class VibeRecordValidator
         return rawValue switch
         {
             string s => VibeValueCoercion.FromInput(field, s),
+            IEnumerable<string> list when field.Type == VibeFieldType.MultiSelect || field is { Type: VibeFieldType.Reference, ReferenceMulti: true } => list.ToList(),
             _ => VibeValueCoercion.FromInput(field, rawValue.ToString()),
         };
     }
