@@ -321,7 +321,7 @@ public sealed class LoopbackMcpServer : IAsyncDisposable
         LoopbackMcpToolResult outcome;
         // The tool gets its own copy, so it cannot change the parsed request.
         try { outcome = await tool.Invoke(arguments.DeepClone().AsObject(), ct).ConfigureAwait(false); }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Loopback MCP tool {Tool} failed", name);

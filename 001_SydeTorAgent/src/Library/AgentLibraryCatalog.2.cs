@@ -95,10 +95,10 @@ public static class AgentLibraryExecutionPolicy
     {
         // Passing AllowsUrl guarantees url is absolute, so new Uri(url) below cannot throw.
         if (!AllowsUrl(installation, url)) return null;
-        // Matches on host and non-default port only. SingleOrDefault throws when two sources share
-        // an authority and returns null when none does; a relative HomeUrl makes the Uri
-        // constructor throw.
-        return installation.Sources.SingleOrDefault(s => string.Equals(new Uri(s.HomeUrl).Authority, new Uri(url).Authority, StringComparison.OrdinalIgnoreCase));
+        // Matches on host and non-default port only. Null is returned when two sources share an
+        // authority or none has it; a relative HomeUrl makes the Uri constructor throw.
+        var matches = installation.Sources.Where(s => string.Equals(new Uri(s.HomeUrl).Authority, new Uri(url).Authority, StringComparison.OrdinalIgnoreCase)).Take(2).ToArray();
+        return matches.Length == 1 ? matches[0] : null;
     }
 
     /// <summary>Trimmed, case-insensitive comparison against the user's configured account identifier.</summary>

@@ -231,7 +231,11 @@ public sealed class FileScheduledToolStore : IScheduledToolStore
             var file = Interlocked.Exchange(ref _file, null);
             if (file is null) return;
             try { await file.DisposeAsync(); }
-            finally { File.Delete(path); }
+            finally
+            {
+                try { File.Delete(path); }
+                catch (IOException) { }
+            }
         }
     }
 
