@@ -124,7 +124,10 @@ public sealed class ScriptFiles
         _cancellation.ThrowIfCancellationRequested();
         // A blank pattern falls back to "*". The returned paths are built from the resolved path,
         // so they are the jail's absolute paths, not the script's relative ones.
-        var files = Directory.GetFiles(Resolve(path), string.IsNullOrWhiteSpace(pattern) ? "*" : pattern, recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+        var effectivePattern = string.IsNullOrWhiteSpace(pattern) ? "*" : pattern;
+        var patternDirectory = Path.GetDirectoryName(effectivePattern);
+        var directory = Resolve(string.IsNullOrEmpty(patternDirectory) ? path : Path.Combine(path, patternDirectory));
+        var files = Directory.GetFiles(directory, Path.GetFileName(effectivePattern), recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
         Observe($"listed {Display(path)} ({files.Length} files)");
         return files;
     }

@@ -107,7 +107,7 @@ public sealed class SqliteServiceStore : IServiceStore, IAsyncDisposable, IDispo
             // col only ever receives "id" or "name" from the two lookups above. NOCASE makes the
             // match case-insensitive for ASCII letters only. The name column is not unique, so
             // with duplicate names LIMIT 1 returns whichever matching row SQLite reads first.
-            cmd.CommandText = $"SELECT json FROM {Table} WHERE {col} = $v COLLATE NOCASE LIMIT 1";
+            cmd.CommandText = $"SELECT json FROM {Table} WHERE {col} = $v COLLATE NOCASE ORDER BY {col} = $v DESC LIMIT 1";
             cmd.Parameters.AddWithValue("$v", value);
             // ExecuteScalar yields null when no row matches, which becomes a null result.
             var json = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false) as string;
