@@ -88,7 +88,7 @@ public sealed class GeminiCliLlmProvider : SubscriptionCliLlmProviderBase
     }
 
     private static int Count(JsonElement tokens, string name)
-        => tokens.TryGetProperty(name, out var value) && value.TryGetInt32(out var count) && count > 0 ? count : 0;
+        => tokens.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var count) && count > 0 ? count : 0;
 
     /// <summary>The JSON object in the output, from its first '{' to its last '}', so lines the CLI prints around it are ignored.</summary>
     private static JsonDocument? ReadJson(string output)

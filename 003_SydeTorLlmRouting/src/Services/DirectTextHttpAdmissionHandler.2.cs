@@ -79,7 +79,7 @@ public sealed class DirectTextHttpAdmissionHandler : DelegatingHandler
         if (reservePhysicalInference is not null) await reservePhysicalInference(declaresTools, bounded.Token);
         var receipt = new DirectTextHttpInferenceReceipt(Guid.NewGuid(), "dispatched", proof!.Model, proof.ModelDigest, validator!.EvidencePath, validator.EvidenceSha256,
             Convert.ToHexStringLower(SHA256.HashData(body!)), body!.Length, DateTimeOffset.UtcNow, null, null, null, null, null);
-        var elapsed = Stopwatch.StartNew(); int? responseStatus = null; long? responseBytes = null; string? responseSha256 = null;
+        var elapsed = Stopwatch.StartNew(); int? responseStatus = null; long? responseBytes = null; string? responseSha256 = null; string? responseContentSha256 = null;
         // The dispatched receipt is emitted before the physical send, so every inference that
         // reaches the server has a receipt even if the process dies mid-call.
         Observe(receipt);
@@ -92,7 +92,7 @@ public sealed class DirectTextHttpAdmissionHandler : DelegatingHandler
                 var responseContent = await response.Content.ReadAsByteArrayAsync(bounded.Token);
                 responseBytes = responseContent.Length;
                 responseSha256 = Convert.ToHexStringLower(SHA256.HashData(responseContent));
-                var responseContentSha256 = DirectTextResponseContentIdentity.Compute(responseContent);
+                responseContentSha256 = DirectTextResponseContentIdentity.Compute(responseContent);
                 // The artifact is checked again after the response is read, so a model or daemon
                 // swapped during generation turns a finished call into a failure instead of a
                 // completed receipt.
@@ -115,7 +115,7 @@ public sealed class DirectTextHttpAdmissionHandler : DelegatingHandler
             // The failure receipt records how far the call got: status, size and hash are set only
             // if the response was received and read before the failure.
             Observe(receipt with { Phase = "failed", FinishedAtUtc = DateTimeOffset.UtcNow, ElapsedMilliseconds = elapsed.ElapsedMilliseconds, FailureCategory = ex.GetType().Name,
-                ResponseStatus = responseStatus, ResponseBytes = responseBytes, ResponseSha256 = responseSha256 });
+                ResponseStatus = responseStatus, ResponseBytes = responseBytes, ResponseSha256 = responseSha256, ResponseContentSha256 = responseContentSha256 });
             throw;
         }
     }

@@ -28,9 +28,10 @@ public sealed class InferenceAdmissionValidator(
     /// <summary>Fails closed unless the projection, the current executable, embedded pack and actual inspection all agree.</summary>
     public InferenceAdmissionEvidence ValidateEvidence()
     {
-        if (!Path.IsPathFullyQualified(proofPath) || !MatchesHash(proofPath, proofSha256))
+        var proofBytes = Path.IsPathFullyQualified(proofPath) && File.Exists(proofPath) ? File.ReadAllBytes(proofPath) : null;
+        if (proofBytes is null || !MatchesBytes(proofBytes, proofSha256))
             throw Denied("Evidence projection is missing or changed.");
-        var evidence = JsonSerializer.Deserialize<InferenceAdmissionEvidence>(File.ReadAllBytes(proofPath), Json)
+        var evidence = JsonSerializer.Deserialize<InferenceAdmissionEvidence>(proofBytes, Json)
             ?? throw Denied("Evidence projection is invalid.");
         var pack = ProviderPackCatalog.GetRequired(provider);
         if (evidence.SchemaVersion != 2 || evidence.Provider != provider || evidence.Model != model
@@ -42,7 +43,10 @@ public sealed class InferenceAdmissionValidator(
             || !MatchesHash(evidence.SourceEvidencePath, evidence.SourceEvidenceSha256)
             || evidence.VerifiedAtUtc > DateTimeOffset.UtcNow.AddMinutes(5) || evidence.VerifiedAtUtc < DateTimeOffset.UtcNow - (maximumAge ?? TimeSpan.FromDays(1)))
             throw Denied("Current route, executable, embedded provider pack or source proof has no admission.");
-        using var doc = JsonDocument.Parse(File.ReadAllBytes(evidence.SourceEvidencePath));
+        var sourceBytes = File.ReadAllBytes(evidence.SourceEvidencePath);
+        if (!MatchesBytes(sourceBytes, evidence.SourceEvidenceSha256))
+            throw Denied("Current route, executable, embedded provider pack or source proof has no admission.");
+        using var doc = JsonDocument.Parse(sourceBytes);
         if (!doc.RootElement.TryGetProperty("status", out var status) || status.GetString() != evidence.SourceEvidenceStatus
             || !doc.RootElement.TryGetProperty("admissibleInferenceOnly", out var ok) || ok.ValueKind != JsonValueKind.True)
             throw Denied("The actual native inspection did not admit inference-only execution.");
@@ -154,6 +158,10 @@ public sealed class InferenceAdmissionValidator(
     private static bool MatchesHash(string path, string expected, bool reuseRecentDigest = false)
         => File.Exists(path) && expected is { Length: 64 }
             && string.Equals(reuseRecentDigest ? RecentDigest(path) : HashFile(path), expected, StringComparison.OrdinalIgnoreCase);
+
+    private static bool MatchesBytes(byte[] bytes, string expected)
+        => expected is { Length: 64 }
+            && string.Equals(Convert.ToHexStringLower(SHA256.HashData(bytes)), expected, StringComparison.OrdinalIgnoreCase);
 
     private static string RecentDigest(string path)
     {

@@ -129,12 +129,14 @@ public static class InferenceLaunchEnvironmentContract
             throw Denied("The actual inspected native process did not bind this owned home, settings inventory and authentication mode.");
         // The health file's hash is checked before it is parsed, so only the reviewed bytes are
         // interpreted.
-        if (!Path.IsPathFullyQualified(evidence.AuthenticationHealthEvidencePath) ||
-            !File.Exists(evidence.AuthenticationHealthEvidencePath) ||
-            !string.Equals(InferenceAdmissionValidator.HashFile(evidence.AuthenticationHealthEvidencePath),
+        var healthBytes = Path.IsPathFullyQualified(evidence.AuthenticationHealthEvidencePath) &&
+            File.Exists(evidence.AuthenticationHealthEvidencePath)
+            ? File.ReadAllBytes(evidence.AuthenticationHealthEvidencePath) : null;
+        if (healthBytes is null ||
+            !string.Equals(Convert.ToHexStringLower(SHA256.HashData(healthBytes)),
                 evidence.AuthenticationHealthEvidenceSha256, StringComparison.OrdinalIgnoreCase))
             throw Denied("The sanitized authentication health evidence is missing or changed.");
-        using var health = JsonDocument.Parse(File.ReadAllBytes(evidence.AuthenticationHealthEvidencePath));
+        using var health = JsonDocument.Parse(healthBytes);
         var root = health.RootElement;
         if (!root.TryGetProperty("status", out var status) || status.GetString() != "PASS_AUTH_READY" ||
             !root.TryGetProperty("cliHomePath", out var authHome) || !SamePath(authHome.GetString() ?? "", evidence.CliHomePath) ||

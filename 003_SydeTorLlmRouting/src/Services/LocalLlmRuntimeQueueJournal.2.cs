@@ -41,7 +41,7 @@ internal sealed class LocalLlmRuntimeQueueJournal
         var incomplete = false;
         try
         {
-            if (!Directory.Exists(_directory)) return new LocalLlmRuntimeQueueSnapshot(rows, rows.Count > 0);
+            if (!Directory.Exists(_directory)) return new LocalLlmRuntimeQueueSnapshot(rows, incomplete);
             foreach (var file in Directory.EnumerateFiles(_directory, "*.json").Take(257))
             {
                 if (rows.Count == 256) { incomplete = true; break; }
