@@ -195,6 +195,10 @@ namespace SydeTor.Skills.FileSkills
 
                 return skill;
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 // Any exception becomes null so that one bad skill does not stop the scan of its
