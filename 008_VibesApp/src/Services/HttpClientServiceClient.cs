@@ -40,13 +40,17 @@ public sealed class HttpClientServiceClient : IServiceHttpClient
             // response.
             using var msg = new HttpRequestMessage(new HttpMethod(request.Method), request.Url);
             msg.Headers.TryAddWithoutValidation("User-Agent", "VibesApp/1.0 (+https://vibes.example)");
-            if (request.Headers is not null)
-                foreach (var kv in request.Headers)
-                    msg.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
-            // A null or empty body sends no content at all; any other body is always sent as UTF-8
-            // JSON.
+            // A null or empty body sends no content at all; any other body is sent as UTF-8 JSON
+            // unless the request's own content headers say otherwise.
             if (!string.IsNullOrEmpty(request.Body))
                 msg.Content = new StringContent(request.Body, System.Text.Encoding.UTF8, "application/json");
+            if (request.Headers is not null)
+                foreach (var kv in request.Headers)
+                    if (!msg.Headers.TryAddWithoutValidation(kv.Key, kv.Value) && msg.Content is not null)
+                    {
+                        if (string.Equals(kv.Key, "Content-Type", StringComparison.OrdinalIgnoreCase)) msg.Content.Headers.ContentType = null;
+                        msg.Content.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
+                    }
 
             using var resp = await client.SendAsync(msg, ct).ConfigureAwait(false);
             var body = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
