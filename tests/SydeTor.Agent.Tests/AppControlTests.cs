@@ -54,9 +54,12 @@ public sealed class AppControlTests
     public async Task The_loopback_endpoint_maps_handler_failures_without_leaking_their_detail()
     {
         await using var endpoint = new LoopbackJsonEndpoint("/x", Token, (body, ct) =>
-            (string?)body["kind"] == "argument"
-                ? throw new ArgumentException("name is required")
-                : throw new NullReferenceException("secret internals"),
+            (string?)body["kind"] switch
+            {
+                "argument" => throw new ArgumentException("name is required"),
+                "timeout" => throw new TaskCanceledException("the handler's own call timed out"),
+                _ => throw new NullReferenceException("secret internals"),
+            },
             NullLogger.Instance);
         endpoint.Start();
         using var http = new HttpClient();
@@ -64,10 +67,13 @@ public sealed class AppControlTests
 
         var argument = await http.PostAsync(endpoint.Url, new StringContent("{\"kind\":\"argument\"}", Encoding.UTF8, "application/json"));
         var crash = await http.PostAsync(endpoint.Url, new StringContent("{\"kind\":\"crash\"}", Encoding.UTF8, "application/json"));
+        // A cancellation the handler raised itself, while the endpoint runs on, still gets an answer.
+        var timeout = await http.PostAsync(endpoint.Url, new StringContent("{\"kind\":\"timeout\"}", Encoding.UTF8, "application/json"));
 
         Assert.Equal(HttpStatusCode.InternalServerError, argument.StatusCode);
         Assert.Contains("name is required", await argument.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.InternalServerError, crash.StatusCode);
         Assert.DoesNotContain("secret", await crash.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.InternalServerError, timeout.StatusCode);
     }
 }

@@ -44,6 +44,18 @@ public sealed class CatalogRulesTests
     }
 
     [Fact]
+    public async Task A_tracked_tool_that_never_reports_is_cancelled_once_its_silence_budget_runs_out()
+    {
+        var broker = new InMemoryAgentToolProgressBroker();
+        using var cancellation = new CancellationTokenSource();
+        using var tracked = broker.Track("call-1", "slow.tool", cancellation, TimeSpan.FromMilliseconds(50));
+
+        await Task.Delay(TimeSpan.FromSeconds(5), cancellation.Token).ContinueWith(_ => { });
+
+        Assert.True(cancellation.IsCancellationRequested);
+    }
+
+    [Fact]
     public async Task Admitted_capabilities_are_sealed_and_run_only_inside_an_admitted_turn_with_narrowed_accounts()
     {
         var turns = new AsyncLocalCurrentTurnContextAccessor();

@@ -110,6 +110,16 @@ public sealed class ContinualStoreTests
     }
 
     [Fact]
+    public async Task A_retried_start_joins_its_objective_even_with_spaces_around_the_conversation_and_executor()
+    {
+        var store = new InMemoryContinualObjectiveStore();
+        var start = ContinualRegistrationTests.Start("Write the report.") with { ConversationId = " conversation-1 ", ExecutorKey = "fixed " };
+        var created = await store.CreateOrJoinAsync(start, DateTimeOffset.UtcNow);
+
+        Assert.Equal(created.Id, (await store.CreateOrJoinAsync(start, DateTimeOffset.UtcNow)).Id);
+    }
+
+    [Fact]
     public void A_saved_candidate_matches_only_its_own_output()
     {
         var snapshot = new ContinualObjectiveSnapshot
@@ -199,6 +209,8 @@ public sealed class ContinualAcceptanceTests
     public void Questions_are_information_requests_and_instructions_are_not()
     {
         Assert.True(ContinualObjectiveRequestForm.IsInformationRequest("What is the capital of France?"));
+        Assert.True(ContinualObjectiveRequestForm.IsInformationRequest("Is the build green and are the tests passing?"));
+        Assert.True(ContinualObjectiveRequestForm.IsInformationRequest("What is Node.js?"));
         Assert.False(ContinualObjectiveRequestForm.IsInformationRequest("Fix the login bug and deploy it."));
         Assert.False(ContinualObjectiveRequestForm.IsInformationRequest("   "));
     }

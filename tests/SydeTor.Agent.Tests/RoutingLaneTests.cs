@@ -68,6 +68,24 @@ public sealed class RoutingLaneTests
         Assert.True(health.IsUnavailable(lanes.Set.Lanes[0].HealthKeyOrName, out _, "profile:test"));
     }
 
+    [Fact]
+    public async Task A_blank_provider_or_model_override_keeps_the_profile_route()
+    {
+        using var server = new FakeChatServer((_, _) => (200, FakeChatServer.Text("Done on the profile route.")));
+        var profile = new OneProfile();
+        using var host = new AgentHost(server, services => services.AddSydeTorSkills().AddSydeTorAgent()
+            .AddSingleton<IProfileResolver>(profile)
+            .AddSingleton<IConversationStore, TurnRows>());
+        profile.Provider = host.ProviderName;
+        using var scope = host.Services.CreateScope();
+        var runner = ActivatorUtilities.CreateInstance<AgentTurnRunner>(scope.ServiceProvider);
+
+        var events = await CollectAsync(runner.RunAsync(Request(provider: " ", model: "")));
+
+        Assert.Equal("Done on the profile route.", Assert.Single(events.OfType<TurnCompleted>()).FinalText);
+        Assert.DoesNotContain(events, e => e is TurnErrored);
+    }
+
     private static async Task<List<TurnEvent>> CollectAsync(IAsyncEnumerable<TurnEvent> events)
     {
         var list = new List<TurnEvent>();

@@ -77,6 +77,26 @@ public sealed class RuntimeRulesTests
         Assert.False(gate.TryAcquire("c1", out _));
     }
 
+    [Fact]
+    public async Task A_repeated_steer_after_a_restart_is_accepted_but_an_applied_update_is_not_queued_again()
+    {
+        var store = new InMemoryAgentThreadEventStore();
+        var turnId = Guid.NewGuid();
+        var request = new AgentTurnSteeringRequest("c", "s1", "Use the new address.", "k1", "user");
+        await store.AppendAsync("c", turnId, "started", new TurnStarted("s1", Guid.NewGuid(), "Tester"));
+        var before = new AgentTurnSteeringCoordinator(store);
+        var source = before.Register("c", turnId, "s1");
+        Assert.True((await before.SteerAsync(request)).Accepted);
+        Assert.True(source.TryTake(out var update));
+        await store.AppendAsync("c", turnId, "applied-k1", new TurnSteeringApplied("s1", update.SteeringId));
+
+        // After a restart the same turn is registered again and the client repeats its request.
+        var after = new AgentTurnSteeringCoordinator(store);
+        var resumed = after.Register("c", turnId, "s1");
+        Assert.True((await after.SteerAsync(request)).Accepted);
+        Assert.False(resumed.TryTake(out _));
+    }
+
     [Theory]
     [InlineData("Please don't use any tools.", true)]
     [InlineData("Answer without tools.", true)]

@@ -128,6 +128,15 @@ public sealed class ToolUseEngineRulesTests
     }
 
     [Fact]
+    public void A_receipt_masks_a_bearer_token_and_a_prefixed_secret_in_plain_text()
+    {
+        var receipt = AgentActionReceiptSanitizer.SanitizeResult("Sent with Authorization: Bearer abc123 and client_secret=s3cr3t");
+
+        Assert.DoesNotContain("abc123", receipt);
+        Assert.DoesNotContain("s3cr3t", receipt);
+    }
+
+    [Fact]
     public void A_truncated_json_result_stays_parseable_and_says_it_is_partial()
     {
         var items = new JsonArray(Enumerable.Range(0, 400).Select(i => (JsonNode)new JsonObject { ["id"] = i, ["name"] = "item " + i }).ToArray());
