@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Abstractions.LlmRouting.Decisions;
 using SydeTor.LlmRouting.Decisions;
+using SydeTor.LlmRouting.Routing;
 using SydeTor.LlmRouting.Services;
 
 namespace SydeTor.LlmRouting.Tests;
@@ -92,6 +93,19 @@ public sealed class RoutingRulesTests
         // A remote decision provider refuses a plain HTTP endpoint before sending anything.
         await Assert.ThrowsAsync<InvalidOperationException>(() => selector.SelectAsync(connection with { Provider = "system-one" }, "task",
             [new ModelDecisionCandidate("x", "r", "m", "d"), new ModelDecisionCandidate("y", "r", "n", "e")]));
+    }
+
+    [Fact]
+    public void A_picked_model_on_a_lan_ollama_node_is_not_held_to_this_machines_free_memory()
+    {
+        var catalog = new ModelCatalogDocument { Models = [new ModelCatalogEntry { Provider = "Ollama", Model = "llama3:70b", RequiredMemoryGb = 48 }] };
+        LaneRouteSelectionResult Pick(string provider) => new LaneRouteSelector().Select(
+            new LaneRouteSelectionRequest { Lane = LlmWorkLane.Chat, ExplicitOverride = new(provider, "llama3:70b") },
+            catalog,
+            [new LaneAvailableModel { Provider = provider, Model = "llama3:70b", IsEnabled = true, IsAuthenticated = true, IsLocal = true, AvailableMemoryGb = 16 }]);
+
+        Assert.Equal(LaneRouteFailureKind.PolicyBlocked, Pick("Ollama").FailureKind);
+        Assert.Equal(("Ollama:desk", "llama3:70b"), Pick("Ollama:desk").Candidates.Select(c => (c.Provider, c.Model)).Single());
     }
 
     [Theory]

@@ -13,7 +13,8 @@ namespace SydeTor.LlmRouting.Tests;
 public sealed class SubscriptionCliTests : IDisposable
 {
     // Answers like the tools: grok reads the prompt file ($2) and names the model ($6); gemini
-    // reads standard input. "refuse" and "sleep" in a prompt make the tool refuse or hang.
+    // reads standard input. "refuse" and "sleep" in a prompt make the tool refuse or hang;
+    // "uncached" makes it report its cached-token count as null.
     private const string GrokScript = """
         #!/bin/sh
         if [ "$1" = "models" ]; then echo '{"models":[{"id":"grok-4-fast","context_window":256000},{"id":"grok-code-1"}]}'; exit 0; fi
@@ -21,6 +22,7 @@ public sealed class SubscriptionCliTests : IDisposable
         case "$prompt" in
           *refuse*) echo '{"stopReason":"refusal"}';;
           *sleep*) sleep 5;;
+          *uncached*) printf '{"text":"echo: %s","usage":{"input_tokens":12,"output_tokens":3,"cached_input_tokens":null}}\n' "$prompt";;
           *) printf '{"text":"echo: %s (%s)","usage":{"input_tokens":12,"output_tokens":3}}\n' "$prompt" "$6";;
         esac
         """;
@@ -28,7 +30,10 @@ public sealed class SubscriptionCliTests : IDisposable
         #!/bin/sh
         prompt=$(cat)
         echo 'Loaded cached credentials.'
-        printf '{"response":"gemini: %s (%s)","stats":{"models":{"m":{"tokens":{"prompt":7,"candidates":2}}}}}\n' "$prompt" "$4"
+        case "$prompt" in
+          *uncached*) printf '{"response":"gemini: %s","stats":{"models":{"m":{"tokens":{"prompt":7,"candidates":2,"cached":null}}}}}\n' "$prompt";;
+          *) printf '{"response":"gemini: %s (%s)","stats":{"models":{"m":{"tokens":{"prompt":7,"candidates":2}}}}}\n' "$prompt" "$4";;
+        esac
         """;
 
     private readonly string _directory = Directory.CreateTempSubdirectory("sydetor-cli-").FullName;
@@ -80,6 +85,17 @@ public sealed class SubscriptionCliTests : IDisposable
         Assert.Empty(Directory.GetFiles(Path.Combine(_directory, "work")));
         var gemini = await Provider<GeminiCliLlmProvider>(host).GenerateResponseAsync("hi", "gemini-cli:gemini-2.5-pro");
         Assert.Equal(("gemini: hi (gemini-2.5-pro)", 7, 2), (gemini.Content, gemini.InputTokens, gemini.OutputTokens));
+    }
+
+    [Fact]
+    public async Task A_cli_answer_whose_usage_has_a_null_count_is_still_answered()
+    {
+        using var host = Host();
+
+        var grok = await Provider<GrokCliLlmProvider>(host).GenerateResponseAsync("uncached", "grok-cli:default");
+        Assert.Equal((true, "echo: uncached", 12, 3), (grok.Success, grok.Content, grok.InputTokens, grok.OutputTokens));
+        var gemini = await Provider<GeminiCliLlmProvider>(host).GenerateResponseAsync("uncached", "gemini-cli:default");
+        Assert.Equal((true, "gemini: uncached", 7, 2), (gemini.Success, gemini.Content, gemini.InputTokens, gemini.OutputTokens));
     }
 
     [Fact]
