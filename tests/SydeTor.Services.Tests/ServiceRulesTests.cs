@@ -139,6 +139,25 @@ public sealed class ServiceRulesTests
     }
 
     [Fact]
+    public async Task A_credential_file_that_cannot_be_read_is_not_written_over()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "creds-" + Guid.NewGuid().ToString("n"), "credentials.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "{\"weather\":\"k1\"");
+        try
+        {
+            var store = new JsonFileCredentialStore(path);
+
+            await Assert.ThrowsAnyAsync<System.Text.Json.JsonException>(() => store.SetAsync("maps", "k2"));
+            Assert.Equal("{\"weather\":\"k1\"", File.ReadAllText(path));
+        }
+        finally
+        {
+            Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
+        }
+    }
+
+    [Fact]
     public void Revisions_activate_only_after_a_passing_test_and_roll_back_to_a_previous_one()
     {
         var service = new ServiceDefinition { Name = "calc", Kind = ServiceKind.CSharp, Config = new() { ["source"] = "return 1;" } };

@@ -81,6 +81,18 @@ public sealed class VibeRulesTests
     }
 
     [Fact]
+    public void Validator_reports_a_filled_field_that_fails_its_own_check_only_once()
+    {
+        var schema = TaskSchema();
+        schema.RecordRules.Add(new VibeRecordRule { Kind = VibeRecordRuleKind.RequireWhen, Field = "code", WhenField = "status", WhenOp = VibeFilterOp.Equals, WhenValue = "Closed" });
+        var closedWithBadCode = Record(("title", "x"), ("status", "Closed"), ("resolution", "Done"), ("code", "abc"));
+
+        var result = VibeRecordValidator.ValidateAndCoerce(schema, closedWithBadCode);
+
+        Assert.Equal("Use three capitals.", Assert.Single(result.Errors).Message);
+    }
+
+    [Fact]
     public void Coercion_parses_input_per_field_type()
     {
         Assert.Equal(2L, VibeValueCoercion.FromInput(new VibeField { Type = VibeFieldType.Integer }, "2.5"));
@@ -91,6 +103,21 @@ public sealed class VibeRulesTests
         Assert.Equal(new List<string> { "x", "y" }, VibeValueCoercion.FromInput(new VibeField { Type = VibeFieldType.MultiSelect }, "[\"x\",\"y\"]"));
         Assert.Equal(VibeRelativeDates.Today.AddDays(-1), VibeValueCoercion.FromInput(new VibeField { Type = VibeFieldType.Date }, "@yesterday"));
         Assert.Throws<FormatException>(() => VibeValueCoercion.FromInput(new VibeField { Label = "Hours", Type = VibeFieldType.Number }, "lots"));
+    }
+
+    [Fact]
+    public void Coercion_reads_a_decimal_comma_in_a_locale_that_writes_one()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(1.5, VibeValueCoercion.FromInput(new VibeField { Type = VibeFieldType.Number }, "1,5"));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
