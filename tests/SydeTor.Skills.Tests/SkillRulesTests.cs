@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Extensions.Logging.Abstractions;
 using SydeTor.Skills.Abstractions;
 using SydeTor.Skills.Core;
@@ -63,6 +64,22 @@ public sealed class SkillRulesTests : IDisposable
         Assert.Equal("input", Assert.Single(function.Parameters).Name);
     }
 
+    [Fact]
+    public void Parser_reads_a_dotted_temperature_whatever_the_current_culture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(0.7f, SkillManifestParser.Parse("---\nname: a\ntemperature: 0.7\n---\nBody").Temperature);
+            Assert.Equal(0.7f, SkillManifestParser.Parse("---\nname: a\nmetadata:\n  temperature: 0.7\n---\nBody").Temperature);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
     [Theory]
     [InlineData("System", SkillSource.BuiltIn, SkillTrustLevel.Trusted)]
     [InlineData("Verified", SkillSource.BuiltIn, SkillTrustLevel.Verified)]
@@ -94,6 +111,18 @@ public sealed class SkillRulesTests : IDisposable
     }
 
     [Fact]
+    public async Task Loader_passes_a_cancelled_scan_on_instead_of_reporting_no_skills()
+    {
+        var dir = Path.Combine(_root, "notes");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "SKILL.md"), "---\nname: notes\ndescription: Helps\n---\nBody");
+        var loader = new SkillDirectoryLoader(new SkillDirectoryOptions().AddDirectory(dir, SkillSource.BuiltIn), NullLogger<SkillDirectoryLoader>.Instance);
+
+        Assert.Single(await loader.LoadSkillsAsync());
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => loader.LoadSkillsAsync(new CancellationToken(canceled: true)));
+    }
+
+    [Fact]
     public async Task Executor_asks_consent_for_missing_permissions_and_denial_blocks_the_run()
     {
         var (executor, consent, skill) = await CreateExecutorAsync(new TestSkill(SkillTrustLevel.Verified, SkillPermission.SendEmail));
@@ -114,6 +143,22 @@ public sealed class SkillRulesTests : IDisposable
         Assert.True(allowed.Success, allowed.ErrorMessage);
         Assert.Equal(["email.send", "email.send"], asked);
         Assert.Equal(1, skill.Runs);
+    }
+
+    [Fact]
+    public async Task Consent_answer_reaches_a_repeated_request_after_the_earlier_wait_is_cancelled()
+    {
+        var consent = new SkillPermissionConsentService(new InMemoryPermissionGrantStore(), NullLogger<SkillPermissionConsentService>.Instance);
+        var request = new PermissionConsentRequest { SkillId = "test", SkillName = "Test", FunctionName = "Run", MissingPermissions = [SkillPermission.SendEmail] };
+        using var firstWait = new CancellationTokenSource();
+        var first = consent.RequestConsentAsync(request, firstWait.Token);
+        var second = consent.RequestConsentAsync(request);
+
+        firstWait.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        consent.Respond(request.RequestId, approved: true);
+
+        Assert.True((await second.WaitAsync(TimeSpan.FromSeconds(5))).Approved);
     }
 
     [Fact]
