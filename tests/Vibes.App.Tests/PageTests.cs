@@ -117,6 +117,68 @@ public sealed class PageTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task Internals_delete_the_opened_tool_after_its_name_was_edited()
+    {
+        var app = await TaskTrackerAsync();
+        var host = new SydeTor.Vibes.Agents.VibeDynamicToolHost(app,
+            _ctx.Services.GetRequiredService<IVibeStore>(), _ctx.Services.GetRequiredService<IServiceHttpClient>());
+        Assert.True((await host.DefineAsync("count_open", "", "return 1;", [], null, null)).Ok);
+        Assert.True((await host.DefineAsync("count_done", "", "return 2;", [], null, null)).Ok);
+        var cut = _ctx.Render<AppInternals>(p => p.Add(x => x.Slug, app.Slug));
+        cut.WaitForAssertion(() => Assert.Contains("count_open", cut.Markup), Wait);
+
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Trim() == "View / edit").Click());
+        await cut.InvokeAsync(() => cut.Find("input[placeholder='get_weather']").Change("count_done"));
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == "Delete").Click());
+
+        cut.WaitForAssertion(() => Assert.DoesNotContain("count_open", cut.Markup), Wait);
+        var saved = await Vibes.GetAppBySlugAsync(app.Slug);
+        Assert.Equal(["count_done"], saved!.Tools.Select(t => t.Name));
+    }
+
+    [Fact]
+    public async Task Display_code_shows_each_records_own_values()
+    {
+        var field = new VibeField { Name = "status", DisplayCode = "return (string)Values[\"owner\"];" };
+        var ann = new VibeRecord { Values = { ["status"] = "open", ["owner"] = "Ann" } };
+        var bob = new VibeRecord { Values = { ["status"] = "open", ["owner"] = "Bob" } };
+        var cut = _ctx.Render<Vibes.App.Components.Shared.FormattedValue>(p => p.Add(x => x.Field, field).Add(x => x.Record, ann));
+        cut.WaitForAssertion(() => Assert.Contains("Ann", cut.Markup), Wait);
+
+        cut.Render(p => p.Add(x => x.Field, field).Add(x => x.Record, bob));
+
+        cut.WaitForAssertion(() => Assert.Contains("Bob", cut.Markup), Wait);
+    }
+
+    [Fact]
+    public async Task Credentials_kept_when_the_file_was_busy_at_start()
+    {
+        Directory.CreateDirectory(_data);
+        var file = Path.Combine(_data, "service-credentials.json");
+        File.WriteAllText(file, """{"weather":"key-1"}""");
+        ICredentialStore store;
+        using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            store = _ctx.Services.GetRequiredService<ICredentialStore>();
+
+        await store.SetAsync("maps", "key-2");
+
+        var reopened = new JsonCredentialStore(new VibesDataPaths(_data));
+        Assert.Equal("key-1", await reopened.GetAsync("weather"));
+        Assert.Equal("key-2", await reopened.GetAsync("maps"));
+    }
+
+    [Fact]
+    public async Task Troubleshooter_treats_a_crashed_program_as_a_crash()
+    {
+        var troubleshooter = _ctx.Services.GetRequiredService<ISystemTroubleshooterService>();
+        var snapshot = await troubleshooter.CollectSnapshotAsync(new VibeSystemTroubleshooterSpec());
+
+        var answer = await troubleshooter.AnswerAsync(new SystemTroubleshooterQuestion("My program crashed", snapshot, []));
+
+        Assert.Contains("Reliability Monitor", answer.Answer);
+    }
+
+    [Fact]
     public async Task Import_previews_a_staged_package_and_installs_it()
     {
         var source = await TaskTrackerAsync();
