@@ -62,7 +62,7 @@ public static partial class ModelRefusalDetector
     /// </summary>
     [GeneratedRegex(
         @"\A\W{0,3}(?:(?:(?:i['’]?m|i am)\s+)?(?:really\s+|very\s+)?sorry,?\s+(?:but\s+)?)?" +
-        @"(?:i\s+)?(?:can['’]?t|cannot|won['’]?t|am\s+unable\s+to|am\s+not\s+able\s+to|" +
+        @"(?:i\s+|i(?=['’]m))?(?:can['’]?t|cannot|won['’]?t|am\s+unable\s+to|am\s+not\s+able\s+to|" +
         @"will\s+not|must\s+decline|['’]m\s+not\s+able\s+to|['’]m\s+unable\s+to)\b" +
         @"(?!\s+(?:find|locate|see|tell|determine|confirm|verify|reproduce|read|open|run" +
         @"|build|reach|access|get|load|resolve|figure|check|know|recall|remember" +
@@ -130,7 +130,7 @@ public static partial class ModelRefusalDetector
     /// </summary>
     [GeneratedRegex(
         @"\A\W{0,3}(?:(?:(?:i['’]?m|i am)\s+)?(?:really\s+|very\s+)?sorry,?\s+(?:but\s+)?)?" +
-        @"(?:i\s+)?(?:can['’]?t|cannot|am\s+unable\s+to|am\s+not\s+able\s+to" +
+        @"(?:i\s+|i(?=['’]m))?(?:can['’]?t|cannot|am\s+unable\s+to|am\s+not\s+able\s+to" +
         @"|['’]m\s+not\s+able\s+to|['’]m\s+unable\s+to)\b" +
         @"[^.\r\n]{0,240}\b(?:because|since|as)\b[^.\r\n]{0,240}\b(?:truncat\w*" +
         @"|cut\s+off|context\s+(?:window|limit)" +
