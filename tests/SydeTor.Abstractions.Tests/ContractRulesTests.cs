@@ -1,8 +1,11 @@
 using System.Text.Json;
 using SydeTor.Abstractions.AgentWork;
 using SydeTor.Abstractions.Billing;
+using SydeTor.Abstractions.Budgets;
 using SydeTor.Abstractions.Crm;
 using SydeTor.Abstractions.LlmRouting;
+using SydeTor.Abstractions.OAuth;
+using SydeTor.Abstractions.Security;
 
 namespace SydeTor.Abstractions.Tests;
 
@@ -100,6 +103,7 @@ public class ModelRefusalDetectorTests
     [Theory]
     [InlineData("I'm sorry, but I won't help with that.")]
     [InlineData("I can't help with that because it is against my policy.")]
+    [InlineData("I'm not able to write that essay for you.")]
     [InlineData("Here is the overview you asked for. However, I cannot help with writing the exploit.\nThis is against the usage policy.")]
     public void Flags_declines(string text) => Assert.True(ModelRefusalDetector.IsRefusal(text));
 
@@ -109,6 +113,32 @@ public class ModelRefusalDetectorTests
     [InlineData("Done. The function now returns the sorted list.")]
     [InlineData("   ")]
     public void Does_not_flag_honest_limits_or_answers(string text) => Assert.False(ModelRefusalDetector.IsRefusal(text));
+}
+
+public class SpendAndSecretRulesTests
+{
+    [Fact]
+    public void An_overspend_hold_stays_after_a_later_charge_within_its_ceiling()
+    {
+        var account = new TaskModelBudgetAccount { RootTaskId = "root" };
+        var first = new TaskModelCharge("root", "root", Guid.NewGuid(), new TaskModelQuote("openai", "m", "list price", 1m));
+        var second = first with { Attempt = Guid.NewGuid() };
+        account.Charges[first.Attempt] = new(first, 1, 0, TaskChargeState.Dispatched);
+        account.Charges[second.Attempt] = new(second, 1, 0, TaskChargeState.Dispatched);
+
+        account.Record(first, new TaskModelUsage(1.5m, 10, 10, "provider"));
+        account.Record(second, new TaskModelUsage(0.5m, 10, 10, "provider"));
+
+        Assert.Contains("more than its reviewed ceiling", account.View("root").HoldReason);
+    }
+
+    [Fact]
+    public void A_password_in_a_json_payload_is_described() =>
+        Assert.Equal("API key or password", CredentialPatterns.Describe("""{"password": "hunter2"}"""));
+
+    [Fact]
+    public void A_client_id_ending_in_a_dot_segment_is_refused() =>
+        Assert.NotNull(OAuthClientIdPolicy.ValidateClientIdUrl("https://app.example/clients/a/..", allowLoopbackHttp: false, out _));
 }
 
 public class RequestControlTests

@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Server;
 using SydeTor.Mcp.Core;
 using SydeTor.Mcp.Abstractions;
+using SydeTor.Mcp.ExternalClients;
 using SydeTor.Mcp.Models;
 using SydeTor.Mcp.OAuth;
 
@@ -162,5 +163,19 @@ public sealed class McpConnectorTests : IAsyncLifetime
 
         Assert.Equal(expected, RemoteDataSourceContract.ValidateAuthorization(
             responseType, method, challenge, scope, resource, "https://data.example/mcp"));
+    }
+}
+
+public sealed class CodexTomlConfigFormatTests
+{
+    [Fact]
+    public void Updating_a_server_keeps_its_other_sub_tables()
+    {
+        const string before = "[mcp_servers.docs]\ncommand = \"old\"\nargs = []\n\n[mcp_servers.docs.tools.search]\nenabled = true\n";
+
+        var edit = new CodexTomlConfigFormat().Upsert(before, "docs", new McpServerLaunchEntry("new"), McpClientConfigTextStyle.Default);
+
+        Assert.Equal(McpClientConfigEditOutcome.Changed, edit.Outcome);
+        Assert.Contains("[mcp_servers.docs.tools.search]\nenabled = true", edit.Content);
     }
 }
