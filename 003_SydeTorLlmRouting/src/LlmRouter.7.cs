@@ -134,7 +134,7 @@ public partial class LlmRouter : ILlmRouter
         if (convergeToActiveDefault)
         {
             // Only request overrides reach this point; a ComposerMessagePin override is flagged as
-            // a user chat pick above, yet it is not in this list and so still converges.
+            // a user chat pick above and has UserChatPick's value, so it keeps its model too.
             convergeToActiveDefault = options?.OverrideProvenance
                 is not (LlmOverrideProvenance.UserChatPick
                     or LlmOverrideProvenance.ExactUserChoice
