@@ -32,12 +32,11 @@ public static partial class BusinessPublicPageParser
         foreach (var invisible in document.QuerySelectorAll("script,style,noscript,template,svg,[hidden],[aria-hidden='true']")) invisible.Remove();
         foreach (var invisible in document.QuerySelectorAll("[style]").Where(x => InlineHidden().IsMatch(x.GetAttribute("style") ?? "")).ToArray()) invisible.Remove();
         string[] contactRoutes = ContactRoutes(document, page);
-        string[] businessHeadings = (document.QuerySelector("main") ?? document.Body)?.QuerySelectorAll("h1,h2,h3").Where(x => x.Closest("nav,footer,aside,[role='navigation']") is null).Take(16).Select(x => LeadDiscovery.Normalize(x.TextContent)).Where(x => x.Length > 0).ToArray() ?? Array.Empty<string>();
+        string[] headings = (document.QuerySelector("main") ?? document.Body)?.QuerySelectorAll("h1,h2,h3").Where(x => x.Closest("nav,footer,aside,[role='navigation']") is null).Take(16).Select(x => LeadDiscovery.Normalize(x.TextContent)).Where(x => x.Length > 0).ToArray() ?? Array.Empty<string>();
         foreach (var noise in document.QuerySelectorAll("nav,header,footer,aside,[role='navigation']")) noise.Remove();
         var root = document.QuerySelector("main") ?? document.Body;
         string text = LeadDiscovery.Normalize(root?.TextContent ?? ""); text = text[..Math.Min(text.Length, 100_000)];
         string title = LeadDiscovery.Normalize(document.Title ?? "");
-        string[] headings = businessHeadings;
         var firstParty = new List<string>();
         var contentHeadings = new List<(int, string)>();
         bool ownContent = false, editorialContext = false; int editorialLevel = 0;
