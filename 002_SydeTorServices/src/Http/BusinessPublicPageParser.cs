@@ -46,15 +46,14 @@ public static partial class BusinessPublicPageParser
             var name = element.LocalName;
             if (name is "h1" or "h2" or "h3")
             {
-                int level = element.LocalName[1] - '0';
+                int level = name[1] - '0';
                 if (EditorialHeading().IsMatch(value) || TestimonialHeading().IsMatch(value) || EditorialContainer(element)) editorialLevel = editorialLevel == 0 ? level : Math.Min(editorialLevel, level);
                 else if (level <= editorialLevel) editorialLevel = 0;
                 editorialContext = editorialLevel != 0;
                 ownContent = OwnHeading().IsMatch(value) && !editorialContext;
             }
             if (value.Length == 0 || !text.Contains(value, StringComparison.Ordinal) || element.Closest("blockquote") is not null || editorialContext || EditorialContainer(element)) continue;
-            name = element.LocalName;
-            if (name is "h1" or "h2" && value.Length <= 1_000) contentHeadings.Add((element.LocalName[1] - '0', value));
+            if (name is "h1" or "h2" && value.Length <= 1_000) contentHeadings.Add((name[1] - '0', value));
             if (FirstParty().IsMatch(value) || ownContent) firstParty.Add(value);
         };
         string[] statements = firstParty.Where(x => FirstParty().IsMatch(x)).ToArray();
