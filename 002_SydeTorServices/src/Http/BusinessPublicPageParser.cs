@@ -55,7 +55,7 @@ public static partial class BusinessPublicPageParser
             if (value.Length == 0 || !text.Contains(value, StringComparison.Ordinal) || element.Closest("blockquote") is not null || editorialContext || EditorialContainer(element)) continue;
             if (name is "h1" or "h2" && value.Length <= 1_000) contentHeadings.Add((name[1] - '0', value));
             if (FirstParty().IsMatch(value) || ownContent) firstParty.Add(value);
-        };
+        }
         string[] statements = firstParty.Where(x => FirstParty().IsMatch(x)).ToArray();
         bool serviceSegment = page.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries).Any(x => x.ToLowerInvariant() is "about" or "about-us" or "our-team" or "services" or "products" or "company" or "our-company" or "team" or "our-services" or "solutions" or "what-we-do" or "who-we-are") && headings.Length > 0 && (headings.Any(x => OwnHeading().IsMatch(x)) || statements.Length > 0);
         bool contact = contactRoutes.Length > 0;
