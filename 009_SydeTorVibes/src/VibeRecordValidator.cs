@@ -256,7 +256,7 @@ public static class VibeRecordValidator
             VibeFilterOp.IsEmpty    => IsBlank(actual),
             VibeFilterOp.IsNotEmpty => !IsBlank(actual),
             VibeFilterOp.IsTrue     => actual is bool b && b || raw.Equals("true", StringComparison.OrdinalIgnoreCase) || raw == "1",
-            VibeFilterOp.IsFalse    => (actual is not bool || !(bool)actual!) && !raw.Equals("true", StringComparison.OrdinalIgnoreCase) && raw != "1",
+            VibeFilterOp.IsFalse    => actual is not true && !raw.Equals("true", StringComparison.OrdinalIgnoreCase) && raw != "1",
             VibeFilterOp.NotEquals  => !IsBlank(actual) && !TextMatches(),
             VibeFilterOp.Contains   => !IsBlank(actual) && (raw.Contains(want, StringComparison.OrdinalIgnoreCase) || display.Contains(want, StringComparison.OrdinalIgnoreCase)),
             _ => !IsBlank(actual) && TextMatches(),
