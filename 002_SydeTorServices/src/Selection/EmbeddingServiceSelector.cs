@@ -84,7 +84,7 @@ public sealed class EmbeddingServiceSelector : IServiceSelector
                 }
                 if (key is not null)
                 {
-                    // Removes one key before adding so the cache stays near 512 entries.
+                    // Removes one key before adding so the cache stays near CacheCapacity entries.
                     // Dictionary order is unspecified, so which key goes is too.
                     if (_cache.Count >= CacheCapacity)
                     {
