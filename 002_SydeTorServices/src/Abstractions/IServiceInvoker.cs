@@ -4,7 +4,7 @@ namespace SydeTor.Services.Abstractions;
 
 /// <summary>
 /// The credential-resolved dispatch surface a service kind adapter calls. This is
-/// the service kind's role boundary (ADR-018): adapters are constructed with this
+/// the service kind's role boundary: adapters are constructed with this
 /// interface, never with the whole catalog, so the credential-injection family
 /// physically cannot reach cataloguing, persistence, provider bootstrap, or
 /// introspection. Implementations apply <see cref="ServiceAccessGuard"/> before

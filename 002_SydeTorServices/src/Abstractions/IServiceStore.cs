@@ -3,7 +3,7 @@ namespace SydeTor.Services.Abstractions;
 /// <summary>
 /// Persistence for the Services catalog. Separate from the search engine on purpose:
 /// a different engine draws the nearest catalogued record, not an immutable
-/// embedding snapshot. The active selection is resolved at execution (C37):
+/// embedding snapshot. The active selection is resolved at execution:
 /// re-embedding routes future searches to the new model without orphaning snapshot
 /// provenance or rewriting path bindings.
 /// </summary>

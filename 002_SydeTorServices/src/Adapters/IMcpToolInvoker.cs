@@ -1,7 +1,7 @@
 namespace SydeTor.Services.Adapters;
 
 /// <summary>
-/// Invokes an MCP tool on behalf of a service (not ADR-014 MCP Connectors, which are
+/// Invokes an MCP tool on behalf of a service (not the MCP Connectors, which are
 /// the user-facing capability catalog this surface must not hijack).
 /// </summary>
 public interface IMcpToolInvoker

@@ -2,7 +2,7 @@ using SydeTor.Abstractions.Transfer;
 
 namespace SydeTor.Services.DataTransfer;
 
-/// <summary>One independent Backup capability over one concern's own store (manual/ADR-019).</summary>
+/// <summary>One independent Backup capability over one concern's own store.</summary>
 public interface IDataTransferProvider
 {
     DataTransferCapability Capability { get; }
