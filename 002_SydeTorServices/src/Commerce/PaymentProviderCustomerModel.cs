@@ -1,7 +1,7 @@
 namespace SydeTor.Services.Commerce;
 
 /// <summary>
-/// Outcome of <see cref="IPaymentProviderClient.ValidateSecretKeyAsync"/>.
+/// Outcome of <see cref="IPaymentProviderReader.CheckKey"/>.
 /// The key itself is never echoed back — only a masked hint for display.
 /// </summary>
 public sealed record PaymentKeyCheck(
@@ -20,7 +20,7 @@ public sealed record PaymentAccountInfo(
     bool IsLiveMode);
 
 /// <summary>
-/// Per-class caps for <see cref="IPaymentProviderClient.ReadSnapshotAsync"/>.
+/// Per-class caps for <see cref="IPaymentProviderReader.ReadSnapshotAsync"/>.
 /// Accounts can hold a long history, so an unbounded read could grow without
 /// limit; once a cap is hit the class is cut at the cap and
 /// flagged <see cref="PaymentRecordList{T}.Truncated"/> rather than failing the
