@@ -1,7 +1,7 @@
 namespace SydeTor.Vibes.Models;
 
 /// <summary>
-/// Declarative description of a computed field. A plain <see cref="VibeComputeKind.Expression"/>
+/// Declarative description of a computed field. A plain <see cref="VibeComputeKind.Formula"/>
 /// is same-entity math; a <see cref="VibeComputeKind.Rollup"/> aggregates a child entity's
 /// field.
 /// </summary>
@@ -12,7 +12,7 @@ public sealed class VibeComputeSpec
     public string? Expression { get; set; }
 
     /// <summary>
-    /// The Rollup* members only matter for the Rollup kind. An Expression spec reads Expression
+    /// The Rollup* members only matter for the Rollup kind. A Formula spec reads Expression
     /// instead.
     /// </summary>
     public string? RollupEntityId { get; set; }

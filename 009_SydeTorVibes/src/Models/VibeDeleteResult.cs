@@ -1,7 +1,7 @@
 namespace SydeTor.Vibes.Models;
 
 /// <summary>
-/// The outcome of <see cref="VibeAppStore.DeleteRecordAsync"/> — applied cascade/
+/// The outcome of <see cref="Abstractions.IVibeService.DeleteRecordAsync"/> — applied cascade/
 /// clear-reference policies are counted out, and a blocked impact returns
 /// <see cref="Ok"/> false with the original impact preview so the UI can show exactly why.
 /// </summary>
