@@ -24,7 +24,7 @@ public sealed class VibeHostActionInvocation
     /// Defaults to "builtin", so a deserialized action with no kind set resolves Handler as a
     /// built-in.
     /// </summary>
-    public string Kind { get; set; } = "builtin";
+    public string Kind { get; set; } = VibeHostActionKinds.BuiltIn;
 
     public string Handler { get; set; } = string.Empty;
 
