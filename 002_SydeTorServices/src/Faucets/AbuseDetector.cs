@@ -8,7 +8,7 @@ public sealed partial class AbuseDetector
         @"(?:^|[\s_-])(?:testimonials?|reviews?|(?:client|customer|success)[\s_-]+stor(?:y|ies)|case[\s_-]+stud(?:y|ies))(?:$|[\s_-])",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant,
         100)]
-    internal static partial Regex TestimonialRegex2();
+    internal static partial Regex TestimonialRegex();
 
     [GeneratedRegex(
         @"(?<![A-Za-z0-9._%+@-])[A-Za-z0-9][A-Za-z0-9._%+-]{0,63}@[A-Za-z0-9][A-Za-z0-9.-]{0,252}\.[A-Za-z]{2,63}(?![A-Za-z0-9_@-])",
