@@ -2,22 +2,18 @@
 
 namespace Vibes.App.Components.Pages
 {
-    #line hidden
     using System;
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading.Tasks;
     using Microsoft.AspNetCore.Components;
     #nullable restore
-    #line 1 "Components/Pages/Gallery.razor"
 using SydeTor.Vibes.Abstractions;
 using SydeTor.Vibes.Models;
 using SydeTor.Vibes.Samples;
 using SydeTor.Vibes.Sharing;
 using Vibes.App.Services;
 
-#line default
-#line hidden
 #nullable disable
     [Microsoft.AspNetCore.Components.RouteAttribute("/")]
     public partial class Gallery : global::Microsoft.AspNetCore.Components.ComponentBase
@@ -188,7 +184,6 @@ using Vibes.App.Services;
         }
         #pragma warning restore 1998
 #nullable restore
-#line 106 "Components/Pages/Gallery.razor"
        
     [Microsoft.AspNetCore.Components.Inject] private IVibeService Vibes { get; set; } = default!;
     [Microsoft.AspNetCore.Components.Inject] private VibesUiState UiState { get; set; } = default!;
@@ -362,8 +357,6 @@ using Vibes.App.Services;
     /// refreshed until the next load.
     /// </summary>
     private record Card(VibeAppDefinition App, int Count);
-#line default
-#line hidden
 #nullable disable
     }
 }
