@@ -1147,7 +1147,7 @@ public class AppInternals : ComponentBase
             foreach (var type in Enum.GetValues<VibeToolParamType>())
             {
                 builder.OpenElement(604, "option");
-                builder.AddAttribute(605, "value", (object)type);
+                builder.AddAttribute(605, "value", type);
                 builder.AddContent(606, type.ToString().ToLower());
                 builder.CloseElement();
             }
