@@ -69,8 +69,8 @@ public class AppInternals : ComponentBase
     // Tool CRUD state: the dialog edits either an existing tool or a new one.
     private VibeAgentTool? _tool;
     private bool _toolIsNew;
-    private string _tName = "", _tDesc = "", _tCode = "", _tReturns = "";
-    private readonly List<VibeToolParam> _tParams = new();
+    private string _toolName = "", _toolDescription = "", _toolCode = "", _toolReturns = "";
+    private readonly List<VibeToolParam> _toolParams = new();
     private readonly Dictionary<string, string?> _args = new();
     private string? _toolOutput;
     private string? _toolSaveError;
@@ -1105,8 +1105,8 @@ public class AppInternals : ComponentBase
         builder.OpenElement(575, "input");
         builder.AddAttribute(576, "class", "vibe-input");
         builder.AddAttribute(577, "placeholder", "get_weather");
-        builder.AddAttribute(578, "value", BindConverter.FormatValue(_tName));
-        builder.AddAttribute(579, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => _tName = value, _tName));
+        builder.AddAttribute(578, "value", BindConverter.FormatValue(_toolName));
+        builder.AddAttribute(579, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => _toolName = value, _toolName));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.AddMarkupContent(580, " ");
@@ -1115,14 +1115,14 @@ public class AppInternals : ComponentBase
         builder.OpenElement(582, "input");
         builder.AddAttribute(583, "class", "vibe-input");
         builder.AddAttribute(584, "placeholder", "Fetch the current weather for a city");
-        builder.AddAttribute(585, "value", BindConverter.FormatValue(_tDesc));
-        builder.AddAttribute(586, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => _tDesc = value, _tDesc));
+        builder.AddAttribute(585, "value", BindConverter.FormatValue(_toolDescription));
+        builder.AddAttribute(586, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => _toolDescription = value, _toolDescription));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.AddMarkupContent(587, " ");
 
         builder.AddMarkupContent(588, "<label class=\"vibe-field__label\">Parameters</label>");
-        foreach (var param in _tParams)
+        foreach (var param in _toolParams)
         {
             builder.OpenElement(589, "div");
             builder.AddAttribute(590, "class", "vibe-internals__paramrow");
@@ -1180,7 +1180,7 @@ public class AppInternals : ComponentBase
             builder.AddAttribute(624, "class", "vibe-iconbtn");
             // Removing a row by reference is fine because it runs from an event handler, after the
             // render loop has finished.
-            builder.AddAttribute(625, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _tParams.Remove(param)));
+            builder.AddAttribute(625, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _toolParams.Remove(param)));
             builder.AddMarkupContent(626, "✕");
             builder.CloseElement();
 
@@ -1188,7 +1188,7 @@ public class AppInternals : ComponentBase
         }
         builder.OpenElement(627, "button");
         builder.AddAttribute(628, "class", "vibe-btn vibe-btn--sm");
-        builder.AddAttribute(629, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _tParams.Add(new VibeToolParam())));
+        builder.AddAttribute(629, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _toolParams.Add(new VibeToolParam())));
         builder.AddMarkupContent(630, "＋ parameter");
         builder.CloseElement();
         builder.AddMarkupContent(631, " ");
@@ -1199,8 +1199,8 @@ public class AppInternals : ComponentBase
         builder.AddAttribute(635, "class", "vibe-input vibe-internals__codearea");
         builder.AddAttribute(636, "rows", "10");
         builder.AddAttribute(637, "spellcheck", "false");
-        builder.AddAttribute(638, "value", BindConverter.FormatValue(_tCode));
-        builder.AddAttribute(639, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => _tCode = value, _tCode));
+        builder.AddAttribute(638, "value", BindConverter.FormatValue(_toolCode));
+        builder.AddAttribute(639, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => _toolCode = value, _toolCode));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.AddMarkupContent(640, " ");
@@ -1209,8 +1209,8 @@ public class AppInternals : ComponentBase
         builder.OpenElement(642, "input");
         builder.AddAttribute(643, "class", "vibe-input");
         builder.AddAttribute(644, "placeholder", "{ tempC, summary }");
-        builder.AddAttribute(645, "value", BindConverter.FormatValue(_tReturns));
-        builder.AddAttribute(646, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => _tReturns = value, _tReturns));
+        builder.AddAttribute(645, "value", BindConverter.FormatValue(_toolReturns));
+        builder.AddAttribute(646, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => _toolReturns = value, _toolReturns));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
 
@@ -1232,14 +1232,14 @@ public class AppInternals : ComponentBase
         builder.OpenElement(653, "div");
         builder.AddAttribute(654, "class", "vibe-internals__runpanel");
         builder.AddMarkupContent(655, "<div class=\"vibe-section-h\" style=\"margin:0 0 8px\">Test run</div>");
-        if (_tParams.Count == 0)
+        if (_toolParams.Count == 0)
         {
             builder.AddMarkupContent(656, "<p class=\"vibe-muted\">No declared parameters — run it as-is.</p>");
         }
         else
         {
             // Unnamed parameter rows get no input, because args are keyed by name.
-            foreach (var param in _tParams.Where(p => !string.IsNullOrWhiteSpace(p.Name)))
+            foreach (var param in _toolParams.Where(p => !string.IsNullOrWhiteSpace(p.Name)))
             {
                 builder.OpenElement(657, "div");
                 builder.AddAttribute(658, "class", "vibe-field");
@@ -1319,7 +1319,7 @@ public class AppInternals : ComponentBase
         // Wrapped as Func<Task> because SaveCurrentToolAsync returns Task<bool>, which doesn't
         // match the handler overloads directly.
         builder.AddAttribute(707, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(SaveCurrentToolAsync)));
-        builder.AddAttribute(708, "disabled", _toolBusy || string.IsNullOrWhiteSpace(_tName) || string.IsNullOrWhiteSpace(_tCode));
+        builder.AddAttribute(708, "disabled", _toolBusy || string.IsNullOrWhiteSpace(_toolName) || string.IsNullOrWhiteSpace(_toolCode));
         builder.AddContent(709, _toolIsNew ? "Create tool" : "Save");
         builder.CloseElement();
         builder.CloseElement();
@@ -1898,7 +1898,7 @@ public class AppInternals : ComponentBase
 
     private void ResetToolDialog()
     {
-        _tParams.Clear();
+        _toolParams.Clear();
         _args.Clear();
         // This clears the outputs and args from the previous tool so they don't leak into the next
         // dialog.
@@ -1911,10 +1911,10 @@ public class AppInternals : ComponentBase
         ResetToolDialog();
         _toolIsNew = true;
         _tool = new VibeAgentTool();
-        _tName = "";
-        _tDesc = "";
-        _tCode = StarterCode;
-        _tReturns = "";
+        _toolName = "";
+        _toolDescription = "";
+        _toolCode = StarterCode;
+        _toolReturns = "";
     }
 
     private void EditTool(VibeAgentTool t)
@@ -1922,12 +1922,12 @@ public class AppInternals : ComponentBase
         ResetToolDialog();
         _toolIsNew = false;
         _tool = t;
-        _tName = t.Name;
-        _tDesc = t.Description;
-        _tCode = t.Csharp;
-        _tReturns = t.Returns ?? "";
+        _toolName = t.Name;
+        _toolDescription = t.Description;
+        _toolCode = t.Csharp;
+        _toolReturns = t.Returns ?? "";
         foreach (var p in t.Parameters)
-            _tParams.Add(new VibeToolParam { Name = p.Name, Description = p.Description, Type = p.Type, Required = p.Required });
+            _toolParams.Add(new VibeToolParam { Name = p.Name, Description = p.Description, Type = p.Type, Required = p.Required });
         PrefillArgs(t.SampleInputJson);
     }
 
@@ -1965,7 +1965,7 @@ public class AppInternals : ComponentBase
     /// <summary>Builds a flat args JSON object from the current Test-run panel values, keyed by declared param name.</summary>
     private string? CurrentSampleJson()
     {
-        var names = _tParams.Where(p => !string.IsNullOrWhiteSpace(p.Name)).Select(p => p.Name).ToList();
+        var names = _toolParams.Where(p => !string.IsNullOrWhiteSpace(p.Name)).Select(p => p.Name).ToList();
         // Returns null when no parameter is named, so no sample args are stored.
         if (names.Count == 0)
             return null;
@@ -1977,16 +1977,16 @@ public class AppInternals : ComponentBase
 
     private async Task<bool> SaveCurrentToolAsync()
     {
-        if (_app is null || _toolBusy || string.IsNullOrWhiteSpace(_tName) || string.IsNullOrWhiteSpace(_tCode))
+        if (_app is null || _toolBusy || string.IsNullOrWhiteSpace(_toolName) || string.IsNullOrWhiteSpace(_toolCode))
             return false;
         _toolBusy = true;
         _toolSaveError = _toolSaved = null;
         try
         {
             var host = ToolHost();
-            var parameters = _tParams.Where(p => !string.IsNullOrWhiteSpace(p.Name)).ToList();
-            var result = await host.DefineAsync(_tName.Trim(), _tDesc.Trim(), _tCode, parameters,
-                string.IsNullOrWhiteSpace(_tReturns) ? null : _tReturns.Trim(),
+            var parameters = _toolParams.Where(p => !string.IsNullOrWhiteSpace(p.Name)).ToList();
+            var result = await host.DefineAsync(_toolName.Trim(), _toolDescription.Trim(), _toolCode, parameters,
+                string.IsNullOrWhiteSpace(_toolReturns) ? null : _toolReturns.Trim(),
                 CurrentSampleJson());
             if (!result.Ok)
             {
@@ -1994,7 +1994,7 @@ public class AppInternals : ComponentBase
                 return false;
             }
             _toolIsNew = false;
-            _tName = result.Name;
+            _toolName = result.Name;
             _toolSaved = "Saved “" + result.Name + "”.";
             await ReloadAfterToolChangeAsync(keepOpenToolName: result.Name);
             return true;
@@ -2025,13 +2025,13 @@ public class AppInternals : ComponentBase
             var host = ToolHost();
             // Every arg is passed as a string or null. Parameters with blank names are left out,
             // matching what was saved.
-            var parameters = _tParams.Where(p => !string.IsNullOrWhiteSpace(p.Name)).ToDictionary(p => p.Name, p => (object?)GetArg(p.Name));
-            var result = await host.CallAsync(_tName.Trim(), parameters);
+            var parameters = _toolParams.Where(p => !string.IsNullOrWhiteSpace(p.Name)).ToDictionary(p => p.Name, p => (object?)GetArg(p.Name));
+            var result = await host.CallAsync(_toolName.Trim(), parameters);
             _toolRunOk = result.Ok;
             // Successful output is reformatted as indented JSON when it parses. Otherwise the raw
             // text is shown, and empty output shows "(no output)".
             _toolOutput = result.Ok ? PrettyJson(result.Result) : "Error: " + result.Error;
-            await ReloadAfterToolChangeAsync(keepOpenToolName: _tName.Trim());
+            await ReloadAfterToolChangeAsync(keepOpenToolName: _toolName.Trim());
         }
         catch (Exception ex)
         {
