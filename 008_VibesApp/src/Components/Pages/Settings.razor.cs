@@ -21,7 +21,7 @@ public class Settings : ComponentBase
 
     /// <summary>A subscription-backed provider: common CLIs registered in the Registry that can use
     /// the person's paid plan instead of an API key.</summary>
-    private sealed record SubProvider(string Name, string Display, string Emoji, string Hint)
+    private sealed record SubscriptionProvider(string Name, string Display, string Emoji, string Hint)
     {
         public bool Available { get; set; }
     }
@@ -33,7 +33,7 @@ public class Settings : ComponentBase
         new("Gemini", "Google Gemini", "🔵", "gemini-2.5-flash")
     };
 
-    private readonly List<SubProvider> _subs = new()
+    private readonly List<SubscriptionProvider> _subs = new()
     {
         new("ClaudeCode", "Claude Code", "🟣", "Install Claude Code and sign in, then Recheck."),
         new("CodexCli", "Codex CLI", "🟢", "Install the Codex CLI and sign in."),
@@ -635,7 +635,7 @@ public class Settings : ComponentBase
         }
     }
 
-    private async Task UseSubscription(SubProvider sub) =>
+    private async Task UseSubscription(SubscriptionProvider sub) =>
         await SaveAsync(sub.Name, "default", null, isLocal: false, sub.Name, sub.Display);
 
     private async Task SaveOllamaQuiet() =>
