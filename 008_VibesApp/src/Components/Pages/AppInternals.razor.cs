@@ -357,7 +357,7 @@ public class AppInternals : ComponentBase
         builder.AddMarkupContent(136, " ");
         builder.OpenElement(137, "button");
         builder.AddAttribute(138, "class", "vibe-btn vibe-btn--primary");
-        builder.AddAttribute(139, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ReviewImportAsync));
+        builder.AddAttribute(139, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ReviewImport));
         builder.AddAttribute(140, "disabled", string.IsNullOrWhiteSpace(_importJson));
         builder.AddMarkupContent(141, "<span>Review &amp; import</span>");
         builder.CloseElement();
@@ -1657,7 +1657,7 @@ public class AppInternals : ComponentBase
         }
     }
 
-    private void ReviewImportAsync()
+    private void ReviewImport()
     {
         if (string.IsNullOrWhiteSpace(_importJson))
             return;
