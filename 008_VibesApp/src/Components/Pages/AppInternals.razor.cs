@@ -1604,13 +1604,13 @@ public class AppInternals : ComponentBase
         // If the share-specific keys are empty, the general CRM base URL and API key are used as
         // fallbacks. The preferred keys always win when set.
         if (string.IsNullOrWhiteSpace(_crmUrl))
-            _crmUrl = Microsoft.Maui.Storage.Preferences.Default.Get("vibes.crm.base_url", string.Empty);
+            _crmUrl = Microsoft.Maui.Storage.Preferences.Default.Get(VibesCrmConnection.BaseUrlKey, string.Empty);
 
         if (string.IsNullOrWhiteSpace(_crmToken))
         {
             try
             {
-                _crmToken = await Microsoft.Maui.Storage.SecureStorage.Default.GetAsync("vibes.crm.api_key") ?? string.Empty;
+                _crmToken = await Microsoft.Maui.Storage.SecureStorage.Default.GetAsync(VibesCrmConnection.ApiKeyKey) ?? string.Empty;
             }
             catch (Exception ex)
             {

@@ -347,8 +347,8 @@ public class CreateApp : ComponentBase
         {
             // Settings reads can throw on the platform. Any failure there is reported the same as
             // "not connected".
-            url = Preferences.Default.Get("vibes.crm.base_url", string.Empty) ?? string.Empty;
-            key = await SecureStorage.Default.GetAsync("vibes.crm.api_key") ?? string.Empty;
+            url = Preferences.Default.Get(VibesCrmConnection.BaseUrlKey, string.Empty) ?? string.Empty;
+            key = await SecureStorage.Default.GetAsync(VibesCrmConnection.ApiKeyKey) ?? string.Empty;
         }
         catch (Exception ex)
         {

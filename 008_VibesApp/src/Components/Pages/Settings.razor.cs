@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Components.Web;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Vibes.Sharing;
 using Microsoft.Maui.Storage;
+using Vibes.App.Services;
 
 namespace Vibes.App.Components.Pages;
 
@@ -492,8 +493,8 @@ public class Settings : ComponentBase
     {
         try
         {
-            _crmUrl = Preferences.Default.Get("vibes.crm.base_url", string.Empty);
-            _crmKey = await SecureStorage.Default.GetAsync("vibes.crm.api_key");
+            _crmUrl = Preferences.Default.Get(VibesCrmConnection.BaseUrlKey, string.Empty);
+            _crmKey = await SecureStorage.Default.GetAsync(VibesCrmConnection.ApiKeyKey);
             // The card shows "connected" only when both the URL and the key are non-blank. A
             // SecureStorage failure leaves the flag false.
             _crmConfigured = !string.IsNullOrWhiteSpace(_crmUrl) && !string.IsNullOrWhiteSpace(_crmKey);
@@ -520,8 +521,8 @@ public class Settings : ComponentBase
             // The URL goes to plain preferences and the key to SecureStorage. If the key write
             // throws after the URL was set, the stored URL is already updated while _crmConfigured
             // stays as it was.
-            Preferences.Default.Set("vibes.crm.base_url", url);
-            await SecureStorage.Default.SetAsync("vibes.crm.api_key", key);
+            Preferences.Default.Set(VibesCrmConnection.BaseUrlKey, url);
+            await SecureStorage.Default.SetAsync(VibesCrmConnection.ApiKeyKey, key);
             _crmConfigured = true;
             _crmOk = true;
             _crmMessage = "Saved. Apps you build can now read your CRM data.";
