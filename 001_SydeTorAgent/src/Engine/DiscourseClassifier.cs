@@ -13,7 +13,7 @@ namespace SydeTor.Agent.Engine;
 
 /// <summary>
 /// Classifies the KIND of conversation a user turn is having — a task to execute, a question to
-/// answer, or conversation — and #1477's bet is that the RIGHT API PROFILE for the turn depends
+/// answer, or conversation — and the bet is that the RIGHT API PROFILE for the turn depends
 /// on this, not a hardcoded Task profile. These run as <em>fast lexical gates only</em>: a
 /// deliberate cue short-circuits to no model call, and anything ambiguous deliberately returns no
 /// cue so the caller's LLM classifier — fed an excerpt of the message — stays the full authority.
@@ -24,7 +24,7 @@ namespace SydeTor.Agent.Engine;
 /// slash command forces the route outright (the DISCOURSE assertion arm: the user named the
 /// register directly, no inference needed).</description></item>
 /// <item><description><see cref="LooksLikeQuestion"/> — an UNFORCED interrogative shape,
-/// evidence-only today (shadow observability). #1477's "working hypothesis, pressure-test
+/// evidence-only today (shadow observability). A "working hypothesis, pressure-test
 /// continuously with real exchanges": the tell has to survive real traffic before it's trusted to
 /// change a route. See <c>docs/conversational-journeys.md</c>'s observability section for the
 /// measured rates this posture was tuned against.</description></item>
@@ -105,7 +105,7 @@ public static partial class DiscourseClassifier
     /// <summary>
     /// Recognized forced-intent labels, the only values <see cref="GetForcedIntentCue"/> returns.
     /// Kept as plain string constants rather than an enum: the caller emits them directly into
-    /// the activation evidence (<c>route.source</c>'s <c>intent=…</c> token, #1362's established
+    /// the activation evidence (<c>route.source</c>'s <c>intent=…</c> token, an established
     /// convention) and callers that already know the word ("task"/"question") shouldn't need an
     /// enum-to-string translation layer.
     /// </summary>
