@@ -29,9 +29,6 @@ public sealed class CodingTaskService(
     private static readonly TimeSpan GitTimeout = TimeSpan.FromMinutes(5);
 
     private readonly IOptions<CodingTaskOptions> options_ = options;
-    private readonly ICodingTaskProcessRunner runner_ = runner;
-    private readonly ICodingTaskCliLocator cliLocator_ = cliLocator;
-    private readonly ILogger<CodingTaskService> logger_ = logger;
     /// <summary>
     /// The slot count is fixed at construction from the options value at that moment, and
     /// MaxConcurrent values of zero or below become 1.
@@ -109,7 +106,7 @@ public sealed class CodingTaskService(
 
             // 2. Is the chosen CLI installed? (Pre-checking is lighter than
             //    pattern-matching "command not found" out of child output.)
-            var executable = cliLocator_.FindExecutable(cli);
+            var executable = cliLocator.FindExecutable(cli);
             if (executable is null)
                 return Fail($"The '{cli}' CLI is not installed on this machine (no executable found on "
                     + $"PATH or in known install locations). Install it — or pass preferredCli for the "
@@ -145,7 +142,7 @@ public sealed class CodingTaskService(
 
                 // Timeouts below one minute are raised to one minute.
                 var timeout = TimeSpan.FromMinutes(Math.Max(1, options.TimeoutMinutes));
-                logger_.LogInformation(
+                logger.LogInformation(
                     "Coding task '{Title}' running {Cli} in isolated worktree {Worktree} (branch {Branch})",
                     request.Title, cli, worktreePath, branch);
 
@@ -160,7 +157,7 @@ public sealed class CodingTaskService(
                         ? await agentRunner!.RunAsync(
                             new CodingTaskAgentRun(cli, request.Prompt, worktreePath, request.Title.Trim(), branch, timeout), ct)
                             .ConfigureAwait(false)
-                        : await runner_.RunAsync(
+                        : await runner.RunAsync(
                             BuildCliInvocation(cli, executable, request.Prompt, worktreePath, timeout), ct)
                             .ConfigureAwait(false);
                 }
@@ -263,7 +260,7 @@ public sealed class CodingTaskService(
                 var success = error is null;
                 var summary = BuildSummary(run, hasChanges, diffStat, branch);
 
-                logger_.LogInformation(
+                logger.LogInformation(
                     "Coding task '{Title}' finished: success={Success} changes={HasChanges} branch={Branch}",
                     request.Title, success, hasChanges, branch);
 
@@ -403,7 +400,7 @@ public sealed class CodingTaskService(
         IReadOnlyList<string>? driverOverrides = null;
         if (SydeTor.Agent.Git.GitInvocation.RunsRepositoryDrivers(arguments))
         {
-            var inspected = await runner_.RunAsync(
+            var inspected = await runner.RunAsync(
                 new CodingTaskProcessRequest(
                     git,
                     SydeTor.Agent.Git.GitInvocation.Arguments(
@@ -438,7 +435,7 @@ public sealed class CodingTaskService(
             }
         }
 
-        return await runner_.RunAsync(
+        return await runner.RunAsync(
             new CodingTaskProcessRequest(
                     git,
                     SydeTor.Agent.Git.GitInvocation.Arguments([.. overrides, .. arguments], driverOverrides),
@@ -467,7 +464,7 @@ public sealed class CodingTaskService(
         }
         catch (Exception ex)
         {
-            logger_.LogWarning(ex, "Could not clean up coding-task worktree {Worktree}", worktreePath);
+            logger.LogWarning(ex, "Could not clean up coding-task worktree {Worktree}", worktreePath);
         }
     }
 
