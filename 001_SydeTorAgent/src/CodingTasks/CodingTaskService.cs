@@ -28,12 +28,12 @@ public sealed class CodingTaskService(
     public const string CodexCli = "codex";
     private static readonly TimeSpan GitTimeout = TimeSpan.FromMinutes(5);
 
-    private readonly IOptions<CodingTaskOptions> options_ = options;
+    private readonly IOptions<CodingTaskOptions> _options = options;
     /// <summary>
     /// The slot count is fixed at construction from the options value at that moment, and
     /// MaxConcurrent values of zero or below become 1.
     /// </summary>
-    private readonly SemaphoreSlim gate_ = new(Math.Max(1, options.Value.MaxConcurrent));
+    private readonly SemaphoreSlim _gate = new(Math.Max(1, options.Value.MaxConcurrent));
 
     public async Task<CodingTaskResult> RunAsync(CodingTaskRequest request, CancellationToken ct = default)
     {
@@ -53,7 +53,7 @@ public sealed class CodingTaskService(
         if (request.Mode != CodingTaskMode.FreeformCli)
             return new CodingTaskResult { Outcome = CodingTaskOutcome.ExecutionUnavailable, Error = "Unknown coding task mode." };
 
-        var options = options_.Value;
+        var options = _options.Value;
         var stopwatch = Stopwatch.StartNew();
 
         // Duration comes from the shared stopwatch, so it includes time spent waiting on the gate.
@@ -93,7 +93,7 @@ public sealed class CodingTaskService(
         // The gate is entered only after the cheap checks, so invalid requests fail without
         // queueing. If cancellation happens while waiting, the exception is thrown before the try,
         // so there is nothing to release.
-        await gate_.WaitAsync(ct).ConfigureAwait(false);
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             // 1. Validate the repo path is inside a git repository.
@@ -285,7 +285,7 @@ public sealed class CodingTaskService(
         }
         finally
         {
-            gate_.Release();
+            _gate.Release();
         }
     }
 
