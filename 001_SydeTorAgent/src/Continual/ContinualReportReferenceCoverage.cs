@@ -15,7 +15,8 @@ public static partial class ContinualReportReferenceCoverage
     {
         // Null means the check cannot decide: input over the limits, or a required kind with no
         // label. An empty list means every kind was found.
-        if (report.Length > 6000 || required.Count is < 1 or > 32 ||
+        if (report.Length > ContinualSavedReportCorrectionPolicy.MaximumReportCharacters ||
+            required.Count is < 1 or > ContinualSavedReportCorrectionPolicy.MaximumReferences ||
             labels.Count is < 1 or > 128 ||
             required.Any(r => !labels.Any(l => l.Kind == r.Kind)))
         {
