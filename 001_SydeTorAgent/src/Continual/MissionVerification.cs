@@ -221,7 +221,7 @@ public static class SavedWorkText
             throw new InvalidOperationException("Saved text changed. Restart at offset zero.");
         // The sum is taken in long so an offset near int.MaxValue cannot wrap. Pages hold at most
         // 12,000 chars.
-        var end = (int)Math.Min(value.Length, (long)offset + 12_000);
+        var end = (int)Math.Min(value.Length, (long)offset + ContinualReceiptHistory.ChunkCharacters);
         // A page never ends between a surrogate pair. With a pair at indexes 11,999 and 12,000,
         // the page ends at 11,999 and the next page starts there.
         if (end < value.Length && end > offset && char.IsHighSurrogate(value[end - 1]) && char.IsLowSurrogate(value[end])) end--;
