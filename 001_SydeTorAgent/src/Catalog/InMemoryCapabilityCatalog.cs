@@ -67,7 +67,7 @@ public sealed class InMemoryCapabilityCatalog : ICapabilityCatalog
             .Where(x => x.Score > 0)
             .OrderByDescending(x => x.Tool.ToolId.Equals(goal.Trim(), StringComparison.OrdinalIgnoreCase))
             .ThenByDescending(x => x.Score)
-            .ThenBy(x => (int)x.Tool.Cost)
+            .ThenBy(x => x.Tool.Cost)
             .ThenBy(x => x.Tool.ToolId, StringComparer.Ordinal)
             .Take(topK)
             .Select(x => x.Tool)
