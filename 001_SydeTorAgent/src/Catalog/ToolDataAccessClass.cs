@@ -1,5 +1,3 @@
-#pragma warning restore SA1200
-
 namespace SydeTor.Agent.Catalog;
 
 /// <summary>
