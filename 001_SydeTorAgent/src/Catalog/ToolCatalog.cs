@@ -232,7 +232,7 @@ public sealed record ToolDescriptor
             RemoteProfileAvailable = remoteProfileAvailable,
             InputSchema = ToolSchemaGenerator.Generate(typeof(TIn)),
             Invoke = async (object input, CancellationToken ct) =>
-                (object)await invoke((TIn)input, ct),
+                await invoke((TIn)input, ct),
             FormatResultForUser = formatResultForUser is null
                 ? null
                 : result => result is TOut typed ? formatResultForUser(typed) : null,

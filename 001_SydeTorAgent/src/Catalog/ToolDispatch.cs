@@ -34,7 +34,7 @@ public static class ToolDispatchPolicy
         // JsonObject inputs are deep-cloned so the returned value shares no nodes with the
         // caller's input.
         var typed = descriptor.InputType == typeof(JsonObject)
-            ? (object)input.DeepClone()
+            ? input.DeepClone()
             : JsonSerializer.Deserialize(input.ToJsonString(options), descriptor.InputType, options)
               ?? throw new JsonException("Tool input has no typed value.");
         var results = new List<ValidationResult>();
