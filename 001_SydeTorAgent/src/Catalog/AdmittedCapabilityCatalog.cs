@@ -190,12 +190,12 @@ public sealed class AdmittedCapabilityCatalog : ICapabilityCatalog
         // byte-level assembly identity: method metadata alone does not notice
         // changed IL under an identical version stamp.
         var sourceBound = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(tool.ImplementationFingerprint ?? ""))).ToLowerInvariant();
-        return Fn(tool.Invoke) + "/" + Fn(tool.ResolveSideEffect) + "/host-contract:" + sourceBound;
+        return DelegateFingerprint(tool.Invoke) + "/" + DelegateFingerprint(tool.ResolveSideEffect) + "/host-contract:" + sourceBound;
     }
 
     private static readonly ConcurrentDictionary<System.Reflection.Assembly, string> AssemblyHashes = new();
 
-    internal static string Fn(Delegate? method)
+    internal static string DelegateFingerprint(Delegate? method)
     {
         if (method is null) return "none";
         var asm = method.Method.Module.Assembly;
