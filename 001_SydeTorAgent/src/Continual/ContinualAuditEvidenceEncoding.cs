@@ -43,11 +43,11 @@ public static class ContinualAuditEvidenceEncoding
             rows.Add([receipt.ToolCallId, Add(receipt.ToolName), Add(!receipt.WasDispatched ? "SKIPPED" : receipt.IsError ? "ERROR" : receipt.State.ToString()), Add(receipt.SideEffect.ToString()), Add(receipt.InputJson), Add(receipt.Result), receipt.StartedAtUtc, receipt.CompletedAtUtc, useHostResolutions && ContinualReceiptResolutionPolicy.IsResolved(receipt, resolutionReceipts) ? receipt.HostResolution : null]);
             // The check runs after each row, so the count includes the strings that row just
             // added.
-            if (uniqueCharacters > 256000) { evidence = ""; return false; }
+            if (uniqueCharacters > ContinualDeliveryAuditEvidence.MaximumCharacters) { evidence = ""; return false; }
         }
         evidence = JsonSerializer.Serialize(new { Encoding = ContractId, Columns = new[] { "Reference", "Tool", "Status", "SideEffect", "Input", "Result", "StartedAtUtc", "CompletedAtUtc", "HostResolution" }, Text = text, Rows = rows }, Json);
         // The limit is checked again on the final JSON, because structure, timestamps and escaping
         // add characters.
-        if (evidence.Length <= 256000) return true; evidence = ""; return false;
+        if (evidence.Length <= ContinualDeliveryAuditEvidence.MaximumCharacters) return true; evidence = ""; return false;
     }
 }
