@@ -104,7 +104,7 @@ public sealed record ToolDescriptor
 
     /// <summary>
     /// Resolves the effect for this exact input, awaited before approval against
-    /// a clone of its still-unredacted arguments (Micro 036). Null keeps the
+    /// a clone of its still-unredacted arguments. Null keeps the
     /// descriptor's static <see cref="SideEffect"/> for every input.
     /// </summary>
     public Func<object, ToolSideEffect?>? ResolveSideEffect { get; init; }
@@ -146,14 +146,14 @@ public sealed record ToolDescriptor
     public bool RecordsDeniedAction { get; init; }
 
     /// <summary>
-    /// How this tool's approved execution is authorised (Micro 035). Inspection
+    /// How this tool's approved execution is authorised. Inspection
     /// metadata: the dispatch reads the policy only when the bundle has wired an
     /// approval gate, and records that read on the invocation either way.
     /// </summary>
     public ToolApproval Approval { get; init; }
 
     /// <summary>
-    /// The bundle roles that own this tool (Micro 045). The framework has none
+    /// The bundle roles that own this tool. The framework has none
     /// by default, so the role capabilities are closed unless registered.
     /// </summary>
     public ToolEngineRoles EngineRoles { get; init; }
@@ -173,8 +173,8 @@ public sealed record ToolDescriptor
     public bool SupportsIdempotentMissionReplay { get; init; }
 
     /// <summary>
-    /// Peer-reviewed dispatch hints for the tool engine (Tool-Use Engine
-    /// Micro 003). Unset, the engine resolves conservative demotions from
+    /// Peer-reviewed dispatch hints for the tool engine.
+    /// Unset, the engine resolves conservative demotions from
     /// effect, approval, and the preamble's concurrency-safe list —
     /// unconditional, never partition eligibility.
     /// </summary>
@@ -182,13 +182,13 @@ public sealed record ToolDescriptor
 
     /// <summary>
     /// True when the tool may dispatch its awaited operation before completion.
-    /// Foreign async tools synchronously compose their argument model under W4,
+    /// Foreign async tools synchronously compose their argument model,
     /// so natively asynchronous dispatch is a separate explicit capability.
     /// </summary>
     public bool AllowsNativeAsync { get; init; }
 
     /// <summary>
-    /// Explicit procedure-evidence capability provenance (Micro R1C). A missing
+    /// Explicit procedure-evidence capability provenance. A missing
     /// declaration is accepted as API state for legacy descriptors, but it cannot
     /// identify the dispatch path as production live-to-trace provenance.
     /// </summary>
