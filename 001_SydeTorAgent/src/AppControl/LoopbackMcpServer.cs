@@ -208,14 +208,14 @@ public sealed class LoopbackMcpServer : IAsyncDisposable
             // [notification, notification] gives 202.
             return replies.Count == 0 ? LoopbackHttpResponse.Empty(202) : LoopbackHttpResponse.Json(200, replies);
         }
-        if (document is not JsonObject message2)
+        if (document is not JsonObject singleMessage)
             return LoopbackHttpResponse.Json(400, Error(null, -32600, "Invalid request."));
-        var response = await DispatchAsync(message2, ct).ConfigureAwait(false);
+        var response = await DispatchAsync(singleMessage, ct).ConfigureAwait(false);
         if (response is null) return LoopbackHttpResponse.Empty(202);
 
         // 2025-06-18 (SHOULD, not MUST): an HTTP server assigns a session id at initialize.
         // The id is an opaque identity value, not the bearer.
-        if (message2["method"] is JsonValue v && v.TryGetValue<string>(out var method) && method == "initialize")
+        if (singleMessage["method"] is JsonValue v && v.TryGetValue<string>(out var method) && method == "initialize")
             return LoopbackHttpResponse.Json(200, response, ("Mcp-Session-Id", Guid.NewGuid().ToString("N")));
         return LoopbackHttpResponse.Json(200, response);
     }
