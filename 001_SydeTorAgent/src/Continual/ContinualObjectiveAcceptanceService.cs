@@ -243,7 +243,7 @@ public sealed partial class ContinualObjectiveAcceptanceService : IContinualObje
         // an ordinal of 1 or 2.
         var noCurrent = closure.Kind == ContinualDeliveryAuditClosureKind.ClosedRejected &&
             closure.Reason != ContinualDeliveryAuditClosureReason.None &&
-            closure.AuditCallId is { } auditCallId && auditCallId != Guid.Empty && closure.Ordinal is { } ordinal && ordinal is >= 1 and <= 2;
+            closure.AuditCallId is { } auditCallId && auditCallId != Guid.Empty && closure.Ordinal is { } ordinal && ordinal is >= 1 and <= ContinualDeliveryAuditProtocol.MaximumAudits;
         return noCurrent
             ? new(ContinualAcceptanceOutcome.ClosedAuditHold,
                 ContinualDeliveryAuditClosure.Describe(closure.Reason))
