@@ -23,7 +23,7 @@ public partial class OllamaLlmProvider
         ILocalRuntimeServerChangeObserver
 {
     // The context-overflow resolver and the streamed tool-chat opener that stood here are older
-    // forms of ResolveContextOverflowAsync and ExecuteNativeToolChatAsync in OllamaLlmProvider.3.cs,
+    // forms of ResolveContextOverflowAsync and ExecuteNativeToolChatAsync in OllamaLlmProvider.NativeToolChat.cs,
     // which also run the runtime preflight and size the request window; only that copy is built.
 
     /// <summary>
