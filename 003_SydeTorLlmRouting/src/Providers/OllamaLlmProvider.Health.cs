@@ -39,7 +39,7 @@ public partial class OllamaLlmProvider
         {
             (bool Ok, List<string> Names, string? LastError) probe = await GetModelsFromNodeAsync(
                     node,
-                    TimeSpan.FromSeconds(5.0),
+                    RequestMetadataTimeout,
                     default(CancellationToken)
                 )
                 .ConfigureAwait(false);

@@ -139,7 +139,7 @@ public partial class OllamaLlmProvider :
             // The linked source caps both the request and the body read at 5 seconds while still
             // honoring the caller's token.
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            timeout.CancelAfter(TimeSpan.FromSeconds(5));
+            timeout.CancelAfter(RequestMetadataTimeout);
             using var response = await http
                 .GetAsync($"{node.Endpoint}/api/tags", timeout.Token)
                 .ConfigureAwait(false);
