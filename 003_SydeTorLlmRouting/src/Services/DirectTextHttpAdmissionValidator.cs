@@ -37,12 +37,12 @@ public sealed record DirectTextHttpAdmissionEvidence
 public sealed class DirectTextHttpAdmissionValidator : IInferenceAdmission
 {
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    string proof, digest, exp, mdl, ep; bool requireServer;
+    string proofPath, proofSha256, provider, model, endpoint; bool requireServer;
     public DirectTextHttpAdmissionValidator(string proofPath, string proofSha256, string provider, string model,
         string endpoint, bool requireServerIdentity = true)
-        => (proof, digest, exp, mdl, ep, requireServer) = (proofPath, proofSha256, provider, model, endpoint, requireServerIdentity);
-    public string EvidencePath => proof; public string EvidenceSha256 => digest;
-    public InferenceAdmissionIdentity Identity => new(exp, mdl, digest);
+        => (this.proofPath, this.proofSha256, this.provider, this.model, this.endpoint, requireServer) = (proofPath, proofSha256, provider, model, endpoint, requireServerIdentity);
+    public string EvidencePath => proofPath; public string EvidenceSha256 => proofSha256;
+    public InferenceAdmissionIdentity Identity => new(provider, model, proofSha256);
     public void Validate() => ValidateEvidence();
     public DirectTextHttpAdmissionEvidence ValidateEvidence()
     {
@@ -60,57 +60,57 @@ public sealed class DirectTextHttpAdmissionValidator : IInferenceAdmission
     {
         // The file hash is checked before the JSON is parsed, so a changed file is refused without
         // its contents being trusted.
-        if (!Path.IsPathFullyQualified(proof) || !File.Exists(proof))
+        if (!Path.IsPathFullyQualified(proofPath) || !File.Exists(proofPath))
             throw Denied("HTTP evidence is missing or changed.");
-        byte[] proofBytes = File.ReadAllBytes(proof);
-        if (!SameHash(Sha256Hex(proofBytes), digest))
+        byte[] proofBytes = File.ReadAllBytes(proofPath);
+        if (!SameHash(Sha256Hex(proofBytes), proofSha256))
             throw Denied("HTTP evidence is missing or changed.");
         // The file is read once, and the same bytes that were hashed are the ones parsed here.
-        DirectTextHttpAdmissionEvidence e = JsonSerializer.Deserialize<DirectTextHttpAdmissionEvidence>(
+        DirectTextHttpAdmissionEvidence evidence = JsonSerializer.Deserialize<DirectTextHttpAdmissionEvidence>(
             proofBytes, Json) ?? throw Denied("HTTP evidence is invalid.");
-        if (requireServer && e.ServerIdentity is null)
+        if (requireServer && evidence.ServerIdentity is null)
             throw Denied("Current OS-backed local server identity is required.");
-        Uri current = ReviewedEndpoint(ep);
+        Uri current = ReviewedEndpoint(endpoint);
         // Freshness allows five minutes of clock skew into the future and up to one day in the
         // past. The upper size bounds are hard caps, so a 2 MiB request limit is refused even
         // though the record's own default is 1 MiB.
         byte[] receipt;
-        if (e.SchemaVersion != 1 || e.Transport != "direct-text-http"
-            || e.Protocol != "ollama-native-v1" || e.Provider != exp || e.Model != mdl
-            || ReviewedEndpoint(e.Endpoint) != current || string.IsNullOrWhiteSpace(e.ServerVersion)
-            || e.ModelBytes <= 0 || e.ModelDigest.Length != 64
-            || e.ModelDigest.Any(static c => !Uri.IsHexDigit(c))
-            || e.SourceEvidenceStatus != "PASS_READONLY_DIRECT_TEXT_HTTP_HEALTH"
-            || e.VerifiedAtUtc > DateTimeOffset.UtcNow.AddMinutes(5)
-            || e.VerifiedAtUtc < DateTimeOffset.UtcNow.AddDays(-1)
-            || e.MaximumContextTokens is < 1024 or > 32768 || e.MaximumOutputTokens is < 1 or > 8192
-            || e.MaximumRequestBytes is < 4096 or > 1048576
-            || e.MaximumResponseBytes is < 4096 or > 16777216 || e.TimeoutSeconds is < 10 or > 600
-            || !Path.IsPathFullyQualified(e.SourceEvidencePath) || !File.Exists(e.SourceEvidencePath)
-            || !SameHash(Sha256Hex(receipt = File.ReadAllBytes(e.SourceEvidencePath)), e.SourceEvidenceSha256))
+        if (evidence.SchemaVersion != 1 || evidence.Transport != "direct-text-http"
+            || evidence.Protocol != "ollama-native-v1" || evidence.Provider != provider || evidence.Model != model
+            || ReviewedEndpoint(evidence.Endpoint) != current || string.IsNullOrWhiteSpace(evidence.ServerVersion)
+            || evidence.ModelBytes <= 0 || evidence.ModelDigest.Length != 64
+            || evidence.ModelDigest.Any(static c => !Uri.IsHexDigit(c))
+            || evidence.SourceEvidenceStatus != "PASS_READONLY_DIRECT_TEXT_HTTP_HEALTH"
+            || evidence.VerifiedAtUtc > DateTimeOffset.UtcNow.AddMinutes(5)
+            || evidence.VerifiedAtUtc < DateTimeOffset.UtcNow.AddDays(-1)
+            || evidence.MaximumContextTokens is < 1024 or > 32768 || evidence.MaximumOutputTokens is < 1 or > 8192
+            || evidence.MaximumRequestBytes is < 4096 or > 1048576
+            || evidence.MaximumResponseBytes is < 4096 or > 16777216 || evidence.TimeoutSeconds is < 10 or > 600
+            || !Path.IsPathFullyQualified(evidence.SourceEvidencePath) || !File.Exists(evidence.SourceEvidencePath)
+            || !SameHash(Sha256Hex(receipt = File.ReadAllBytes(evidence.SourceEvidencePath)), evidence.SourceEvidenceSha256))
             throw Denied("The exact local transport, route, artifact or bounded evidence changed.");
         using JsonDocument doc = JsonDocument.Parse(receipt);
         JsonElement root = doc.RootElement;
         // The health receipt has to repeat every routing field the evidence claims. A missing or
         // non-string property counts as a mismatch, so an absent "model" is refused rather than
         // skipped.
-        if (!StringIs(root, "status", e.SourceEvidenceStatus) || !StringIs(root, "provider", exp)
-            || !StringIs(root, "model", mdl) || !StringIs(root, "endpoint", e.Endpoint)
-            || !StringIs(root, "serverVersion", e.ServerVersion) || !StringIs(root, "modelDigest", e.ModelDigest)
-            || !root.TryGetProperty("modelBytes", out JsonElement bytes) || bytes.GetInt64() != e.ModelBytes
+        if (!StringIs(root, "status", evidence.SourceEvidenceStatus) || !StringIs(root, "provider", provider)
+            || !StringIs(root, "model", model) || !StringIs(root, "endpoint", evidence.Endpoint)
+            || !StringIs(root, "serverVersion", evidence.ServerVersion) || !StringIs(root, "modelDigest", evidence.ModelDigest)
+            || !root.TryGetProperty("modelBytes", out JsonElement bytes) || bytes.GetInt64() != evidence.ModelBytes
             || !root.TryGetProperty("observedAtUtc", out JsonElement at) || !at.TryGetDateTimeOffset(out DateTimeOffset observedAt)
             || observedAt < DateTimeOffset.UtcNow.AddDays(-1) || observedAt > DateTimeOffset.UtcNow.AddMinutes(5))
             throw Denied("The actual read-only server/model health receipt does not bind this route.");
         // When requireServer is false, evidence without a ServerIdentity skips this binding. When
         // an identity is present, it is always checked.
-        if (e.ServerIdentity is not null)
+        if (evidence.ServerIdentity is not null)
         {
             if (!root.TryGetProperty("serverIdentity", out JsonElement identity)
-                || JsonSerializer.Deserialize<LocalInferenceServerIdentity>(identity, Json) != e.ServerIdentity)
+                || JsonSerializer.Deserialize<LocalInferenceServerIdentity>(identity, Json) != evidence.ServerIdentity)
                 throw Denied("The OS-observed server identity receipt does not bind this route.");
-            LocalInferenceServerIdentityValidator.Validate(e.ServerIdentity, e.Endpoint);
+            LocalInferenceServerIdentityValidator.Validate(evidence.ServerIdentity, evidence.Endpoint);
         }
-        return e;
+        return evidence;
     }
     /// <summary>
     /// Admission is checked again first, so capabilities are only compared against a receipt that
