@@ -255,8 +255,8 @@ internal static class SubscriptionCliModelDiscovery
                 }
                 continue;
             }
-            if (!doc.RootElement.TryGetProperty("result", out var result0) ||
-                !result0.TryGetProperty("data", out data)) continue;
+            if (!doc.RootElement.TryGetProperty("result", out var listResult) ||
+                !listResult.TryGetProperty("data", out data)) continue;
             foreach (var model in data.EnumerateArray())
             {
                 if (!model.TryGetProperty("model", out var value)) continue;
