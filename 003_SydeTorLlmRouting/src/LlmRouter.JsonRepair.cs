@@ -64,7 +64,7 @@ public partial class LlmRouter : ILlmRouter
             false,
             options,
             primarySelection,
-            forceGovernedRuleBasedRecovery: false).ConfigureAwait(false);
+            retryStalledCandidateEvidence: false).ConfigureAwait(false);
         // A route without an audit correlation id is rejected, so every repair call is traceable
         // to a scout decision.
         if (repairSelection is null || string.IsNullOrWhiteSpace(repairSelection.AuditCorrelationId))

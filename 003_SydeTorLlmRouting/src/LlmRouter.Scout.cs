@@ -31,10 +31,10 @@ public partial class LlmRouter
         bool requiresVision,
         LlmRouterOptions? options,
         LlmModelSelection? policySource,
-        bool forceGovernedRuleBasedRecovery)
+        bool retryStalledCandidateEvidence)
     {
         if (_modelScout is null || !await IsAutomaticModelScoutSelectionEnabledAsync().ConfigureAwait(false)) return null;
-        return await RouteAsync(options, policySource, functionType, context, requiresVision, prompt, forceGovernedRuleBasedRecovery).ConfigureAwait(false);
+        return await RouteAsync(options, policySource, functionType, context, requiresVision, prompt, retryStalledCandidateEvidence).ConfigureAwait(false);
     }
 
     /// <summary>
