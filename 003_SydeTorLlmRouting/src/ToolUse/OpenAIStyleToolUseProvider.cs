@@ -210,11 +210,11 @@ public sealed class OpenAIStyleToolUseProvider : IToolUseProvider
             var finish = choice.TryGetProperty("finish_reason", out var f) && f.ValueKind == JsonValueKind.String ? f.GetString() : null;
             ChatUsage? usage = null;
             if (root.TryGetProperty("usage", out var u) && u.ValueKind == JsonValueKind.Object
-                && u.TryGetProperty("prompt_tokens", out var input2) && u.TryGetProperty("completion_tokens", out var output))
+                && u.TryGetProperty("prompt_tokens", out var inputTokens) && u.TryGetProperty("completion_tokens", out var output))
             {
                 var cached = u.TryGetProperty("prompt_tokens_details", out var details) && details.ValueKind == JsonValueKind.Object
                     && details.TryGetProperty("cached_tokens", out var c) && c.TryGetInt32(out var cachedTokens) ? cachedTokens : 0;
-                usage = new ChatUsage(input2.GetInt32(), output.GetInt32()) { CachedInputTokens = cached };
+                usage = new ChatUsage(inputTokens.GetInt32(), output.GetInt32()) { CachedInputTokens = cached };
             }
 
             return new ChatToolUseResponse
