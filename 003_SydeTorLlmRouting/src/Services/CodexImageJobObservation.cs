@@ -54,11 +54,11 @@ public sealed class CodexImageJobObservation
         if(method is not("item/started" or "item/completed" or "turn/completed"))return;
         if(_terminal)
             throw new InvalidDataException("Native work continued after its terminal image proof.");
-        var p2=frame.GetProperty("params");
-        if(p2.GetProperty("threadId").GetString()!=_threadId)
+        var parameters=frame.GetProperty("params");
+        if(parameters.GetProperty("threadId").GetString()!=_threadId)
             throw new UnauthorizedAccessException("A different thread supplied image evidence.");
         if(method=="turn/completed"){
-            var turn=p2.GetProperty("turn");
+            var turn=parameters.GetProperty("turn");
             if(turn.GetProperty("id").GetString()!=_turnId || turn.GetProperty("status").GetString()!="completed"
                 || turn.TryGetProperty("error",out JsonElement e) && e.ValueKind!=JsonValueKind.Null)
                 throw new InvalidDataException("The image turn did not complete.");
@@ -73,14 +73,14 @@ public sealed class CodexImageJobObservation
             }
             _terminal=true;return;
         }
-        if(p2.GetProperty("turnId").GetString()!=_turnId)
+        if(parameters.GetProperty("turnId").GetString()!=_turnId)
             throw new UnauthorizedAccessException("A different turn supplied image evidence.");
-        var item2=p2.GetProperty("item");
-        if(item2.GetProperty("type").GetString()=="userMessage"){
+        var observedItem=parameters.GetProperty("item");
+        if(observedItem.GetProperty("type").GetString()=="userMessage"){
             if(_expectedPrompt==null)
                 throw new UnauthorizedAccessException("An unbound user instruction was observed.");
-            RequireOriginalInput(item2,_expectedPrompt);
-            string id=item2.GetProperty("id").GetString()!;CodexImageJobProtocol.RequireId(id);
+            RequireOriginalInput(observedItem,_expectedPrompt);
+            string id=observedItem.GetProperty("id").GetString()!;CodexImageJobProtocol.RequireId(id);
             if(method=="item/started"){
                 if(_userEchoId!=null)
                     throw new InvalidDataException("Another user instruction started in the image job.");
@@ -90,17 +90,17 @@ public sealed class CodexImageJobObservation
             else _userEchoCompleted=true;
             return;
         }
-        if(item2.GetProperty("type").GetString()!="imageGeneration"){
-            RequirePassive(item2);
+        if(observedItem.GetProperty("type").GetString()!="imageGeneration"){
+            RequirePassive(observedItem);
             return;
         }
-        string imageId=item2.GetProperty("id").GetString()!;CodexImageJobProtocol.RequireId(imageId);
+        string imageId=observedItem.GetProperty("id").GetString()!;CodexImageJobProtocol.RequireId(imageId);
         if(method=="item/started"){
             if(!_startedImages.Add(imageId) || _startedImages.Count>_maximumAcceptedOutputs)
                 throw new InvalidDataException("The image job exceeded its accepted-output contract.");
             return;
         }
-        if(!_startedImages.Contains(imageId) || !_images.TryAdd(imageId,ReadImage(item2)))
+        if(!_startedImages.Contains(imageId) || !_images.TryAdd(imageId,ReadImage(observedItem)))
             throw new InvalidDataException("The native image completion has no unique admitted start.");
     }
     public IReadOnlyList<CodexImageJobOutput> RequireCompleted(){
