@@ -13,9 +13,9 @@ public static class RemoteDataSourceContract
 
     public static bool IsValidScope(string scope)
     {
-        var s = (scope ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var scopes = (scope ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // Accepts one or more known scopes, each at most once. Repeated spaces are ignored.
-        return s.Length > 0 && s.Length == s.Distinct(StringComparer.Ordinal).Count() && s.All(x => x is Scope or ProfileScope);
+        return scopes.Length > 0 && scopes.Length == scopes.Distinct(StringComparer.Ordinal).Count() && scopes.All(x => x is Scope or ProfileScope);
     }
     /// <summary>
     /// This only checks whether the profile scope is present. It does not check the other tokens.
@@ -37,8 +37,8 @@ public static class RemoteDataSourceContract
     {
         // The out values are reset first, so any failed parse leaves them as Guid.Empty.
         accountId = messageId = Guid.Empty;
-        var p = (id ?? "").Split('.');
-        return p.Length == 2 && Guid.TryParseExact(p[0], "N", out accountId) && Guid.TryParseExact(p[1], "N", out messageId) &&
+        var parts = (id ?? "").Split('.');
+        return parts.Length == 2 && Guid.TryParseExact(parts[0], "N", out accountId) && Guid.TryParseExact(parts[1], "N", out messageId) &&
                accountId != Guid.Empty && messageId != Guid.Empty;
     }
     /// <summary>
@@ -48,32 +48,32 @@ public static class RemoteDataSourceContract
     public static bool TryReadRecordId(string value, out string kind, out Guid id)
     {
         kind = ""; id = Guid.Empty;
-        var p = (value ?? "").Split('.');
-        if (p.Length != 2 || !RecordKinds.Contains(p[0]) || !Guid.TryParseExact(p[1], "N", out id) || id == Guid.Empty) return false;
-        kind = p[0]; return true;
+        var parts = (value ?? "").Split('.');
+        if (parts.Length != 2 || !RecordKinds.Contains(parts[0]) || !Guid.TryParseExact(parts[1], "N", out id) || id == Guid.Empty) return false;
+        kind = parts[0]; return true;
     }
 
     public static (string Tool, object Args)? Translate(string name, JsonElement arguments)
     {
         if (arguments.ValueKind != JsonValueKind.Object) return null;
-        var p = arguments.EnumerateObject().ToArray();
+        var properties = arguments.EnumerateObject().ToArray();
         // Duplicate names are rejected so that TryGetProperty never has to pick one of several
         // values for the same key.
-        if (p.Select(p => p.Name).Distinct(StringComparer.Ordinal).Count() != p.Length) return null;
-        if (name == "list_sources" && p.Length == 0) return ("data_source_discover", new { });
+        if (properties.Select(p => p.Name).Distinct(StringComparer.Ordinal).Count() != properties.Length) return null;
+        if (name == "list_sources" && properties.Length == 0) return ("data_source_discover", new { });
         if (name == "list_records")
         {
-            if (p.Any(p => p.Name is not ("kind" or "skip" or "start" or "end"))) return null;
+            if (properties.Any(p => p.Name is not ("kind" or "skip" or "start" or "end"))) return null;
             if (!arguments.TryGetProperty("kind", out var kindValue) || kindValue.ValueKind != JsonValueKind.String || !RecordKinds.Contains(kindValue.GetString())) return null;
             var skip = 0;
-            if (arguments.TryGetProperty("skip", out var v) && (!v.TryGetInt32(out skip) || skip < 0 || skip > 100_000)) return null;
+            if (arguments.TryGetProperty("skip", out var skipValue) && (!skipValue.TryGetInt32(out skip) || skip < 0 || skip > 100_000)) return null;
             string? start = null, end = null;
-            if (arguments.TryGetProperty("start", out var v2) && (v2.ValueKind != JsonValueKind.String || !DateTimeOffset.TryParse(v2.GetString(), out _))) return null;
-            // A missing property leaves v2 as a default JsonElement with kind Undefined, so start
+            if (arguments.TryGetProperty("start", out var startValue) && (startValue.ValueKind != JsonValueKind.String || !DateTimeOffset.TryParse(startValue.GetString(), out _))) return null;
+            // A missing property leaves startValue as a default JsonElement with kind Undefined, so start
             // stays null.
-            if (v2.ValueKind == JsonValueKind.String) start = v2.GetString();
-            if (arguments.TryGetProperty("end", out var v3) && (v3.ValueKind != JsonValueKind.String || !DateTimeOffset.TryParse(v3.GetString(), out _))) return null;
-            if (v3.ValueKind == JsonValueKind.String) end = v3.GetString();
+            if (startValue.ValueKind == JsonValueKind.String) start = startValue.GetString();
+            if (arguments.TryGetProperty("end", out var endValue) && (endValue.ValueKind != JsonValueKind.String || !DateTimeOffset.TryParse(endValue.GetString(), out _))) return null;
+            if (endValue.ValueKind == JsonValueKind.String) end = endValue.GetString();
             // A date range is allowed only for calendar records, and start and end must be given
             // together.
             if (kindValue.GetString() is not "calendar" && (start is not null || end is not null)) return null;
@@ -85,16 +85,16 @@ public static class RemoteDataSourceContract
         }
         if (name == "discover_tools")
         {
-            if (p.Any(p => p.Name is not ("query" or "skip"))) return null;
+            if (properties.Any(p => p.Name is not ("query" or "skip"))) return null;
             var query = "";
-            if (arguments.TryGetProperty("query", out var q) && (q.ValueKind != JsonValueKind.String || (query = q.GetString()!).Length > 2000)) return null;
-            var skip = 0; if (arguments.TryGetProperty("skip", out var v) && (!v.TryGetInt32(out skip) || skip < 0 || skip > 100_000)) return null;
+            if (arguments.TryGetProperty("query", out var queryValue) && (queryValue.ValueKind != JsonValueKind.String || (query = queryValue.GetString()!).Length > 2000)) return null;
+            var skip = 0; if (arguments.TryGetProperty("skip", out var skipValue) && (!skipValue.TryGetInt32(out skip) || skip < 0 || skip > 100_000)) return null;
             return ("profile_tools_discover", new { query, skip });
         }
         if (name is "read_tool" or "execute_tool")
         {
-            if (p.Any(p => p.Name is not ("tool" or "input" or "user_request" or "operation_id"))) return null;
-            if (!arguments.TryGetProperty("tool", out var t) || t.ValueKind != JsonValueKind.String || t.GetString() is not { Length: > 0 and <= 120 } tool) return null;
+            if (properties.Any(p => p.Name is not ("tool" or "input" or "user_request" or "operation_id"))) return null;
+            if (!arguments.TryGetProperty("tool", out var toolValue) || toolValue.ValueKind != JsonValueKind.String || toolValue.GetString() is not { Length: > 0 and <= 120 } tool) return null;
             if (!arguments.TryGetProperty("input", out var input) || input.ValueKind != JsonValueKind.Object) return null;
             if (!arguments.TryGetProperty("user_request", out var request) || request.ValueKind != JsonValueKind.String || request.GetString() is not { Length: > 0 and <= 2000 } userRequest) return null;
             // The operation id takes any Guid format that Guid.TryParse accepts, but it must not
@@ -104,21 +104,21 @@ public static class RemoteDataSourceContract
             return (name == "read_tool" ? "profile_tool_read" : "profile_tool_execute", new { tool, input = input.Clone(), user_request = userRequest, operation_id = operationId });
         }
         // Every tool below takes exactly one property, so any extra key makes it fail.
-        if (p.Length != 1) return null;
-        if (name == "search" && arguments.TryGetProperty("query", out var q1) && q1.ValueKind == JsonValueKind.String &&
-            q1.GetString() is { Length: > 0 and <= 2000 } query1 && !string.IsNullOrWhiteSpace(query1))
-            return ("data_source_search", new { query = query1.Trim(), limit = SearchResultLimit });
-        if ((name == "build_context" || name == "query_knowledge_graph") && arguments.TryGetProperty("query", out var q2)
-            && q2.ValueKind == JsonValueKind.String && q2.GetString() is { Length: > 0 and <= 2000 } query2 && !string.IsNullOrWhiteSpace(query2))
-            return (name == "build_context" ? "data_source_context" : "data_source_graph", new { query = query2.Trim() });
+        if (properties.Length != 1) return null;
+        if (name == "search" && arguments.TryGetProperty("query", out var searchValue) && searchValue.ValueKind == JsonValueKind.String &&
+            searchValue.GetString() is { Length: > 0 and <= 2000 } searchQuery && !string.IsNullOrWhiteSpace(searchQuery))
+            return ("data_source_search", new { query = searchQuery.Trim(), limit = SearchResultLimit });
+        if ((name == "build_context" || name == "query_knowledge_graph") && arguments.TryGetProperty("query", out var contextValue)
+            && contextValue.ValueKind == JsonValueKind.String && contextValue.GetString() is { Length: > 0 and <= 2000 } contextQuery && !string.IsNullOrWhiteSpace(contextQuery))
+            return (name == "build_context" ? "data_source_context" : "data_source_graph", new { query = contextQuery.Trim() });
         // Fetch ids are tried in this order: attachment links, then record ids, then message
         // source ids. The first form that matches wins.
-        if (name == "fetch" && arguments.TryGetProperty("id", out var v4) && v4.ValueKind == JsonValueKind.String &&
-            SourceLinks.TryReadId(v4.GetString(), out var link) && link.Kind == "attachment") return ("data_source_fetch", new { id = v4.GetString() });
-        if (name == "fetch" && arguments.TryGetProperty("id", out var v5) && v5.ValueKind == JsonValueKind.String && TryReadRecordId(v5.GetString()!, out _, out _))
-            return ("data_source_fetch", new { id = v5.GetString() });
-        if (name == "fetch" && arguments.TryGetProperty("id", out var v6) && v6.ValueKind == JsonValueKind.String &&
-            TryReadSourceId(v6.GetString()!, out var account, out var message)) return ("get_message", new { account = account.ToString(), id = message.ToString() });
+        if (name == "fetch" && arguments.TryGetProperty("id", out var attachmentId) && attachmentId.ValueKind == JsonValueKind.String &&
+            SourceLinks.TryReadId(attachmentId.GetString(), out var link) && link.Kind == "attachment") return ("data_source_fetch", new { id = attachmentId.GetString() });
+        if (name == "fetch" && arguments.TryGetProperty("id", out var recordId) && recordId.ValueKind == JsonValueKind.String && TryReadRecordId(recordId.GetString()!, out _, out _))
+            return ("data_source_fetch", new { id = recordId.GetString() });
+        if (name == "fetch" && arguments.TryGetProperty("id", out var sourceId) && sourceId.ValueKind == JsonValueKind.String &&
+            TryReadSourceId(sourceId.GetString()!, out var account, out var message)) return ("get_message", new { account = account.ToString(), id = message.ToString() });
         return null;
     }
 }
