@@ -22,7 +22,7 @@ public static class WebsiteOrderIntakeKey
     public const int MaxLength = 50;
 
     /// <summary>
-    /// Stable per-order key for the CRM de-dup ledger. Format: "web:{source}:{id16}".
+    /// Stable per-order key for the CRM de-dup ledger. Format: "web:{source}:{shortHash}".
     /// source is normalised to lower-kebab, so the same logical order re-delivered
     /// recomputes the same key from ANY edge (one shared ledger). 'web' is the
     /// ledger prefix the CRM expects for website intakes.
@@ -38,8 +38,8 @@ public static class WebsiteOrderIntakeKey
         var hash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(full))); // 64 hex
         // The 28-character slice keeps the key at most 4 + 12 + 1 + 28 = 45 characters, within
         // MaxLength.
-        var id16 = hash[..28]; // keep full 28-hex entropy space
-        return $"web:{src}:{id16}";
+        var shortHash = hash[..28]; // keep full 28-hex entropy space
+        return $"web:{src}:{shortHash}";
     }
 
     public static string NormalizeSource(string? externalSource)
