@@ -396,7 +396,7 @@ public class McpConnectorManager : IMcpConnectorManager
             transport = OperatingSystem.IsMacOS() || OperatingSystem.IsMacCatalyst()
                 ? new ChildProcessStdioTransport(stdioOptions)
                 : new ModelContextProtocol.Client.StdioClientTransport(stdioOptions);
-            transportLabel = "stdio";
+            transportLabel = McpTransportTypes.Stdio;
         }
         else if (McpTransportTypes.IsHttp(options.TransportType))
         {
@@ -416,7 +416,7 @@ public class McpConnectorManager : IMcpConnectorManager
         {
             throw new NotSupportedException(
                 $"Transport type '{options.TransportType ?? "(missing)"}' is not supported. " +
-                "Use one of 'stdio', 'http', 'sse', 'streamable-http'.");
+                $"Use one of {McpTransportTypes.SupportedList}.");
         }
 
         // No id is registered until CreateAsync succeeds, so a failed connect leaves nothing in
@@ -822,9 +822,9 @@ public class McpConnectorManager : IMcpConnectorManager
     {
         // streamable-http / streamablehttp → Streamable HTTP; sse → legacy SSE; otherwise auto-detect.
         var t = transportType?.Trim();
-        if (string.Equals(t, "sse", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(t, McpTransportTypes.Sse, StringComparison.OrdinalIgnoreCase))
             return HttpTransportMode.Sse;
-        if (string.Equals(t, "streamable-http", StringComparison.OrdinalIgnoreCase)
+        if (string.Equals(t, McpTransportTypes.StreamableHttp, StringComparison.OrdinalIgnoreCase)
             || string.Equals(t, "streamablehttp", StringComparison.OrdinalIgnoreCase))
         {
             return HttpTransportMode.StreamableHttp;
