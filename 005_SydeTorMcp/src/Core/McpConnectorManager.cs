@@ -821,11 +821,11 @@ public class McpConnectorManager : IMcpConnectorManager
     internal static HttpTransportMode ResolveHttpTransportMode(string? transportType)
     {
         // streamable-http / streamablehttp → Streamable HTTP; sse → legacy SSE; otherwise auto-detect.
-        var t = transportType?.Trim();
-        if (string.Equals(t, McpTransportTypes.Sse, StringComparison.OrdinalIgnoreCase))
+        var trimmed = transportType?.Trim();
+        if (string.Equals(trimmed, McpTransportTypes.Sse, StringComparison.OrdinalIgnoreCase))
             return HttpTransportMode.Sse;
-        if (string.Equals(t, McpTransportTypes.StreamableHttp, StringComparison.OrdinalIgnoreCase)
-            || string.Equals(t, "streamablehttp", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(trimmed, McpTransportTypes.StreamableHttp, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(trimmed, "streamablehttp", StringComparison.OrdinalIgnoreCase))
         {
             return HttpTransportMode.StreamableHttp;
         }

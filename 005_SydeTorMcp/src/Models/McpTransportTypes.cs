@@ -32,13 +32,13 @@ public static class McpTransportTypes
     {
         // Trimming plus case-insensitive matching lets " HTTP " or "Sse" match; null never
         // matches, so null is neither stdio nor HTTP.
-        var t = transportType?.Trim();
+        var trimmed = transportType?.Trim();
         // "sse", "streamable-http" and "streamablehttp" all count as HTTP here, so callers that
         // branch only on IsHttp treat them the same.
-        return string.Equals(t, Http, StringComparison.OrdinalIgnoreCase)
-            || string.Equals(t, Sse, StringComparison.OrdinalIgnoreCase)
-            || string.Equals(t, StreamableHttp, StringComparison.OrdinalIgnoreCase)
+        return string.Equals(trimmed, Http, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(trimmed, Sse, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(trimmed, StreamableHttp, StringComparison.OrdinalIgnoreCase)
             // Accept the hyphenless spelling as well
-            || string.Equals(t, "streamablehttp", StringComparison.OrdinalIgnoreCase);
+            || string.Equals(trimmed, "streamablehttp", StringComparison.OrdinalIgnoreCase);
     }
 }
