@@ -30,13 +30,13 @@ var options=new HttpClientTransportOptions{Name="host-http-relay",Endpoint=endpo
 var transport=new HttpClientTransport(options,new HttpClient(new OriginBoundHandler(endpoint)),ownsHttpClient:true);
 try{return new HttpMcpRelay(await McpClient.CreateAsync(transport,cancellationToken:ct).ConfigureAwait(false),bearer);}
 catch(OperationCanceledException){await transport.DisposeAsync().ConfigureAwait(false);throw;}
-catch(Exception ex){await transport.DisposeAsync().ConfigureAwait(false);var status=FindStatus(ex);throw new InvalidOperationException("HTTP MCP relay could not connect ("+(status is{}s?$"HTTP {(int)s} {s}":ex.GetType().Name)+").");}
+catch(Exception ex){await transport.DisposeAsync().ConfigureAwait(false);var status=FindStatus(ex);throw new InvalidOperationException("HTTP MCP relay could not connect ("+(status is{}code?$"HTTP {(int)code} {code}":ex.GetType().Name)+").");}
 }
 /// <summary>
 /// This returns the status of the first HttpRequestException in the inner-exception chain that
 /// carries one.
 /// </summary>
-static HttpStatusCode?FindStatus(Exception ex){for(Exception? cur=ex;cur!=null;cur=cur.InnerException) if(cur is HttpRequestException h&&h.StatusCode is not null)return h.StatusCode;return null;}
+static HttpStatusCode?FindStatus(Exception ex){for(Exception? current=ex;current!=null;current=current.InnerException) if(current is HttpRequestException requestError&&requestError.StatusCode is not null)return requestError.StatusCode;return null;}
 public async ValueTask<ListToolsResult>ListToolsAsync(ListToolsRequestParams request,CancellationToken ct=default){
 try{return _credentials.Sanitize(await _client.SendRequestAsync<ListToolsRequestParams,ListToolsResult>(RequestMethods.ToolsList,request??new(),McpJsonUtilities.DefaultOptions,cancellationToken:ct).ConfigureAwait(false));}
 catch(OperationCanceledException){throw;}
@@ -61,10 +61,10 @@ CallToolHandler=(request,ct)=>CallToolAsync(request.Params!,ct)
 public ValueTask DisposeAsync()=>_client.DisposeAsync();
 sealed class OriginBoundHandler(Uri endpoint):DelegatingHandler(new SocketsHttpHandler{AllowAutoRedirect=false}){
 protected override Task<HttpResponseMessage>SendAsync(HttpRequestMessage request,CancellationToken ct){
-var u=request.RequestUri;
+var target=request.RequestUri;
 // The check runs on every request, so a redirect or any other URI with a different scheme, host or
 // port is refused before it is sent.
-if(u is not{}||u.Scheme!=endpoint.Scheme||u.Authority!=endpoint.Authority||u.UserInfo.Length>0)throw new HttpRequestException("HTTP MCP relay attempted to leave its configured origin.");
+if(target is not{}||target.Scheme!=endpoint.Scheme||target.Authority!=endpoint.Authority||target.UserInfo.Length>0)throw new HttpRequestException("HTTP MCP relay attempted to leave its configured origin.");
 return base.SendAsync(request,ct);
 }
 }
