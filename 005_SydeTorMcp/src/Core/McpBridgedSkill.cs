@@ -278,8 +278,8 @@ public class McpBridgedSkill : SkillBase
             // long, and only fractional or out-of-long-range numbers fall to double.
             if (value.TryGetValue<string>(out var text)) return text;
             if (value.TryGetValue<bool>(out var flag)) return flag;
-            if (value.TryGetValue<long>(out var i)) return i;
-            if (value.TryGetValue<double>(out var d)) return d;
+            if (value.TryGetValue<long>(out var integer)) return integer;
+            if (value.TryGetValue<double>(out var number)) return number;
             return value.ToString();
         }
 
