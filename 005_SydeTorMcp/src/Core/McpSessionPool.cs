@@ -105,7 +105,7 @@ public sealed class McpSessionPool<T> : IAsyncDisposable, IDisposable where T : 
             lock(_sync)
             {
                 if(!_disposed&&!ct.IsCancellationRequested&&epoch==_epoch&&ownerEpoch==_ownerEpochs.GetValueOrDefault(owner))
-                { var e=new Entry(owner,stamp,value,_clock.GetUtcNow()){Users=1};_entries.Add(e);return new Lease(this,e); }
+                { var entry=new Entry(owner,stamp,value,_clock.GetUtcNow()){Users=1};_entries.Add(entry);return new Lease(this,entry); }
             }
             await value.DisposeAsync().ConfigureAwait(false);
             ct.ThrowIfCancellationRequested();
