@@ -90,9 +90,6 @@ internal static class WindowsInteractiveConsoleProcess
             Size = Marshal.SizeOf<StartupInfo>(),
             Flags = StartfUseShowWindow,
             Show = showWindow,
-            StdInput = 0,
-            StdOutput = 0,
-            StdError = 0,
         };
         // A rooted path to an existing file is passed as the image name. Otherwise the image is
         // null, and CreateProcessW takes the program from the first command-line token and
@@ -207,7 +204,6 @@ internal static class WindowsInteractiveConsoleProcess
     private const uint CreateNewConsole = 0x00000010;
     private const uint CreateUnicodeEnvironment = 0x00000400;
     private const int StartfUseShowWindow = 0x00000001;
-    private const int StartfUseStdHandles = 0x00000100;
     private const short SwShowNormal = 1;
 
     private struct ProcessInformation
