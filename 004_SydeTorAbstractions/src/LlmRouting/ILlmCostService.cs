@@ -26,7 +26,7 @@ public interface ILlmCostService
     decimal CalculateCost(string modelKey, int inputTokens, int outputTokens);
 
     /// <summary>
-    /// Calculate cost with prompt-cache-aware pricing (#1591). Cache writes
+    /// Calculate cost with prompt-cache-aware pricing. Cache writes
     /// (creation) and cache reads are billed at different per-M-token rates
     /// than fresh input — typically 1.25x input for cache writes and 0.1x
     /// input for cache reads — so the cost-stats path passes them through
