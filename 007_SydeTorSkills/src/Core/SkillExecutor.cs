@@ -185,9 +185,9 @@ public class SkillExecutor : ISkillExecutor
                 SkillResult.Fail($"Security check failed: user {context.UserId} may not use skill {skillId}"));
         }
 
-        // Standard-level permissions are auto-granted as part of the invocation — the
+        // Safe-level permissions are auto-granted as part of the invocation — the
         // caller consents to them by executing the skill.
-        context = WithStandardPermissionsGranted(skill, context);
+        context = WithSafePermissionsGranted(skill, context);
 
         // Security check. If permissions are missing, request user consent: approved
         // folds the missing permissions in and re-checks, declined lets the denial stand.
@@ -228,16 +228,16 @@ public class SkillExecutor : ISkillExecutor
         return new AuthorizationOutcome(skill, context, securityCheck.RequiresSandbox, null);
     }
 
-    /// <summary>Copies the context, folding the standard-level permissions in as consented.</summary>
-    private static SkillExecutionContext WithStandardPermissionsGranted(ISkill skill, SkillExecutionContext context)
+    /// <summary>Copies the context, folding the Safe-level permissions in as consented.</summary>
+    private static SkillExecutionContext WithSafePermissionsGranted(ISkill skill, SkillExecutionContext context)
     {
-        var standard = skill.RequiredPermissions
+        var safe = skill.RequiredPermissions
             .Where(p => p.Level == PermissionLevel.Safe && !context.HasPermission(p))
             .Select(p => p.PermissionId)
             .ToList();
         // The same context instance is returned when nothing needs adding, so no copy is made on
         // the common path.
-        return standard.Count == 0 ? context : WithPermissions(context, context.GrantedPermissions.Concat(standard));
+        return safe.Count == 0 ? context : WithPermissions(context, context.GrantedPermissions.Concat(safe));
     }
 
     /// <summary>Copies the context with <paramref name="permissions"/> granted (case-insensitive dedupe).</summary>
@@ -520,10 +520,10 @@ public class SkillExecutor : ISkillExecutor
             return ExecutionCheckResult.Denied($"User {context.UserId} may not use skill {skillId}");
         }
 
-        // Standard-level permissions are auto-granted on execution, so a dry check
+        // Safe-level permissions are auto-granted on execution, so a dry check
         // reflects that instead of flagging them as missing.
         var securityCheck = await _securityPolicy.CheckExecutionAllowedAsync(
-            skill, WithStandardPermissionsGranted(skill, context), ct);
+            skill, WithSafePermissionsGranted(skill, context), ct);
 
         if (!securityCheck.IsAllowed)
         {
