@@ -439,7 +439,7 @@ public class SkillExecutor : ISkillExecutor
     /// <summary>
     /// Wraps a non-trusted (public/authenticated) skill's textual output in structural
     /// delimiters marking it as untrusted data: indirect prompt-injection boundary.
-    /// Trusted (<see cref="SkillTrustLevel.BuiltIn"/> / <c>Signed</c>) results pass through
+    /// Trusted (<see cref="SkillTrustLevel.Signed"/> and <see cref="SkillTrustLevel.System"/>) results pass through
     /// unchanged; failed results have nothing to wrap. Non-string results are unaffected.
     /// </summary>
     private static SkillResult WrapUntrusted(SkillResult result, ISkill skill)
