@@ -241,7 +241,7 @@ public class SkillPermissionConsentService : ISkillPermissionConsentService
         IReadOnlyList<SkillPermission> permissions,
         CancellationToken ct)
     {
-        var persistent = await GetPersistentGrantsCachedAsync(ct);
+        var persistent = await GetPersistentGrantsAsync(ct);
 
         HashSet<string>? sessionSet = null;
         var key = SessionKey(sessionId);
@@ -321,7 +321,7 @@ public class SkillPermissionConsentService : ISkillPermissionConsentService
         }
     }
 
-    private async Task<IReadOnlySet<string>> GetPersistentGrantsCachedAsync(CancellationToken ct)
+    private async Task<IReadOnlySet<string>> GetPersistentGrantsAsync(CancellationToken ct)
     {
         // Fetches the latest grant set from the store on every call.
         return await _grantStore.GetGrantedPermissionsAsync(ct);
