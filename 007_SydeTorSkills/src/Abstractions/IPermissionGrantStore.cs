@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace SydeTor.Skills.Abstractions;
 
 /// <summary>
-/// Phase 3: persistence surface for user consents keyed by
+/// Persistence surface for user consents keyed by
 /// `skillId::permissionId`. The daemon implements this by reading the
 /// `skillGrants.*` block in its configuration. Unit tests use an
 /// in-memory implementation.

@@ -35,7 +35,7 @@ public class SkillRegistry : ISkillRegistry
     private readonly ConcurrentDictionary<string, ISkill> _skills = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, bool> _enabledState = new(StringComparer.OrdinalIgnoreCase);
 
-    // Phase 3: track each skill's content fingerprint across re-registration.
+    // Track each skill's content fingerprint across re-registration.
     // A changed signature (version bump OR TrustLevel swap OR same version but
     // permissions/body content edited) forces the re-registered skill into
     // "disabled pending consent" so a compromised bundle or a user who
@@ -79,8 +79,7 @@ public class SkillRegistry : ISkillRegistry
             var signature = ComputeSignature(skill);
             var alreadyRegistered = _skills.TryGetValue(skill.SkillId, out var prior);
 
-            // Phase 3 fix (local-agent-capabilities v1.0.7): silent-displacement
-            // guard. Two DIFFERENT skills can't share an id — the second
+            // Silent-displacement guard. Two DIFFERENT skills can't share an id — the second
             // registration would overwrite `_skills[id]` while the executor
             // continues to forward calls based on the FIRST registration's
             // manifest, producing zero-visibility capability takeover. Refuse
@@ -111,7 +110,7 @@ public class SkillRegistry : ISkillRegistry
             _skills[skill.SkillId] = skill;
             _skillSignatures[skill.SkillId] = signature;
 
-            // Phase 3 hardening: any re-registration must not silently inherit
+            // Any re-registration must not silently inherit
             // the prior skill's enabled state, because a user who consented to
             // a permission set X may install a differently-worded skill
             // claiming the same ID with permission set Y. Decide:
