@@ -132,7 +132,7 @@ namespace SydeTor.Skills.FileSkills
             // Produces the description, a blank line, then one bullet per function with indented
             // parameter bullets, for example "- **find**: Finds items" followed by "  - query
             // (string, required): Text".
-            var sb = new List<string>
+            var lines = new List<string>
             {
                 skill.Description,
                 "",
@@ -140,16 +140,16 @@ namespace SydeTor.Skills.FileSkills
 
             foreach (var fn in functions)
             {
-                sb.Add($"- **{fn.Name}**: {fn.Description}");
+                lines.Add($"- **{fn.Name}**: {fn.Description}");
 
                 foreach (var param in fn.Parameters)
                 {
-                    var reqStr = param.IsRequired ? "required" : "optional";
-                    sb.Add($"  - {param.Name} ({param.Type}, {reqStr}): {param.Description}");
+                    var requirement = param.IsRequired ? "required" : "optional";
+                    lines.Add($"  - {param.Name} ({param.Type}, {requirement}): {param.Description}");
                 }
             }
 
-            return string.Join(Environment.NewLine, sb);
+            return string.Join(Environment.NewLine, lines);
         }
     }
 }
