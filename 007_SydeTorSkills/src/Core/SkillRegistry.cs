@@ -96,7 +96,7 @@ public class SkillRegistry : ISkillRegistry
 
             // A skill registered for the first time has no prior signature, so contentChanged is
             // false and the initial-state rules apply.
-            var priorSignature = _skillSignatures.TryGetValue(skill.SkillId, out var s) ? s : null;
+            var priorSignature = _skillSignatures.TryGetValue(skill.SkillId, out var stored) ? stored : null;
             var contentChanged = alreadyRegistered && priorSignature != null && priorSignature != signature;
             // True only when the new set has a permission the prior set lacks; dropping
             // permissions never triggers this branch. Contains relies on SkillPermission equality.
