@@ -298,7 +298,7 @@ public static class SkillManifestParser
                 case "allowed-tools":
                     // The value was unquoted as a whole, and each entry is unquoted again: `"Read
                     // Bash"` gives ["Read", "Bash"].
-                    manifest.AllowedTools = SplitAllowedTools(value);
+                    manifest.AllowedTools = SplitSpaceSeparated(value);
                     break;
                 case "temperature":
                     // A value that fails to parse is dropped silently and the existing value
@@ -393,7 +393,7 @@ public static class SkillManifestParser
                     break;
                 case "keywords":
                     // Accepts commas, spaces or both: "a, b c" gives ["a", "b", "c"].
-                    manifest.Keywords = SplitAllowedTools(rawValue.Replace(',', ' '));
+                    manifest.Keywords = SplitSpaceSeparated(rawValue.Replace(',', ' '));
                     break;
                 case "temperature":
                     if (float.TryParse(rawValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var temperature))
@@ -433,7 +433,7 @@ public static class SkillManifestParser
     /// specification's representation for <c>allowed-tools</c>; <c>keywords</c> read out of
     /// <c>metadata</c> are split the same way.
     /// </summary>
-    private static List<string> SplitAllowedTools(string value)
+    private static List<string> SplitSpaceSeparated(string value)
         => value
             .Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(UnquoteYaml)
