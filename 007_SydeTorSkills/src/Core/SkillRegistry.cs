@@ -126,8 +126,8 @@ public class SkillRegistry : ISkillRegistry
             else if (contentChanged && hasElevatedPermission)
             {
                 // Content fingerprint changed AND the skill holds an elevated
-                // permission — this is the prior-consent-lost-meaning case
-                // the eng review flagged. Re-consent required.
+                // permission — this is the prior-consent-lost-meaning case.
+                // Re-consent required.
                 _logger.LogWarning(
                     "Skill {SkillId} content changed on re-register and holds an elevated permission; forcing disabled until the user re-consents",
                     skill.SkillId);
