@@ -182,11 +182,11 @@ public class SkillPermissionConsentService : ISkillPermissionConsentService
             return;
 
         // This removes every conversation grant for the session at once.
-        if (_sessionGrants.TryRemove(key, out var keys))
+        if (_sessionGrants.TryRemove(key, out var grants))
         {
             _logger.LogInformation(
                 "Cleared {Count} conversation-scoped grant(s) for session {SessionId}",
-                keys.Count,
+                grants.Count,
                 sessionId);
         }
     }
