@@ -335,7 +335,7 @@ public static class SkillManifestParser
     }
 
     /// <summary>
-    /// Flags any requested permission that does not name a real <see cref="Runtime.Permission"/>.
+    /// Flags any requested permission that does not name a real <see cref="Models.SkillPermission"/>.
     /// Such an entry grants nothing, and carrying it on would mislead both the author and the
     /// person installing the skill about what the skill can do.
     /// </summary>
