@@ -107,7 +107,7 @@ public static class SkillManifestParser
     /// the opener, the whole input is body. Example: "---\nname: a\n---\nBody" gives ("name: a",
     /// "Body").
     /// </summary>
-    private static (string frontmatter, string content) ExtractFrontmatter(string content)
+    private static (string frontmatter, string body) ExtractFrontmatter(string content)
     {
         var trimmed = content.TrimStart();
         if (!trimmed.StartsWith("---"))
