@@ -303,9 +303,9 @@ public static class SkillManifestParser
                 case "temperature":
                     // A value that fails to parse is dropped silently and the existing value
                     // stays. The key is still claimed below, so metadata cannot supply it.
-                    if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var temp))
+                    if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var temperature))
                     {
-                        manifest.Temperature = temp;
+                        manifest.Temperature = temperature;
                     }
                     break;
                 case "max_tokens":
