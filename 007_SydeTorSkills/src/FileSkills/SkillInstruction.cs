@@ -4,7 +4,7 @@ namespace SydeTor.Skills.FileSkills;
 /// An activated skill's instruction payload, delivered to the model as an
 /// ordinary tool/observation result. The cached system prefix and loaded tool
 /// schemas never change mid-run; activation content rides a result and is
-/// re-placed when compaction preserves it (design.md §8 wording: a system
+/// re-placed when compaction preserves it (as a system
 /// message, tool result, or dynamic context block).
 /// </summary>
 public record SkillInstruction(

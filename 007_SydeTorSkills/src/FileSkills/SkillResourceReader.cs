@@ -1,5 +1,5 @@
-// Bounded, allowlisted reader for a skill's own bundled files (agent-skills.md
-// §"Progressive resources"). The generic file provider is deliberately
+// Bounded, allowlisted reader for a skill's own bundled files (progressive
+// resources). The generic file provider is deliberately
 // *unscoped* — built-in FileToolProvider reads any project path, and a
 // project-root default would reject every skill living in ~/.sydetor/skills
 // — so scoping cannot be achieved by pointing those tools at the skill.
@@ -44,7 +44,7 @@ public static class SkillResourceReader
     /// Reads exactly the declared resource named by <paramref name="relativePath"/>
     /// (the relative path as the manifest lists it, '/' separators) from the
     /// skill's own directory. The reader never leaves the skill root (accepted
-    /// resource set, agent-skills.md §5.6) and never follows a link that points
+    /// resource set) and never follows a link that points
     /// outside it; any result that is not a regular file is a declined read.
     /// </summary>
     public static async Task<SkillResourceReadResult> ReadAsync(
@@ -78,7 +78,7 @@ public static class SkillResourceReader
                 "'" + requested + "' is not part of this skill. " + available);
         }
 
-        // Containment (§5.6): a declared path is checked again after joining —
+        // Containment: a declared path is checked again after joining —
         // discovery's filter is defense in depth, never the only guard — and a
         // symlinked children must not resolve outside the skill root.
         var rootFullPath = Path.GetFullPath(root);
