@@ -1,7 +1,8 @@
 /*
  * The state one turn of the tool-use engine carries across its iterations. TurnRun holds what the
  * turn was started with; TurnState holds the turn's working state under the names the turn
- * helpers use (ToolUseAgentEngine.5, .6, .7, .8 and .Execution): the provider-facing transcript,
+ * helpers use (ToolUseAgentEngine.TurnToolsAndRouting, .TranscriptCompaction, .AdaptiveTransition,
+ * .BudgetAndDispatch and .Execution): the provider-facing transcript,
  * the active and discoverable tools, the pinned route, the adaptive-reasoning state and queues,
  * and the dispatch plans captured per call. The constructor sets these up from the session the way
  * TryRunLlmOutcomeAsync (ToolUseAgentEngine.3.2.cs) does, for the parts AgentSession holds; the
