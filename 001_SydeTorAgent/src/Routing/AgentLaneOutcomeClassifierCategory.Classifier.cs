@@ -74,7 +74,7 @@ public static partial class AgentRefusalClassifier
                 : errorKind;
         }
 
-        // Issue #55: a concise organization-access denial can arrive as the
+        // A concise organization-access denial can arrive as the
         // assistant's final text. The surface is intentionally narrow (leading
         // denial + explicit subscription access), so route to a healthy lane
         // instead of accepting a provider-authored refusal.
