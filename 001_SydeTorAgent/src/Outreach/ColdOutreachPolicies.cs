@@ -442,7 +442,7 @@ public static partial class ColdOutreachPolicies
                 ConfiguredDailyCap: safeDailyCap,
                 EffectiveColdSendLimitToday: 0,
                 RecommendedWarmupEmailsToday: 10,
-                StageSummary: $"Warmup not started yet (requires {resolvedWarmupDays}–{HardMaxDailyCapPerInbox - 9} days before cold outreach)."
+                StageSummary: $"Warmup not started yet (requires {resolvedWarmupDays}–{FullRampWarmupDays} days before cold outreach)."
             );
         }
 
