@@ -316,10 +316,10 @@ public static class CrystalJcsCanonicalizer
                 {
                     // Values such as dates, Guids or chars report String but are stored as other
                     // CLR types, so their JSON text is parsed back to obtain the string.
-                    using (JsonDocument retainString = JsonDocument.Parse(
+                    using (JsonDocument parsed = JsonDocument.Parse(
                         val.ToJsonString(), new JsonDocumentOptions { AllowTrailingCommas = false }))
                     {
-                        WriteElement(sb, retainString.RootElement);
+                        WriteElement(sb, parsed.RootElement);
                     }
                 }
                 break;
@@ -329,10 +329,10 @@ public static class CrystalJcsCanonicalizer
             default:
                 // Defensive fallback: serialize through JsonDocument for any
                 // other JsonValueKind.
-                using (JsonDocument retain = JsonDocument.Parse(
+                using (JsonDocument parsed = JsonDocument.Parse(
                     val.ToJsonString(), new JsonDocumentOptions { AllowTrailingCommas = false }))
                 {
-                    WriteElement(sb, retain.RootElement);
+                    WriteElement(sb, parsed.RootElement);
                 }
                 break;
         }
@@ -509,10 +509,10 @@ public static class CrystalJcsCanonicalizer
         }
 
         // Final defensive fallback: re-parse the raw JSON via JsonElement path.
-        using (JsonDocument retain = JsonDocument.Parse(
+        using (JsonDocument parsed = JsonDocument.Parse(
             val.ToJsonString(), new JsonDocumentOptions { AllowTrailingCommas = false }))
         {
-            WriteElement(sb, retain.RootElement);
+            WriteElement(sb, parsed.RootElement);
         }
     }
 
