@@ -137,7 +137,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         /// otherwise it stays as it was.
         /// </summary>
         public AdaptiveReasoningChangedEvent? appliedEvent;
-        public FinalState iteration;
+        public IterationState iteration;
 
         /// <summary>
         /// Steps run in a fixed order: await RefreshAdaptiveAuthorityAsync, drain the usage queue, refresh the route state,
@@ -228,7 +228,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
     private sealed class TurnDispatch
     {
         public ToolUsePart call;
-        public FinalState iteration;
+        public IterationState iteration;
 
         /// <summary>
         /// Checks nothing unless the session requires declared tool arguments. Otherwise it throws
@@ -387,7 +387,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         public ToolScheduleIdentity identity;
         public ToolScheduleRequest[] requests;
         public CancellationTokenSource scheduledStop;
-        public FinalState iteration;
+        public IterationState iteration;
 
         /// <summary>
         /// The descriptor is found by name through ResolveDispatchByRequestedName. A missing descriptor or Scheduling delegate
@@ -511,7 +511,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         public TurnState turn;
     }
 
-    private sealed partial class FinalState
+    private sealed partial class IterationState
     {
         public IReadOnlyList<AdaptiveReasoningChangedEvent>? adaptiveChanges;
         /// <summary>

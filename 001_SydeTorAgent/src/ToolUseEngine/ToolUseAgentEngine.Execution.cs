@@ -26,7 +26,7 @@ namespace SydeTor.Agent.ToolUseEngine;
 
 public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 {
-    private sealed partial class FinalState
+    private sealed partial class IterationState
     {
     /// <summary>
     /// Decides whether a tool call may be dispatched. A refusal records its reason under the
@@ -84,7 +84,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
     internal bool IsUnresolved(SydeTor.Abstractions.LlmRouting.ToolUsePart item) => !this.resolvedCallIds.Contains(item.Id);
     }
 
-    private sealed class StreamAttemptScope { public AgentVisionRecovery recovery; public ContextWindowBudget? contextBudget; public IAsyncEnumerator<ToolUseStreamEvent> enumerator; public Exception streamFailure; public ToolUseAgentEngine.FinalState dispatch; public Func<System.Threading.Tasks.Task<bool>> advance;
+    private sealed class StreamAttemptScope { public AgentVisionRecovery recovery; public ContextWindowBudget? contextBudget; public IAsyncEnumerator<ToolUseStreamEvent> enumerator; public Exception streamFailure; public ToolUseAgentEngine.IterationState dispatch; public Func<System.Threading.Tasks.Task<bool>> advance;
       internal bool IsRequiredRecoveryTool(ToolDescriptor t) => t.ToolId == recovery.RequiredToolId;
 
       internal System.Threading.Tasks.Task<string> RecoverVisionAsync() => recovery.RecoverAsync(dispatch.preparation.turn.pinnedProvider, dispatch.preparation.turn.pinnedModel, dispatch.preparation.turn.run.ct);
