@@ -127,7 +127,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         try
         {
             // Any router failure other than cancellation of run.ct is turned into a refusal below.
-            selection = await run.engine.WithModelTurnContextAsync( run.session, () => new FinalExecutionState { admission = refreshed, turn = this }.SelectModelAsync() ).ConfigureAwait( false );
+            selection = await run.engine.WithModelTurnContextAsync( run.session, () => new ModelSelectionState { admission = refreshed, turn = this }.SelectModelAsync() ).ConfigureAwait( false );
         }
         catch( OperationCanceledException ) when( run.ct.IsCancellationRequested )
         {

@@ -466,7 +466,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         }
     }
 
-    private sealed class FinalCompactionState
+    private sealed class NativeCompactionState
     {
         public ChatToolUseRequest compactRequest;
         public CancellationToken cancellationToken;
@@ -490,7 +490,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
             this.cancellationToken);
     }
 
-    private sealed class FinalExecutionState
+    private sealed class ModelSelectionState
     {
         public LlmRouterOptions? admission;
         public TurnState turn;

@@ -161,7 +161,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                     try
                     {
                         var native = await run.engine.WithModelTurnContextAsync(run.session,
-                            new FinalCompactionState { compactRequest = compactRequest, cancellationToken = cancellationToken, turn = this }
+                            new NativeCompactionState { compactRequest = compactRequest, cancellationToken = cancellationToken, turn = this }
                                 .CompactAsync).ConfigureAwait(false);
                         // Native usage is added to the turn's reported tokens, with negative
                         // counts treated as zero.
