@@ -38,9 +38,8 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                 || string.IsNullOrWhiteSpace(this.pinnedModel))
                 return null;
 
-            // Despite its name, this holds a token window size: it is filled from reading.Window
-            // or MaxContextTokens, never from a provider name.
-            int? provider = null;
+            // The token window size, filled from reading.Window or MaxContextTokens.
+            int? window = null;
             int? byteLimit = null;
             // The cached reading counts only for the same pinned pair and while it is younger than
             // ContextWindowReadingLifetime. A route change or an aged reading forces fresh
@@ -50,7 +49,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                 && reading.Model == this.pinnedModel
                 && DateTime.UtcNow - reading.ObservedAtUtc < ContextWindowReadingLifetime)
             {
-                provider = reading.Window;
+                window = reading.Window;
                 byteLimit = reading.MaximumInputBytes;
             }
             else
@@ -62,7 +61,7 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                         this.pinnedModel,
                         out ProviderModelFacts? facts)
                     && facts?.MaxContextTokens is > 0)
-                    provider = facts.MaxContextTokens;
+                    window = facts.MaxContextTokens;
 
                 try
                 {
@@ -75,8 +74,8 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
                     // router 128000 give 128000. With no catalog value, the router's 128000 is
                     // used as is.
                     if (discoveredWindow is > 0)
-                        provider = provider is > 0
-                            ? Math.Min(provider.Value, discoveredWindow.Value)
+                        window = window is > 0
+                            ? Math.Min(window.Value, discoveredWindow.Value)
                             : discoveredWindow.Value;
 
                     // The byte limit comes only from router discovery; the catalog never supplies
@@ -109,19 +108,19 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
 
                 // Only a positive result is cached. A total miss is not stored, so the next call
                 // tries discovery again instead of reusing an empty reading.
-                if (provider is > 0 || byteLimit is > 0)
+                if (window is > 0 || byteLimit is > 0)
                     this.contextWindowReading = (
                         this.pinnedProvider,
                         this.pinnedModel,
-                        provider,
+                        window,
                         byteLimit,
                         DateTime.UtcNow);
             }
 
             if (byteLimit is > 0)
-                return ContextWindowBudget.ForInputByteLimit(byteLimit.Value, this.run.engine._contextOptions, provider);
-            if (provider is > 0)
-                return ContextWindowBudget.For(provider.Value, this.run.engine._contextOptions);
+                return ContextWindowBudget.ForInputByteLimit(byteLimit.Value, this.run.engine._contextOptions, window);
+            if (window is > 0)
+                return ContextWindowBudget.For(window.Value, this.run.engine._contextOptions);
 
             return null;
         }
