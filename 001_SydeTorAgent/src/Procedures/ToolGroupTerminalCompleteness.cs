@@ -1,4 +1,0 @@
-using System.Text.Json.Nodes;
-using SydeTor.Agent.Catalog;
-
-namespace SydeTor.Agent.Procedures;

@@ -1,5 +1,0 @@
-using System.Text.Json.Nodes;
-using SydeTor.Agent.Catalog;
-using SydeTor.Agent.Culture;
-
-namespace SydeTor.Agent.Procedures;
