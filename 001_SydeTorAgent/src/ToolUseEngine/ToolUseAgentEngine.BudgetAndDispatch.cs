@@ -395,16 +395,13 @@ public sealed partial class ToolUseAgentEngine : IToolUseAgentEngine
         /// </summary>
         public ToolScheduleRequest CreateScheduleRequest(SydeTor.Abstractions.LlmRouting.ToolUsePart call)
         {
-            string callId = call.Id;
-            string toolName = call.Name;
-            JsonObject arguments = call.Input;
             SydeTor.Agent.Catalog.ToolDescriptor? descriptor = ToolUseAgentEngine.ResolveDispatchByRequestedName(iteration.preparation.turn.toolsById, call.Name);
             ToolSchedulingCapability capability = descriptor?.Scheduling?.Invoke(call.Input)
                                                   ?? new ToolSchedulingCapability();
             return new(
-                callId,
-                toolName,
-                arguments,
+                call.Id,
+                call.Name,
+                call.Input,
                 capability,
                 async (token) =>
                 {
