@@ -450,9 +450,8 @@ public static class CrystalJcsCanonicalizer
         }
         if (val.TryGetValue(out ulong u64))
         {
-            // The unsigned value needs only an upper bound check, and the cast is exact because
-            // MaxSafeInteger is positive.
-            if (u64 <= (ulong)MaxSafeInteger)
+            // The unsigned value needs only an upper bound check.
+            if (u64 <= MaxSafeInteger)
             {
                 sb.Append(u64.ToString(CultureInfo.InvariantCulture));
             }
