@@ -107,8 +107,8 @@ public sealed class OntologyObjectToolFilter : IAgentTurnToolFilter
             {
                 // Rules run with no call input (a null JsonObject), because the tool is only being
                 // offered here, not invoked.
-                var binaryContext = new ObjectRuleContext(liveView, tool.ToolId, binding, null);
-                var result = await ruleEvaluator.EvaluateAsync(binaryContext, ct).ConfigureAwait(false);
+                var ruleContext = new ObjectRuleContext(liveView, tool.ToolId, binding, null);
+                var result = await ruleEvaluator.EvaluateAsync(ruleContext, ct).ConfigureAwait(false);
                 // Only a denied result drops the tool. Any other result keeps it.
                 if (result.IsDenied)
                 {
