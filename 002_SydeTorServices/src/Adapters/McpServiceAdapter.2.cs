@@ -1,3 +1,4 @@
+using SydeTor.Abstractions.Security;
 using SydeTor.Services.Abstractions;
 
 namespace SydeTor.Services.Adapters;
@@ -15,16 +16,18 @@ public sealed class McpServiceAdapter : IServiceKindAdapter
 
     public ServiceKind Kind => ServiceKind.Mcp;
 
-    public Task<ServiceCallResult> InvokeAsync(ServiceDefinition s, IReadOnlyDictionary<string, object?> args, CancellationToken ct = default)
+    public async Task<ServiceCallResult> InvokeAsync(ServiceDefinition s, IReadOnlyDictionary<string, object?> args, CancellationToken ct = default)
     {
+        // The configured tool passes the same execution-resource gate as the `command` tool.
+        await ExecutionResourceBoundary.CheckUnclassifiedAsync("service.mcp", s.Name, ct);
         // Checked before the config, so a host without an invoker reports this even when no tool
         // is set.
-        if (_invoker is null) return Task.FromResult(ServiceCallResult.Fail("MCP isn't configured in this host."));
+        if (_invoker is null) return ServiceCallResult.Fail("MCP isn't configured in this host.");
         var r = s.Config;
         string? tool = r.GetValueOrDefault("tool");
         // A whitespace-only tool name counts as missing.
         if (string.IsNullOrWhiteSpace(tool))
-            return Task.FromResult(ServiceCallResult.Fail("MCP service has no 'tool' configured."));
+            return ServiceCallResult.Fail("MCP service has no 'tool' configured.");
         // The connector falls back to the service's own name and the transport to stdio; command,
         // arguments and url stay null when unset.
         var target = new McpServiceTarget(
@@ -34,6 +37,6 @@ public sealed class McpServiceAdapter : IServiceKindAdapter
             Arguments: r.GetValueOrDefault("arguments"),
             Url: r.GetValueOrDefault("url"),
             ToolName: tool);
-        return _invoker.InvokeAsync(target, args, ct);
+        return await _invoker.InvokeAsync(target, args, ct);
     }
 }
