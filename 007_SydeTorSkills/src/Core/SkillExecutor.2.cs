@@ -275,18 +275,17 @@ public class SkillExecutor : ISkillExecutor
                 return SkillResult.Fail($"Security check failed: {securityCheck.DenialReason}");
             }
 
-            // Sandboxing fence: unless the options allow network access, network and
-            // file-write permissions are only kept when the skill declared them in
-            // its manifest.
+            // Sandboxing fence: network and file-write permissions are only kept when the
+            // skill declared them in its manifest, or, for network access alone, when the
+            // options allow network access.
             var declaredPermissionIds = skill.RequiredPermissions
                 .Select(p => p.PermissionId)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-            // A permission is kept when the options allow network, when it is neither network
-            // access nor file-system write, or when the manifest declares it. So AllowNetwork also
-            // lets undeclared file-write through.
+            // A permission is kept when it is network access and the options allow network, when
+            // it is neither network access nor file-system write, or when the manifest declares it.
             bool KeepInSandbox(string permissionId) =>
-                options.AllowNetwork ||
+                options.AllowNetwork && permissionId.Equals(SkillPermission.NetworkAccess.PermissionId, StringComparison.OrdinalIgnoreCase) ||
                 !(permissionId.Equals(SkillPermission.NetworkAccess.PermissionId, StringComparison.OrdinalIgnoreCase)
                   || permissionId.Equals(SkillPermission.FileSystemWrite.PermissionId, StringComparison.OrdinalIgnoreCase)) ||
                 declaredPermissionIds.Contains(permissionId);
