@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using SydeTor.Abstractions.LlmRouting;
+using SydeTor.LlmRouting.LocalRuntime;
 using SydeTor.LlmRouting.Providers;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -289,6 +290,26 @@ public sealed class OllamaDriverTests
         Assert.False(blocked.Success);
         Assert.Contains("exceeds this computer's usable memory", blocked.ErrorMessage);
         Assert.Empty(Chats(server));
+    }
+
+    private sealed class NoQueue : ILocalLlmRuntimeManager
+    {
+        public Task<IDisposable> AcquireAsync(LocalLlmRuntimeRequest request, CancellationToken ct = default) => Task.FromResult<IDisposable>(new MemoryStream());
+    }
+
+    [Fact]
+    public async Task Image_test_finds_a_model_entered_without_the_latest_tag_that_the_server_lists()
+    {
+        using var server = new FakeOllamaServer((_, _) => (500, FakeOllamaServer.Error("no image support")));
+        server.Tags[0]!["name"] = "llava:latest";
+        using var host = server.CreateHost();
+        var setup = new OllamaSetupClient(host.Services.GetRequiredService<IHttpClientFactory>());
+
+        var probe = await setup.TestVisionAsync($"http://127.0.0.1:{server.Port}", "llava", new NoQueue());
+
+        Assert.False(probe.Passed);
+        Assert.Equal(FakeOllamaServer.Digest, probe.ArtifactDigest);
+        Assert.Single(Chats(server));
     }
 
     [Fact]

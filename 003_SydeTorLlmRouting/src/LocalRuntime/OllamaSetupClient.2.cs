@@ -120,9 +120,8 @@ public sealed partial class OllamaSetupClient(IHttpClientFactory http)
    {
       endpoint = ValidateEndpoint(endpoint); model = NormalizeModel(model);
       OllamaInventory inventory = await InventoryAsync(endpoint, ct).ConfigureAwait(false);
-      // Unlike the pull check, this needs an exact, case-sensitive name, so "llama3" does not
-      // match "llama3:latest".
-      OllamaInstalledModel before = inventory.Models.SingleOrDefault(m => m.Name == model)
+      // Names are compared by ModelKey, so "llama3" matches "llama3:latest".
+      OllamaInstalledModel before = inventory.Models.SingleOrDefault(m => ManagedOllamaArtifact.ModelKey(m.Name) == ManagedOllamaArtifact.ModelKey(model))
          ?? throw new InvalidOperationException("Install this exact model before testing it.");
       if (!before.IsOnDevice)
          throw new InvalidOperationException("Ollama did not confirm on-device execution for this model. The local test was not sent.");
@@ -155,7 +154,7 @@ public sealed partial class OllamaSetupClient(IHttpClientFactory http)
          && function.TryGetProperty("arguments", out JsonElement arguments) && arguments.ValueKind == JsonValueKind.Object
          && arguments.TryGetProperty("ready", out JsonElement value) && value.ValueKind == JsonValueKind.True;
       OllamaInventory afterTest = await InventoryAsync(endpoint, ct).ConfigureAwait(false);
-      OllamaInstalledModel? after = afterTest.Models.SingleOrDefault(m => m.Name == model);
+      OllamaInstalledModel? after = afterTest.Models.SingleOrDefault(m => ManagedOllamaArtifact.ModelKey(m.Name) == ManagedOllamaArtifact.ModelKey(model));
       // If the model disappeared, after is null and this mismatch also throws.
       if (after?.Digest != before.Digest)
          throw new InvalidOperationException("The model changed during the test. Test its new version again.");
