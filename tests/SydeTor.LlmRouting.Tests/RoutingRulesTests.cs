@@ -51,6 +51,14 @@ public sealed class RoutingRulesTests
     }
 
     [Fact]
+    public void A_high_effort_variant_scales_its_output_estimate_even_when_its_latency_was_measured()
+    {
+        var high = new ModelScoutEffortVariantEvidence("high", EstimatedLatencyMs: 1200m, ReasoningOutputMultiplier: 1.5m);
+
+        Assert.Equal(500, ModelScoutEffortPolicy.EffectiveEstimatedOutputTokens(333, high));
+    }
+
+    [Fact]
     public async Task Registered_decisions_ask_the_local_decision_service_and_map_its_choice_back()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);

@@ -245,13 +245,6 @@ public static class ModelScoutEffortPolicy
     {
         // The result is never below 1, even for zero or negative requests.
         var requested = Math.Max(1, requestedOutputTokens);
-        // When the variant carries a measured latency, the requested count is returned without
-        // applying the reasoning multiplier.
-        if (variant?.EstimatedLatencyMs is > 0)
-        {
-            return requested;
-        }
-
         if (variant?.ReasoningOutputMultiplier is not > 0)
         {
             return requested;
