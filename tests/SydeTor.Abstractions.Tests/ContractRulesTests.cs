@@ -133,6 +133,21 @@ public class SpendAndSecretRulesTests
     }
 
     [Fact]
+    public void The_conservative_total_counts_settled_accounted_and_held_charges()
+    {
+        var account = new TaskModelBudgetAccount { RootTaskId = "root" };
+        var settled = new TaskModelCharge("root", "root", Guid.NewGuid(), new TaskModelQuote("openai", "m", "list price", 1m));
+        var held = settled with { Attempt = Guid.NewGuid() };
+        account.Charges[settled.Attempt] = new(settled, 1, 0, TaskChargeState.Dispatched);
+        account.Charges[held.Attempt] = new(held, 1, 0, TaskChargeState.Dispatched);
+        account.Record(settled, new TaskModelUsage(0.4m, 10, 10, "provider"));
+
+        var view = account.View("root");
+
+        Assert.Equal((0.4m, 1m, 1.4m), (view.CommittedUsd, view.HeldUsd, view.ConservativelyAccountedUsd));
+    }
+
+    [Fact]
     public void A_password_in_a_json_payload_is_described() =>
         Assert.Equal("API key or password", CredentialPatterns.Describe("""{"password": "hunter2"}"""));
 

@@ -61,7 +61,7 @@ public sealed class TaskModelBudgetAccount
                 ? "A provider charge needs reconciliation. Its reservation remains held."
                 : LastHold)
         {
-            ConservativelyAccountedUsd = accounted,
+            ConservativelyAccountedUsd = committed + accounted + held,
             UncertainCharges = Charges.Values
                 .Where(c => c.State == TaskChargeState.Uncertain && c.Charge.Quote.CeilingUsd > 0m)
                 .Take(16)
