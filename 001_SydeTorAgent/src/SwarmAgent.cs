@@ -98,26 +98,7 @@ public sealed partial class SwarmAgent : IAsyncDisposable, IDisposable
                     return await ExecuteRunnableLibraryAnswerAsync(task, policy, llmComposed, ct);
                 }
 
-                // Even when composing fails, the result reports Success true with the library
-                // answer, exit code 0 and only the "library" hop.
-                return new TaskResult(
-                    task.Id,
-                    policy.AgentId,
-                    Success: true,
-                    Payload: new Dictionary<string, object?>
-                    {
-                        ["answer"] = libraryAnswer.Answer,
-                        ["answerSource"] = AnswerSource.Library.ToString(),
-                        ["recipeBody"] = libraryAnswer.RecipeBody,
-                        ["capabilityId"] = libraryAnswer.Capability.Id,
-                        ["source"] = "Harness.Library",
-                        ["route"] = "library",
-                        ["routeHops"] = hops,
-                        ["exitCode"] = 0,
-                        ["pathPreference"] = policy.Preference.ToString()
-                    },
-                    ErrorCode: null,
-                    ErrorMessage: null);
+                // When composing fails, the task falls through to the brain path below.
             }
         }
 
