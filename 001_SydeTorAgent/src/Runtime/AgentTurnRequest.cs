@@ -159,9 +159,9 @@ public sealed record AgentTurnRequest
     /// <summary>
     /// required only forces assignment, so CommunicationScope can still be null here. A null scope
     /// is read as AgentCommunicationScope.None instead of throwing, and yields that scope's allowed
-    /// source accounts.
+    /// source accounts. A trusted profile-wide scope yields null: no account restriction.
     /// </summary>
-    public IReadOnlySet<Guid> AllowedSourceAccountIds =>
+    public IReadOnlySet<Guid>? AllowedSourceAccountIds =>
         (CommunicationScope ?? AgentCommunicationScope.None).ToAllowedSourceAccountIds();
 
     public CurrentViewSnapshot? CurrentView { get; init; }
